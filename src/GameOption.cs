@@ -1,0 +1,9 @@
+/// <summary>
+/// Has no members.
+/// </summary>
+public class GameOption
+{
+	public GameOption()
+	{
+	}
+}

@@ -1,0 +1,6 @@
+using UnityEngine;
+
+namespace Melvezo.Legacy
+{
+	public class JustMonoBehaviour : MonoBehaviour { }
+}

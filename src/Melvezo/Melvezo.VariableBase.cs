@@ -1,0 +1,11 @@
+namespace Melvezo {
+
+/// <summary>
+/// Holds no members.
+/// </summary>
+public class VariableBase
+{
+	
+}
+
+}
