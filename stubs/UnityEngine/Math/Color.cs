@@ -4,7 +4,8 @@ using System.Globalization;
 
 namespace UnityEngine
 {
-	[Serializable]
+	// Serialized by its fields only, as Unity does.
+	[Serializable, Newtonsoft.Json.JsonObject(Newtonsoft.Json.MemberSerialization.Fields)]
 	public struct Color : IEquatable<Color>
 	{
 		public float r;

@@ -3,7 +3,8 @@ using System;
 
 namespace UnityEngine
 {
-	[Serializable]
+	// Serialized by its fields only, as Unity does.
+	[Serializable, Newtonsoft.Json.JsonObject(Newtonsoft.Json.MemberSerialization.Fields)]
 	public struct Color32
 	{
 		public byte r;

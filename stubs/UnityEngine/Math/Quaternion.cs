@@ -4,7 +4,8 @@ using System.Globalization;
 
 namespace UnityEngine
 {
-	[Serializable]
+	// Serialized by its fields only, as Unity does.
+	[Serializable, Newtonsoft.Json.JsonObject(Newtonsoft.Json.MemberSerialization.Fields)]
 	public struct Quaternion : IEquatable<Quaternion>
 	{
 		public const float kEpsilon = 1E-06f;
@@ -43,9 +44,9 @@ namespace UnityEngine
 				float m00 = 1f - 2f * (y * y + z * z), m02 = 2f * (x * z + w * y);
 				float m10 = 2f * (x * y + w * z), m11 = 1f - 2f * (x * x + z * z), m12 = 2f * (y * z - w * x);
 				float m20 = 2f * (x * z - w * y), m22 = 1f - 2f * (x * x + y * y);
-				float sx = Mathf.Clamp(-m12, -1f, 1f);
-				float ex = MathF.Asin(sx), ey, ez;
-				if (MathF.Abs(sx) < 0.99999f)
+				float cx = MathF.Sqrt(m10 * m10 + m11 * m11);
+				float ex = MathF.Atan2(-m12, cx), ey, ez;
+				if (cx > 1E-06f)
 				{
 					ey = MathF.Atan2(m02, m22);
 					ez = MathF.Atan2(m10, m11);

@@ -4,7 +4,8 @@ using System.Globalization;
 
 namespace UnityEngine
 {
-	[Serializable]
+	// Serialized by its fields only, as Unity does.
+	[Serializable, Newtonsoft.Json.JsonObject(Newtonsoft.Json.MemberSerialization.Fields)]
 	public struct Vector2 : IEquatable<Vector2>
 	{
 		public const float kEpsilon = 1E-05f;

@@ -1,0 +1,31 @@
+// Stand-in for Unity (UnityEngine): Keyframe, one key of an AnimationCurve.
+using System;
+
+namespace UnityEngine
+{
+	[Serializable]
+	public struct Keyframe
+	{
+		float m_Time;
+		float m_Value;
+		float m_InTangent;
+		float m_OutTangent;
+		int m_TangentMode;
+
+		public Keyframe(float time, float value) : this(time, value, 0f, 0f) { }
+		public Keyframe(float time, float value, float inTangent, float outTangent)
+		{
+			m_Time = time;
+			m_Value = value;
+			m_InTangent = inTangent;
+			m_OutTangent = outTangent;
+			m_TangentMode = 0;
+		}
+
+		public float time { get => m_Time; set => m_Time = value; }
+		public float value { get => m_Value; set => m_Value = value; }
+		public float inTangent { get => m_InTangent; set => m_InTangent = value; }
+		public float outTangent { get => m_OutTangent; set => m_OutTangent = value; }
+		public int tangentMode { get => m_TangentMode; set => m_TangentMode = value; }
+	}
+}
