@@ -1,0 +1,177 @@
+// Stand-in for Unity (UnityEngine.SceneManagement): scenes are not written; a load adds a blank placeholder root named after the scene.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace UnityEngine.SceneManagement
+{
+	public enum LoadSceneMode { Single = 0, Additive = 1 }
+
+	public struct Scene : IEquatable<Scene>
+	{
+		readonly int handleValue;
+		internal Scene(int handle) { handleValue = handle; }
+		internal SceneManager.Data data { get { return SceneManager.Get(handleValue); } }
+		public int handle { get { return handleValue; } }
+		public string name { get { return data?.name; } }
+		public string path { get { return data == null ? "" : "Assets/Scenes/" + data.name + ".unity"; } }
+		public int buildIndex { get { return -1; } }
+		public bool isLoaded { get { return data != null && data.loaded; } }
+		public bool IsValid() { return data != null; }
+		public int rootCount { get { return GetRootGameObjects().Length; } }
+		public GameObject[] GetRootGameObjects() { var h = handleValue; return Engine.Roots.Where(g => g.sceneHandle == h && !g.destroyed).ToArray(); }
+		public bool Equals(Scene other) { return handleValue == other.handleValue; }
+		public override bool Equals(object obj) { return obj is Scene s && Equals(s); }
+		public override int GetHashCode() { return handleValue; }
+		public static bool operator ==(Scene a, Scene b) { return a.handleValue == b.handleValue; }
+		public static bool operator !=(Scene a, Scene b) { return a.handleValue != b.handleValue; }
+	}
+
+	public static class SceneManager
+	{
+		internal sealed class Data
+		{
+			public int handle;
+			public string name;
+			public bool loaded;
+			public GameObject placeholderRoot;
+		}
+		sealed class Pending
+		{
+			public string name;
+			public LoadSceneMode mode;
+			public bool unload;
+			public AsyncOperation op;
+		}
+
+		internal const int DontDestroyOnLoadHandle = -1;
+		static readonly List<Data> scenes = new List<Data>();
+		static readonly List<Pending> pending = new List<Pending>();
+		static int nextHandle, activeHandle;
+
+		public static event Action<Scene, LoadSceneMode> sceneLoaded;
+		public static event Action<Scene> sceneUnloaded;
+		public static event Action<Scene, Scene> activeSceneChanged;
+
+		static SceneManager() { Reset(); }
+
+		internal static void Reset()
+		{
+			scenes.Clear();
+			pending.Clear();
+			nextHandle = 0;
+			activeHandle = Add("Untitled", false).handle;
+		}
+
+		static Data Add(string name, bool blank)
+		{
+			var d = new Data { handle = ++nextHandle, name = name, loaded = true };
+			scenes.Add(d);
+			if (blank)
+			{
+				d.placeholderRoot = new GameObject(name, false) { IsPlaceholder = true, sceneHandle = d.handle };
+				Engine.AddRoot(d.placeholderRoot);
+			}
+			return d;
+		}
+		internal static Data Get(int handle) { return scenes.FirstOrDefault(s => s.handle == handle); }
+		internal static int ActiveHandle { get { return activeHandle; } }
+
+		// The blank root to grow missing paths under: the active scene's, else the first blank scene's.
+		internal static GameObject PlaceholderRoot()
+		{
+			var d = Get(activeHandle);
+			var root = d != null && d.placeholderRoot ? d.placeholderRoot : scenes.Select(s => s.placeholderRoot).FirstOrDefault(r => r);
+			return root != null && root.activeInHierarchy ? root : null;
+		}
+
+		internal static void StartScene(string name)
+		{
+			var first = Get(activeHandle);
+			var d = Add(name, true);
+			foreach (var go in Engine.Roots.ToArray()) if (go.sceneHandle == first?.handle) go.sceneHandle = d.handle;
+			if (first != null) scenes.Remove(first);
+			activeHandle = d.handle;
+			Time.LevelLoaded();
+		}
+
+		public static int sceneCount { get { return scenes.Count; } }
+		public static Scene GetActiveScene() { return new Scene(activeHandle); }
+		public static bool SetActiveScene(Scene scene)
+		{
+			if (!scene.isLoaded) return false;
+			var old = GetActiveScene();
+			activeHandle = scene.handle;
+			activeSceneChanged?.Invoke(old, scene);
+			return true;
+		}
+		public static Scene GetSceneAt(int index) { return new Scene(scenes[index].handle); }
+		public static Scene GetSceneByName(string name) { var d = scenes.FirstOrDefault(s => s.name == name); return new Scene(d?.handle ?? 0); }
+
+		public static void LoadScene(string sceneName) { LoadScene(sceneName, LoadSceneMode.Single); }
+		public static void LoadScene(string sceneName, LoadSceneMode mode) { Queue(sceneName, mode, false); }
+		public static AsyncOperation LoadSceneAsync(string sceneName) { return LoadSceneAsync(sceneName, LoadSceneMode.Single); }
+		public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode) { return Queue(sceneName, mode, false); }
+		public static AsyncOperation UnloadSceneAsync(string sceneName) { return Queue(sceneName, LoadSceneMode.Additive, true); }
+		public static AsyncOperation UnloadSceneAsync(Scene scene) { return Queue(scene.name, LoadSceneMode.Additive, true); }
+		[Obsolete] public static bool UnloadScene(string sceneName) { return Unload(scenes.FirstOrDefault(s => s.name == sceneName)); }
+		[Obsolete] public static bool UnloadScene(Scene scene) { return Unload(scene.data); }
+
+		static AsyncOperation Queue(string name, LoadSceneMode mode, bool unload)
+		{
+			var p = new Pending { name = name, mode = mode, unload = unload, op = new AsyncOperation() };
+			pending.Add(p);
+			return p.op;
+		}
+
+		// At the start of a frame: the loads and unloads asked for before it.
+		internal static void ProcessPending()
+		{
+			foreach (var p in pending.ToList())
+			{
+				if (!p.op.allowSceneActivation) { p.op.progressValue = 0.9f; continue; }
+				pending.Remove(p);
+				if (p.unload) Unload(scenes.FirstOrDefault(s => s.name == p.name));
+				else Load(p.name, p.mode);
+				p.op.Complete();
+			}
+		}
+
+		static void Load(string name, LoadSceneMode mode)
+		{
+			if (mode == LoadSceneMode.Single)
+			{
+				foreach (var go in Engine.Roots.ToArray()) if (go.sceneHandle != DontDestroyOnLoadHandle) Engine.DestroyNow(go);
+				foreach (var s in scenes.ToArray()) { scenes.Remove(s); sceneUnloaded?.Invoke(new Scene(s.handle)); }
+			}
+			var d = Add(name, true);
+			if (mode == LoadSceneMode.Single)
+			{
+				var old = GetActiveScene();
+				activeHandle = d.handle;
+				Time.LevelLoaded();
+				activeSceneChanged?.Invoke(old, GetActiveScene());
+			}
+			sceneLoaded?.Invoke(new Scene(d.handle), mode);
+		}
+
+		static bool Unload(Data d)
+		{
+			if (d == null || scenes.Count <= 1) return false;
+			foreach (var go in Engine.Roots.ToArray()) if (go.sceneHandle == d.handle) Engine.DestroyNow(go);
+			scenes.Remove(d);
+			if (activeHandle == d.handle) activeHandle = scenes[0].handle;
+			sceneUnloaded?.Invoke(new Scene(d.handle));
+			return true;
+		}
+
+		public static void MergeScenes(Scene sourceScene, Scene destinationScene)
+		{
+			var src = sourceScene.data;
+			if (src == null || destinationScene.data == null || src == destinationScene.data) return;
+			foreach (var go in Engine.Roots.ToArray()) if (go.sceneHandle == src.handle) go.sceneHandle = destinationScene.handle;
+			scenes.Remove(src);
+			if (activeHandle == src.handle) activeHandle = destinationScene.handle;
+		}
+	}
+}
