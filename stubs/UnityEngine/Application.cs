@@ -17,6 +17,16 @@ namespace UnityEngine
 
 	public static class Application
 	{
+		public delegate void LogCallback(string condition, string stackTrace, LogType type);
+		public static event LogCallback logMessageReceived;
+		internal static void RaiseLog(string condition, string stackTrace, LogType type)
+		{
+			var handlers = logMessageReceived;
+			if (handlers == null) return;
+			foreach (LogCallback h in handlers.GetInvocationList())
+				try { h(condition, stackTrace, type); } catch (Exception e) { Console.Error.WriteLine("[Exception] in a log handler: " + e); }
+		}
+
 		public static RuntimePlatform platform { get { return RuntimePlatform.LinuxPlayer; } }
 		public static bool isEditor { get { return false; } }
 		public static bool isPlaying { get { return true; } }

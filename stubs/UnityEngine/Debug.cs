@@ -15,23 +15,25 @@ namespace UnityEngine
 	{
 		public static bool isDebugBuild { get { return true; } }
 
-		static void Write(string level, object message, Object context)
+		static void Write(LogType type, string level, object message, Object context, string stackTrace = "")
 		{
-			Console.Error.WriteLine("[" + level + "] " + (message ?? "Null") + (ReferenceEquals(context, null) ? "" : " (" + context.name + ")"));
+			var text = message is Exception e ? e.GetType().Name + ": " + e.Message : (message ?? "Null").ToString();
+			Console.Error.WriteLine("[" + level + "] " + text + (ReferenceEquals(context, null) ? "" : " (" + context.name + ")") + (stackTrace.Length > 0 ? "\n" + stackTrace : ""));
+			Application.RaiseLog(text, stackTrace, type);
 		}
-		public static void Log(object message) { Write("Log", message, null); }
-		public static void Log(object message, Object context) { Write("Log", message, context); }
-		public static void LogFormat(string format, params object[] args) { Write("Log", string.Format(format, args), null); }
-		public static void LogWarning(object message) { Write("Warning", message, null); }
-		public static void LogWarning(object message, Object context) { Write("Warning", message, context); }
-		public static void LogWarningFormat(string format, params object[] args) { Write("Warning", string.Format(format, args), null); }
-		public static void LogError(object message) { Write("Error", message, null); }
-		public static void LogError(object message, Object context) { Write("Error", message, context); }
-		public static void LogErrorFormat(string format, params object[] args) { Write("Error", string.Format(format, args), null); }
-		public static void LogException(Exception exception) { Write("Exception", exception, null); }
-		public static void LogException(Exception exception, Object context) { Write("Exception", exception, context); }
-		public static void Assert(bool condition) { if (!condition) Write("Assert", "Assertion failed", null); }
-		public static void Assert(bool condition, object message) { if (!condition) Write("Assert", message, null); }
+		public static void Log(object message) { Write(LogType.Log, "Log", message, null); }
+		public static void Log(object message, Object context) { Write(LogType.Log, "Log", message, context); }
+		public static void LogFormat(string format, params object[] args) { Write(LogType.Log, "Log", string.Format(format, args), null); }
+		public static void LogWarning(object message) { Write(LogType.Warning, "Warning", message, null); }
+		public static void LogWarning(object message, Object context) { Write(LogType.Warning, "Warning", message, context); }
+		public static void LogWarningFormat(string format, params object[] args) { Write(LogType.Warning, "Warning", string.Format(format, args), null); }
+		public static void LogError(object message) { Write(LogType.Error, "Error", message, null); }
+		public static void LogError(object message, Object context) { Write(LogType.Error, "Error", message, context); }
+		public static void LogErrorFormat(string format, params object[] args) { Write(LogType.Error, "Error", string.Format(format, args), null); }
+		public static void LogException(Exception exception) { Write(LogType.Exception, "Exception", exception, null, exception.StackTrace ?? ""); }
+		public static void LogException(Exception exception, Object context) { Write(LogType.Exception, "Exception", exception, context, exception.StackTrace ?? ""); }
+		public static void Assert(bool condition) { if (!condition) Write(LogType.Assert, "Assert", "Assertion failed", null); }
+		public static void Assert(bool condition, object message) { if (!condition) Write(LogType.Assert, "Assert", message, null); }
 		public static void DrawLine(Vector3 start, Vector3 end) { }
 		public static void DrawLine(Vector3 start, Vector3 end, Color color) { }
 		public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration) { }

@@ -104,7 +104,7 @@ namespace UnityEngine
 		static void Broadcast(string message, object arg = null)
 		{
 			foreach (var mb in behaviours.ToArray())
-				if (Live(mb) && (mb.started || message.StartsWith("OnApplication")) && Messages.Find(mb.GetType(), message) != null)
+				if (Live(mb) && (mb.started || message.StartsWith("OnApplication")) && Messages.Has(mb.GetType(), message))
 					Messages.Message(mb, message, arg);
 		}
 
@@ -253,6 +253,7 @@ namespace UnityEngine
 		static readonly Dictionary<(Type, string), MethodInfo> cache = new Dictionary<(Type, string), MethodInfo>();
 		const BindingFlags Flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
 
+		// The method a message calls: the one with fewest parameters (at most one).
 		internal static MethodInfo Find(Type type, string name)
 		{
 			if (cache.TryGetValue((type, name), out var m)) return m;
@@ -261,6 +262,12 @@ namespace UnityEngine
 					.OrderBy(x => x.GetParameters().Length).FirstOrDefault();
 			cache[(type, name)] = m;
 			return m;
+		}
+		// Engine-sent messages take no parameter (OnApplicationPause takes its bool).
+		internal static bool Has(Type type, string name)
+		{
+			var m = Find(type, name);
+			return m != null && m.GetParameters().Length == (name == "OnApplicationPause" ? 1 : 0);
 		}
 
 		// Calls the method; exceptions are logged as Unity does.
@@ -282,6 +289,8 @@ namespace UnityEngine
 		// A message: a method returning IEnumerator runs as a coroutine.
 		internal static bool Message(Object target, string name, object arg)
 		{
+			if (name == "Awake" || name == "OnEnable" || name == "OnDisable" || name == "OnDestroy" || name == "Start")
+				if (!Has(target.GetType(), name)) return false;
 			var r = Call(target, name, arg, out bool found);
 			if (r is IEnumerator e && target is MonoBehaviour mb) Coroutines.Start(mb, e, null);
 			return found;

@@ -201,10 +201,8 @@ namespace UnityEngine
 				if (found != null && found.gameObject.activeInHierarchy) return found.gameObject;
 				if (firstPlaceholder == null && go.IsPlaceholder) firstPlaceholder = go;
 			}
-			if (firstPlaceholder != null) return firstPlaceholder.tr.Find(rest)?.gameObject;
-			var sceneRoot = SceneManagement.SceneManager.PlaceholderRoot();
-			if (sceneRoot == null) return null;
-			return sceneRoot.transform.Find(string.Join("/", parts))?.gameObject;
+			var made = firstPlaceholder != null ? firstPlaceholder.tr.Find(rest) : SceneManagement.SceneManager.PlaceholderRoot()?.transform.Find(string.Join("/", parts));
+			return made != null && made.gameObject.activeInHierarchy ? made.gameObject : null;
 		}
 	}
 }
