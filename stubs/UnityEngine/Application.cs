@@ -76,12 +76,10 @@ namespace UnityEngine
 		public static float dpi { get { return 320f; } }
 		public static int sleepTimeout { get; set; } = SleepTimeout.SystemSetting;
 		public static ScreenOrientation orientation { get; set; } = ScreenOrientation.Portrait;
-		public static bool fullScreen { get; set; } = true;
 		public static void SetResolution(int width, int height, bool fullscreen)
 		{
 			Screen.width = width;
 			Screen.height = height;
-			fullScreen = fullscreen;
 		}
 		internal static void Reset() { width = 720; height = 1280; sleepTimeout = SleepTimeout.SystemSetting; orientation = ScreenOrientation.Portrait; }
 	}

@@ -31,8 +31,6 @@ namespace UnityEngine
 		public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) { return go.GetComponentsInChildren(type, includeInactive); }
 		public T GetComponentInParent<T>() { return go.GetComponentInParent<T>(); }
 		public Component GetComponentInParent(Type type) { return go.GetComponentInParent(type); }
-		public T[] GetComponentsInParent<T>() { return go.GetComponentsInParent<T>(); }
-		public T[] GetComponentsInParent<T>(bool includeInactive) { return go.GetComponentsInParent<T>(includeInactive); }
 
 		public void SendMessage(string methodName) { go.SendMessage(methodName); }
 		public void SendMessage(string methodName, object value) { go.SendMessage(methodName, value); }
@@ -42,10 +40,6 @@ namespace UnityEngine
 		public void BroadcastMessage(string methodName, object parameter) { go.BroadcastMessage(methodName, parameter); }
 		public void BroadcastMessage(string methodName, SendMessageOptions options) { go.BroadcastMessage(methodName, options); }
 		public void BroadcastMessage(string methodName, object parameter, SendMessageOptions options) { go.BroadcastMessage(methodName, parameter, options); }
-		public void SendMessageUpwards(string methodName) { go.SendMessageUpwards(methodName); }
-		public void SendMessageUpwards(string methodName, object value) { go.SendMessageUpwards(methodName, value); }
-		public void SendMessageUpwards(string methodName, SendMessageOptions options) { go.SendMessageUpwards(methodName, options); }
-		public void SendMessageUpwards(string methodName, object value, SendMessageOptions options) { go.SendMessageUpwards(methodName, value, options); }
 	}
 
 	public class Behaviour : Component
@@ -70,7 +64,6 @@ namespace UnityEngine
 		// Lifecycle state kept by Engine.
 		internal bool awoken, onEnabled, started;
 
-		public bool useGUILayout { get; set; } = true;
 
 		public Coroutine StartCoroutine(IEnumerator routine)
 		{
@@ -94,23 +87,6 @@ namespace UnityEngine
 		public void StopCoroutine(string methodName) { Coroutines.Stop(this, c => c.MethodName == methodName); }
 		public void StopAllCoroutines() { Coroutines.Stop(this, c => true); }
 
-		public void Invoke(string methodName, float time) { Coroutines.Start(this, InvokeRoutine(methodName, time, -1f), null); }
-		public void InvokeRepeating(string methodName, float time, float repeatRate) { Coroutines.Start(this, InvokeRoutine(methodName, time, repeatRate), null); }
-		public void CancelInvoke() { Coroutines.Stop(this, c => c.InvokeName != null); }
-		public void CancelInvoke(string methodName) { Coroutines.Stop(this, c => c.InvokeName == methodName); }
-		public bool IsInvoking(string methodName) { return Coroutines.Any(this, c => c.InvokeName == methodName); }
-		IEnumerator InvokeRoutine(string methodName, float time, float repeat)
-		{
-			Coroutines.Current.InvokeName = methodName;
-			if (time > 0f) yield return new WaitForSeconds(time); else yield return null;
-			do
-			{
-				Messages.Call(this, methodName, null, out _);
-				if (repeat < 0f) yield break;
-				yield return new WaitForSeconds(repeat);
-			} while (true);
-		}
-
 		public static void print(object message) { Debug.Log(message); }
 	}
 
@@ -125,12 +101,5 @@ namespace UnityEngine
 			return so;
 		}
 		public static T CreateInstance<T>() where T : ScriptableObject { return (T)CreateInstance(typeof(T)); }
-		public static ScriptableObject CreateInstance(string className)
-		{
-			foreach (var a in AppDomain.CurrentDomain.GetAssemblies())
-				foreach (var t in a.GetTypes())
-					if (t.Name == className && typeof(ScriptableObject).IsAssignableFrom(t)) return CreateInstance(t);
-			return null;
-		}
 	}
 }

@@ -12,7 +12,7 @@ namespace UnityEngine
 	{
 		internal MonoBehaviour Owner;
 		internal IEnumerator Routine;
-		internal string MethodName, InvokeName;
+		internal string MethodName;
 		internal bool Done;
 		internal Coroutines.Phase WaitPhase;
 		internal int SuspendedFrame;
@@ -37,24 +37,6 @@ namespace UnityEngine
 		public bool MoveNext() { return keepWaiting; }
 		public virtual void Reset() { }
 	}
-	public sealed class WaitForSecondsRealtime : CustomYieldInstruction
-	{
-		readonly float until;
-		public WaitForSecondsRealtime(float time) { until = Time.realtimeSinceStartup + time; }
-		public override bool keepWaiting { get { return Time.realtimeSinceStartup < until; } }
-	}
-	public sealed class WaitUntil : CustomYieldInstruction
-	{
-		readonly Func<bool> predicate;
-		public WaitUntil(Func<bool> predicate) { this.predicate = predicate; }
-		public override bool keepWaiting { get { return !predicate(); } }
-	}
-	public sealed class WaitWhile : CustomYieldInstruction
-	{
-		readonly Func<bool> predicate;
-		public WaitWhile(Func<bool> predicate) { this.predicate = predicate; }
-		public override bool keepWaiting { get { return predicate(); } }
-	}
 
 	public class AsyncOperation : YieldInstruction
 	{
@@ -62,7 +44,6 @@ namespace UnityEngine
 		internal float progressValue;
 		public bool isDone { get { return done; } }
 		public float progress { get { return done ? 1f : progressValue; } }
-		public int priority { get; set; }
 		public bool allowSceneActivation { get; set; } = true;
 		public event Action<AsyncOperation> completed;
 		internal void Complete()
@@ -76,9 +57,8 @@ namespace UnityEngine
 	{
 		internal enum Phase { Frame, Fixed, EndOfFrame, Child }
 		static readonly List<Coroutine> running = new List<Coroutine>();
-		internal static Coroutine Current;
 
-		internal static void Clear() { running.Clear(); Current = null; }
+		internal static void Clear() { running.Clear(); }
 
 		internal static Coroutine Start(MonoBehaviour owner, IEnumerator routine, string methodName)
 		{
@@ -90,22 +70,15 @@ namespace UnityEngine
 
 		static void Step(Coroutine co)
 		{
-			var previous = Current;
-			Current = co;
-			try
+			while (true)
 			{
-				while (true)
-				{
-					bool more;
-					try { more = co.Routine.MoveNext(); }
-					catch (Exception e) { Debug.LogException(e); more = false; }
-					if (co.Done) return;
-					if (!more) { Finish(co); return; }
-					if (!Suspend(co, co.Routine.Current)) continue;
-					return;
-				}
+				bool more;
+				try { more = co.Routine.MoveNext(); }
+				catch (Exception e) { Debug.LogException(e); more = false; }
+				if (co.Done) return;
+				if (!more) { Finish(co); return; }
+				if (Suspend(co, co.Routine.Current)) return;
 			}
-			finally { Current = previous; }
 		}
 
 		// Records what the coroutine waits for; false when it may go on at once (a nested routine that already ended).
@@ -174,6 +147,5 @@ namespace UnityEngine
 				running.Remove(co);
 			}
 		}
-		internal static bool Any(MonoBehaviour owner, Func<Coroutine, bool> which) { return running.Any(c => c.Owner == (object)owner && which(c)); }
 	}
 }

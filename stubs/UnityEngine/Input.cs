@@ -31,7 +31,6 @@ namespace UnityEngine
 		public Vector2 position { get; set; }
 		public Vector2 deltaPosition { get; set; }
 		public float deltaTime { get; set; }
-		public int tapCount { get; set; }
 		public TouchPhase phase { get; set; }
 	}
 
@@ -41,9 +40,6 @@ namespace UnityEngine
 		public bool enabled { get; set; }
 		public Vector3 rotationRate { get; internal set; }
 		public Vector3 rotationRateUnbiased { get; internal set; }
-		public Vector3 gravity { get; internal set; }
-		public Vector3 userAcceleration { get; internal set; }
-		public Quaternion attitude { get; internal set; } = Quaternion.identity;
 	}
 
 	public static class Input
@@ -55,9 +51,6 @@ namespace UnityEngine
 		public static Vector3 acceleration { get; private set; }
 		public static Gyroscope gyro { get; private set; } = new Gyroscope();
 		public static Vector3 mousePosition { get; private set; }
-		public static bool multiTouchEnabled { get; set; } = true;
-		public static bool anyKey { get { return held.Count > 0; } }
-		public static bool anyKeyDown { get { return down.Count > 0; } }
 		public static Touch[] touches { get { return (Touch[])touchList.Clone(); } }
 		public static int touchCount { get { return touchList.Length; } }
 		public static Touch GetTouch(int index) { return touchList[index]; }

@@ -33,7 +33,6 @@ namespace UnityEngine
 		public float maxAngularVelocity { get; set; } = 7f;
 		public RigidbodyConstraints constraints { get; set; }
 		public Vector3 centerOfMass { get; set; }
-		public bool detectCollisions { get; set; } = true;
 		public Vector3 position { get { return transform.position; } set { transform.position = value; } }
 		public Quaternion rotation { get { return transform.rotation; } set { transform.rotation = value; } }
 
@@ -148,14 +147,6 @@ namespace UnityEngine
 		public override Bounds bounds { get { return sharedMesh == null ? base.bounds : WorldBounds(sharedMesh.bounds.center, sharedMesh.bounds.size); } }
 	}
 
-	public struct ContactPoint
-	{
-		public Vector3 point { get; internal set; }
-		public Vector3 normal { get; internal set; }
-		public Collider thisCollider { get; internal set; }
-		public Collider otherCollider { get; internal set; }
-	}
-
 	public class Collision
 	{
 		public Collider collider { get; set; }
@@ -163,7 +154,6 @@ namespace UnityEngine
 		public GameObject gameObject { get { return collider?.gameObject; } }
 		public Transform transform { get { return collider?.transform; } }
 		public Vector3 relativeVelocity { get; set; }
-		public ContactPoint[] contacts { get; set; } = new ContactPoint[0];
 	}
 
 	public struct RaycastHit
@@ -196,7 +186,6 @@ namespace UnityEngine
 			for (i = 8; i < 32; i++) if (names[i] == null) { names[i] = layerName; return i; }
 			return -1;
 		}
-		public static string LayerToName(int layer) { return layer >= 0 && layer < 32 ? names[layer] ?? "" : ""; }
 		public static int GetMask(params string[] layerNames)
 		{
 			int m = 0;
@@ -219,7 +208,6 @@ namespace UnityEngine
 		public static bool Raycast(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers) { return false; }
 		public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers) { hitInfo = default(RaycastHit); return false; }
 		public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers) { return false; }
-		public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers) { return new RaycastHit[0]; }
 		public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers) { return false; }
 		public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers) { return new Collider[0]; }
 	}
@@ -227,7 +215,6 @@ namespace UnityEngine
 	public class Collider2D : Behaviour
 	{
 		public bool isTrigger { get; set; }
-		public Vector2 offset { get; set; }
 	}
 	public class BoxCollider2D : Collider2D
 	{

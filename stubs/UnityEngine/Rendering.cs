@@ -6,11 +6,6 @@ using System.Linq;
 namespace UnityEngine
 {
 	public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
-	public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
-	public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2, MirrorOnce = 3 }
-	public enum TextureFormat { Alpha8 = 1, ARGB4444 = 2, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGB565 = 7 }
-	public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-	public enum TextAlignment { Left, Center, Right }
 	public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }
 	public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
 
@@ -29,8 +24,6 @@ namespace UnityEngine
 				return null;
 			}
 		}
-		public static Camera[] allCameras { get { return Object.FindObjectsOfType<Camera>(); } }
-		public static int allCamerasCount { get { return allCameras.Length; } }
 
 		public bool orthographic { get; set; }
 		public float orthographicSize { get; set; } = 5f;
@@ -38,7 +31,6 @@ namespace UnityEngine
 		public float nearClipPlane { get; set; } = 0.3f;
 		public float farClipPlane { get; set; } = 1000f;
 		public float depth { get; set; }
-		public int cullingMask { get; set; } = -1;
 		public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
 		public Color backgroundColor { get; set; } = new Color(0.19f, 0.3f, 0.47f, 0f);
 		public Rect rect { get; set; } = new Rect(0f, 0f, 1f, 1f);
@@ -47,10 +39,7 @@ namespace UnityEngine
 			get { var r = rect; return new Rect(r.x * Screen.width, r.y * Screen.height, r.width * Screen.width, r.height * Screen.height); }
 			set { rect = new Rect(value.x / Screen.width, value.y / Screen.height, value.width / Screen.width, value.height / Screen.height); }
 		}
-		public int pixelWidth { get { return (int)pixelRect.width; } }
-		public int pixelHeight { get { return (int)pixelRect.height; } }
 		public float aspect { get { return aspectValue ?? (pixelRect.height == 0f ? 1f : pixelRect.width / pixelRect.height); } set { aspectValue = value; } }
-		public void ResetAspect() { aspectValue = null; }
 
 		Vector3 ToView(Vector3 world) { return Quaternion.Inverse(transform.rotation) * (world - transform.position); }
 		Vector3 FromView(Vector3 view) { return transform.position + transform.rotation * view; }
@@ -99,7 +88,6 @@ namespace UnityEngine
 			return id;
 		}
 		internal static string NameOf(int id) { return ids.FirstOrDefault(p => p.Value == id).Key ?? "#" + id; }
-		public bool isSupported { get { return true; } }
 	}
 
 	// Keeps the properties set on it.
@@ -120,8 +108,6 @@ namespace UnityEngine
 		public int renderQueue { get; set; } = 2000;
 		public Color color { get { return GetColor("_Color"); } set { SetColor("_Color", value); } }
 		public Texture mainTexture { get { return GetTexture("_MainTex"); } set { SetTexture("_MainTex", value); } }
-		public Vector2 mainTextureOffset { get { return GetTextureOffset("_MainTex"); } set { SetTextureOffset("_MainTex", value); } }
-		public Vector2 mainTextureScale { get { return GetTextureScale("_MainTex"); } set { SetTextureScale("_MainTex", value); } }
 
 		T Get<T>(string key, T def) { return props.TryGetValue(key, out var v) && v is T t ? t : def; }
 		public bool HasProperty(string name) { return props.ContainsKey(name); }
@@ -130,8 +116,6 @@ namespace UnityEngine
 		public void SetFloat(int id, float value) { SetFloat(Shader.NameOf(id), value); }
 		public float GetFloat(string name) { return Get(name, 0f); }
 		public float GetFloat(int id) { return GetFloat(Shader.NameOf(id)); }
-		public void SetInt(string name, int value) { SetFloat(name, value); }
-		public int GetInt(string name) { return (int)GetFloat(name); }
 		public void SetColor(string name, Color value) { props[name] = value; }
 		public void SetColor(int id, Color value) { SetColor(Shader.NameOf(id), value); }
 		public Color GetColor(string name) { return Get(name, Color.white); }
@@ -144,47 +128,24 @@ namespace UnityEngine
 		public void SetTexture(int id, Texture value) { SetTexture(Shader.NameOf(id), value); }
 		public Texture GetTexture(string name) { return Get<Texture>(name, null); }
 		public Texture GetTexture(int id) { return GetTexture(Shader.NameOf(id)); }
-		public void SetTextureOffset(string name, Vector2 value) { props[name + "_ST.offset"] = value; }
-		public Vector2 GetTextureOffset(string name) { return Get(name + "_ST.offset", Vector2.zero); }
-		public void SetTextureScale(string name, Vector2 value) { props[name + "_ST.scale"] = value; }
-		public Vector2 GetTextureScale(string name) { return Get(name + "_ST.scale", Vector2.one); }
-		public void CopyPropertiesFromMaterial(Material mat) { foreach (var p in mat.props) props[p.Key] = p.Value; }
 	}
 
 	public class Texture : Object
 	{
 		public virtual int width { get; set; }
 		public virtual int height { get; set; }
-		public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
-		public TextureWrapMode wrapMode { get; set; }
-		public int anisoLevel { get; set; } = 1;
 	}
 
 	public class Texture2D : Texture
 	{
-		Color[] pixels;
 		internal Texture2D() : this(2, 2) { }
-		public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
-		public Texture2D(int width, int height, TextureFormat format, bool mipChain)
-		{
-			this.width = width;
-			this.height = height;
-			this.format = format;
-			pixels = new Color[Math.Max(0, width * height)];
-		}
-		public TextureFormat format { get; private set; }
-		public Color GetPixel(int x, int y) { return pixels.Length == 0 ? Color.clear : pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)]; }
-		public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = color; }
-		public Color[] GetPixels() { return (Color[])pixels.Clone(); }
-		public void SetPixels(Color[] colors) { if (colors.Length == pixels.Length) pixels = (Color[])colors.Clone(); }
-		public void Apply() { }
-		public void Apply(bool updateMipmaps) { }
-		public bool Resize(int w, int h) { width = w; height = h; pixels = new Color[w * h]; return true; }
-		// Reads the size from a PNG header; the pixels stay blank.
+		public Texture2D(int width, int height) { this.width = width; this.height = height; }
+		// Reads the size from a PNG header; there are no pixels here.
 		public bool LoadImage(byte[] data)
 		{
 			if (data == null || data.Length < 24 || data[1] != 'P' || data[2] != 'N' || data[3] != 'G') return false;
-			Resize((data[16] << 24) | (data[17] << 16) | (data[18] << 8) | data[19], (data[20] << 24) | (data[21] << 16) | (data[22] << 8) | data[23]);
+			width = (data[16] << 24) | (data[17] << 16) | (data[18] << 8) | data[19];
+			height = (data[20] << 24) | (data[21] << 16) | (data[22] << 8) | data[23];
 			return true;
 		}
 	}
@@ -208,7 +169,6 @@ namespace UnityEngine
 	{
 		public Mesh() { name = ""; }
 		public Vector3[] vertices { get; set; } = new Vector3[0];
-		public Vector3[] normals { get; set; } = new Vector3[0];
 		public Vector2[] uv { get; set; } = new Vector2[0];
 		public Vector2[] uv2 { get; set; } = new Vector2[0];
 		public Color[] colors { get; set; } = new Color[0];
@@ -218,7 +178,7 @@ namespace UnityEngine
 		public int[] triangles { get { return tris; } set { tris = value ?? new int[0]; RecalculateBounds(); } }
 		public int vertexCount { get { return vertices.Length; } }
 		public Bounds bounds { get; set; }
-		public void Clear() { vertices = normals = new Vector3[0]; uv = uv2 = new Vector2[0]; colors = new Color[0]; colors32 = new Color32[0]; triangles = new int[0]; bounds = default(Bounds); }
+		public void Clear() { vertices = new Vector3[0]; uv = uv2 = new Vector2[0]; colors = new Color[0]; colors32 = new Color32[0]; triangles = new int[0]; bounds = default(Bounds); }
 		public void RecalculateBounds()
 		{
 			if (vertices.Length == 0) { bounds = default(Bounds); return; }
@@ -226,7 +186,6 @@ namespace UnityEngine
 			foreach (var v in vertices) b.Encapsulate(v);
 			bounds = b;
 		}
-		public void RecalculateNormals() { normals = vertices.Select(v => Vector3.back).ToArray(); }
 		public void MarkDynamic() { }
 		public void SetIndices(int[] indices, MeshTopology topology, int submesh)
 		{
@@ -254,11 +213,7 @@ namespace UnityEngine
 		Material[] shared = new Material[0];
 		Material[] instanced = new Material[0];
 		public bool enabled { get; set; } = true;
-		public bool isVisible { get { return enabled && gameObject.activeInHierarchy; } }
 		public int sortingOrder { get; set; }
-		public string sortingLayerName { get; set; } = "Default";
-		public int sortingLayerID { get; set; }
-		public bool receiveShadows { get; set; } = true;
 		public virtual Bounds bounds { get { return new Bounds(transform.position, Vector3.zero); } }
 		public Material sharedMaterial { get { return shared.Length > 0 ? shared[0] : null; } set { sharedMaterials = new[] { value }; } }
 		public Material[] sharedMaterials { get { return (Material[])shared.Clone(); } set { shared = (Material[])(value ?? new Material[0]).Clone(); instanced = new Material[shared.Length]; } }
@@ -296,11 +251,6 @@ namespace UnityEngine
 		public int fontSize { get; set; }
 		public FontStyle fontStyle { get; set; }
 		public float characterSize { get; set; } = 1f;
-		public float lineSpacing { get; set; } = 1f;
-		public float offsetZ { get; set; }
-		public TextAnchor anchor { get; set; }
-		public TextAlignment alignment { get; set; }
 		public Color color { get; set; } = Color.white;
-		public bool richText { get; set; } = true;
 	}
 }

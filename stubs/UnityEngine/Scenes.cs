@@ -14,8 +14,6 @@ namespace UnityEngine.SceneManagement
 		internal SceneManager.Data data { get { return SceneManager.Get(handleValue); } }
 		public int handle { get { return handleValue; } }
 		public string name { get { return data?.name; } }
-		public string path { get { return data == null ? "" : "Assets/Scenes/" + data.name + ".unity"; } }
-		public int buildIndex { get { return -1; } }
 		public bool isLoaded { get { return data != null && data.loaded; } }
 		public bool IsValid() { return data != null; }
 		public int rootCount { get { return GetRootGameObjects().Length; } }
@@ -50,8 +48,6 @@ namespace UnityEngine.SceneManagement
 		static int nextHandle, activeHandle;
 
 		public static event Action<Scene, LoadSceneMode> sceneLoaded;
-		public static event Action<Scene> sceneUnloaded;
-		public static event Action<Scene, Scene> activeSceneChanged;
 
 		static SceneManager() { Reset(); }
 
@@ -100,9 +96,7 @@ namespace UnityEngine.SceneManagement
 		public static bool SetActiveScene(Scene scene)
 		{
 			if (!scene.isLoaded) return false;
-			var old = GetActiveScene();
 			activeHandle = scene.handle;
-			activeSceneChanged?.Invoke(old, scene);
 			return true;
 		}
 		public static Scene GetSceneAt(int index) { return new Scene(scenes[index].handle); }
@@ -142,15 +136,13 @@ namespace UnityEngine.SceneManagement
 			if (mode == LoadSceneMode.Single)
 			{
 				foreach (var go in Engine.Roots.ToArray()) if (go.sceneHandle != DontDestroyOnLoadHandle) Engine.DestroyNow(go);
-				foreach (var s in scenes.ToArray()) { scenes.Remove(s); sceneUnloaded?.Invoke(new Scene(s.handle)); }
+				scenes.Clear();
 			}
 			var d = Add(name, true);
 			if (mode == LoadSceneMode.Single)
 			{
-				var old = GetActiveScene();
 				activeHandle = d.handle;
 				Time.LevelLoaded();
-				activeSceneChanged?.Invoke(old, GetActiveScene());
 			}
 			sceneLoaded?.Invoke(new Scene(d.handle), mode);
 		}
@@ -161,7 +153,6 @@ namespace UnityEngine.SceneManagement
 			foreach (var go in Engine.Roots.ToArray()) if (go.sceneHandle == d.handle) Engine.DestroyNow(go);
 			scenes.Remove(d);
 			if (activeHandle == d.handle) activeHandle = scenes[0].handle;
-			sceneUnloaded?.Invoke(new Scene(d.handle));
 			return true;
 		}
 

@@ -13,7 +13,6 @@ namespace UnityEngine
 		public static int frameCount { get; private set; }
 		public static float time { get { return (float)(inFixedStep ? fixedTimeValue : scaledTime); } }
 		public static float deltaTime { get { return inFixedStep ? fixedDeltaTime : frameDelta; } }
-		public static float fixedTime { get { return (float)fixedTimeValue; } }
 		public static float unscaledTime { get { return (float)unscaledTimeValue; } }
 		public static float unscaledDeltaTime { get { return unscaledFrameDelta; } }
 		public static float timeSinceLevelLoad { get { return (float)((inFixedStep ? fixedTimeValue : scaledTime) - levelLoadTime); } }

@@ -57,21 +57,11 @@ namespace UnityEngine
 			return InverseScale(Quaternion.Inverse(localRot) * (v - localPos));
 		}
 		public Vector3 InverseTransformDirection(Vector3 d) { return Quaternion.Inverse(rotation) * d; }
-		public Vector3 InverseTransformVector(Vector3 v)
-		{
-			var r = parentTr == null ? v : parentTr.InverseTransformVector(v);
-			return InverseScale(Quaternion.Inverse(localRot) * r);
-		}
 		Vector3 InverseScale(Vector3 v)
 		{
 			return new Vector3(localScl.x == 0f ? 0f : v.x / localScl.x, localScl.y == 0f ? 0f : v.y / localScl.y, localScl.z == 0f ? 0f : v.z / localScl.z);
 		}
 
-		public void Translate(Vector3 translation) { Translate(translation, Space.Self); }
-		public void Translate(Vector3 translation, Space relativeTo)
-		{
-			position += relativeTo == Space.World ? translation : TransformDirection(translation);
-		}
 		public void Rotate(Vector3 eulers) { Rotate(eulers, Space.Self); }
 		public void Rotate(Vector3 eulers, Space relativeTo)
 		{
@@ -105,15 +95,6 @@ namespace UnityEngine
 		}
 		public IEnumerator GetEnumerator() { return children.ToArray().GetEnumerator(); }
 		public bool IsChildOf(Transform p) { for (var t = this; t != null; t = t.parentTr) if (t == p) return true; return false; }
-		public int GetSiblingIndex() { return parentTr != null ? parentTr.children.IndexOf(this) : Engine.RootIndex(go); }
-		public void SetSiblingIndex(int index)
-		{
-			if (parentTr == null) return;
-			parentTr.children.Remove(this);
-			parentTr.children.Insert(Math.Max(0, Math.Min(index, parentTr.children.Count)), this);
-		}
-		public void SetAsFirstSibling() { SetSiblingIndex(0); }
-		public void SetAsLastSibling() { SetSiblingIndex(int.MaxValue); }
 
 		public void SetParent(Transform p) { SetParent(p, true); }
 		public void SetParent(Transform p, bool worldPositionStays)
@@ -137,7 +118,6 @@ namespace UnityEngine
 			}
 			Engine.Refresh(go);
 		}
-		public void DetachChildren() { foreach (var c in children.ToArray()) c.SetParent(null, true); }
 
 		// Finds a descendant by path; below a placeholder the missing part of the path is created blank.
 		public Transform Find(string path)
