@@ -100,7 +100,7 @@ namespace UnityEngine
 				bool engine = IsEngineType(t);
 				foreach (var f in t.GetFields(Declared))
 				{
-					if (f.IsStatic || f.IsLiteral) continue;
+					if (f.IsStatic || f.IsLiteral || f.IsNotSerialized && engine) continue;
 					if (engine) { f.SetValue(dst, Convert(f.GetValue(src), map, true, 0)); continue; }
 					if (!SerializedFields.IsSerialized(f) || !Serializable(f.FieldType)) continue;
 					f.SetValue(dst, Convert(f.GetValue(src), map, false, 0));

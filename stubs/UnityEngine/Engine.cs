@@ -160,7 +160,7 @@ namespace UnityEngine
 				foreach (var c in g.components.ToArray())
 					if (c is MonoBehaviour mb && !mb.destroyed) Refresh(mb);
 		}
-		static void Refresh(MonoBehaviour mb)
+		internal static void Refresh(MonoBehaviour mb)
 		{
 			var g = mb.go;
 			if (g == null) return;

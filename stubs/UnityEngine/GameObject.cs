@@ -11,7 +11,6 @@ namespace UnityEngine
 	{
 		internal readonly List<Component> components = new List<Component>();
 		internal bool worldRoot;
-		internal bool inWorld { get { return tr.root.go.worldRoot; } }
 		internal int sceneHandle;
 		bool active = true;
 		Transform tr;
@@ -62,7 +61,7 @@ namespace UnityEngine
 					if (req != null && !req.IsAbstract && GetComponentExisting(req) == null) AddComponent(req);
 			var c = (Component)Activator.CreateInstance(type, true);
 			Attach(c);
-			Engine.Refresh(this);
+			if (c is MonoBehaviour mb) Engine.Refresh(mb);
 			return c;
 		}
 		internal void Attach(Component c)
@@ -101,7 +100,7 @@ namespace UnityEngine
 		{
 			if (!includeInactive && !activeInHierarchy) return null;
 			var c = GetComponentExisting(type);
-			if (c != null && (includeInactive || !(c is Behaviour b) || b.enabled)) return c;
+			if (c != null) return c;
 			foreach (var child in tr.children)
 			{
 				var r = child.gameObject.GetComponentInChildren(type, includeInactive);

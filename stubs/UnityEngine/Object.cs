@@ -70,7 +70,7 @@ namespace UnityEngine
 				if (!go.activeInHierarchy) continue;
 				if (type.IsInstanceOfType(go)) list.Add(go);
 				foreach (var c in go.components)
-					if (!c.destroyed && type.IsInstanceOfType(c) && (!(c is Behaviour b) || b.enabled)) list.Add(c);
+					if (!c.destroyed && type.IsInstanceOfType(c)) list.Add(c);
 			}
 			return list.ToArray();
 		}

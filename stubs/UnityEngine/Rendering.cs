@@ -195,7 +195,7 @@ namespace UnityEngine
 
 	public class MeshFilter : Component
 	{
-		Mesh instanced;
+		[NonSerialized] Mesh instanced;
 		public Mesh sharedMesh { get; set; }
 		public Mesh mesh
 		{
@@ -211,7 +211,7 @@ namespace UnityEngine
 	public class Renderer : Component
 	{
 		Material[] shared = new Material[0];
-		Material[] instanced = new Material[0];
+		[NonSerialized] Material[] instanced;
 		public bool enabled { get; set; } = true;
 		public int sortingOrder { get; set; }
 		public virtual Bounds bounds { get { return new Bounds(transform.position, Vector3.zero); } }
@@ -223,6 +223,7 @@ namespace UnityEngine
 		{
 			get
 			{
+				if (instanced == null || instanced.Length != shared.Length) instanced = new Material[shared.Length];
 				for (int i = 0; i < shared.Length; i++)
 					if (shared[i] != null && instanced[i] != shared[i]) shared[i] = instanced[i] = new Material(shared[i]) { name = shared[i].name + " (Instance)" };
 				return (Material[])shared.Clone();
