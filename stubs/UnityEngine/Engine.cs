@@ -198,9 +198,15 @@ namespace UnityEngine
 			foreach (var p in due) DestroyNow(p.Key);
 		}
 
+		static readonly HashSet<Object> destroying = new HashSet<Object>();
 		internal static void DestroyNow(Object obj)
 		{
-			if (obj.destroyed) return;
+			if (obj.destroyed || !destroying.Add(obj)) return;
+			try { Destroy(obj); }
+			finally { destroying.Remove(obj); }
+		}
+		static void Destroy(Object obj)
+		{
 			switch (obj)
 			{
 				case GameObject go:
