@@ -75,6 +75,8 @@ namespace UnityEngine
 		public MainModule main { get { return mainModule; } }
 		public void Play() { Play(true); }
 		public void Play(bool withChildren) { isPlaying = true; if (withChildren) ForChildren(p => p.Play(false)); }
+		public void Pause() { Pause(true); }
+		public void Pause(bool withChildren) { isPlaying = false; if (withChildren) ForChildren(p => p.Pause(false)); }
 		public void Stop() { Stop(true); }
 		public void Stop(bool withChildren) { isPlaying = false; time = 0f; if (withChildren) ForChildren(p => p.Stop(false)); }
 		public void Clear() { }
