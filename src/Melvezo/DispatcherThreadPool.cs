@@ -217,8 +217,10 @@ namespace Melvezo
 
             public void Abort()
             {
-                this.thread.Abort();
-                this.autoEvent.Close();
+                // Thread.Abort throws on .NET: the worker is told to exit and ends after its
+                // current job; being a background thread it never keeps the process alive.
+                this.commandExit = true;
+                this.autoEvent.Set();
             }
 
             private void Main()
@@ -229,7 +231,7 @@ namespace Melvezo
                     if(this.commandExit)
                         break;
 
-                    while(true) {
+                    while(!this.commandExit) {
                         WorkLoad workload =  this.pool.RequestWorkload(this);
                         if(workload == null)
                             break;

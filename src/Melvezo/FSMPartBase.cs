@@ -1,4 +1,3 @@
-using GameSystem;
 
 
 namespace Melvezo
