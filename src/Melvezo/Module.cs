@@ -157,13 +157,23 @@ namespace Melvezo
         public static object FindSceneObject(string path, Type type)
         {
             string[] names = path.Split('/');
-            GameObject root = GameObject.Find(names[0]);
-            if (root == null)
-                return null;
-
-            Transform tr = root.transform;
-            for (int i = 1; i < names.Length && tr != null; i++)
-                tr = FindDescendant(tr, names[i]) ?? tr.Find(names[i]);
+            Transform tr = null;
+            foreach (var candidate in UnityEngine.Object.FindObjectsOfType<Transform>())
+            {
+                if (candidate.name != names[0])
+                    continue;
+                tr = candidate;
+                for (int i = 1; i < names.Length && tr != null; i++)
+                    tr = FindDescendant(tr, names[i]);
+                if (tr != null)
+                    break;
+            }
+            // Not there as descendants: the plain path lookup (which fills in blank scene content).
+            if (tr == null)
+            {
+                GameObject go = GameObject.Find(path);
+                tr = go != null ? go.transform : null;
+            }
             if (tr == null)
                 return null;
 
