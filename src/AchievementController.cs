@@ -92,7 +92,7 @@ public class AchievementController : Module
             UpdateStageArrived();
     }
     [Melvezo.Handler(HandlerPriority.VeryLate)]
-    private void Handler_WaterTossController(WaterToss.WaterTossController.StageFinished msg)
+    private void Handler_WaterTossController(WaterTossController.StageFinished msg)
     {
         // Failed stages give no progress.
         if (!msg.Clear)

@@ -78,7 +78,7 @@ public class UICollectionSetCell : MonoBehaviour
                 this.SetNameLabel.text = collectionSet.Name;
                 this.SetNameLabel.cachedGameObject.SetActive(true);
 
-                if (collectionSet.EffectType != WaterToss.GameData.BuffEffectType.None)
+                if (collectionSet.EffectType != WaterToss.BuffEffectType.None)
                 {
                     var effectDescription = WaterToss.BuffEffect.Get(collectionSet.EffectType).GetDescription(0f);
 
