@@ -847,6 +847,7 @@ public class Fluid2MT
             // First reset
             worker = new Worker(config);
             thread = new Thread(worker.DoWork);
+            thread.IsBackground = true;
             thread.Start();
         }
         else

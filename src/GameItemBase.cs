@@ -1,8 +1,8 @@
 using Melvezo;
 using PathologicalGames;
 using WaterToss;
-using WaterToss.GameData;
-using WaterToss.GameInfo;
+using static WaterToss.GameData;
+using static WaterToss.GameInfo;
 using UnityEngine;
 
 /// <summary>

@@ -4,7 +4,7 @@ using UnityEngine;
 using System.Collections.Generic;
 using Melvezo;
 using WaterToss;
-using WaterToss.Model;
+using static WaterToss.Model;
 
 [AddComponentMenu("My/WaterToken")]
 public class WaterToken : MonoBehaviour {
