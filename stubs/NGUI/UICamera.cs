@@ -1,0 +1,99 @@
+// Stand-in for NGUI: UICamera, the event camera. No ray is cast: the player names the touched object and
+// Press/Click/Drag deliver OnPress(bool), OnClick and OnDrag(Vector2) to it by SendMessage, keeping currentTouch
+// (position from the mouse position at that moment) as NGUI does. An inactive object or one whose collider or
+// UIButton is disabled is not reached, as a ray would not hit it.
+using System.Collections.Generic;
+using UnityEngine;
+
+public class UICamera : MonoBehaviour
+{
+	public enum ControlScheme { Mouse, Touch, Controller }
+	public enum EventType { World_3D, UI_3D, World_2D, UI_2D }
+
+	public class MouseOrTouch
+	{
+		public Vector2 pos;
+		public Vector2 lastPos;
+		public Vector2 delta;
+		public Vector2 totalDelta;
+		public GameObject current;
+		public GameObject pressed;
+		public GameObject dragged;
+		public bool dragStarted;
+		public float pressTime;
+	}
+
+	public static readonly List<UICamera> list = new List<UICamera>();
+	public static MouseOrTouch currentTouch = new MouseOrTouch();
+	public static int currentTouchID = -1;
+	public static ControlScheme currentScheme = ControlScheme.Touch;
+	public static Camera currentCamera;
+	public static GameObject hoveredObject;
+	public static GameObject selectedObject;
+
+	public EventType eventType = EventType.UI_3D;
+
+	public Camera cachedCamera { get { return GetComponent<Camera>(); } }
+
+	void OnEnable() { if (!list.Contains(this)) list.Add(this); }
+	void OnDisable() { list.Remove(this); }
+
+	public static bool IsHighlighted(GameObject go) { return go != null && (hoveredObject == go || currentTouch.pressed == go); }
+
+	static bool Reachable(GameObject go)
+	{
+		if (go == null || !go.activeInHierarchy) return false;
+		var col = NGUITools.Existing<Collider>(go);
+		if (col != null && !col.enabled) return false;
+		var col2 = NGUITools.Existing<Collider2D>(go);
+		if (col2 != null && !col2.enabled) return false;
+		var button = NGUITools.Existing<UIButton>(go);
+		return button == null || button.isEnabled;
+	}
+
+	static void Begin(GameObject go)
+	{
+		currentTouchID = 0;
+		currentCamera = list.Count > 0 ? list[0].cachedCamera : Camera.main;
+		currentTouch.lastPos = currentTouch.pos;
+		currentTouch.pos = Input.mousePosition;
+		currentTouch.current = go;
+	}
+
+	public static void Press(GameObject go, bool pressed)
+	{
+		if (pressed && !Reachable(go)) return;
+		Begin(go);
+		if (pressed)
+		{
+			currentTouch.pressed = go;
+			currentTouch.pressTime = Time.unscaledTime;
+			currentTouch.delta = currentTouch.totalDelta = Vector2.zero;
+			currentTouch.dragStarted = false;
+		}
+		go.SendMessage("OnPress", pressed, SendMessageOptions.DontRequireReceiver);
+		if (!pressed) { currentTouch.pressed = null; currentTouch.dragged = null; currentTouch.dragStarted = false; }
+	}
+
+	public static void Click(GameObject go)
+	{
+		if (!Reachable(go)) return;
+		Begin(go);
+		go.SendMessage("OnClick", SendMessageOptions.DontRequireReceiver);
+	}
+
+	public static void Drag(GameObject go, Vector2 delta)
+	{
+		if (!Reachable(go)) return;
+		Begin(go);
+		currentTouch.delta = delta;
+		currentTouch.totalDelta += delta;
+		currentTouch.dragged = go;
+		if (!currentTouch.dragStarted)
+		{
+			currentTouch.dragStarted = true;
+			go.SendMessage("OnDragStart", SendMessageOptions.DontRequireReceiver);
+		}
+		go.SendMessage("OnDrag", delta, SendMessageOptions.DontRequireReceiver);
+	}
+}
