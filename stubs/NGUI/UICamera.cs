@@ -38,6 +38,33 @@ public class UICamera : MonoBehaviour
 	void OnEnable() { if (!list.Contains(this)) list.Add(this); }
 	void OnDisable() { list.Remove(this); }
 
+	static readonly Dictionary<int, MouseOrTouch> touches = new Dictionary<int, MouseOrTouch>();
+	static readonly MouseOrTouch[] mouse = { new MouseOrTouch(), new MouseOrTouch(), new MouseOrTouch() };
+	static readonly int[] mouseFrame = { -1, -1, -1 };
+
+	// The state of a finger, its position and delta read from the current Input touches.
+	public static MouseOrTouch GetTouch(int id)
+	{
+		MouseOrTouch t;
+		if (!touches.TryGetValue(id, out t)) touches[id] = t = new MouseOrTouch();
+		foreach (var touch in Input.touches)
+			if (touch.fingerId == id) { t.lastPos = t.pos; t.pos = touch.position; t.delta = touch.deltaPosition; }
+		return t;
+	}
+
+	// The state of a mouse button, at the current mouse position (delta since the last frame it was read).
+	public static MouseOrTouch GetMouse(int button)
+	{
+		var m = mouse[button];
+		if (mouseFrame[button] == Time.frameCount) return m;
+		mouseFrame[button] = Time.frameCount;
+		Vector2 pos = Input.mousePosition;
+		m.delta = pos - m.pos;
+		m.lastPos = m.pos;
+		m.pos = pos;
+		return m;
+	}
+
 	public static bool IsHighlighted(GameObject go) { return go != null && (hoveredObject == go || currentTouch.pressed == go); }
 
 	static bool Reachable(GameObject go)
