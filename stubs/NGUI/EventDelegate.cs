@@ -12,8 +12,6 @@ public class EventDelegate
 
 	public EventDelegate(Callback call) { callback = call; }
 
-	public bool isValid { get { return callback != null; } }
-
 	public void Execute() { callback?.Invoke(); }
 
 	public static EventDelegate Add(List<EventDelegate> list, Callback callback) { return Add(list, callback, false); }

@@ -18,18 +18,14 @@ public class UICamera : MonoBehaviour
 		public Vector2 totalDelta;
 		public GameObject current;
 		public GameObject pressed;
-		public GameObject dragged;
 		public bool dragStarted;
-		public float pressTime;
 	}
 
 	public static readonly List<UICamera> list = new List<UICamera>();
 	public static MouseOrTouch currentTouch = new MouseOrTouch();
-	public static int currentTouchID = -1;
 	public static ControlScheme currentScheme = ControlScheme.Touch;
 	public static Camera currentCamera;
 	public static GameObject hoveredObject;
-	public static GameObject selectedObject;
 
 	public EventType eventType = EventType.UI_3D;
 
@@ -80,7 +76,6 @@ public class UICamera : MonoBehaviour
 
 	static void Begin(GameObject go)
 	{
-		currentTouchID = 0;
 		currentCamera = list.Count > 0 ? list[0].cachedCamera : Camera.main;
 		currentTouch.lastPos = currentTouch.pos;
 		currentTouch.pos = Input.mousePosition;
@@ -89,17 +84,16 @@ public class UICamera : MonoBehaviour
 
 	public static void Press(GameObject go, bool pressed)
 	{
-		if (pressed && !Reachable(go)) return;
+		if (go == null || (pressed && !Reachable(go))) return;
 		Begin(go);
 		if (pressed)
 		{
 			currentTouch.pressed = go;
-			currentTouch.pressTime = Time.unscaledTime;
 			currentTouch.delta = currentTouch.totalDelta = Vector2.zero;
 			currentTouch.dragStarted = false;
 		}
 		go.SendMessage("OnPress", pressed, SendMessageOptions.DontRequireReceiver);
-		if (!pressed) { currentTouch.pressed = null; currentTouch.dragged = null; currentTouch.dragStarted = false; }
+		if (!pressed) { currentTouch.pressed = null; currentTouch.dragStarted = false; }
 	}
 
 	public static void Click(GameObject go)
@@ -115,12 +109,7 @@ public class UICamera : MonoBehaviour
 		Begin(go);
 		currentTouch.delta = delta;
 		currentTouch.totalDelta += delta;
-		currentTouch.dragged = go;
-		if (!currentTouch.dragStarted)
-		{
-			currentTouch.dragStarted = true;
-			go.SendMessage("OnDragStart", SendMessageOptions.DontRequireReceiver);
-		}
+		currentTouch.dragStarted = true;
 		go.SendMessage("OnDrag", delta, SendMessageOptions.DontRequireReceiver);
 	}
 }

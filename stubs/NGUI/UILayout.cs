@@ -10,7 +10,6 @@ public class UIScrollView : MonoBehaviour
 
 	public Movement movement = Movement.Horizontal;
 	public Vector2 customMovement = new Vector2(1f, 0f);
-	public bool restrictWithinPanel = true;
 
 	bool mPressed;
 
@@ -61,7 +60,7 @@ public class UIGrid : MonoBehaviour
 	public float cellHeight = 200f;
 	public bool hideInactive = true;
 
-	public List<Transform> GetChildList()
+	List<Transform> GetChildList()
 	{
 		var list = new List<Transform>();
 		for (int i = 0; i < transform.childCount; i++)

@@ -44,7 +44,7 @@ public abstract class UIRect : MonoBehaviour
 	protected bool mStarted;
 
 	protected virtual void Awake() { }
-	protected virtual void OnEnable() { if (mStarted) OnInit(); }
+	protected virtual void OnEnable() { }
 	protected virtual void OnDisable() { }
 	protected void Start() { mStarted = true; OnInit(); OnStart(); UpdateAnchors(); }
 	protected virtual void OnInit() { }

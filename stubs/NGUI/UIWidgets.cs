@@ -31,16 +31,13 @@ public class UILabel : UIWidget
 
 	public int fontSize { get { return mFontSize; } set { if (mFontSize != value) { mFontSize = value; MarkAsChanged(); } } }
 	public UIFont bitmapFont { get { return mFont; } set { mFont = value; MarkAsChanged(); } }
-	public Font trueTypeFont { get { return mTrueTypeFont; } set { mTrueTypeFont = value; MarkAsChanged(); } }
 	public UnityEngine.Object font { get { return mFont != null ? (UnityEngine.Object)mFont : mTrueTypeFont; } set { mFont = value as UIFont; mTrueTypeFont = value as Font; MarkAsChanged(); } }
 	public Overflow overflowMethod { get { return mOverflow; } set { mOverflow = value; MarkAsChanged(); } }
 
-	public string processedText { get { if (mChanged) ProcessText(); return mProcessedText; } }
-	public Vector2 printedSize { get { if (mChanged) ProcessText(); return mPrinted; } }
+	public string processedText { get { if (mChanged) ProcessText(false, true); return mProcessedText; } }
+	public Vector2 printedSize { get { if (mChanged) ProcessText(false, true); return mPrinted; } }
 
 	public override void MarkAsChanged() { mChanged = true; }
-
-	public void ProcessText() { ProcessText(false, true); }
 
 	// Measures the text; ResizeFreely/ResizeHeight labels take the printed size as their own.
 	public void ProcessText(bool legacyMode, bool full)
@@ -135,7 +132,6 @@ public class UIPanel : UIRect
 	public Vector4 baseClipRegion { get { return mClipRange; } set { mClipRange = value; } }
 	public Vector2 clipSoftness { get { return mClipSoftness; } set { mClipSoftness = value; } }
 	public Vector2 clipOffset { get { return mClipOffset; } set { mClipOffset = value; } }
-	public Vector4 finalClipRegion { get { return new Vector4(mClipRange.x + mClipOffset.x, mClipRange.y + mClipOffset.y, mClipRange.z, mClipRange.w); } }
 
 	// The clip area when clipping, else the screen.
 	public Vector2 GetViewSize()

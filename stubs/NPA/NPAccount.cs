@@ -39,7 +39,6 @@ namespace NPA
 	public class NPResult
 	{
 		public int errorCode;
-		public string errorText = "";
 		public NPRequestTypeTag requestTag;
 		public SimpleJSON.JSONNode resultJson;
 	}

@@ -121,5 +121,4 @@ public class tk2dTextMesh : MonoBehaviour
 	public tk2dFontData font;
 	public int maxChars = 16;
 	public Vector3 scale = Vector3.one;
-	public string text = "";
 }

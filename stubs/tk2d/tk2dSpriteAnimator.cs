@@ -48,8 +48,6 @@ public class tk2dSpriteAnimator : MonoBehaviour
 	bool playing;
 
 	public tk2dSpriteAnimationClip CurrentClip { get { return current; } }
-	public bool IsPlaying(string name) { return playing && current != null && current.name == name; }
-	public bool Playing { get { return playing; } }
 
 	void Start()
 	{
@@ -71,8 +69,6 @@ public class tk2dSpriteAnimator : MonoBehaviour
 		playing = clip != null;
 		if (playing && clip.frames.Length > 0) ShowFrame(shown = 0);
 	}
-
-	public void Stop() { playing = false; }
 
 	void Update()
 	{
