@@ -28,6 +28,7 @@ public class tk2dSpriteCollectionData
 	}
 }
 
+[RequireComponent(typeof(MeshRenderer))]
 public abstract class tk2dBaseSprite : MonoBehaviour
 {
 	[SerializeField] protected tk2dSpriteCollectionData collection;
