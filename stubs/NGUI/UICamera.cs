@@ -76,6 +76,7 @@ public class UICamera : MonoBehaviour
 
 	static void Begin(GameObject go)
 	{
+		list.RemoveAll(c => c == null);
 		currentCamera = list.Count > 0 ? list[0].cachedCamera : Camera.main;
 		currentTouch.lastPos = currentTouch.pos;
 		currentTouch.pos = Input.mousePosition;

@@ -88,6 +88,7 @@ public class UIToggle : MonoBehaviour
 	public void Set(bool state)
 	{
 		if (mIsActive == state) return;
+		list.RemoveAll(t => t == null);
 		if (group != 0 && state)
 			foreach (var t in list.ToArray())
 				if (t != this && t.group == group) t.Set(false);
