@@ -38,12 +38,27 @@ namespace Melvezo
 	public static class StringConv
 	{
 		/// <summary>The enum value named by text (case ignored), else def.</summary>
-		public static T ToEnum<T>(string text, T def) where T : struct
+		public static T ToEnum<T>(this string text, T def) where T : struct
 		{
 			T value;
 			if (string.IsNullOrEmpty(text) || !Enum.TryParse(text.Trim(), true, out value))
 				return def;
 			return value;
+		}
+
+		/// <summary>The enum value named exactly by text; throws when none is.</summary>
+		public static T ToEnum<T>(this string text) where T : struct
+		{
+			return (T)Enum.Parse(typeof(T), text);
+		}
+	}
+
+	public static class Number
+	{
+		/// <summary>Maps t from the range a..b onto c..d.</summary>
+		public static float Proportion(float a, float t, float b, float c, float d)
+		{
+			return c + (t - a) * (d - c) / (b - a);
 		}
 	}
 

@@ -134,6 +134,15 @@ namespace Melvezo
 
 	public static class ComponentExtMethod
 	{
+		/// <summary>Removes the T components of this object, and of its descendants with
+		/// includeChildren, at once.</summary>
+		public static void RemoveComponent<T>(this Component component, bool includeChildren) where T : Component
+		{
+			var found = includeChildren ? component.GetComponentsInChildren<T>(true) : component.GetComponents<T>();
+			foreach (var c in found)
+				UnityEngine.Object.DestroyImmediate(c);
+		}
+
 		public static void SetActive(this Component component, bool active)
 		{
 			component.gameObject.SetActive(active);

@@ -72,7 +72,7 @@ namespace Melvezo
 
 	public static class UnityExtension
 	{
-		public static GameObject GetChildByName(GameObject parent, string name)
+		public static GameObject GetChildByName(this GameObject parent, string name)
 		{
 			return parent.FindChildByName(name);
 		}
