@@ -2,10 +2,12 @@ using DarkTonic.MasterAudio;
 using Melvezo;
 using System.Text;
 using UnityEngine;
-using WaterToss;
-using WaterToss.GameData;
-using WaterToss.GameInfo;
-using WaterToss.Model;
+using static WaterToss.GameData;
+using static WaterToss.GameInfo;
+using static WaterToss.Model;
+using ModelUtility = WaterToss.ModelUtility;
+using BuffEffectType = WaterToss.BuffEffectType;
+using BuffEffect = WaterToss.BuffEffect;
 
 public class CollectionInfoUIController : SlidingPanelUIController
 {

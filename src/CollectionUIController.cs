@@ -2,8 +2,8 @@ using UnityEngine;
 using System.Collections.Generic;
 using System.Linq;
 using Melvezo;
-using WaterToss.Model;
-using WaterToss.GameData;
+using static WaterToss.Model;
+using static WaterToss.GameData;
 
 /// <summary>
 /// Sliding collection panel with three tabs (costumes, souvenir sets, stamps); the paging buttons

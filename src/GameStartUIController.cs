@@ -391,7 +391,7 @@ public class GameStartUIController : Module
 		// 한국어면 업데이트 하지 않는다.
 		var languageType = LocaleConfig.Language;
 		// Korean keeps the logo sprite set in the scene; every other language uses the EN sprite.
-		if (languageType == LocaleConfig.LanguageType.KO)
+		if (languageType == LocaleConfig.LanguageType.KR)
 		{
 			return;
 		}
@@ -791,7 +791,7 @@ public class GameStartUIController : Module
 	void UpdateGradeSprite()
 	{
 		// The grade badge logic runs only for Korean.
-		if(LocaleConfig.Language != LocaleConfig.LanguageType.KO)
+		if(LocaleConfig.Language != LocaleConfig.LanguageType.KR)
 		{
 			return;
 		}

@@ -2,7 +2,7 @@ using DarkTonic.MasterAudio;
 using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
-using WaterTank;
+using static WaterTank;
 
 public class InGameClearUIController : Melvezo.Module
 {

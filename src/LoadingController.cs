@@ -2,9 +2,9 @@ using System;
 using System.Collections.Generic;
 using Melvezo;
 using Melvezo.Legacy;
-using Melvezo.UIAssistant;
+using static Melvezo.UIAssistant;
 using UnityEngine;
-using WaterToss.Model;
+using static WaterToss.Model;
 
 /// <summary>
 /// Encapsulates all loading logic.

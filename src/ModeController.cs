@@ -1,8 +1,7 @@
 using UnityEngine;
 using Melvezo;
-using WaterToss.Model;
+using static WaterToss.Model;
 using WaterToss;
-using WaterToss.LobbyUI;
 using PathologicalGames;
 
 public class ModeController: Module {

@@ -292,7 +292,7 @@ public class NanaController : MonoBehaviour
 		string animName = GetAnimationName(type, index);
 
 		// 언어에 따른 애니메이션 변경
-		if (LocaleConfig.Language != LocaleConfig.LanguageType.Korean)
+		if (LocaleConfig.Language != LocaleConfig.LanguageType.KR)
 		{
 			if (animName == "Bow0") { animName = "Bow2"; }
 			else if (animName == "Welcome0") { animName = "Bow1"; }

@@ -5,10 +5,9 @@ using UnityEngine;
 
 using Melvezo;
 using WaterToss;
-using WaterToss.GameData;
-using WaterToss.GameInfo;
-using WaterToss.Model;
-using WaterToss.Util;
+using static WaterToss.GameData;
+using static WaterToss.GameInfo;
+using static WaterToss.Model;
 
 /// <summary>
 /// Drives the mascot overlay layer "Nana". At most one action is shown at a time, tracked in

@@ -1,5 +1,4 @@
 using UnityEngine;
-using WaterToss.Model.Game;
 using Melvezo;
 using DarkTonic.MasterAudio;
 

@@ -2,11 +2,11 @@ using System.Collections.Generic;
 using DarkTonic.MasterAudio;
 using Melvezo;
 using UnityEngine;
-using WaterToss;
-using WaterToss.GameData;
-using WaterToss.GameInfo;
-using WaterToss.Localization;
-using WaterToss.Model;
+using static WaterToss.GameData;
+using static WaterToss.GameInfo;
+using static WaterToss.Localization;
+using static WaterToss.Model;
+using BuffEffect = WaterToss.BuffEffect;
 using Item = WaterToss.GameData.Item;
 
 /// <summary>

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using DarkTonic.MasterAudio;
 using Melvezo;
 using UnityEngine;
-using WaterToss.Model;
+using static WaterToss.Model;
 
 public class SelectPinballUIController : SlidingPanelUIController
 {

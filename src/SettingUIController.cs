@@ -3,8 +3,7 @@ using System.Collections.Generic;
 
 using DarkTonic.MasterAudio;
 using Melvezo;
-using UniRx;
-using WaterToss.Model;
+using static WaterToss.Model;
 
 
 public class SettingUIController : SlidingPanelUIController

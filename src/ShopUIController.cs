@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using Melvezo;
 using DarkTonic.MasterAudio;
-using WaterToss.Model;
+using static WaterToss.Model;
 
 /// <summary>
 /// Shop panel with three tabs (premium, gem, mileage). Cells are spawned from a pool on every show

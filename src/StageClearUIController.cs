@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using Melvezo;
 using DarkTonic.MasterAudio;
-using WaterToss.Model;
+using static WaterToss.Model;
 
 /// <summary>
 /// Stage result ticket. It shows clear time, stars and points, stamps the ticket after the

@@ -2,7 +2,7 @@ using DarkTonic.MasterAudio;
 using Melvezo;
 using System.Linq;
 using UnityEngine;
-using WaterToss.Model;
+using static WaterToss.Model;
 
 /// <summary>
 /// Slide-in failure panel that breaks a heart icon, shows the stage time limit, can fold to

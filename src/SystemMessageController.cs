@@ -3,7 +3,6 @@ using UnityEngine;
 using System.Collections;
 using System.Collections.Generic;
 using Melvezo;
-using Scene = WaterToss.Model.Scene;
 
 /// <summary>
 /// 주요 UI

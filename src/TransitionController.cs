@@ -3,7 +3,7 @@ using System;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.Profiling;
-using WaterToss.Model;
+using static WaterToss.Model;
 
 /// <summary>
 /// Screen fades through black, with an optional memory reclaim at the dark point, plus the stage

@@ -5,7 +5,6 @@ using DarkTonic.MasterAudio;
 using Melvezo;
 using UnityEngine;
 
-using Handler = Melvezo.HandlerAttribute;
 
 public class UIController : Module
 {

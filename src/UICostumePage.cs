@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Melvezo;
 using WaterToss;
-using WaterToss.GameData;
+using static WaterToss.GameData;
 using UnityEngine;
 
 /// <summary>

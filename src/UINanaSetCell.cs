@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using WaterToss;
 using Melvezo;
-using WaterToss.GameData;
+using static WaterToss.GameData;
 
 public class UINanaSetCell : MonoBehaviour
 {
@@ -98,7 +98,7 @@ public class UINanaSetCell : MonoBehaviour
         if (found == false)
         {
             // An unseen costume stays tappable only in the Korean locale.
-            if (LocaleConfig.Language == LocaleConfig.LanguageType.ko_KR)
+            if (LocaleConfig.Language == LocaleConfig.LanguageType.KR)
             {
                 cell.NanaCollider.enabled = true;
             }

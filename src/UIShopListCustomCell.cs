@@ -3,9 +3,9 @@ using System.Linq;
 using UnityEngine;
 using DarkTonic.MasterAudio;
 using System;
-using WaterToss;
-using WaterToss.GameData;
-using WaterToss.Model;
+using static WaterToss.GameData;
+using static WaterToss.Model;
+using UIBaseCustomCell = WaterToss.UIBaseCustomCell;
 
 public class UIShopListCustomCell : UIBaseCustomCell
 {

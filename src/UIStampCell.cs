@@ -1,7 +1,7 @@
 using Melvezo;
 using UnityEngine;
-using WaterToss.GameData;
-using WaterToss.Model;
+using static WaterToss.GameData;
+using static WaterToss.Model;
 
 public class UIStampCell : MonoBehaviour
 {

@@ -2,7 +2,7 @@ using UnityEngine;
 using System;
 using System.Linq;
 using System.Collections.Generic;
-using WaterTank;
+using static WaterTank;
 using Newtonsoft.Json;
 
 using Melvezo;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using Melvezo;
-using Uniserv;
 using Newtonsoft.Json;
 using System.IO;
 using UnityEngine.Analytics;
