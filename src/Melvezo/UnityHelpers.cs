@@ -1,5 +1,6 @@
 using System;
 using UnityEngine;
+using Melvezo;
 using Random = UnityEngine.Random;
 
 namespace Melvezo
@@ -69,12 +70,13 @@ namespace Melvezo
 		{
 		}
 	}
+}
 
-	public static class UnityExtension
+/// <summary>Extensions the game calls outside Melvezo's namespace.</summary>
+public static class UnityExtension
+{
+	public static GameObject GetChildByName(this GameObject parent, string name)
 	{
-		public static GameObject GetChildByName(this GameObject parent, string name)
-		{
-			return parent.FindChildByName(name);
-		}
+		return parent.FindChildByName(name);
 	}
 }
