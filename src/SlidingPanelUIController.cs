@@ -151,7 +151,7 @@ public class SlidingPanelUIController : Module
     void InnerBackground(UIWidget background)
     {
         if (background != null)
-            TweenMaker.BackgroundInner(background, from: 0.0f, to: 1.0f);
+            TweenMaker.BackgroundInner(background, startAlpha: 0.0f, endAlpha: 1.0f);
     }
 
     void OuterPanel(GameObject window, float movePosition)
@@ -164,6 +164,6 @@ public class SlidingPanelUIController : Module
     void OuterBackground(UIWidget background)
     {
         if (background != null)
-            TweenMaker.BackgroundOuter(background, from: 1.0f, to: 0.0f);
+            TweenMaker.BackgroundOuter(background, startAlpha: 1.0f, endAlpha: 0.0f);
     }
 }
