@@ -1,13 +1,13 @@
 using DarkTonic.MasterAudio;
 using Melvezo;
-using Melvezo.LoadedEntity;
-using Melvezo.UIAssistant;
-using Melvezo.UIELayerManager;
+using static Melvezo.LoadedEntity;
+using static Melvezo.UIAssistant;
+using static Melvezo.UIELayerManager;
 using System;
 using System.Collections.Generic;
 using UnityEngine;
 using WaterToss;
-using WaterToss.GameData;
+using static WaterToss.GameData;
 
 public class WaterTossController : Module
 {
