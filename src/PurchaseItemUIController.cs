@@ -188,7 +188,7 @@ public class PurchaseItemUIController : SlidingPanelUIController
             GameInfo.AddOrUpdate(Convert.ToInt32(info.ImageKey), new GameInfo.CostumeInfo(GameInfo.CostumeInfo.CostumeState.Acquired));
             return true;
         }
-        if (info.Type == "cash")
+        if (info.Type == "gem" || info.Type == "cash")
         {
             GameInfo.Gem += info.BundleCount;
             return true;
