@@ -90,7 +90,7 @@ public class PurchaseItemUIController : SlidingPanelUIController
     [Handler("PurchaseItemUI_Panel/Buy_Button")]
     void Handler_BuyButton(UIAssistant.Clicked msg)
     {
-        if (itemInfo == null || purchasing || IsTweening)
+        if (itemInfo == null || purchasing)
             return;
 
         MasterAudio.PlaySound("ButtonPressed");
@@ -129,7 +129,7 @@ public class PurchaseItemUIController : SlidingPanelUIController
 
     static bool IsHeart(ShopItemInfo info)
     {
-        return info.Type == "heart" || info == Model.ShopInfo.ChargeHeartItemInfo;
+        return info.Type == "heart";
     }
 
     void Purchase(ShopItemInfo info)
