@@ -13,7 +13,7 @@ namespace UnityEngine.SceneManagement
 		internal Scene(int handle) { handleValue = handle; }
 		internal SceneManager.Data data { get { return SceneManager.Get(handleValue); } }
 		public int handle { get { return handleValue; } }
-		public string name { get { return data?.name; } }
+		public string name { get { return handleValue == SceneManager.DontDestroyOnLoadHandle ? "DontDestroyOnLoad" : data?.name; } }
 		public bool isLoaded { get { return data != null && data.loaded; } }
 		public bool IsValid() { return data != null; }
 		public int rootCount { get { return GetRootGameObjects().Length; } }
