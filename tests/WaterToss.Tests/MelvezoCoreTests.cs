@@ -201,5 +201,33 @@ public class MelvezoCoreTests
         Assert.Equal(new[] { "update Run" }, log);
     }
 
+    class Boot : Bootstrap
+    {
+        public override void BeginHook() { log.Add("begin"); }
+        public override void InitializeSystem() { GameSystem.Initialize(); log.Add("system"); }
+        public override void InitializeModule() { GameSystem.RegisterModule(new Entry(), ModulePriority.Default); log.Add("module"); }
+        public override void EndHook() { log.Add("end"); }
+    }
+
+    class Entry : Module
+    {
+        [Handler] void OnAwaked(InitialExecution.Awaked m) { log.Add("awaked"); }
+        [Handler] void OnStarted(InitialExecution.Started m) { log.Add("started"); }
+        [Handler] void OnPaused(InitialExecution.Paused m) { log.Add("paused " + m.Pause); }
+        [Handler] void OnQuitting(InitialExecution.Quitting m) { log.Add("quitting"); }
+    }
+
+    [Fact]
+    public void InitialExecutionRunsBootstrapThenDispatchesItsMessages()
+    {
+        Engine.Reset();
+        log.Clear();
+        InitialExecution.Run(new Boot());
+        Engine.Frame();
+        Engine.Pause(true);
+        Engine.Quit();
+        Assert.Equal(new[] { "begin", "system", "module", "end", "awaked", "started", "paused True", "quitting" }, log);
+    }
+
     static string State(Machine.State s) { return s.ToString(); }
 }
