@@ -34,8 +34,9 @@ namespace Melvezo
 	/// <summary>
 	/// Shows and hides layers by name. A layer is the object "NAME_Panel" (or "N_Panel" for a name
 	/// "NUI", or "NAMERoot"), found among the loaded scenes, active or not; the "*_Panel" objects
-	/// under UIRoot or at a scene's top are layers too. Showing a layer that does not exist yet
-	/// grows "UIRoot/NAME_Panel" in a blank scene. Each change dispatches Showing, then Showed,
+	/// under UIRoot or at a scene's top are layers too, gathered again after each scene load.
+	/// Showing a layer that does not exist yet grows "UIRoot/NAME_Panel" in a blank scene. A layer
+	/// starts hidden, as a scene keeps it until shown. Each change dispatches Showing, then Showed,
 	/// filtered by the layer name.
 	/// </summary>
 	public class UIELayerManager : MonoBehaviour
@@ -54,6 +55,7 @@ namespace Melvezo
 
 		public readonly List<UIELayer> Layers = new List<UIELayer>();
 		int nextZ;
+		Dispatcher registeredTo;
 
 		public static UIELayerManager Singleton
 		{
@@ -66,6 +68,11 @@ namespace Melvezo
 					singleton = go.AddComponent<UIELayerManager>();
 				}
 				singleton.Layers.RemoveAll(l => l == null);
+				if (singleton.registeredTo != GameSystem.Dispatcher)
+				{
+					singleton.registeredTo = GameSystem.Dispatcher;
+					GameSystem.RegisterObject(singleton);
+				}
 				return singleton;
 			}
 		}
@@ -107,6 +114,12 @@ namespace Melvezo
 		{
 			var layer = Singleton.Find(layerName, false);
 			return layer != null ? layer.gameObject : null;
+		}
+
+		[Handler(HandlerPriority.Last)]
+		void Handler_SceneLoaded(SceneLoadModule.LoadCompleted msg)
+		{
+			Discover();
 		}
 
 		static void Change(UIELayer layer, bool visible)
@@ -152,6 +165,7 @@ namespace Melvezo
 			{
 				layer.LayerZ = ++nextZ;
 				Layers.Add(layer);
+				go.SetActive(false);
 			}
 			if (layerName != null)
 				layer.LayerName = layerName;
