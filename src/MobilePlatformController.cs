@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using UnityEngine;
 using Melvezo;
-using WaterToss.Model;
+using static WaterToss.Model;
 
 public class MobilePlatformController: Module {
 	[Injection] ToyModule                               toy;

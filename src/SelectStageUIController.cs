@@ -454,7 +454,7 @@ public class SelectStageUIController : SlidingPanelUIController
 	[Handler]
 	void Handler_AchievementController_AchievementUnlocked( AchievementController.AchievementUnlocked message )
 	{
-		if ( message.Type == GameItemType.PointBonus && message.RewardId == Model.GameData.Item_Gold.Id )
+		if ( message.Type == WaterToss.GameData.RewardType.Item && message.RewardId == Model.GameData.Item_Gold.Id )
 		{
 			// Only flags the balloon; it opens at the next inner tween, then the flag is cleared.
 			showDescriptionBalloon = true;
