@@ -4,8 +4,8 @@ using UnityEngine;
 namespace Melvezo
 {
 	/// <summary>
-	/// Assets by name. A name not yet held is loaded from Resources and kept; ReplacePrefabToInstance
-	/// puts an edited copy in a prefab's place.
+	/// Assets by name: NameMap holds the ones put in a prefab's place (ReplacePrefabToInstance);
+	/// any other name is loaded from Resources.
 	/// </summary>
 	public class Repository : MonoBehaviour
 	{
@@ -51,10 +51,7 @@ namespace Melvezo
 				if (go != null && typeof(Component).IsAssignableFrom(typeof(T)))
 					return go.GetComponent(typeof(T)) as T;
 			}
-			var loaded = Resources.Load<T>(name);
-			if (loaded != null && asset == null)
-				map[name] = loaded;
-			return loaded;
+			return Resources.Load<T>(name);
 		}
 
 		/// <summary>An active copy of the named prefab, or null.</summary>
