@@ -4,8 +4,8 @@ using UnityEngine;
 using Melvezo;
 
 using WaterToss;
-using WaterToss.GameData;
-using WaterToss.GameInfo;
+using static WaterToss.GameData;
+using static WaterToss.GameInfo;
 
 using UIELayerManager = Melvezo.UIELayerManager;
 

@@ -3,9 +3,7 @@ using System.Linq;
 using System.Collections.Generic;
 using UnityEngine;
 using WaterToss;
-using WaterToss.Model;
 using Melvezo;
-using Toyz;
 using PathologicalGames;
 
 public class MapInfoController:  Module {

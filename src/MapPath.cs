@@ -1,7 +1,7 @@
 using UnityEngine;
 using System.Collections.Generic;
 using Melvezo;
-using WaterToss.Model;
+using static WaterToss.Model;
 
 public static class MapPath
 {

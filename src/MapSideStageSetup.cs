@@ -1,6 +1,6 @@
 using UnityEngine;
 using Melvezo;
-using WaterToss.Model;
+using static WaterToss.Model;
 
 [AddComponentMenu("My/MapSideStageSetup") ]
 public class MapSideStageSetup : MonoBehaviour

@@ -1,7 +1,7 @@
 using UnityEngine;
 using System;
 using Melvezo;
-using WaterToss.Model;
+using static WaterToss.Model;
 [AddComponentMenu("My/MapStageSetup") ]
 public class MapStageSetup : MonoBehaviour
 {
