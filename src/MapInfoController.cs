@@ -3,6 +3,7 @@ using System.Linq;
 using System.Collections.Generic;
 using UnityEngine;
 using WaterToss;
+using static WaterToss.Model;
 using Melvezo;
 using PathologicalGames;
 
