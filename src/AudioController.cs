@@ -6,7 +6,7 @@ using UnityEngine;
 using Melvezo;
 
 using WaterToss;
-using WaterToss.GameData;
+using static WaterToss.GameData;
 
 using DarkTonic.MasterAudio;
 

@@ -5,7 +5,7 @@ using UnityEngine;
 using Melvezo;
 using Melvezo.Legacy;
 using WaterToss;
-using WaterToss.GameData;
+using static WaterToss.GameData;
 
 /// <summary>
 /// Loads and applies stage background, glass-scratch, tutorial and costume textures, keeping at
