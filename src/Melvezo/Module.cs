@@ -33,7 +33,7 @@ namespace Melvezo
         public virtual void FixedUpdate() { }
         public virtual void LastUpdate() { }
 
-        public bool Dispatch(MessageBase msg, object filter = null)
+        public bool Dispatch<T>(T msg, object filter = null) where T : MessageBase
         {
             return GameSystem.Dispatch(msg, filter);
         }
@@ -41,6 +41,11 @@ namespace Melvezo
         public void DelayedDispatch(float seconds, MessageBase msg, object filter = null)
         {
             GameSystem.DelayedDispatch(seconds, msg, filter);
+        }
+
+        protected static void Destroy(UnityEngine.Object obj)
+        {
+            UnityEngine.Object.Destroy(obj);
         }
     }
 
