@@ -78,18 +78,48 @@ public class UIAtlas : MonoBehaviour
 	}
 }
 
+// A font of a blank placeholder prefab refers to blank assets: a blank replacement font and a blank dynamic font.
 public class UIFont : MonoBehaviour
 {
-	public UIFont replacement;
-	public Font dynamicFont;
+	[SerializeField] UIFont mReplacement;
+	[SerializeField] Font mDynamicFont;
+
+	public UIFont replacement
+	{
+		get
+		{
+			if (mReplacement == null && gameObject.IsPlaceholder) mReplacement = Resources.Load<GameObject>(name).GetComponent<UIFont>();
+			return mReplacement;
+		}
+		set { mReplacement = value; }
+	}
+
+	public Font dynamicFont
+	{
+		get
+		{
+			if (mDynamicFont == null && gameObject.IsPlaceholder) mDynamicFont = Resources.Load<Font>(name);
+			return mDynamicFont;
+		}
+		set { mDynamicFont = value; }
+	}
 }
 
+// A sprite of a blank placeholder object uses a blank atlas (no sprites in it).
 public class UISprite : UIWidget
 {
 	[SerializeField] UIAtlas mAtlas;
 	[SerializeField] string mSpriteName = "";
 
-	public UIAtlas atlas { get { return mAtlas; } set { if (mAtlas != value) { mAtlas = value; mChanged = true; } } }
+	public UIAtlas atlas
+	{
+		get
+		{
+			if (mAtlas == null && gameObject.IsPlaceholder) mAtlas = Resources.Load<GameObject>("Atlas").GetComponent<UIAtlas>();
+			return mAtlas;
+		}
+		set { if (mAtlas != value) { mAtlas = value; mChanged = true; } }
+	}
 	public string spriteName { get { return mSpriteName; } set { if (mSpriteName != value) { mSpriteName = value; mChanged = true; } } }
 	public override Material material { get { return mAtlas != null ? mAtlas.spriteMaterial : null; } }
 	public override Texture mainTexture { get { return mAtlas != null ? mAtlas.texture : null; } }
