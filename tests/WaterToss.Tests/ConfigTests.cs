@@ -38,4 +38,54 @@ public class ConfigTests
             Directory.Delete(dir, true);
         }
     }
+
+    class BindTarget
+    {
+        public int Keys, Clicks;
+
+        [DevCommand("Test")]
+        [KeyBind(KeyCode.F8)]
+        void OnKey() { Keys++; }
+
+        [DevCommand("Test")]
+        [ClickBind("Test_Panel/B01_Button")]
+        void OnClick() { Clicks++; }
+    }
+
+    [Fact]
+    public void DevCommandBindsActOnlyWhileEnabled()
+    {
+        Engine.Reset();
+        GameSystem.Initialize();
+        var target = new BindTarget();
+        GameSystem.CommandManager.Register(target);
+        var commands = GameSystem.CommandManager;
+
+        Action pressAndClick = () =>
+        {
+            Engine.SetKey(KeyCode.F8, true);
+            Engine.Frame();
+            Engine.SetKey(KeyCode.F8, false);
+            Engine.Frame();
+            GameSystem.Dispatch(new UIAssistant.Clicked(), "Test_Panel/B01_Button");
+        };
+
+        pressAndClick();
+        Assert.Equal(0, target.Keys + target.Clicks);
+
+        commands.UseKeyBind = true;
+        pressAndClick();
+        Assert.Equal(1, target.Keys);
+        Assert.Equal(0, target.Clicks);
+
+        commands.UseClickBind = true;
+        pressAndClick();
+        Assert.Equal(2, target.Keys);
+        Assert.Equal(1, target.Clicks);
+
+        commands.UseKeyBind = commands.UseClickBind = false;
+        pressAndClick();
+        Assert.Equal(2, target.Keys);
+        Assert.Equal(1, target.Clicks);
+    }
 }
