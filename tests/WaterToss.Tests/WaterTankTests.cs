@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using Melvezo;
 using UnityEngine;
 using Xunit;
 
@@ -59,5 +61,216 @@ public class WaterTankTests
 		float before = divergence();
 		Step(fluid, 1);
 		Assert.True(divergence() < before * 0.2f, $"divergence {before} -> {divergence()}");
+	}
+}
+
+public class WaterTankStageTests
+{
+	class Catcher
+	{
+		public List<bool> Finished = new List<bool>();
+
+		[Melvezo.Handler]
+		void On(WaterTossController.StageFinished msg) { Finished.Add(msg.Clear); }
+	}
+
+	static Catcher catcher;
+	static Transform stageRoot;
+
+	static WaterTank Tank { get { return WaterToss.Model.WaterTank; } }
+
+	static void Setup()
+	{
+		Environment.SetEnvironmentVariable("XDG_DATA_HOME", System.IO.Path.Combine(System.IO.Path.GetTempPath(), "WaterTankTests"));
+		Engine.Reset();
+		Engine.StartScene("Main");
+		Engine.Frame();
+		GameSystem.Initialize();
+		foreach (var mesh in new[] { "FluidMesh", "FluidRippleMesh", "FluidVelocityMesh", "FluidBoundaryMesh", "FluidBackgroundMesh", "ObjectVelocityMesh" })
+			GameObject.Find("3DRoot/" + mesh).SetActive(false);
+		bool loaded = 0 < WaterToss.Model.GameData.Cities.Count;
+		if (!loaded)
+			WaterToss.Model.Initialize();
+		GameSystem.RegisterModule(new ModeController(), ModulePriority.Default);
+		GameSystem.RegisterModule(new WaterTossRenderer(), ModulePriority.Default);
+		GameSystem.RegisterModule(new WaterTossController(), ModulePriority.Default);
+		if (loaded)
+			GameSystem.Dispatch(new WaterToss.Model.Loaded());
+		Engine.Frame();
+		catcher = new Catcher();
+		GameSystem.RegisterObject(catcher);
+		stageRoot = GameObject.Find("3DRoot/StageRoot").transform;
+	}
+
+	static GameObject Child(Transform parent, string name, Vector3 position)
+	{
+		var go = new GameObject(name);
+		go.transform.parent = parent;
+		go.transform.position = position;
+		return go;
+	}
+
+	static WaterToken Token(GameObject go, Action<WaterToken> set)
+	{
+		var token = go.AddComponent<WaterToken>();
+		set(token);
+		return token;
+	}
+
+	/// <summary>Stage template: a pump at the bottom, a blue pole with its area, a blue ring (in the area when ringInGoal).</summary>
+	static void BuildStage(int number, bool ringInGoal)
+	{
+		var stage = Child(stageRoot, string.Format("Stage{0:D03}", number), Vector3.zero);
+		stage.SetActive(false);
+		Token(Child(stage.transform, "Pump", new Vector3(5f, -14f, 0f)), t => { t.Pump = true; });
+		Token(Child(stage.transform, "Hole", new Vector3(8f, -14f, 0f)), t => { t.Pump = true; t.Pump_Absorb = true; });
+		var pole = Child(stage.transform, "Pole", new Vector3(3f, -5f, 0f));
+		var area = Child(pole.transform, "Area", new Vector3(3f, -5f, 0f));
+		var box = area.AddComponent<BoxCollider>();
+		box.isTrigger = true;
+		box.size = new Vector3(2f, 2f, 2f);
+		area.AddComponent<WaterTokenArea>();
+		Token(pole, t => { t.Goal = true; t.Goal_ContainsN = true; t.GoalCount = 1; t.Area = true; t.Color = WaterToken.ColorType.Blue; });
+		var ring = Child(stage.transform, "Ring", ringInGoal ? new Vector3(3f, -5f, 0f) : new Vector3(7f, -8f, 0f));
+		var body = ring.AddComponent<Rigidbody>();
+		body.useGravity = false;
+		body.isKinematic = ringInGoal;
+		ring.AddComponent<SphereCollider>().radius = 0.3f;
+		Token(ring, t => { t.FluidAffectedType = WaterToken.FluidAffected.Torrus; t.Color = WaterToken.ColorType.Blue; });
+		var wall = Child(stage.transform, "BlueWall", new Vector3(5f, -10f, 0f));
+		wall.AddComponent<BoxCollider>().size = new Vector3(2f, 0.5f, 1f);
+		Token(wall, t => { t.Color = WaterToken.ColorType.Blue; t.Slide_Offset = new Vector3(1f, 0f, 0f); });
+	}
+
+	[Fact]
+	public void Rearrangement_MovesATokenBeforeTheCountdownRuns()
+	{
+		Setup();
+		BuildStage(8, false);
+		var bar = Child(stageRoot.Find("Stage008"), "Bar", new Vector3(2f, -12f, 0f));
+		bar.AddComponent<BoxCollider>().size = new Vector3(1f, 1f, 1f);
+		Token(bar, t => { t.Rearrangable = true; });
+		Start(8);
+		var stageInfo = WaterToss.Model.StageInfo;
+		Assert.True(stageInfo.Rearranging);
+		float timeLeft = stageInfo.TimeLeft;
+		Engine.Frames(60);
+		Assert.Equal(timeLeft, stageInfo.TimeLeft);
+		Assert.False(Tank.Fluid.GetBoundaryStage(13, 23));
+		Tank.RearrangeClick(new Ray(new Vector3(2f, -12f, -10f), Vector3.forward));
+		Tank.RearrangeClick(new Ray(new Vector3(6.5f, -11.5f, -10f), Vector3.forward));
+		Assert.Equal(new Vector3(6.5f, -11.5f, 0f), Tank.RearrangableTokens[0].transform.position);
+		Assert.True(Tank.Fluid.GetBoundaryStage(13, 23));
+		Tank.CompleteRearrangement();
+		Assert.False(stageInfo.Rearranging);
+		Engine.Frames(60);
+		Assert.True(stageInfo.TimeLeft < timeLeft - 0.9f);
+	}
+
+	static void Start(int number)
+	{
+		GameSystem.Dispatch(new SelectStageUIController.StartStage { Stage = number, AutoUseItems = new List<GameItemType>() });
+		Engine.Frame();
+	}
+
+	[Fact]
+	public void Stage_PumpMovesWater_TimeOverFails_GoalClears()
+	{
+		Setup();
+		BuildStage(1, false);
+		BuildStage(2, true);
+		Start(1);
+		Assert.Equal(1, Tank.GoalTokens.Count);
+		Assert.Single(Tank.MovingTokens);
+		Vector3 abovePump = new Vector3(5f, -12.5f, 0f);
+		Engine.Frames(30);
+		Assert.True(Tank.GetFluidForce(abovePump).magnitude < 0.01f);
+		WaterToss.Model.PumpButton.Push();
+		Engine.Frames(30);
+		Assert.True(Tank.GetFluidForce(abovePump).y > 0.5f, "the jet pushes the water up: " + Tank.GetFluidForce(abovePump));
+		WaterToss.Model.PumpButton.Release();
+
+		WaterToss.Model.StageInfo.TimeLeft = 0.5f;
+		Engine.Frames(60);
+		Assert.Equal(new[] { false }, catcher.Finished);
+
+		catcher.Finished.Clear();
+		Start(2);
+		Engine.Frames(240);
+		Assert.Equal(new[] { true }, catcher.Finished);
+	}
+
+	static void Press(string item)
+	{
+		GameSystem.Dispatch(new UIAssistant.Pressed { IsPressed = true }, "UI_Panel/Item_" + item + "_Button");
+		Engine.Frame();
+	}
+
+	static void Give(WaterToss.GameData.Item item)
+	{
+		WaterToss.Model.GameInfo.UnlockItem(item);
+		WaterToss.Model.GameInfo.Debug_AddItemCount(item, 1 - WaterToss.Model.GameInfo.GetItemCount(item));
+	}
+
+	[Fact]
+	public void Items_KeepTheirRules()
+	{
+		Setup();
+		BuildStage(1, false);
+		BuildStage(7, true);
+		var data = WaterToss.Model.GameData;
+		var info = WaterToss.Model.GameInfo;
+		var stageInfo = WaterToss.Model.StageInfo;
+		var controller = GameSystem.FindModule<WaterTossController>();
+		GameObject.Find("UI_Panel/Item_TimeBonus_Button").AddComponent<UISprite>();
+		foreach (var item in new[] { data.Item_Magnet, data.Item_BlueStaff, data.Item_Clock, data.Item_Gold })
+			Give(item);
+		Start(1);
+
+		// BlueStaff: the blue wall slides along its offset and the water's walls follow; once a stage.
+		Assert.False(Tank.Fluid.GetBoundaryStage(12, 19));
+		Press("BlueStaff");
+		Engine.Frames(90);
+		Assert.True(stageInfo.UsedBlueStaff);
+		Assert.Equal(6f, GameObject.Find("3DRoot/StageRoot/Stage001(Clone)/BlueWall").transform.position.x, 2);
+		Assert.True(Tank.Fluid.GetBoundaryStage(12, 19));
+		Give(data.Item_BlueStaff);
+		Assert.Equal(GameItemState.OneTimeUsed, controller.IsUsable(GameItemType.BlueStaff));
+
+		// TimeBonus: not in the first 3 seconds; then it holds the countdown while its gauge runs, once a stage.
+		Assert.Equal(GameItemState.Cant, controller.IsUsable(GameItemType.TimeBonus));
+		Engine.Frames(120);
+		stageInfo.TimeLeft = 5f;
+		Press("TimeBonus");
+		Assert.True(stageInfo.TimeExpanding);
+		Engine.Frames(120);
+		Assert.True(stageInfo.TimeLeft > 4.9f);
+		Assert.Equal(GameItemState.OneTimeUsed, controller.IsUsable(GameItemType.TimeBonus));
+		Engine.Frames(900);
+		Assert.Equal(new[] { false }, catcher.Finished);
+
+		// Magnet: pulls the free ring toward the pole until the goal holds; one is spent.
+		catcher.Finished.Clear();
+		Start(1);
+		Press("Magnet");
+		Engine.Frames(30);
+		Assert.Equal(0, info.GetItemCount(data.Item_Magnet));
+		Assert.Equal(GameItemState.ZeroCount, controller.IsUsable(GameItemType.Magnet));
+		Assert.True(Tank.MovingTokens[0].Body.velocity.x < -0.2f);
+		Engine.Frames((int)(GameItem_Magnet.MagnetDuration * 60));
+		Assert.Equal(new[] { true }, catcher.Finished);
+
+		// PointBonus (auto-used at start): gold brought to the pump hole after the clear scores double.
+		catcher.Finished.Clear();
+		GameSystem.Dispatch(new SelectStageUIController.StartStage { Stage = 7, AutoUseItems = new List<GameItemType> { GameItemType.PointBonus } });
+		Engine.Frames(240);
+		Assert.Equal(new[] { true }, catcher.Finished);
+		Assert.True(stageInfo.PointBonus);
+		var gold = Tank.MovingTokens.Find(t => t.Token.Effect != WaterToken.EffectType.None);
+		Assert.True(gold.Token.CurrentLifeTime > 0f);
+		int goldBefore = info.Gold;
+		gold.Body.position = new Vector3(8f, -14f, 0f);
+		Engine.Frames(2);
+		Assert.Equal(goldBefore + 10 * stageInfo.PointBonusMultiplier, info.Gold);
 	}
 }
