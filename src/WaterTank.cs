@@ -88,6 +88,7 @@ public class WaterTank
 	private const float INVISIBLE_LIFE_TIME = 5f;
 	private const float HINT_TIME = 1.5f;
 	private const float REARRANGE_PICK_DISTANCE = 1f;
+	private const int JET_TURN_STEPS = 10;
 
 	private class AreaContact
 	{
@@ -492,16 +493,17 @@ public class WaterTank
 	}
 
 	/// <summary>
-	/// While the button is pushed: the pump tokens take turns jetting (an absorbing pump sucks),
-	/// pump motors turn, and tokens right above a jet get its direct force.
+	/// While the button is pushed: the jets take turns (the water has one pump slot), pump motors
+	/// turn, tokens right above a jet get its direct force and gold near a pump hole is drawn in.
 	/// </summary>
 	private void RunPumps()
 	{
 		float power = FluidOption.Pump_Power * PUMP_UNIT * (1f + 0.25f * (Mathf.Max(1, pumpCombo) - 1));
-		if (0 < pumpTokens.Count)
+		List<WaterToken> jets = pumpTokens.FindAll(x => !x.Pump_Absorb);
+		if (0 < jets.Count)
 		{
-			WaterToken pump = pumpTokens[pumpTurn++ % pumpTokens.Count];
-			Fluid.Pump2(ToFluid(pump.Pump_Point), power * pump.Pump_Power * (pump.Pump_Absorb ? -1f : 1f), 1f);
+			WaterToken jet = jets[(pumpTurn++ / JET_TURN_STEPS) % jets.Count];
+			Fluid.Pump2(ToFluid(jet.Pump_Point), power * jet.Pump_Power, 1f);
 		}
 		foreach (WaterToken motor in pumpMotors)
 		{

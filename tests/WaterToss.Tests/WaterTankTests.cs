@@ -70,8 +70,22 @@ public class WaterTankStageTests
 	{
 		public List<bool> Finished = new List<bool>();
 
+		public List<string> Events = new List<string>();
+
 		[Melvezo.Handler]
 		void On(WaterTossController.StageFinished msg) { Finished.Add(msg.Clear); }
+
+		[Melvezo.Handler]
+		void On(WaterToken.Disappeared msg) { Events.Add(msg.Sender.name + (msg.Scored ? " scored" : "") + (msg.Died ? " died" : "") + (msg.Eaten ? " eaten" : "")); }
+
+		[Melvezo.Handler]
+		void On(WaterToken.Pinball_Multiplied msg) { Events.Add(msg.Sender.name + " x" + msg.Multiplier); }
+
+		[Melvezo.Handler]
+		void On(WaterTank.PinballBallCountChanged msg) { Events.Add("balls " + msg.BallCount10); }
+
+		[Melvezo.Handler]
+		void On(WaterTank.PinballSpentHalfGold msg) { Events.Add("half"); }
 	}
 
 	static Catcher catcher;
@@ -165,6 +179,49 @@ public class WaterTankStageTests
 		Assert.False(stageInfo.Rearranging);
 		Engine.Frames(60);
 		Assert.True(stageInfo.TimeLeft < timeLeft - 0.9f);
+	}
+
+	[Fact]
+	public void Pinball_ZonesMultiplyKillAndTheHoleScores()
+	{
+		Setup();
+		GameSystem.RegisterModule(new MapController(), ModulePriority.Default);
+		var stage = Child(stageRoot, "Stage006", Vector3.zero);
+		stage.SetActive(false);
+		Token(Child(stage.transform, "Hole", new Vector3(8f, -14f, 0f)), t => { t.Pump = true; t.Pump_Absorb = true; });
+		var zones = Child(stage.transform, "Zones", Vector3.zero);
+		foreach (var name in new[] { "X2", "Dead" })
+		{
+			var zone = Child(zones.transform, name, name == "X2" ? new Vector3(2f, -3f, 0f) : new Vector3(5f, -13f, 0f));
+			var box = zone.AddComponent<BoxCollider>();
+			box.isTrigger = true;
+			box.size = new Vector3(1f, 1f, 1f);
+			var area = zone.AddComponent<WaterTokenArea>();
+			area.Pinball_Multiplier = name == "X2" ? 2 : 1;
+			area.Pinball_DeadZone = name == "Dead";
+		}
+		Token(zones, t => { t.Area = true; });
+		foreach (var name in new[] { "A", "B", "C" })
+		{
+			var ball = Child(stage.transform, name, new Vector3(5f, -2f, 0f));
+			ball.AddComponent<Rigidbody>().useGravity = false;
+			ball.AddComponent<SphereCollider>().radius = 0.2f;
+			Token(ball, t => { t.FluidAffectedType = WaterToken.FluidAffected.Ball; t.Effect = WaterToken.EffectType.Point; t.Mileage = 10; });
+		}
+		Start(6);
+		Assert.Equal(WaterTank.SimulationType.Pinball, Tank.Simulation);
+		Func<string, Rigidbody> body = name => Tank.MovingTokens.Find(t => t.Token.name == name).Body;
+		body("A").position = new Vector3(2f, -3f, 0f);
+		Engine.Frames(2);
+		body("A").position = new Vector3(8f, -14f, 0f);
+		Engine.Frames(2);
+		Assert.Equal(20, WaterToss.Model.StageInfo.HarvestedPoint);
+		body("B").position = new Vector3(5f, -13f, 0f);
+		Engine.Frames(2);
+		body("C").position = new Vector3(8f, -14f, 0f);
+		Engine.Frames(400);
+		Assert.Equal(new[] { "balls 3", "A x2", "A scored eaten", "balls 2", "B died", "balls 1", "half", "C scored eaten", "balls 0" }, catcher.Events);
+		Assert.Equal(new[] { true }, catcher.Finished);
 	}
 
 	static void Start(int number)
