@@ -221,7 +221,7 @@ public class WaterTankStageTests
 		body("C").position = new Vector3(8f, -14f, 0f);
 		Engine.Frames(400);
 		Assert.Equal(new[] { "balls 3", "A x2", "A scored eaten", "balls 2", "B died", "balls 1", "half", "C scored eaten", "balls 0" }, catcher.Events);
-		Assert.Equal(new[] { true }, catcher.Finished);
+		Assert.True(Assert.Single(catcher.Finished));
 	}
 
 	static void Start(int number)
@@ -237,7 +237,7 @@ public class WaterTankStageTests
 		BuildStage(1, false);
 		BuildStage(2, true);
 		Start(1);
-		Assert.Equal(1, Tank.GoalTokens.Count);
+		Assert.Single(Tank.GoalTokens);
 		Assert.Single(Tank.MovingTokens);
 		Vector3 abovePump = new Vector3(5f, -12.5f, 0f);
 		Engine.Frames(30);
@@ -249,12 +249,12 @@ public class WaterTankStageTests
 
 		WaterToss.Model.StageInfo.TimeLeft = 0.5f;
 		Engine.Frames(60);
-		Assert.Equal(new[] { false }, catcher.Finished);
+		Assert.False(Assert.Single(catcher.Finished));
 
 		catcher.Finished.Clear();
 		Start(2);
 		Engine.Frames(240);
-		Assert.Equal(new[] { true }, catcher.Finished);
+		Assert.True(Assert.Single(catcher.Finished));
 	}
 
 	static void Press(string item)
@@ -304,7 +304,7 @@ public class WaterTankStageTests
 		Assert.True(stageInfo.TimeLeft > 4.9f);
 		Assert.Equal(GameItemState.OneTimeUsed, controller.IsUsable(GameItemType.TimeBonus));
 		Engine.Frames(900);
-		Assert.Equal(new[] { false }, catcher.Finished);
+		Assert.False(Assert.Single(catcher.Finished));
 
 		// Magnet: pulls the free ring toward the pole until the goal holds; one is spent.
 		catcher.Finished.Clear();
@@ -315,13 +315,13 @@ public class WaterTankStageTests
 		Assert.Equal(GameItemState.ZeroCount, controller.IsUsable(GameItemType.Magnet));
 		Assert.True(Tank.MovingTokens[0].Body.velocity.x < -0.2f);
 		Engine.Frames((int)(GameItem_Magnet.MagnetDuration * 60));
-		Assert.Equal(new[] { true }, catcher.Finished);
+		Assert.True(Assert.Single(catcher.Finished));
 
 		// PointBonus (auto-used at start): gold brought to the pump hole after the clear scores double.
 		catcher.Finished.Clear();
 		GameSystem.Dispatch(new SelectStageUIController.StartStage { Stage = 7, AutoUseItems = new List<GameItemType> { GameItemType.PointBonus } });
 		Engine.Frames(240);
-		Assert.Equal(new[] { true }, catcher.Finished);
+		Assert.True(Assert.Single(catcher.Finished));
 		Assert.True(stageInfo.PointBonus);
 		var gold = Tank.MovingTokens.Find(t => t.Token.Effect != WaterToken.EffectType.None);
 		Assert.True(gold.Token.CurrentLifeTime > 0f);
