@@ -1,8 +1,155 @@
-// Stand-in for the Unity player: starts the first scene's entry object and runs frames
-// from typed commands (see README). Filled in by the start issue.
-public static class Program {
-	public static int Main(string[] args) {
-		System.Console.Error.WriteLine("player: the entry scene is not wired yet");
+// Stand-in for the Unity player: does the first scene's part and no more. It makes the first scene (a blank scene),
+// creates the framework's entry object (InitialExecution with WaterTossBootstrap), then runs frames and reads typed
+// commands from standard input, the stand-in for the touch screen, keys, tilt and display:
+//   frames N | seconds S            run frames (60 a second of game time)
+//   click PATH | press PATH | release PATH | drag PATH DX DY
+//   key NAME                        KeyCode name: down this frame, up the next
+//   tilt X Y Z                      accelerometer
+//   show [PATH]                     the active objects under PATH (all roots without), with each label's text,
+//                                   sprite name and toggle/slider/progress value
+//   quit                            (end of input quits too)
+// A PATH is resolved like a [SceneObject] path: the first name anywhere, then each name as the nearest descendant;
+// where nothing is found the placeholder rule of the blank scene applies (GameObject.Find).
+using System;
+using System.Globalization;
+using System.Linq;
+using System.Text;
+using UnityEngine;
+using Melvezo;
+using Object = UnityEngine.Object;
+
+public static class Program
+{
+	const string FirstScene = "Main";
+
+	public static int Main(string[] args)
+	{
+		Engine.StartScene(FirstScene);
+		InitialExecution.Run(new WaterTossBootstrap());
+		Engine.Frame();
+
+		string line;
+		while (!Engine.QuitRequested && (line = Console.ReadLine()) != null)
+		{
+			var words = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+			if (words.Length == 0 || words[0].StartsWith("#"))
+				continue;
+			try
+			{
+				if (!Run(words))
+					break;
+			}
+			catch (Exception e)
+			{
+				Console.WriteLine("error: " + e.Message);
+			}
+		}
+		if (!Engine.QuitRequested)
+			Engine.Quit();
 		return 0;
+	}
+
+	static bool Run(string[] w)
+	{
+		switch (w[0])
+		{
+			case "frames": Engine.Frames(int.Parse(w[1], CultureInfo.InvariantCulture)); break;
+			case "seconds": Engine.Frames((int)Math.Round(float.Parse(w[1], CultureInfo.InvariantCulture) * 60)); break;
+			case "click":
+				var target = Touched(w[1]);
+				UICamera.Press(target, true);
+				UICamera.Press(target, false);
+				UICamera.Click(target);
+				Engine.Frame();
+				break;
+			case "press": UICamera.Press(Touched(w[1]), true); Engine.Frame(); break;
+			case "release": UICamera.Press(Touched(w[1]), false); Engine.Frame(); break;
+			case "drag":
+				UICamera.Drag(Touched(w[1]), new Vector2(Number(w[2]), Number(w[3])));
+				Engine.Frame();
+				break;
+			case "key":
+				var key = (KeyCode)Enum.Parse(typeof(KeyCode), w[1], true);
+				Engine.SetKey(key, true);
+				Engine.Frame();
+				Engine.SetKey(key, false);
+				Engine.Frame();
+				break;
+			case "tilt": Engine.SetAcceleration(new Vector3(Number(w[1]), Number(w[2]), Number(w[3]))); Engine.Frame(); break;
+			case "show": Show(w.Length > 1 ? w[1] : null); break;
+			case "quit": return false;
+			default: Console.WriteLine("unknown command: " + w[0]); break;
+		}
+		return true;
+	}
+
+	static float Number(string s) { return float.Parse(s, CultureInfo.InvariantCulture); }
+
+	static GameObject Find(string path)
+	{
+		var names = path.Split('/');
+		var current = Object.FindObjectsOfType<Transform>().FirstOrDefault(t => t.name == names[0] && t.gameObject.activeInHierarchy)
+			?? Object.FindObjectsOfType<Transform>().FirstOrDefault(t => t.name == names[0]);
+		for (int i = 1; current != null && i < names.Length; i++)
+			current = Descendant(current, names[i]);
+		return current != null ? current.gameObject : GameObject.Find(path);
+	}
+
+	static Transform Descendant(Transform parent, string name)
+	{
+		var level = parent.Cast<Transform>().ToList();
+		while (level.Count > 0)
+		{
+			var found = level.FirstOrDefault(t => t.name == name);
+			if (found != null)
+				return found;
+			level = level.SelectMany(t => t.Cast<Transform>()).ToList();
+		}
+		return null;
+	}
+
+	// The object the finger lands on; a placeholder gets the UIAssistant that the scene would carry on it.
+	static GameObject Touched(string path)
+	{
+		var go = Find(path);
+		if (go == null)
+			throw new ArgumentException("no object at " + path);
+		if (go.IsPlaceholder && !go.GetComponents<Component>().Any(c => c is UIAssistant))
+			go.AddComponent<UIAssistant>();
+		return go;
+	}
+
+	static void Show(string path)
+	{
+		var sb = new StringBuilder();
+		if (path == null)
+		{
+			foreach (var root in Object.FindObjectsOfType<Transform>().Where(t => t.parent == null && t.gameObject.activeSelf))
+				Show(root, 0, sb);
+		}
+		else
+		{
+			var go = Find(path);
+			if (go != null && go.activeInHierarchy)
+				Show(go.transform, 0, sb);
+		}
+		Console.Write(sb.ToString());
+	}
+
+	static void Show(Transform t, int depth, StringBuilder sb)
+	{
+		sb.Append(' ', depth * 2).Append(t.name);
+		// GetComponents, not GetComponent: on a placeholder GetComponent<T> would add the component.
+		foreach (var c in t.GetComponents<Component>())
+		{
+			if (c is UILabel label) sb.Append("  text=\"").Append(label.text).Append('"');
+			else if (c is UISprite sprite && !string.IsNullOrEmpty(sprite.spriteName)) sb.Append("  sprite=").Append(sprite.spriteName);
+			else if (c is UIToggle toggle) sb.Append("  toggle=").Append(toggle.value);
+			else if (c is UIProgressBar progress) sb.Append("  value=").Append(progress.value.ToString("0.###", CultureInfo.InvariantCulture));
+		}
+		sb.AppendLine();
+		foreach (Transform child in t)
+			if (child.gameObject.activeSelf)
+				Show(child, depth + 1, sb);
 	}
 }
