@@ -1,0 +1,149 @@
+using System.Collections.Generic;
+using Melvezo;
+using UnityEngine;
+using WaterToss;
+using Xunit;
+
+public class MapAndPurchaseTests
+{
+    class Listener : Module
+    {
+        public PurchaseItemUIController.ItemPurchased Purchased;
+        public PurchaseItemUIController.FinishPurchaseItemPopup ItemPopup;
+        public PurchaseItemUIController.FinishPurchaseCashPopup CashPopup;
+        public StorageController.RequestSave Save;
+        [Handler] void On(PurchaseItemUIController.ItemPurchased m) { Purchased = m; }
+        [Handler] void On(PurchaseItemUIController.FinishPurchaseItemPopup m) { ItemPopup = m; }
+        [Handler] void On(PurchaseItemUIController.FinishPurchaseCashPopup m) { CashPopup = m; }
+        [Handler] void On(StorageController.RequestSave m) { Save = m; }
+    }
+
+    static Dictionary<string, object> Row(params string[] kv)
+    {
+        var row = new Dictionary<string, object>();
+        for (int i = 0; i < kv.Length; i += 2)
+            row[kv[i]] = kv[i + 1];
+        return row;
+    }
+
+    static void Fresh()
+    {
+        Engine.Reset();
+        GameSystem.Initialize();
+        Model.GameInfo.Clear();
+    }
+
+    static void Clear(int stage, int star)
+    {
+        bool first, better;
+        Model.GameInfo.SetupStage(stage);
+        Model.GameInfo.SetStageClear(stage, 10f, star, out first, out better);
+    }
+
+    [Fact]
+    public void RegionsCountClearedStagesAndStarsFromGameInfo()
+    {
+        Fresh();
+        Model.GameData.Regions.Clear();
+        Model.GameData.Regions.Add(1, new GameData.Region(Row("id", "1", "name", "", "stageFrom", "1", "stageTo", "3")));
+        Model.GameData.Regions.Add(2, new GameData.Region(Row("id", "2", "name", "", "stageFrom", "4", "stageTo", "5")));
+        // The map scene with five stages, made as LoadingController.LoadMapStages makes them.
+        var stages = new GameObject("MapRoot") { IsPlaceholder = true }.transform.Find("Stages");
+        for (int n = 1; n <= 5; n++)
+        {
+            var go = Repository.Instantiate("Stage_Prefab");
+            go.GetComponent<MapStageSetup>().FromMapStageAsset(new MapStageAsset.Data { StageNumber = n, Position = new Vector3(0f, n * 0.1f, 0f) });
+            stages.AttachChild(go.transform);
+        }
+        Clear(1, 3);
+        Clear(2, 2);
+
+        GameSystem.RegisterModule(new MapController(), ModulePriority.Default);
+        var map = GameSystem.FindModule<MapController>();
+        var first = map.Regions.Find(r => r.Id == 1);
+        var second = map.Regions.Find(r => r.Id == 2);
+
+        Assert.Equal(5, Model.GameInfo.MaxStageNumber);
+        Assert.Equal(new[] { 3, 2, 5, 9 }, new[] { first.StageCount, first.ClearedStageCount, first.CurrentStarCount, first.MaxStarCount });
+        // Stage 5, the last, is the one under construction.
+        Assert.Equal(new[] { 1, 0, 0, 3 }, new[] { second.StageCount, second.ClearedStageCount, second.CurrentStarCount, second.MaxStarCount });
+        Assert.Equal(5, map.GetTotalGainedStarCount());
+
+        Clear(3, 1);
+        GameSystem.Dispatch(new WaterTossController.StageFinished { Clear = true, FirstClear = true });
+        Assert.Equal(new[] { 3, 6 }, new[] { first.ClearedStageCount, first.CurrentStarCount });
+    }
+
+    static Listener OpenPurchaseWindow()
+    {
+        Fresh();
+        new GameObject("UIRoot") { IsPlaceholder = true };
+        GameSystem.RegisterModule(new PurchaseItemUIController(), ModulePriority.Default);
+        var listener = new Listener();
+        GameSystem.RegisterModule(listener, ModulePriority.Default);
+        return listener;
+    }
+
+    static ShopItemInfo ShopItem(string id, string purchase, float price, string type, int bundle)
+    {
+        var names = new List<string> { id, id, id, id, id, id, id };
+        return new ShopItemInfo { ItemId = id, Purchase = purchase, Price = price, Type = type, BundleCount = bundle, NameML = names, DescML = names };
+    }
+
+    static void Buy(ShopItemInfo info)
+    {
+        GameSystem.Dispatch(new PurchaseItemUIController.RequestOpen { ItemInfo = info });
+        var button = GameObject.Find("UIRoot/PurchaseItemUI_Panel/Buy_Button");
+        button.GetComponent<UIAssistant>();
+        UICamera.Click(button);
+    }
+
+    [Fact]
+    public void BuyingWithMileageTakesTheMileageAndAddsTheItem()
+    {
+        var listener = OpenPurchaseWindow();
+        var magnet = new GameData.Item(Row("id", "1", "name", "", "name_for_server", "magnet", "sprite_name", ""));
+        Model.GameData.Items[1] = magnet;
+        Model.GameInfo.Mileage = 500;
+
+        Buy(ShopItem("magnet_3", "mileage", 100f, "magnet", 3));
+
+        Assert.Equal(400, Model.GameInfo.Mileage);
+        Assert.Equal(3, Model.GameInfo.GetItemCount(magnet));
+        Assert.True(listener.Purchased.Success);
+        Assert.Equal("magnet_3", listener.Purchased.ItemId);
+        Assert.True(listener.Save.Immediate);
+    }
+
+    [Fact]
+    public void TooFewGemsAnswersNotEnough()
+    {
+        var listener = OpenPurchaseWindow();
+        Model.GameInfo.Gem = 1;
+
+        Buy(ShopItem("clock_3", "cash", 2f, "clock", 3));
+
+        Assert.Equal(1, Model.GameInfo.Gem);
+        Assert.False(listener.ItemPopup.Success);
+        Assert.True(listener.ItemPopup.NotEnough);
+        Assert.False(listener.Purchased.Success);
+    }
+
+    [Fact]
+    public void RealMoneyItemIsNotPaidUnlessTheStoreIsMadeToPay()
+    {
+        var listener = OpenPurchaseWindow();
+        var gems = ShopItem("gem_10", "google", 0.99f, "gem", 10);
+
+        Buy(gems);
+        Engine.Frames(2);
+        Assert.False(listener.CashPopup.Success);
+        Assert.Equal(0, Model.GameInfo.Gem);
+
+        Store.PayNextPurchase();
+        Buy(gems);
+        Engine.Frames(2);
+        Assert.True(listener.CashPopup.Success);
+        Assert.Equal(10, Model.GameInfo.Gem);
+    }
+}
