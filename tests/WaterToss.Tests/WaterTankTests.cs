@@ -104,7 +104,11 @@ public class WaterTankStageTests
 			GameObject.Find("3DRoot/" + mesh).SetActive(false);
 		bool loaded = 0 < WaterToss.Model.GameData.Cities.Count;
 		if (!loaded)
+		{
+			// Other tests fill single tables by hand; the tables load only into a fresh GameData.
+			WaterToss.Model.GameData = new WaterToss.GameData();
 			WaterToss.Model.Initialize();
+		}
 		GameSystem.RegisterModule(new ModeController(), ModulePriority.Default);
 		GameSystem.RegisterModule(new WaterTossRenderer(), ModulePriority.Default);
 		GameSystem.RegisterModule(new WaterTossController(), ModulePriority.Default);
