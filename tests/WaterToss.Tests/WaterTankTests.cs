@@ -86,6 +86,9 @@ public class WaterTankStageTests
 
 		[Melvezo.Handler]
 		void On(WaterTank.PinballSpentHalfGold msg) { Events.Add("half"); }
+
+		[Melvezo.Handler]
+		void On(WaterTank.CollectionAchieved msg) { Events.Add("collection " + msg.Collection.Id); }
 	}
 
 	static Catcher catcher;
@@ -112,6 +115,7 @@ public class WaterTankStageTests
 		GameSystem.RegisterModule(new ModeController(), ModulePriority.Default);
 		GameSystem.RegisterModule(new WaterTossRenderer(), ModulePriority.Default);
 		GameSystem.RegisterModule(new WaterTossController(), ModulePriority.Default);
+		WaterToss.Model.GameInfo.Clear();
 		if (loaded)
 			GameSystem.Dispatch(new WaterToss.Model.Loaded());
 		Engine.Frame();
@@ -321,7 +325,8 @@ public class WaterTankStageTests
 		Engine.Frames((int)(GameItem_Magnet.MagnetDuration * 60));
 		Assert.True(Assert.Single(catcher.Finished));
 
-		// PointBonus (auto-used at start): gold brought to the pump hole after the clear scores double.
+		// PointBonus (auto-used at start): gold brought to the pump hole after the clear scores double;
+		// stage 7's first drop (a level-0 collection) rides on it and is collected with it.
 		catcher.Finished.Clear();
 		GameSystem.Dispatch(new SelectStageUIController.StartStage { Stage = 7, AutoUseItems = new List<GameItemType> { GameItemType.PointBonus } });
 		Engine.Frames(240);
@@ -333,5 +338,8 @@ public class WaterTankStageTests
 		gold.Body.position = new Vector3(8f, -14f, 0f);
 		Engine.Frames(2);
 		Assert.Equal(goldBefore + 10 * stageInfo.PointBonusMultiplier, info.Gold);
+		Assert.Equal(WaterToken.EffectType.Collection, gold.Token.Effect);
+		Assert.Contains("collection 3", catcher.Events);
+		Assert.True(info.Collections.ContainsKey(3));
 	}
 }
