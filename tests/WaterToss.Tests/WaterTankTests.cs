@@ -164,6 +164,12 @@ public class WaterTankStageTests
 		Token(wall, t => { t.Color = WaterToken.ColorType.Blue; t.Slide_Offset = new Vector3(1f, 0f, 0f); });
 	}
 
+	static void Start(int number)
+	{
+		GameSystem.Dispatch(new SelectStageUIController.StartStage { Stage = number, AutoUseItems = new List<GameItemType>() });
+		Engine.Frame();
+	}
+
 	[Fact]
 	public void Rearrangement_MovesATokenBeforeTheCountdownRuns()
 	{
@@ -230,12 +236,6 @@ public class WaterTankStageTests
 		Engine.Frames(400);
 		Assert.Equal(new[] { "balls 3", "A x2", "A scored eaten", "balls 2", "B died", "balls 1", "half", "C scored eaten", "balls 0" }, catcher.Events);
 		Assert.True(Assert.Single(catcher.Finished));
-	}
-
-	static void Start(int number)
-	{
-		GameSystem.Dispatch(new SelectStageUIController.StartStage { Stage = number, AutoUseItems = new List<GameItemType>() });
-		Engine.Frame();
 	}
 
 	[Fact]
