@@ -52,7 +52,8 @@ namespace UnityEngine
 		}
 
 		public T AddComponent<T>() where T : Component { return (T)AddComponent(typeof(T)); }
-		public Component AddComponent(Type type)
+		public Component AddComponent(Type type) { return AddComponent(type, false); }
+		Component AddComponent(Type type, bool blankReferences)
 		{
 			if (type.IsAbstract || !typeof(Component).IsAssignableFrom(type)) throw new ArgumentException("AddComponent: " + type + " is not a concrete component type");
 			if (type == typeof(Transform)) return null;
@@ -61,6 +62,7 @@ namespace UnityEngine
 					if (req != null && !req.IsAbstract && GetComponentExisting(req) == null) AddComponent(req);
 			var c = (Component)Activator.CreateInstance(type, true);
 			Attach(c);
+			if (blankReferences) FillBlankReferences(c);
 			if (c is MonoBehaviour mb) Engine.Refresh(mb);
 			return c;
 		}
@@ -81,8 +83,20 @@ namespace UnityEngine
 		public Component GetComponent(Type type)
 		{
 			var c = GetComponentExisting(type);
-			if (c == null && IsPlaceholder && Concrete(type)) c = AddComponent(type);
+			if (c == null && IsPlaceholder && Concrete(type)) c = AddComponent(type, true);
 			return c;
+		}
+		// Placeholder rule: a project component that a blank object is given refers, by its unset serialized fields, to
+		// blank objects (a blank child named after the field, with the field's component), as a scene's would to its own.
+		void FillBlankReferences(Component c)
+		{
+			if (c.GetType().Assembly == typeof(GameObject).Assembly) return;
+			foreach (var f in SerializedFields.Of(c.GetType()))
+			{
+				if (f.FieldType != typeof(GameObject) && !Concrete(f.FieldType) || f.GetValue(c) as Object) continue;
+				var child = tr.Find(f.Name).gameObject;
+				f.SetValue(c, f.FieldType == typeof(GameObject) ? child : (object)child.GetComponent(f.FieldType));
+			}
 		}
 		public Component GetComponent(string type)
 		{

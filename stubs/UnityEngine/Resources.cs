@@ -6,6 +6,7 @@ using System.Linq;
 using System.Reflection;
 using System.Text;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using Newtonsoft.Json.Serialization;
 
 namespace UnityEngine
@@ -29,7 +30,7 @@ namespace UnityEngine
 	}
 
 	// Loads what the code asks for by name: text and JSON-filled ScriptableObjects from files (missing: null);
-	// prefabs, textures, sprites, materials, fonts, audio are blank placeholders named after the asset.
+	// prefabs (with the components NAME.json names, if any), textures, sprites, materials, fonts, audio are blank placeholders named after the asset.
 	public static class Resources
 	{
 		static readonly Dictionary<(string, Type), Object> cache = new Dictionary<(string, Type), Object>();
@@ -72,12 +73,30 @@ namespace UnityEngine
 				Messages.Call(so, "OnEnable", null, out _);
 				return so;
 			}
-			if (type == typeof(GameObject)) return new GameObject(assetName, false) { IsPlaceholder = true };
+			if (type == typeof(GameObject)) return Prefab(path, assetName);
 			if (typeof(Component).IsAssignableFrom(type)) return Load<GameObject>(path)?.GetComponent(type);
 			if (type.IsAbstract) return null;
 			var blank = (Object)Activator.CreateInstance(type, true);
 			blank.name = assetName;
 			return blank;
+		}
+
+		// A prefab is blank, named after the asset; NAME.json, when there, names the components it carries and their serialized
+		// fields: {"Components":[{"Type":"Namespace.Type","Field":value,...},...]}.
+		static GameObject Prefab(string path, string assetName)
+		{
+			var go = new GameObject(assetName, false) { IsPlaceholder = true };
+			var file = FindFile(path + ".json");
+			if (file == null) return go;
+			foreach (var entry in JObject.Parse(File.ReadAllText(file))["Components"] ?? new JArray())
+			{
+				var typeName = (string)entry["Type"];
+				var t = AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(typeName)).FirstOrDefault(x => x != null)
+					?? throw new InvalidDataException(file + ": no component type " + typeName);
+				var c = go.GetComponentExisting(t) ?? go.AddComponent(t);
+				SerializedFields.Populate(entry.ToString(), c);
+			}
+			return go;
 		}
 
 		// Case-insensitive lookup below ResourcesPath, as Unity's asset names are.
