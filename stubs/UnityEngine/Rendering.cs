@@ -223,6 +223,8 @@ namespace UnityEngine
 		{
 			get
 			{
+				// A renderer of the blank scene carries the (blank) material its scene object would have.
+				if (shared.Length == 0 && gameObject.IsPlaceholder) shared = new[] { new Material((Shader)null) { name = gameObject.name } };
 				if (instanced == null || instanced.Length != shared.Length) instanced = new Material[shared.Length];
 				for (int i = 0; i < shared.Length; i++)
 					if (shared[i] != null && instanced[i] != shared[i]) shared[i] = instanced[i] = new Material(shared[i]) { name = shared[i].name + " (Instance)" };

@@ -92,7 +92,7 @@ public class WaterTankStageTests
 	}
 
 	static Catcher catcher;
-	static Transform stageRoot;
+	internal static Transform stageRoot;
 
 	static WaterTank Tank { get { return WaterToss.Model.WaterTank; } }
 
@@ -140,7 +140,7 @@ public class WaterTankStageTests
 	}
 
 	/// <summary>Stage template: a pump at the bottom, a blue pole with its area, a blue ring (in the area when ringInGoal).</summary>
-	static void BuildStage(int number, bool ringInGoal)
+	internal static void BuildStage(int number, bool ringInGoal)
 	{
 		var stage = Child(stageRoot, string.Format("Stage{0:D03}", number), Vector3.zero);
 		stage.SetActive(false);

@@ -1,0 +1,158 @@
+using System;
+using System.IO;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using Melvezo;
+using UnityEngine;
+using WaterToss;
+using Xunit;
+
+// Jobs 18-24 from the program's start (Engine.StartScene + InitialExecution, as the player does).
+public class JobsSystemTests
+{
+	static readonly string DataHome = Path.Combine(Path.GetTempPath(), "JobsSystemTests");
+
+	static void Boot(bool fresh = true)
+	{
+		Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataHome);
+		if (fresh && Directory.Exists(DataHome))
+			Directory.Delete(DataHome, true);
+		// A process start: the Model's tables and progress are fresh (other tests and a restart here share the statics).
+		Model.GameData = new GameData();
+		Model.GameInfo = new GameInfo();
+		Engine.Reset();
+		Engine.StartScene("Main");
+		InitialExecution.Run(new WaterTossBootstrap());
+		Engine.Frames(600);
+	}
+
+	static GameObject Find(string path)
+	{
+		var names = path.Split('/');
+		var all = UnityEngine.Object.FindObjectsOfType<Transform>();
+		var t = all.FirstOrDefault(x => x.name == names[0] && x.gameObject.activeInHierarchy) ?? all.FirstOrDefault(x => x.name == names[0]);
+		for (int i = 1; t != null && i < names.Length; i++)
+		{
+			var level = t.Cast<Transform>().ToList();
+			t = null;
+			while (t == null && level.Count > 0)
+			{
+				t = level.FirstOrDefault(x => x.name == names[i]);
+				level = level.SelectMany(x => x.Cast<Transform>()).ToList();
+			}
+		}
+		return t != null ? t.gameObject : GameObject.Find(path);
+	}
+
+	static GameObject Click(string path)
+	{
+		var go = Find(path);
+		if (go.IsPlaceholder && !go.GetComponents<Component>().Any(c => c is UIAssistant))
+			go.AddComponent<UIAssistant>();
+		UICamera.Press(go, true);
+		UICamera.Press(go, false);
+		UICamera.Click(go);
+		Engine.Frame();
+		return go;
+	}
+
+	// A stage built in code (tank's helper) under the booted scene's 3DRoot/StageRoot, started as the select dialog does.
+	static void StartStage(int number, bool ringInGoal)
+	{
+		// Scene data too: the renderer's debug overlays are off unless config FluidMesh builds them.
+		if (!GameSystem.Config.GetBool("FluidMesh"))
+			foreach (var mesh in new[] { "FluidMesh", "FluidRippleMesh", "FluidVelocityMesh", "FluidBoundaryMesh", "FluidBackgroundMesh", "ObjectVelocityMesh" })
+				Find("3DRoot/" + mesh).SetActive(false);
+		WaterTankStageTests.stageRoot = Find("3DRoot/StageRoot").transform;
+		WaterTankStageTests.BuildStage(number, ringInGoal);
+		GameSystem.Dispatch(new SelectStageUIController.StartStage { Stage = number, AutoUseItems = new List<GameItemType>() });
+		Engine.Frame();
+	}
+
+	// A loopback stand-in for the CDN: serves the DLC lists and files (GET, and HEAD for the up-to-date check).
+	sealed class LoopbackCdn : IDisposable
+	{
+		readonly HttpListener listener = new HttpListener();
+		readonly Dictionary<string, byte[]> files = new Dictionary<string, byte[]>();
+		public readonly List<string> Served = new List<string>();
+		public readonly string BasePath;
+
+		public LoopbackCdn(params string[] pathAndContent)
+		{
+			for (int i = 0; i < pathAndContent.Length; i += 2)
+				files["/" + pathAndContent[i]] = Encoding.UTF8.GetBytes(pathAndContent[i + 1]);
+			var probe = new TcpListener(IPAddress.Loopback, 0);
+			probe.Start();
+			int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+			probe.Stop();
+			BasePath = "http://127.0.0.1:" + port;
+			listener.Prefixes.Add(BasePath + "/");
+			listener.Start();
+			new Thread(Serve) { IsBackground = true }.Start();
+		}
+
+		void Serve()
+		{
+			while (listener.IsListening)
+			{
+				HttpListenerContext context;
+				try { context = listener.GetContext(); }
+				catch (Exception) { return; }
+				byte[] data;
+				var path = context.Request.Url.AbsolutePath;
+				lock (Served)
+					Served.Add(context.Request.HttpMethod + " " + path);
+				var response = context.Response;
+				if (files.TryGetValue(path, out data))
+				{
+					response.Headers.Add("Last-Modified", DateTime.UtcNow.AddHours(-1).ToString("R"));
+					response.ContentLength64 = data.Length;
+					if (context.Request.HttpMethod == "GET")
+						response.OutputStream.Write(data, 0, data.Length);
+				}
+				else
+					response.StatusCode = 404;
+				response.Close();
+			}
+		}
+
+		public void Dispose() { listener.Close(); }
+	}
+
+	[Fact]
+	public void Job21_DLCDownloadsListAndFiles_BackgroundFollowsTheStage()
+	{
+		Boot();
+		using (var cdn = new LoopbackCdn(
+			"DLC/Background/List.txt", "Background001.png\nBackground003.png\n", "DLC/Background/Background001.png", "png1", "DLC/Background/Background003.png", "png3",
+			"DLC/Tutorial/List.txt", "Tutorial_Image_01.png\n", "DLC/Tutorial/Tutorial_Image_01.png", "tut1",
+			"DLC/Costume/List.txt", "Costume04.png\n", "DLC/Costume/Costume04.png", "cos4"))
+		{
+			// Point the module at the loopback server; the packs the start made (with the CDN base, not downloaded) are dropped.
+			var dlc = GameSystem.FindModule<Melvezo.Legacy.DLCModule>();
+			dlc.WebBasePath = cdn.BasePath;
+			dlc.DLCs.Clear();
+			var loading = GameSystem.FindModule<LoadingController>();
+			loading.LoadDLC();
+			for (int i = 0; i < 600 && !(loading.DLCLoaded && loading.DLC_Costume.Loaded); i++)
+				Engine.Frame();
+			Assert.True(loading.DLC_Background.Loaded && loading.DLC_Tutorial.Loaded && loading.DLC_Costume.Loaded);
+			Assert.Equal(new[] { "GET /DLC/Background/List.txt", "GET /DLC/Background/Background001.png", "GET /DLC/Background/Background003.png",
+				"GET /DLC/Tutorial/List.txt", "GET /DLC/Tutorial/Tutorial_Image_01.png", "GET /DLC/Costume/List.txt", "GET /DLC/Costume/Costume04.png" }, cdn.Served);
+		}
+		var local = Path.Combine(DataHome, "WaterToss", "DLC");
+		Assert.Equal("png3", File.ReadAllText(Path.Combine(local, "Background", "Background003.png")));
+		Assert.Equal("cos4", File.ReadAllText(Path.Combine(local, "Costume", "Costume04.png")));
+
+		// On the next start the downloaded list replaces the built-in one (1, 6): stage 4 takes Background003.
+		Boot(false);
+		StartStage(4, false);
+		var background = Find("3DRoot/BackgroundPlane").GetComponent<MeshRenderer>().material;
+		Assert.Equal("Background003", background.GetTexture("_MainTex").name);
+		Assert.Equal("GlassScratch", Find("Machine/WaterSurface").GetComponent<MeshRenderer>().material.GetTexture("_ScratchTex").name);
+	}
+}
