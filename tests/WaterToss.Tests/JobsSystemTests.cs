@@ -155,4 +155,98 @@ public class JobsSystemTests
 		Assert.Equal("Background003", background.GetTexture("_MainTex").name);
 		Assert.Equal("GlassScratch", Find("Machine/WaterSurface").GetComponent<MeshRenderer>().material.GetTexture("_ScratchTex").name);
 	}
+
+	static string Playing()
+	{
+		return string.Join(" ", UnityEngine.Object.FindObjectsOfType<DarkTonic.MasterAudio.MasterAudioGroup>().Where(g => g.name.StartsWith("BGM"))
+			.OrderBy(g => g.name).Select(g => g.name + (g.Variation.IsPlaying ? "+" : "-") + (g.isMuted ? "m" : "") + (g.isPaused ? "p" : "")));
+	}
+
+	static void Key(KeyCode key)
+	{
+		Engine.SetKey(key, true);
+		Engine.Frame();
+		Engine.SetKey(key, false);
+		Engine.Frame();
+	}
+
+	class Answers
+	{
+		public List<string> Log = new List<string>();
+		[Handler("UI_Panel/AskRestartPopup")] void On(PopupController.OpenedPopupMessage m) { Log.Add("restart opened"); }
+		[Handler("UI_Panel/AskRestartPopup")] void On(PopupController.ClosingPopupMessage m) { Log.Add("restart closing " + m.Yes); }
+		[Handler("UI_Panel/AskRestartPopup")] void On(PopupController.ClosedPopupMessage m) { Log.Add("restart closed " + m.Yes); }
+		[Handler] void OnAny(PopupController.ClosedPopupMessage m) { if (m.RequestedMessage is PopupController.NotLoggedIn) Log.Add("alert closed"); }
+		[Handler] void On(TransitionController.FadeOutDone m) { Log.Add("faded out"); }
+		[Handler] void On(TransitionController.FadeInDone m) { Log.Add("faded in"); }
+	}
+
+	static void FramesUntil(Func<bool> done, int max = 600)
+	{
+		for (int i = 0; i < max && !done(); i++)
+			Engine.Frame();
+	}
+
+	[Fact]
+	public void Job19_PopupsMessagesAndFadesOpenAnswerAndCloseInOrder()
+	{
+		Boot();
+		StartStage(1, false);
+		var answers = new Answers();
+		GameSystem.RegisterObject(answers);
+		var popup = GameSystem.FindModule<PopupController>();
+		var alertLabel = Find("UIRoot/Popup_Panel/Popup_Window/Description_Label").GetComponent<UILabel>();
+
+		// A yes/no popup from the stage's restart button; an alert asked meanwhile waits its turn.
+		Click("UI_Panel/Restart_Button");
+		GameSystem.Dispatch(new PopupController.NotLoggedIn());
+		Engine.Frames(60);
+		Assert.True(UIELayerManager.GetVisible("Popup"));
+		Assert.Equal(Model.Localization.Format(3579065798u), alertLabel.text);
+		Click("Popup_Panel/No_Button");
+		Engine.Frames(2);
+		Assert.Equal(new[] { "restart opened", "restart closing False" }, answers.Log);
+		Engine.Frames(30);
+		Assert.Equal(Model.Localization.Format(3250219575u), alertLabel.text);
+		Click("Popup_Panel/Ok_Button");
+		Engine.Frames(30);
+		Assert.False(popup.IsPopupOpen());
+		Assert.False(UIELayerManager.GetVisible("Popup"));
+		Assert.Equal(new[] { "restart opened", "restart closing False", "restart closed False", "alert closed" }, answers.Log);
+
+		// System messages: one after another, each dismissed by a tap on the box.
+		var marker = Find("SystemMessage_Panel/Message_Marker");
+		var label = Find("SystemMessage_Panel/Message_Label").GetComponent<UILabel>();
+		SystemMessageController.ShowMessage("first");
+		SystemMessageController.ShowMessage("second");
+		// Scene data: the box's UIAssistant names its event "Message_Marker/Background_Input" (the handler's filter).
+		Find("SystemMessage_Panel/Message_Marker/Background_Input").AddComponent<UIAssistant>().EventName = "Message_Marker/Background_Input";
+		Assert.True(marker.activeSelf);
+		Assert.Equal("first", label.text);
+		var stopwatch = System.Diagnostics.Stopwatch.StartNew();
+		FramesUntil(() => stopwatch.ElapsedMilliseconds > 500, 100000);
+		Engine.Frames(40);
+		Click("SystemMessage_Panel/Message_Marker/Background_Input");
+		stopwatch.Restart();
+		FramesUntil(() => label.text == "second" || stopwatch.ElapsedMilliseconds > 2000, 100000);
+		Assert.Equal("second", label.text);
+		stopwatch.Restart();
+		FramesUntil(() => stopwatch.ElapsedMilliseconds > 500, 100000);
+		Engine.Frames(40);
+		Click("SystemMessage_Panel/Message_Marker/Background_Input");
+		stopwatch.Restart();
+		FramesUntil(() => !marker.activeSelf || stopwatch.ElapsedMilliseconds > 2000, 100000);
+		Assert.False(marker.activeSelf);
+
+		// A fade: dark at half the time, clear again at the end.
+		answers.Log.Clear();
+		var fade = Find("Transition_Panel/Fade_Sprite");
+		GameSystem.Dispatch(new TransitionController.FadeInOutCall { Time = 1.2f });
+		Assert.True(fade.activeSelf);
+		Engine.Frames(40);
+		Assert.Equal(new[] { "faded out" }, answers.Log);
+		Engine.Frames(40);
+		Assert.Equal(new[] { "faded out", "faded in" }, answers.Log);
+		Assert.False(fade.activeSelf);
+	}
 }
