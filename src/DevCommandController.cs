@@ -91,16 +91,11 @@ public class DevCommandController : Module {
 
     // 현재 스테이지 즉시 클리어 처리
     [DevCommand("Stage")]
-    [ClickBind("MainMenu_Panel/B05_Button")]
     void Dev_StageClear() {
         waterTossController.ForceClearStage();
         UIELayerManager.SetVisible("MainMenu", false);
     }
 
-    /// <summary>
-    /// B05 is wired both through ClickBind and through this handler, so one click may clear the
-    /// stage twice. B36 is wired the same way.
-    /// </summary>
     [Handler("MainMenu_Panel/B05_Button")]
     void Handler_B05(UIAssistant.Clicked msg) {
         Dev_StageClear();
@@ -155,7 +150,6 @@ public class DevCommandController : Module {
     }
 
     [DevCommand("Stage")]
-    [ClickBind("MainMenu_Panel/B36_Button")]
     void Dev_ClearAllStage() {
         ForceAdvanceStage(Model.GameInfo.MaxStageNumber);
     }

@@ -97,8 +97,8 @@ public class Fluid2
     }
     public float GetDensity(int x, int y){
 
-        // Returns the blended value, which stays zero while interpolateCount is 1.
-        return intmDens[x + 1 + (y + 1) * RowSize];
+        // With a single phase intmDens is never written, so dens1 is read instead.
+        return (interpolateCount == 1 ? dens1 : intmDens)[x + 1 + (y + 1) * RowSize];
     }
 
     public float GetDensityEmboss(int x, int y)

@@ -367,21 +367,21 @@ public class Fluid2MT
         }
         private int oLeftBottom(int i, int j)
         {
-            if (i - 1 < 0 || j >= config.Height + 1)
+            if (i - 1 < 0 || j + 1 >= config.Height + 1)
                 return 4;
             int index = Index(i - 1, j + 1);
             return Math.Max(obstaclesBlockStage[index], obstaclesBlockAir[index]);
         }
         private int oRightTop(int i, int j)
         {
-            if (i >= config.Width + 1 || j - 1 < 0)
+            if (i + 1 >= config.Width + 1 || j - 1 < 0)
                 return 4;
             int index = Index(i + 1, j - 1);
             return Math.Max(obstaclesBlockStage[index], obstaclesBlockAir[index]);
         }
         private int oRightBottom(int i, int j)
         {
-            if (i >= config.Width + 1 || j >= config.Height + 1)
+            if (i + 1 >= config.Width + 1 || j + 1 >= config.Height + 1)
                 return 4;
             int index = Index(i + 1, j + 1);
             return Math.Max(obstaclesBlockStage[index], obstaclesBlockAir[index]);

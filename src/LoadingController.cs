@@ -460,7 +460,8 @@ public class LoadingController : Module
     [Handler("MainMenu_Panel/B03_Button")]
     private void Handler_UI_Panel_Action2_Button(Clicked msg)
     {
-        ClearDLCs();
+        if (backgroundPack != null)
+            ClearDLCs();
         LoadDLCSet(true);
     }
 

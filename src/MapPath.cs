@@ -67,9 +67,8 @@ public static class MapPath
 
 		for (int i = begin; ( i <= end ); i++)
 		{
-			// The stage is read before the bounds check, so an index past the list throws here and
-			// the clamp below to the last stage is never reached.
-			stage = stages[ i ];
+			if (i < stages.Count )
+				stage = stages[ i ];
 			if (i >= stages.Count )
 			{
 				stage = stages[stages.Count - 1 ];

@@ -6,11 +6,7 @@ using static WaterToss.Model;
 public class MapSideStageSetup : MonoBehaviour
 {
 
-	/// <summary>
-	/// This field is static, so the first side stage to read MapStageSetup caches its parent's
-	/// setup for every instance.
-	/// </summary>
-	public static MapStageSetup mapStageSetup = default(MapStageSetup);
+	private MapStageSetup mapStageSetup = default(MapStageSetup);
 	public enum PathKind
 	{
 		DoNotNeedTicket,

@@ -579,9 +579,7 @@ public class MapStageSetup : MonoBehaviour
 		if (this.StageType != StageKind.Pinball)
 			return;
 
-		// Lookup is repeated whenever the gold text is already cached, so it runs on almost every
-		// call after the first.
-		if ((this.pinballStageLabelWhenDisabled == null || this.pinballStageLabelWhenEnabled == null) || this.pinballStageLabelWhenEnabledGoldText != null)
+		if ((this.pinballStageLabelWhenDisabled == null || this.pinballStageLabelWhenEnabled == null) || this.pinballStageLabelWhenEnabledGoldText == null)
 		{
 			this.pinballStageLabelWhenDisabled = this.gameObject.FindChildByName("Disabled");
 			this.pinballStageLabelWhenEnabled = this.gameObject.FindChildByName("Enabled");

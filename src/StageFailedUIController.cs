@@ -219,6 +219,7 @@ public class StageFailedUIController : SlidingPanelUIController
 
         plus5SecondsLabel.text = Localization.Format(5565379u, 3);
 
+        isFolded = false;
         UpdateFoldButtonState();
     }
 

@@ -151,9 +151,9 @@ public class TutorialUIController : Melvezo.Module {
         }
         UnityEngine.Vector2 touchPos = UICamera.currentTouch.pos;
         // The UI is laid out for a 1280-unit-tall screen, so the touch rect is scaled by the real
-        // height. On a 1920-pixel-tall screen, scale is 1280/1920 = 0.667, and the rect (-175,
-        // -10, 120, 70) becomes about (-117, -7, 80, 47).
-        float scale = SCREEN_SIZE.y / UnityEngine.Screen.height;
+        // height. On a 1920-pixel-tall screen, scale is 1920/1280 = 1.5, and the rect (-175,
+        // -10, 120, 70) becomes (-262.5, -15, 180, 105).
+        float scale = UnityEngine.Screen.height / SCREEN_SIZE.y;
         // Screen touch positions start at the bottom-left corner, and the rect is given from the
         // screen centre, so the touch is moved to centre-based coordinates before the test.
         touchPos.x -= UnityEngine.Screen.width / 2f;

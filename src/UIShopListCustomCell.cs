@@ -100,7 +100,8 @@ public class UIShopListCustomCell : UIBaseCustomCell
                 InitCellWhenCostume();
             else
             {
-                SetEnableBuyButton(true);
+                if (!SoldOutLabel.cachedGameObject.activeSelf)
+                    SetEnableBuyButton(true);
                 if (HaveSpriteName(ItemSprite, value.ImageKey))
                     SetSprite(true, value.ImageKey);
                 else

@@ -892,7 +892,7 @@ public class WaterToken : MonoBehaviour {
 		case FluidAffected.TriBlock:
 			ForcePoints.Add(new Vector3(0.0f, 0.57735f, 0.0f) * 1.5f);
 			ForcePoints.Add(new Vector3(-0.5f, -0.2886751f, 0.0f) * 1.5f);
-			ForcePoints.Add(new Vector3(0.5f, 0.2886751f, 0.0f) * 1.5f);
+			ForcePoints.Add(new Vector3(0.5f, -0.2886751f, 0.0f) * 1.5f);
 			break;
 		}
 	}

@@ -296,9 +296,9 @@ namespace Melvezo
         
         public bool MoveNext()
         {
-            // The deadline is set from real time but compared here with TimeEx.Time; a deadline of
-            // 0 or less turns expiry off.
-            if (expireTime > 0.0f && TimeEx.Time >= expireTime)
+            // The deadline is in real time, like WaitForTime's; a deadline of 0 or less turns
+            // expiry off.
+            if (expireTime > 0.0f && TimeEx.RealtimeSinceStartup >= expireTime)
             {
                 finished = true;
                 IsExpired = true;

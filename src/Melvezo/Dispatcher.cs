@@ -149,10 +149,10 @@ namespace Melvezo
         public bool Register(object obj, MethodInfo methodInfo, object filter, int priority = 3000, ChoreScheme scheme = ChoreScheme.MultipleManaged, 
             DispatchDirection direction = DispatchDirection.Both, bool once = false)
         {
-            // A null result from CreateHandler, for a wrong parameter count or return type, is
-            // passed on to registration unchecked.
+            // The handler is keyed by the message type, its first parameter. A null result from
+            // CreateHandler, for extra parameters or a wrong return type, is passed on unchecked.
             object handler = CreateHandler(obj, methodInfo);
-            return DoRegister(obj.GetType(), handler, filter, HandlerDesc.From(priority, scheme, direction, once));
+            return DoRegister(methodInfo.GetParameters()[0].ParameterType, handler, filter, HandlerDesc.From(priority, scheme, direction, once));
         }
 
         public void RegisterMethods(object obj, object overrideFilter = null)
@@ -214,7 +214,7 @@ namespace Melvezo
             DispatchDirection direction = DispatchDirection.Both)
         {
             object handler = CreateHandler(obj, methodInfo);
-            return DoUnregister(obj.GetType(), handler, filter, HandlerDesc.From(priority, scheme, direction, false));
+            return DoUnregister(methodInfo.GetParameters()[0].ParameterType, handler, filter, HandlerDesc.From(priority, scheme, direction, false));
         }
 
         public void UnregisterMethods(object obj, object overrideFilter = null)
@@ -383,7 +383,7 @@ namespace Melvezo
             classInfo.Type = type;
 
             Type processType = type;
-            const BindingFlags bindingFlags = BindingFlags.Static | BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
+            const BindingFlags bindingFlags = BindingFlags.Static | BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly;
             while(processType != typeof(object))
             {
                 foreach(MethodInfo info in processType.GetMethods(bindingFlags))

@@ -31,14 +31,14 @@ namespace Melvezo
                     tokens[tokenStart] += "," + token;
 					++removedCount;
 
-					// A quoted field that both starts and ends in one token is never entered here,
-					// so its quotes stay.
 					if (token.Length > 0 && token[token.Length-1] == '\"')
 					{
                         tokens[tokenStart] = tokens[tokenStart].Substring(1, tokens[tokenStart].Length-2);
 						tokenStart = -1;
 					}
                 }
+                else if (token.Length > 1 && token[0] == '\"' && token[token.Length-1] == '\"')
+                    tokens[counted_i] = token.Substring(1, token.Length-2);
                 else if (token.Length > 0 && token[0] == '\"')
                     tokenStart = counted_i;
             }

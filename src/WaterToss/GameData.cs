@@ -494,8 +494,16 @@ namespace WaterToss
 
             var json = localData.text;
             Achievements.Clear();
+            AchievementTypes.Clear();
+            Items.Clear();
             Collections.Clear();
+            CollectionSets.Clear();
             Nanas.Clear();
+            Cities.Clear();
+            SideCities.Clear();
+            SideStartAndEndIndices.Clear();
+            Regions.Clear();
+            ShopSales.Clear();
 
             var data = MiniJSON.Json.Deserialize(json) as Dictionary<string, object>;
 

@@ -95,9 +95,8 @@ namespace WaterToss
 
                 TimeSpan timeSpan = DateTime.UtcNow - LastHeartChargedTime;
                 // Resets the charge clock when it points into the future or more than fifteen
-                // minutes have passed; note Minutes is only the minutes component, so a gap of 1 h
-                // 5 min reads as 5 and is not reset here.
-                if (timeSpan.Ticks < 0 || timeSpan.Minutes > HEART_CHARGE_MINUTE
+                // minutes have passed.
+                if (timeSpan.Ticks < 0 || timeSpan.TotalMinutes > HEART_CHARGE_MINUTE
                     || (timeSpan.Minutes == HEART_CHARGE_MINUTE && timeSpan.Seconds > 0))
                 {
                     // A getter with a side effect: reading ChargeTimeLeft can move
@@ -576,6 +575,8 @@ namespace WaterToss
             // achievement 관련 정보
             if (r.FindProperty("Achievements", true))
             {
+                achievements.Clear();
+
                 int count = 0; // Item 수
                 r.FindObject("Count", out count);
                 if (r.FindProperty("Achievement", true))
@@ -590,8 +591,6 @@ namespace WaterToss
                         if (key == 0)
                             continue;
 
-                        // Achievements are not cleared before loading, so an id already present
-                        // makes Add throw.
                         achievements.Add(key, new AchievementInfo());
                     }
                     r.Read(); // end array
@@ -603,6 +602,13 @@ namespace WaterToss
         {
             if (r.FindProperty("Collections", true))
             {
+                // A reload takes back the bonuses of the sets the previous load completed.
+                foreach (var setPair in collectionSets)
+                    if (Model.GameData.CollectionSets[setPair.Key].Collections.Count == setPair.Value.Count)
+                        BuffEffectBuffer.Instance.Remove(Model.GameData.CollectionSets[setPair.Key].EffectType, 0.0f);
+                collections.Clear();
+                collectionSets.Clear();
+
                 int count = 0; // Collection 수
                 r.FindObject("Count", out count);
                 if (r.FindProperty("Collection", true))
@@ -651,6 +657,13 @@ namespace WaterToss
             // Costume
             if (r.FindProperty("Costumes", true))
             {
+                // A reload takes back the buffs of the costumes the previous load acquired.
+                foreach (var costumePair in costumes)
+                    if (costumePair.Value.State == CostumeInfo.CostumeState.Acquired && Model.GameData.HasEffect(costumePair.Key))
+                        for (int i = 0; i < Model.GameData.Nanas[costumePair.Key].Effects.Length; i++)
+                            BuffEffectBuffer.Instance.Remove(Model.GameData.Nanas[costumePair.Key].Effects[i], Model.GameData.Nanas[costumePair.Key].EffectParams[i]);
+                costumes.Clear();
+
                 int count = 0; // Costume 수
                 r.FindObject("Count", out count);
                 if (r.FindProperty("Costume", true))
@@ -1184,7 +1197,7 @@ namespace WaterToss
             if (item == null)
                 return;
 
-            var key = 1000100 + item.Id;
+            var key = 1000100 + item.Id - (item.Unlimited ? UNLIMITED_ITEM_BASE_ID : 0);
             if (!achievements.ContainsKey(key))
                 achievements.Add(key, new AchievementInfo());
         }

@@ -112,30 +112,25 @@ namespace WaterToss
         }
 
         private void DeserializeSettingInfo(Newtonsoft.Json.JsonTextReader r) {
-            // Each value is preset to true, so a missing key loads as on.
+            // A missing key loads as on, the preset of Initialize.
             bool value = false;
 
             if (r.FindProperty("SettingInfo")) {
-                value = true;
-                r.FindObject("BGM", out value);
+                if (!r.FindObject("BGM", out value)) value = true;
                 this.bgm = value;
 
-                value = true;
-                r.FindObject("Effect", out value);
+                if (!r.FindObject("Effect", out value)) value = true;
                 this.Effect = value;
 
-                value = true;
-                r.FindObject("Vibrate", out value);
+                if (!r.FindObject("Vibrate", out value)) value = true;
                 // Applied through the setters, so a loaded push value that differs from the
                 // current one sends its change message.
                 this.Vibrate = value;
 
-                value = true;
-                r.FindObject("PushMessageHeart", out value);
+                if (!r.FindObject("PushMessageHeart", out value)) value = true;
                 this.PushMessageHeart = value;
 
-                value = true;
-                r.FindObject("PushMessageTicket", out value);
+                if (!r.FindObject("PushMessageTicket", out value)) value = true;
                 this.PushMessageTicket = value;
 
                 // Written straight to the field, so no CostumeSelectionChanged is sent on load.
