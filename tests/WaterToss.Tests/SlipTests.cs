@@ -1,7 +1,10 @@
+using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using Melvezo;
 using Newtonsoft.Json;
 using UnityEngine;
@@ -21,6 +24,18 @@ public class SlipTests
 	}
 
 	public class Note : MessageBase { }
+
+	// The game tables, loaded once as Model.Load loads them; saves go to a temp folder.
+	static void Tables()
+	{
+		Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Path.GetTempPath(), "SlipTests"));
+		if (!Model.GameData.Items.ContainsKey(101))
+		{
+			Model.Localization.Initialize();
+			Model.GameData.Load();
+		}
+		Model.GameInfo.Clear();
+	}
 
 	// --- TableLoader: table CSV parsing ---
 	[Fact]
@@ -129,5 +144,154 @@ public class SlipTests
 		Assert.False(option.Effect);
 		Assert.True(option.PushMessageHeart);
 		Assert.True(option.PushMessageTicket);
+	}
+
+	// --- GameInfo: heart charge time ---
+	[Fact]
+	public void HeartCharge_ClockRestartsWhenMoreThanFifteenMinutesHavePassed()
+	{
+		Fresh();
+		Tables();
+		var info = Model.GameInfo;
+		info.HeartCount = 3;
+		var text = new StringWriter();
+		var w = new JsonTextWriter(text);
+		w.WriteStartObject();
+		info.Serialize(w);
+		w.WriteEndObject();
+		w.Flush();
+		var hourAgo = DateTime.UtcNow.AddMinutes(-65).ToBinary().ToString();
+		var json = Regex.Replace(text.ToString(), "\"LastPlayTime\":\"-?\\d+\"", "\"LastPlayTime\":\"" + hourAgo + "\"");
+		info.Deserialize(new JsonTextReader(new StringReader(json)));
+		Assert.InRange(info.ChargeTimeLeft.TotalMinutes, 14.9, 15.0);
+	}
+
+	// --- GameInfo: item unlock keys ---
+	[Fact]
+	public void ItemUnlock_AnUnlimitedItemIsSeenUnlocked()
+	{
+		Fresh();
+		Tables();
+		var unlimited = Model.GameData.Items[101];
+		Assert.False(Model.GameInfo.IsItemUnlocked(unlimited));
+		Model.GameInfo.UnlockItem(unlimited);
+		Assert.True(Model.GameInfo.IsItemUnlocked(unlimited));
+		Assert.True(Model.GameInfo.IsItemUnlocked(Model.GameData.Items[1]));
+	}
+
+	// --- GameData / GameInfo: model reload (LanguageController) ---
+	class LoadedCounter : Melvezo.Module
+	{
+		public int Count;
+		[Handler] void On(Model.Loaded msg) { Count++; }
+	}
+
+	[Fact]
+	public void ModelReload_ChoosingALanguageReloadsTablesAndSaveAsOneLoad()
+	{
+		Fresh();
+		Tables();
+		var info = Model.GameInfo;
+		var language = LocaleConfig.Language;
+		info.UnlockItem(Model.GameData.Items[1]);
+		info.AddOrUpdate(2, new GameInfo.CostumeInfo(GameInfo.CostumeInfo.CostumeState.Acquired));
+		info.AddOrUpdate(3, new GameInfo.CollectionInfo(1));
+		info.AddOrUpdate(4, new GameInfo.CollectionInfo(1));
+		Assert.True(Model.Storage.Save());
+		var buffs = BuffEffectBuffer.Instance;
+		var before = new[] { buffs.MagnetDuration, buffs.CollectionDropProbability };
+		var items = Model.GameData.Items.Count;
+		var cities = Model.GameData.Cities.Count;
+
+		var loaded = new LoadedCounter();
+		GameSystem.RegisterModule(loaded, ModulePriority.Default);
+		GameSystem.RegisterModule(new LanguageController(), ModulePriority.Default);
+		for (int i = 0; i < 2; i++)
+			GameSystem.Dispatch(new GameStartUIController.LanguageSelected { Language = language });
+		Engine.Frame();
+
+		Assert.Equal(2, loaded.Count);
+		Assert.Equal(items, Model.GameData.Items.Count);
+		Assert.Equal(cities, Model.GameData.Cities.Count);
+		Assert.True(Model.Storage.Load());
+		Assert.Equal(before, new[] { buffs.MagnetDuration, buffs.CollectionDropProbability });
+		Assert.Equal(new[] { 1000101 }, info.Achievements.Keys.ToArray());
+		Assert.Equal(new[] { 3, 4 }, info.Collections.Keys.OrderBy(k => k).ToArray());
+	}
+
+	// --- MapPath: curve points clamp to the last stage ---
+	static MapController.Stage MapStage(int number, Transform parent = null)
+	{
+		var go = new GameObject(string.Format("Stage{0:D3}", number));
+		go.transform.SetParent(parent, false);
+		go.transform.localPosition = new Vector3(number, 0f, 0f);
+		var setup = go.AddComponent<MapStageSetup>();
+		setup.StageNumber = number;
+		return new MapController.Stage { Tr = go.transform, Setup = setup, Number = number };
+	}
+
+	[Fact]
+	public void MapPath_PointsPastTheLastStageUseTheLastStage()
+	{
+		Fresh();
+		var stages = new List<MapController.Stage> { MapStage(1), MapStage(2) };
+		var curve = new RageCurve(new Vector3[0], new Vector3[0], new bool[0], new float[0]);
+		MapPath.CreateCurvePoint(curve, stages, 1, false, 2, false);
+		Assert.Equal(2, curve.points.Length);
+		Assert.Equal(curve.points[0].point, curve.points[1].point);
+	}
+
+	// --- MapSideStageSetup: each side stage knows its own parent stage ---
+	[Fact]
+	public void MapSideStage_EachSideStageFindsItsOwnParent()
+	{
+		Fresh();
+		var sides = new List<MapSideStageSetup>();
+		var parents = new List<MapStageSetup>();
+		for (int n = 1; n <= 2; n++)
+		{
+			var stage = MapStage(n);
+			var side = new GameObject("Side");
+			side.transform.SetParent(stage.Tr, false);
+			sides.Add(side.AddComponent<MapSideStageSetup>());
+			parents.Add(stage.Setup);
+		}
+		Assert.Same(parents[0], sides[0].MapStageSetup);
+		Assert.Same(parents[1], sides[1].MapStageSetup);
+	}
+
+	// --- MapStageSetup: the pinball label lookup is retried until the gold text is there ---
+	[Fact]
+	public void MapStage_PinballGoldTextFoundOnceItExists()
+	{
+		Fresh();
+		Tables();
+		var stage = MapStage(7);
+		stage.Setup.StageType = MapStageSetup.StageKind.Pinball;
+		var enabled = new GameObject("Enabled");
+		enabled.transform.SetParent(stage.Tr, false);
+		new GameObject("Disabled").transform.SetParent(stage.Tr, false);
+		stage.Setup.SetGoldText("100%");
+		var gold = new GameObject("GoldText");
+		gold.transform.SetParent(enabled.transform, false);
+		var mesh = gold.AddComponent<TextMesh>();
+		stage.Setup.SetGoldText("150%");
+		Assert.Equal("150%", mesh.text);
+	}
+
+	// --- WaterToken: the TriBlock force points surround the token's centre ---
+	[Fact]
+	public void WaterToken_TriBlockForcePointsAreCentred()
+	{
+		Fresh();
+		var go = new GameObject("Tri");
+		go.SetActive(false);
+		var token = go.AddComponent<WaterToken>();
+		token.FluidAffectedType = WaterToken.FluidAffected.TriBlock;
+		go.SetActive(true);
+		Assert.Equal(3, token.ForcePoints.Count);
+		var sum = token.ForcePoints[0] + token.ForcePoints[1] + token.ForcePoints[2];
+		Assert.True(sum.magnitude < 1e-4f, "centre " + sum);
+		Assert.All(token.ForcePoints, p => Assert.Equal(0.866f, p.magnitude, 3));
 	}
 }
