@@ -70,8 +70,25 @@ public class WaterTankStageTests
 	{
 		public List<bool> Finished = new List<bool>();
 
+		public List<string> Events = new List<string>();
+
 		[Melvezo.Handler]
 		void On(WaterTossController.StageFinished msg) { Finished.Add(msg.Clear); }
+
+		[Melvezo.Handler]
+		void On(WaterToken.Disappeared msg) { Events.Add(msg.Sender.name + (msg.Scored ? " scored" : "") + (msg.Died ? " died" : "") + (msg.Eaten ? " eaten" : "")); }
+
+		[Melvezo.Handler]
+		void On(WaterToken.Pinball_Multiplied msg) { Events.Add(msg.Sender.name + " x" + msg.Multiplier); }
+
+		[Melvezo.Handler]
+		void On(WaterTank.PinballBallCountChanged msg) { Events.Add("balls " + msg.BallCount10); }
+
+		[Melvezo.Handler]
+		void On(WaterTank.PinballSpentHalfGold msg) { Events.Add("half"); }
+
+		[Melvezo.Handler]
+		void On(WaterTank.CollectionAchieved msg) { Events.Add("collection " + msg.Collection.Id); }
 	}
 
 	static Catcher catcher;
@@ -90,10 +107,15 @@ public class WaterTankStageTests
 			GameObject.Find("3DRoot/" + mesh).SetActive(false);
 		bool loaded = 0 < WaterToss.Model.GameData.Cities.Count;
 		if (!loaded)
+		{
+			// Other tests fill single tables by hand; the tables load only into a fresh GameData.
+			WaterToss.Model.GameData = new WaterToss.GameData();
 			WaterToss.Model.Initialize();
+		}
 		GameSystem.RegisterModule(new ModeController(), ModulePriority.Default);
 		GameSystem.RegisterModule(new WaterTossRenderer(), ModulePriority.Default);
 		GameSystem.RegisterModule(new WaterTossController(), ModulePriority.Default);
+		WaterToss.Model.GameInfo.Clear();
 		if (loaded)
 			GameSystem.Dispatch(new WaterToss.Model.Loaded());
 		Engine.Frame();
@@ -142,6 +164,12 @@ public class WaterTankStageTests
 		Token(wall, t => { t.Color = WaterToken.ColorType.Blue; t.Slide_Offset = new Vector3(1f, 0f, 0f); });
 	}
 
+	static void Start(int number)
+	{
+		GameSystem.Dispatch(new SelectStageUIController.StartStage { Stage = number, AutoUseItems = new List<GameItemType>() });
+		Engine.Frame();
+	}
+
 	[Fact]
 	public void Rearrangement_MovesATokenBeforeTheCountdownRuns()
 	{
@@ -167,10 +195,47 @@ public class WaterTankStageTests
 		Assert.True(stageInfo.TimeLeft < timeLeft - 0.9f);
 	}
 
-	static void Start(int number)
+	[Fact]
+	public void Pinball_ZonesMultiplyKillAndTheHoleScores()
 	{
-		GameSystem.Dispatch(new SelectStageUIController.StartStage { Stage = number, AutoUseItems = new List<GameItemType>() });
-		Engine.Frame();
+		Setup();
+		GameSystem.RegisterModule(new MapController(), ModulePriority.Default);
+		var stage = Child(stageRoot, "Stage006", Vector3.zero);
+		stage.SetActive(false);
+		Token(Child(stage.transform, "Hole", new Vector3(8f, -14f, 0f)), t => { t.Pump = true; t.Pump_Absorb = true; });
+		var zones = Child(stage.transform, "Zones", Vector3.zero);
+		foreach (var name in new[] { "X2", "Dead" })
+		{
+			var zone = Child(zones.transform, name, name == "X2" ? new Vector3(2f, -3f, 0f) : new Vector3(5f, -13f, 0f));
+			var box = zone.AddComponent<BoxCollider>();
+			box.isTrigger = true;
+			box.size = new Vector3(1f, 1f, 1f);
+			var area = zone.AddComponent<WaterTokenArea>();
+			area.Pinball_Multiplier = name == "X2" ? 2 : 1;
+			area.Pinball_DeadZone = name == "Dead";
+		}
+		Token(zones, t => { t.Area = true; });
+		foreach (var name in new[] { "A", "B", "C" })
+		{
+			var ball = Child(stage.transform, name, new Vector3(5f, -2f, 0f));
+			ball.AddComponent<Rigidbody>().useGravity = false;
+			ball.AddComponent<SphereCollider>().radius = 0.2f;
+			Token(ball, t => { t.FluidAffectedType = WaterToken.FluidAffected.Ball; t.Effect = WaterToken.EffectType.Point; t.Mileage = 10; });
+		}
+		Start(6);
+		Assert.Equal(WaterTank.SimulationType.Pinball, Tank.Simulation);
+		Func<string, Rigidbody> body = name => Tank.MovingTokens.Find(t => t.Token.name == name).Body;
+		body("A").position = new Vector3(2f, -3f, 0f);
+		Engine.Frames(2);
+		body("A").position = new Vector3(8f, -14f, 0f);
+		Engine.Frames(2);
+		Assert.Equal(20, WaterToss.Model.StageInfo.HarvestedPoint);
+		body("B").position = new Vector3(5f, -13f, 0f);
+		Engine.Frames(2);
+		body("C").position = new Vector3(8f, -14f, 0f);
+		Engine.Frames(400);
+		Assert.Equal(new[] { "balls 3", "A x2", "A scored eaten", "balls 2", "B died", "balls 1", "half", "C scored eaten", "balls 0" }, catcher.Events);
+		Assert.True(Assert.Single(catcher.Finished));
 	}
 
 	[Fact]
@@ -180,7 +245,7 @@ public class WaterTankStageTests
 		BuildStage(1, false);
 		BuildStage(2, true);
 		Start(1);
-		Assert.Equal(1, Tank.GoalTokens.Count);
+		Assert.Single(Tank.GoalTokens);
 		Assert.Single(Tank.MovingTokens);
 		Vector3 abovePump = new Vector3(5f, -12.5f, 0f);
 		Engine.Frames(30);
@@ -192,12 +257,12 @@ public class WaterTankStageTests
 
 		WaterToss.Model.StageInfo.TimeLeft = 0.5f;
 		Engine.Frames(60);
-		Assert.Equal(new[] { false }, catcher.Finished);
+		Assert.False(Assert.Single(catcher.Finished));
 
 		catcher.Finished.Clear();
 		Start(2);
 		Engine.Frames(240);
-		Assert.Equal(new[] { true }, catcher.Finished);
+		Assert.True(Assert.Single(catcher.Finished));
 	}
 
 	static void Press(string item)
@@ -247,7 +312,7 @@ public class WaterTankStageTests
 		Assert.True(stageInfo.TimeLeft > 4.9f);
 		Assert.Equal(GameItemState.OneTimeUsed, controller.IsUsable(GameItemType.TimeBonus));
 		Engine.Frames(900);
-		Assert.Equal(new[] { false }, catcher.Finished);
+		Assert.False(Assert.Single(catcher.Finished));
 
 		// Magnet: pulls the free ring toward the pole until the goal holds; one is spent.
 		catcher.Finished.Clear();
@@ -258,13 +323,14 @@ public class WaterTankStageTests
 		Assert.Equal(GameItemState.ZeroCount, controller.IsUsable(GameItemType.Magnet));
 		Assert.True(Tank.MovingTokens[0].Body.velocity.x < -0.2f);
 		Engine.Frames((int)(GameItem_Magnet.MagnetDuration * 60));
-		Assert.Equal(new[] { true }, catcher.Finished);
+		Assert.True(Assert.Single(catcher.Finished));
 
-		// PointBonus (auto-used at start): gold brought to the pump hole after the clear scores double.
+		// PointBonus (auto-used at start): gold brought to the pump hole after the clear scores double;
+		// stage 7's first drop (a level-0 collection) rides on it and is collected with it.
 		catcher.Finished.Clear();
 		GameSystem.Dispatch(new SelectStageUIController.StartStage { Stage = 7, AutoUseItems = new List<GameItemType> { GameItemType.PointBonus } });
 		Engine.Frames(240);
-		Assert.Equal(new[] { true }, catcher.Finished);
+		Assert.True(Assert.Single(catcher.Finished));
 		Assert.True(stageInfo.PointBonus);
 		var gold = Tank.MovingTokens.Find(t => t.Token.Effect != WaterToken.EffectType.None);
 		Assert.True(gold.Token.CurrentLifeTime > 0f);
@@ -272,5 +338,8 @@ public class WaterTankStageTests
 		gold.Body.position = new Vector3(8f, -14f, 0f);
 		Engine.Frames(2);
 		Assert.Equal(goldBefore + 10 * stageInfo.PointBonusMultiplier, info.Gold);
+		Assert.Equal(WaterToken.EffectType.Collection, gold.Token.Effect);
+		Assert.Contains("collection 3", catcher.Events);
+		Assert.True(info.Collections.ContainsKey(3));
 	}
 }
