@@ -294,4 +294,59 @@ public class SlipTests
 		Assert.True(sum.magnitude < 1e-4f, "centre " + sum);
 		Assert.All(token.ForcePoints, p => Assert.Equal(0.866f, p.magnitude, 3));
 	}
+
+	// --- StageFailedUIController: a reopened fail panel starts unfolded ---
+	[Fact]
+	public void StageFailed_ReopenedPanelStartsUnfolded()
+	{
+		Fresh();
+		Tables();
+		new GameObject("UIRoot") { IsPlaceholder = true };
+		GameSystem.RegisterModule(new StageFailedUIController(), ModulePriority.Default);
+		var fold = GameObject.Find("UIRoot/StageFailed_Panel/Fold_Button");
+		var unfold = GameObject.Find("UIRoot/StageFailed_Panel/Unfold_Button");
+		GameSystem.Dispatch(new WaterTossController.StageFinished { Clear = false });
+		Engine.Frames(60);
+		fold.GetComponent<UIAssistant>();
+		UICamera.Click(fold);
+		Engine.Frames(60);
+		Assert.True(unfold.activeSelf);
+
+		UIELayerManager.SetVisible("StageFailedUI", false);
+		GameSystem.Dispatch(new WaterTossController.StageFinished { Clear = false });
+		Assert.True(fold.activeSelf);
+		Assert.False(unfold.activeSelf);
+	}
+
+	// --- UIShopListCustomCell: an item whose unlimited version is owned stays unbuyable ---
+	[Fact]
+	public void ShopCell_ItemWithOwnedUnlimitedVersionCannotBeBought()
+	{
+		Fresh();
+		Tables();
+		Model.GameInfo.AddOrUpdate(101, new GameInfo.ItemInfo(1));
+		var names = new List<string> { "m", "m", "m", "m", "m", "m", "m" };
+		var item = new ShopItemInfo { ItemId = "magnet_3", Purchase = "mileage", Price = 100f, Type = "magnet", BundleCount = 3, NameML = names, DescML = names };
+		var cell = new GameObject("ShopList_Mileage_Cell") { IsPlaceholder = true }.GetComponent<UIShopListCustomCell>();
+		cell.ItemInfo = item;
+		Assert.False(cell.BuyButton.isEnabled);
+		Assert.Equal("\u221e", cell.SoldOutLabel.text);
+	}
+
+	// --- LoadingController: debug B03 reloads the DLC sets even before any was loaded ---
+	[Fact]
+	public void DevB03_LoadsTheDlcSetsWhenNoneWasLoaded()
+	{
+		Fresh();
+		Tables();
+		GameSystem.RegisterModule(new Melvezo.Legacy.DLCModule { WebBasePath = "http://127.0.0.1:9" }, ModulePriority.Default);
+		var loading = new LoadingController();
+		GameSystem.RegisterModule(loading, ModulePriority.Default);
+		new GameObject("UIRoot") { IsPlaceholder = true };
+		var b03 = GameObject.Find("UIRoot/MainMenu_Panel/B03_Button");
+		b03.GetComponent<UIAssistant>();
+		UICamera.Click(b03);
+		Assert.NotNull(loading.DLC_Background);
+		Assert.NotNull(loading.DLC_Costume);
+	}
 }
