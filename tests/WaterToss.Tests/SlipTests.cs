@@ -349,4 +349,33 @@ public class SlipTests
 		Assert.NotNull(loading.DLC_Background);
 		Assert.NotNull(loading.DLC_Costume);
 	}
+
+	// --- TutorialUIController: the tap guide's touch rect scales with the screen ---
+	[Fact]
+	public void TutorialTap_TouchRectScalesUpOnATallerScreen()
+	{
+		Fresh();
+		Tables();
+		new GameObject("UIRoot") { IsPlaceholder = true };
+		GameSystem.RegisterModule(new ModeController(), ModulePriority.Default);
+		GameSystem.RegisterModule(new TutorialUIController(), ModulePriority.Default);
+		Screen.SetResolution(1080, 1920, true);
+		Model.StageInfo.Number = GameData.TAP_GUIDE_STAGE;
+		GameSystem.Dispatch(new StageInfo.Setted());
+		var guide = GameObject.Find("UIRoot/TutorialUI_Panel/Center_Anchor/TutorialPoints").transform.GetChild(0).gameObject;
+		Assert.True(guide.activeSelf);
+
+		// The centre of the rect (-175, -10, 120, 70), 1.5 times larger on 1920 pixels, from the screen centre.
+		Engine.SetMouse(new Vector3(540f - 172.5f, 960f + 37.5f, 0f), false);
+		Engine.Frame();
+		var screenInput = GameObject.Find("UIRoot/UI_Panel/ScreenInput");
+		screenInput.GetComponent<UIAssistant>();
+		for (int i = 0; i < 2; i++)
+		{
+			UICamera.Press(screenInput, true);
+			UICamera.Press(screenInput, false);
+		}
+		Engine.Frames(120);
+		Assert.False(guide.activeSelf);
+	}
 }
