@@ -378,4 +378,45 @@ public class SlipTests
 		Engine.Frames(120);
 		Assert.False(guide.activeSelf);
 	}
+
+	// --- DevCommandController: one click on a debug button runs its command once ---
+	class Counter : Melvezo.Module
+	{
+		public int Saves, Finishes;
+		[Handler] void On(StorageController.RequestSave msg) { Saves++; }
+		[Handler] void On(WaterTossController.StageFinished msg) { Finishes++; }
+	}
+
+	[Fact]
+	public void DevButtons_OneClickRunsTheCommandOnce()
+	{
+		Fresh();
+		Tables();
+		new GameObject("UIRoot") { IsPlaceholder = true };
+		new GameObject("3DRoot") { IsPlaceholder = true };
+		// As WaterTossBootstrap does with the DebugMenu config on.
+		GameSystem.CommandManager.UseClickBind = true;
+		new GameObject("MapRoot") { IsPlaceholder = true };
+		GameSystem.RegisterModule(new MapController(), ModulePriority.Default);
+		GameSystem.RegisterModule(new AchievementController(), ModulePriority.Default);
+		GameSystem.RegisterModule(new WaterTossController(), ModulePriority.Default);
+		var dev = new DevCommandController();
+		GameSystem.RegisterModule(dev, ModulePriority.Default);
+		// Until RegisterModule hands modules to the CommandManager (requested of core); a second Register is ignored.
+		GameSystem.CommandManager.Register(dev);
+		Model.GameInfo.MaxStageNumber = 5;
+		Model.GameInfo.SetupStage(5);
+		var counter = new Counter();
+		GameSystem.RegisterModule(counter, ModulePriority.Default);
+
+		foreach (var name in new[] { "B36", "B05" })
+		{
+			var button = GameObject.Find("UIRoot/MainMenu_Panel/" + name + "_Button");
+			button.GetComponent<UIAssistant>();
+			UICamera.Click(button);
+		}
+		Assert.Equal(5, Model.GameInfo.NextStage);
+		Assert.Equal(1, counter.Finishes);
+		Assert.Equal(2, counter.Saves);
+	}
 }
