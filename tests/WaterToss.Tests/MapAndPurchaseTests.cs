@@ -4,8 +4,25 @@ using UnityEngine;
 using WaterToss;
 using Xunit;
 
-public class MapAndPurchaseTests
+public class MapAndPurchaseTests : System.IDisposable
 {
+    // Tables and balances filled by hand live in a model of their own, so tests that load the real
+    // tables are not disturbed.
+    readonly GameData savedData = Model.GameData;
+    readonly GameInfo savedInfo = Model.GameInfo;
+
+    public MapAndPurchaseTests()
+    {
+        Model.GameData = new GameData();
+        Model.GameInfo = new GameInfo();
+    }
+
+    public void Dispose()
+    {
+        Model.GameData = savedData;
+        Model.GameInfo = savedInfo;
+    }
+
     class Listener : Module
     {
         public PurchaseItemUIController.ItemPurchased Purchased;
@@ -30,7 +47,6 @@ public class MapAndPurchaseTests
     {
         Engine.Reset();
         GameSystem.Initialize();
-        Model.GameInfo.Clear();
     }
 
     static void Clear(int stage, int star)
@@ -44,7 +60,6 @@ public class MapAndPurchaseTests
     public void RegionsCountClearedStagesAndStarsFromGameInfo()
     {
         Fresh();
-        Model.GameData.Regions.Clear();
         Model.GameData.Regions.Add(1, new GameData.Region(Row("id", "1", "name", "", "stageFrom", "1", "stageTo", "3")));
         Model.GameData.Regions.Add(2, new GameData.Region(Row("id", "2", "name", "", "stageFrom", "4", "stageTo", "5")));
         // The map scene with five stages, made as LoadingController.LoadMapStages makes them.
@@ -103,7 +118,7 @@ public class MapAndPurchaseTests
     {
         var listener = OpenPurchaseWindow();
         var magnet = new GameData.Item(Row("id", "1", "name", "", "name_for_server", "magnet", "sprite_name", ""));
-        Model.GameData.Items[1] = magnet;
+        Model.GameData.Items.Add(1, magnet);
         Model.GameInfo.Mileage = 500;
 
         Buy(ShopItem("magnet_3", "mileage", 100f, "magnet", 3));
