@@ -162,22 +162,13 @@ namespace Melvezo
         public static object FindSceneObject(string path, Type type)
         {
             string[] names = path.Split('/');
-            Transform tr = null;
-            foreach (var candidate in UnityEngine.Object.FindObjectsOfType<Transform>())
-            {
-                if (candidate.name != names[0])
-                    continue;
-                tr = candidate;
-                for (int i = 1; i < names.Length && tr != null; i++)
-                    tr = FindDescendant(tr, names[i]);
-                if (tr != null)
-                    break;
-            }
-            // Not there as descendants: the plain path lookup (which fills in blank scene content).
+            Transform tr = FindByDescendants(names);
+            // Not there as descendants: the plain path lookup (which fills in blank scene content); what it fills in
+            // below an inactive object it does not return, so that is looked up again.
             if (tr == null)
             {
                 GameObject go = GameObject.Find(path);
-                tr = go != null ? go.transform : null;
+                tr = go != null ? go.transform : FindByDescendants(names);
             }
             if (tr == null)
                 return null;
@@ -188,6 +179,21 @@ namespace Melvezo
                 return tr;
             if (typeof(Component).IsAssignableFrom(type))
                 return tr.GetComponent(type);
+            return null;
+        }
+
+        static Transform FindByDescendants(string[] names)
+        {
+            foreach (var candidate in UnityEngine.Object.FindObjectsOfType<Transform>())
+            {
+                if (candidate.name != names[0])
+                    continue;
+                Transform tr = candidate;
+                for (int i = 1; i < names.Length && tr != null; i++)
+                    tr = FindDescendant(tr, names[i]);
+                if (tr != null)
+                    return tr;
+            }
             return null;
         }
 

@@ -5,7 +5,7 @@
 //   click PATH | press PATH | release PATH | drag PATH DX DY
 //   key NAME                        KeyCode name: down this frame, up the next
 //   tilt X Y Z                      accelerometer
-//   show [PATH]                     the active objects under PATH (all roots without), with each label's text,
+//   show [PATH]                     the active objects under PATH (all roots without), with each label's text (if any),
 //                                   sprite name and toggle/slider/progress value
 //   quit                            (end of input quits too)
 // A PATH is resolved like a [SceneObject] path: the first name anywhere, then each name as the nearest descendant;
@@ -142,7 +142,7 @@ public static class Program
 		// GetComponents, not GetComponent: on a placeholder GetComponent<T> would add the component.
 		foreach (var c in t.GetComponents<Component>())
 		{
-			if (c is UILabel label) sb.Append("  text=\"").Append(label.text).Append('"');
+			if (c is UILabel label && !string.IsNullOrEmpty(label.text)) sb.Append("  text=\"").Append(label.text).Append('"');
 			else if (c is UISprite sprite && !string.IsNullOrEmpty(sprite.spriteName)) sb.Append("  sprite=").Append(sprite.spriteName);
 			else if (c is UIToggle toggle) sb.Append("  toggle=").Append(toggle.value);
 			else if (c is UIProgressBar progress) sb.Append("  value=").Append(progress.value.ToString("0.###", CultureInfo.InvariantCulture));

@@ -1,7 +1,10 @@
-// Stand-in for Unity (UnityEngine.SceneManagement): scenes are not written; a load adds a blank placeholder root named after the scene.
+// Stand-in for Unity (UnityEngine.SceneManagement): scenes are not written; a load adds a blank placeholder root named after the scene
+// (and the blank objects Resources/Scenes/NAME.json names, if any).
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using Newtonsoft.Json.Linq;
 
 namespace UnityEngine.SceneManagement
 {
@@ -144,7 +147,18 @@ namespace UnityEngine.SceneManagement
 				activeHandle = d.handle;
 				Time.LevelLoaded();
 			}
+			Describe(name);
 			sceneLoaded?.Invoke(new Scene(d.handle), mode);
+		}
+
+		// A blank scene may name in Resources/Scenes/NAME.json the blank objects it holds where the code relies on more than
+		// the path it asks for (an object between): {"Objects":["A/B/C",...]}, each path made as GameObject.Find makes one.
+		static void Describe(string name)
+		{
+			var file = Path.Combine(Engine.ResourcesPath, "Scenes", name + ".json");
+			if (!File.Exists(file)) return;
+			foreach (var path in JObject.Parse(File.ReadAllText(file))["Objects"] ?? new JArray())
+				GameObject.Find((string)path);
 		}
 
 		static bool Unload(Data d)
