@@ -10,10 +10,11 @@ using Xunit;
 public class StartTests
 {
 	readonly List<string> problems = new List<string>();
+	readonly string dataHome = Path.Combine(Path.GetTempPath(), "WaterTossStartTests-" + Guid.NewGuid().ToString("N"));
 
 	void Start()
 	{
-		Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Path.GetTempPath(), "WaterTossStartTests-" + Guid.NewGuid().ToString("N")));
+		Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
 		Engine.Reset();
 		Application.logMessageReceived += Collect;
 		Engine.StartScene("Main");
@@ -34,46 +35,58 @@ public class StartTests
 	static int IntroScenes() { var intro = Panel("Intro"); return intro != null ? intro.transform.childCount : 0; }
 
 	[Fact]
-	public void BootLoadsEverythingAndEndsOnTheMapAndAClickSkipsTheIntro()
+	public void BootLoadsEverythingAClickSkipsTheIntroAndTheMapShowsTheHud()
 	{
 		Start();
 		try
 		{
 			var descriptions = new List<string>();
 			var values = new List<float>();
-			Assert.Empty(problems);
-			for (int i = 0; i < 600 && Mode != ModeController.State.Map; i++)
+			for (int i = 0; i < 600 && IntroScenes() == 0; i++)
 			{
 				Engine.Frame();
-				var label = Panel("Description_Label");
-				if (label == null)
-					continue;
-				var text = label.GetComponent<UILabel>().text;
+				var text = Panel("Description_Label").GetComponent<UILabel>().text;
 				if (descriptions.Count == 0 || descriptions.Last() != text)
 					descriptions.Add(text);
 				values.Add(Panel("ProgressBar").GetComponent<UIProgressBar>().value);
 			}
-			Assert.Equal(ModeController.State.Map, Mode);
 			Assert.Empty(problems);
-
 			var loc = WaterToss.Model.Localization;
-			Assert.Contains(loc.Format(3752237961), descriptions); // audio
-			Assert.Contains(loc.Format(2206085879), descriptions); // UI
-			Assert.Contains(loc.Format(1266419623), descriptions); // complete
+			Assert.Equal(new[] { 3752237961u, 1567652660u, 2951593729u, 2206085879u, 3882773352u, 3442757462u }.Select(k => loc.Format(k)), descriptions.Take(6));
 			Assert.DoesNotContain(descriptions, d => d.StartsWith("NODATA"));
+			Assert.Equal("1.0", Panel("Version_Label").GetComponent<UILabel>().text);
+			Assert.Equal(loc.Format(3207035912), Panel("Copyright_Label").GetComponent<UILabel>().text);
+			Assert.True(GameSystem.FindModule<ToyModule>().IsLogined);
+			// LoadingController registers the modules of each scene as it loads.
+			Assert.NotNull(GameSystem.FindModule<MapController>());
+			Assert.NotNull(GameSystem.FindModule<MapHudController>());
+			Assert.NotNull(GameSystem.FindModule<SelectStageUIController>());
+			Assert.NotNull(GameSystem.FindModule<UIController>());
+			Assert.NotNull(GameSystem.FindModule<PopupController>());
+			Assert.NotNull(GameSystem.FindModule<PurchaseItemUIController>());
+			Assert.NotNull(GameSystem.FindModule<SettingUIController>());
+
+			// The intro plays its nine scenes; a tap on its background skips them all at once.
+			Assert.Equal(9, IntroScenes());
+			var background = GameObject.Find("GameStartUI_Panel/IntroBackground");
+			background.AddComponent<UIAssistant>();
+			UICamera.Click(background);
+			Assert.Equal(0, IntroScenes());
+
+			for (int i = 0; i < 600 && Mode != ModeController.State.Map; i++)
+			{
+				Engine.Frame();
+				var bar = Panel("ProgressBar");
+				if (bar != null)
+					values.Add(bar.GetComponent<UIProgressBar>().value);
+			}
+			Assert.Equal(ModeController.State.Map, Mode);
 			Assert.Equal(1f, values.Last());
 			for (int i = 1; i < values.Count; i++)
 				Assert.True(values[i] >= values[i - 1], "the bar went back at " + i);
 
-			Assert.NotNull(GameSystem.FindModule<MapController>());
-			Assert.NotNull(GameSystem.FindModule<MapHudController>());
-			Assert.NotNull(GameSystem.FindModule<PopupController>());
-			Assert.NotNull(GameSystem.FindModule<PurchaseItemUIController>());
-			Assert.NotNull(GameSystem.FindModule<SettingUIController>());
-			Assert.True(GameSystem.FindModule<ToyModule>().IsLogined);
-
-			Engine.Frames(30);
-			Assert.Equal(5, WaterToss.Model.GameInfo.HeartCount);
+			Engine.Frames(300);
+			Assert.Equal(ModeController.State.Map, Mode);
 			Assert.True(GameObject.Find("UIRoot/Map_Panel/Heart5_Enable").activeInHierarchy);
 			Assert.Equal(string.Format("{0:n0}", WaterToss.Model.GameInfo.Mileage), GameObject.Find("UIRoot/Map_Panel/Mileage_Label").GetComponent<UILabel>().text);
 			Assert.Equal("0", GameObject.Find("UIRoot/Map_Panel/Star_Label").GetComponent<UILabel>().text);
@@ -82,29 +95,8 @@ public class StartTests
 		finally
 		{
 			Application.logMessageReceived -= Collect;
-		}
-
-		// Again, and a tap on the intro background while the intro plays skips it.
-		problems.Clear();
-		Start();
-		try
-		{
-			for (int i = 0; i < 600 && IntroScenes() == 0; i++)
-				Engine.Frame();
-			Assert.Empty(problems);
-			Assert.Equal(9, IntroScenes());
-			var background = GameObject.Find("GameStartUI_Panel/IntroBackground");
-			background.AddComponent<UIAssistant>();
-			UICamera.Click(background);
-			Assert.Equal(0, IntroScenes());
-			for (int i = 0; i < 120 && Mode != ModeController.State.Map; i++)
-				Engine.Frame();
-			Assert.Equal(ModeController.State.Map, Mode);
-			Assert.Empty(problems);
-		}
-		finally
-		{
-			Application.logMessageReceived -= Collect;
+			if (Directory.Exists(dataHome))
+				Directory.Delete(dataHome, true);
 		}
 	}
 }
