@@ -16,6 +16,16 @@ public class StartTests
 	{
 		Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
 		Engine.Reset();
+		// The model as a fresh process has it (other tests load it too).
+		WaterToss.Model.GameData = new WaterToss.GameData();
+		WaterToss.Model.UserInfo = new WaterToss.UserInfo();
+		WaterToss.Model.GameInfo = new WaterToss.GameInfo();
+		WaterToss.Model.StageInfo = new WaterToss.StageInfo();
+		WaterToss.Model.OptionInfo = new WaterToss.OptionInfo();
+		WaterToss.Model.ShopInfo = new WaterToss.ShopInfo();
+		WaterToss.Model.Storage = new WaterToss.Storage();
+		WaterToss.Model.LanguageStorage = new WaterToss.LanguageStorage();
+		WaterToss.Model.Localization = new WaterToss.Localization();
 		Application.logMessageReceived += Collect;
 		Engine.StartScene("Main");
 		InitialExecution.Run(new WaterTossBootstrap());
@@ -57,6 +67,9 @@ public class StartTests
 			Assert.Equal("1.0", Panel("Version_Label").GetComponent<UILabel>().text);
 			Assert.Equal(loc.Format(3207035912), Panel("Copyright_Label").GetComponent<UILabel>().text);
 			Assert.True(GameSystem.FindModule<ToyModule>().IsLogined);
+			Assert.Equal("Live", GameSystem.Config["Variant"]);
+			Assert.NotEmpty(WaterToss.Model.GameData.Items);
+			Assert.NotNull(WaterToss.Model.ShopInfo.ChargeHeartItemInfo);
 			// LoadingController registers the modules of each scene as it loads.
 			Assert.NotNull(GameSystem.FindModule<MapController>());
 			Assert.NotNull(GameSystem.FindModule<MapHudController>());
