@@ -1,0 +1,206 @@
+using System;
+using System.IO;
+using System.Linq;
+using Melvezo;
+using UnityEngine;
+using WaterToss;
+using Xunit;
+
+// Jobs 2-6 from the program's start, as the player drives it (typed commands → UICamera).
+public class JobsMapTests
+{
+	internal static readonly string DataHome = Path.Combine(Path.GetTempPath(), "JobsMapTests");
+
+	internal static void FreshData()
+	{
+		Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataHome);
+		if (Directory.Exists(DataHome))
+			Directory.Delete(DataHome, true);
+	}
+
+	// The player's start (a new process: a fresh model): first scene, entry object, frames (title, sign-in, intro, map).
+	internal static void Boot()
+	{
+		Engine.Reset();
+		Model.GameData = new GameData();
+		Model.UserInfo = new UserInfo();
+		Model.GameInfo = new GameInfo();
+		Model.StageInfo = new StageInfo();
+		Model.OptionInfo = new OptionInfo();
+		Model.ShopInfo = new ShopInfo();
+		Model.Storage = new Storage();
+		Model.LanguageStorage = new LanguageStorage();
+		Model.Localization = new Localization();
+		Engine.StartScene("Main");
+		InitialExecution.Run(new WaterTossBootstrap());
+		Engine.Frames(300);
+	}
+
+	// As the player resolves a PATH: the first name anywhere (active first), then each name as the nearest descendant.
+	internal static GameObject Find(string path)
+	{
+		var names = path.Split('/');
+		var all = UnityEngine.Object.FindObjectsOfType<Transform>();
+		var t = all.FirstOrDefault(x => x.name == names[0] && x.gameObject.activeInHierarchy) ?? all.FirstOrDefault(x => x.name == names[0]);
+		for (int i = 1; t != null && i < names.Length; i++)
+		{
+			var level = t.Cast<Transform>().ToList();
+			t = null;
+			while (t == null && level.Count > 0)
+			{
+				t = level.FirstOrDefault(x => x.name == names[i]);
+				level = level.SelectMany(x => x.Cast<Transform>()).ToList();
+			}
+		}
+		return t != null ? t.gameObject : GameObject.Find(path);
+	}
+
+	// The player's "click PATH": a placeholder gets the UIAssistant that the scene would carry on it.
+	internal static GameObject Click(string path)
+	{
+		var go = Find(path);
+		if (go.IsPlaceholder && !go.GetComponents<Component>().Any(c => c is UIAssistant))
+			go.AddComponent<UIAssistant>();
+		UICamera.Press(go, true);
+		UICamera.Press(go, false);
+		UICamera.Click(go);
+		Engine.Frame();
+		return go;
+	}
+
+	[Fact]
+	public void Job3_SaveAndRestartRestoresProgress()
+	{
+		FreshData();
+		Boot();
+		var info = Model.GameInfo;
+		bool first, better;
+		info.SetupStage(1);
+		info.SetStageClear(1, 12.5f, 2, out first, out better);
+		info.HeartCount = 2;
+		info.Mileage = 1234;
+		info.Debug_AddItemCount(Model.GameData.Item_Clock, 4);
+		GameSystem.Dispatch(new StorageController.RequestSave());
+		Engine.Frames(120);
+		Assert.True(File.Exists(Path.Combine(DataHome, "WaterToss", "WaterTossStorage.json")));
+
+		Boot();
+		info = Model.GameInfo;
+		Assert.Equal(2, info.HeartCount);
+		Assert.Equal(1234, info.Mileage);
+		Assert.Equal(2, info.ClearRecords[1].Star);
+		Assert.Equal(12.5f, info.ClearRecords[1].Time);
+		Assert.Equal(4, info.GetItemCount(Model.GameData.Item_Clock));
+		Assert.Equal("1,234", GameObject.Find("UIRoot/Map_Panel/Mileage_Label").GetComponent<UILabel>().text);
+	}
+
+	static bool Active(string path) { return Find(path).activeInHierarchy; }
+
+	[Fact]
+	public void Job4_MapDragZoomWhereAmIAndHeartTimer()
+	{
+		FreshData();
+		Boot();
+		var camera = Find("MapRoot/tk2dCamera").transform;
+		var map = GameSystem.FindModule<MapController>();
+
+		// HUD: five hearts, no timer; with three, two are empty and the refill timer counts down from 15:00.
+		Assert.True(Active("UIRoot/Map_Panel/Heart5_Enable"));
+		Model.GameInfo.HeartCount = 3;
+		Engine.Frames(2);
+		Assert.True(Active("UIRoot/Map_Panel/Heart3_Enable"));
+		Assert.False(Active("UIRoot/Map_Panel/Heart4_Enable"));
+		Assert.Matches("^1[45]:[0-5][0-9]$", Find("UIRoot/Map_Panel/RemainTime_Label").GetComponent<UILabel>().text);
+
+		// Drag on the screen collider moves the camera against the finger; WhereAmI brings it back.
+		var home = camera.localPosition;
+		var collider = Find("Map_Panel/Screen_Collider");
+		collider.AddComponent<UIAssistant>();
+		UICamera.Press(collider, true);
+		for (int i = 0; i < 5; i++)
+		{
+			UICamera.Drag(collider, new Vector2(0f, -60f));
+			Engine.Frame();
+		}
+		UICamera.Press(collider, false);
+		Engine.Frames(60);
+		Assert.True(camera.localPosition.y > home.y + 0.5f, "dragged " + home + " -> " + camera.localPosition);
+		Click("UIRoot/Map_Panel/WhereAmI_Button");
+		Engine.Frames(120);
+		Assert.True((camera.localPosition - home).magnitude < 0.05f, "re-centred " + home + " -> " + camera.localPosition);
+
+		// Pinch: two fingers moving apart zoom in.
+		float zoom = map.ZoomFactor;
+		Engine.SetTouches(
+			new Touch { fingerId = 0, position = new Vector2(300f, 600f), deltaPosition = new Vector2(-20f, 0f), phase = TouchPhase.Moved },
+			new Touch { fingerId = 1, position = new Vector2(500f, 600f), deltaPosition = new Vector2(20f, 0f), phase = TouchPhase.Moved });
+		Engine.Frame();
+		Engine.SetTouches();
+		Assert.NotEqual(zoom, map.ZoomFactor);
+	}
+
+	static string SavePath { get { return Path.Combine(DataHome, "WaterToss", "WaterTossStorage.json"); } }
+
+	[Fact]
+	public void Job5_HeartsRefillEveryQuarterHourAndAreBoughtWithGems()
+	{
+		FreshData();
+		Boot();
+		Model.GameInfo.HeartCount = 0;
+		Model.GameInfo.Gem = 2;
+		GameSystem.Dispatch(new StorageController.RequestSave { Immediate = true });
+		// 16 minutes pass while the game is closed: a heart is refilled at the next start.
+		var text = File.ReadAllText(SavePath);
+		var last = System.Text.RegularExpressions.Regex.Match(text, "\"LastPlayTime\": \"(-?[0-9]+)\"").Groups[1].Value;
+		File.WriteAllText(SavePath, text.Replace(last, DateTime.UtcNow.AddMinutes(-16).ToBinary().ToString()));
+		Boot();
+		Assert.Equal(1, Model.GameInfo.HeartCount);
+		Engine.Frames(60);
+		Assert.Equal(1, Model.GameInfo.HeartCount);
+		Assert.Matches("^1[34]:[0-5][0-9]$", Find("UIRoot/Map_Panel/RemainTime_Label").GetComponent<UILabel>().text);
+
+		// Below two hearts the HUD offers to buy five for gems.
+		Click("UIRoot/Map_Panel/HeartBuy_Button");
+		Assert.True(UIELayerManager.GetVisible("PurchaseItemUI"));
+		Click("UIRoot/PurchaseItemUI_Panel/Buy_Button");
+		Assert.Equal(6, Model.GameInfo.HeartCount);
+		Assert.Equal(0, Model.GameInfo.Gem);
+	}
+
+	[Fact]
+	public void Job6_SelectAStageThenStartSpendsAHeart_ALockedStageAlerts()
+	{
+		FreshData();
+		Boot();
+		var stage3 = Find("MapRoot/Stages/Stage003").transform;
+		var stage1 = Find("MapRoot/Stages/Stage001").transform;
+		var started = new System.Collections.Generic.List<int>();
+		GameSystem.RegisterObject(new Catcher { Started = started });
+		// What Map_Panel/Screen_Collider's press sends once its raycast finds the stage (press, release).
+		// A stage beyond the next one is locked: its alert shows and no dialog opens.
+		GameSystem.Dispatch(new MapUIController.PressedMapObject { Tr = stage3, IsPressed = true });
+		GameSystem.Dispatch(new MapUIController.PressedMapObject { Tr = stage3, IsPressed = false });
+		Engine.Frames(60);
+		Assert.True(Active("UIRoot/Popup_Panel/Popup_Window"));
+		Assert.False(UIELayerManager.GetVisible("SelectStageUI"));
+		Assert.Equal("Clear the previous stage first.", Find("UIRoot/Popup_Panel/Popup_Window/Description_Label").GetComponent<UILabel>().text);
+		Click("UIRoot/Popup_Panel/Popup_Window/Ok_Button");
+		Engine.Frames(60);
+
+		GameSystem.Dispatch(new MapUIController.PressedMapObject { Tr = stage1, IsPressed = true });
+		GameSystem.Dispatch(new MapUIController.PressedMapObject { Tr = stage1, IsPressed = false });
+		Engine.Frames(120);
+		Assert.True(UIELayerManager.GetVisible("SelectStageUI"));
+		Engine.Frames(60);
+		Click("UIRoot/SelectStageUI_Panel/Start_Button");
+		Engine.Frames(240);
+		Assert.Equal(4, Model.GameInfo.HeartCount);
+		Assert.Equal(new[] { 1 }, started);
+	}
+
+	class Catcher
+	{
+		public System.Collections.Generic.List<int> Started;
+		[Handler] void On(SelectStageUIController.StartStage m) { Started.Add(m.Stage); }
+	}
+}
