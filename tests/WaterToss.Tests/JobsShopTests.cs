@@ -14,7 +14,7 @@ public class JobsShopTests
 	}
 
 	// A cell's buy button: the cell prefab's UIAssistant sends "Shop_Panel/Buy_Button" (prefab content a blank prefab lacks).
-	static void Buy(string cell)
+	internal static void Buy(string cell)
 	{
 		var button = JobsPlayer.Find("ShopUI_Panel/" + cell + "/Buy_Button");
 		if (button.GetComponents<UIAssistant>().Length == 0)
@@ -23,7 +23,7 @@ public class JobsShopTests
 			assistant.UsePrefix = false;
 			assistant.EventName = "Shop_Panel/Buy_Button";
 		}
-		JobsPlayer.Click("ShopUI_Panel/" + cell + "/Buy_Button", 30);
+		JobsPlayer.Click("ShopUI_Panel/" + cell + "/Buy_Button", 60);
 		JobsPlayer.Click("PurchaseItemUI_Panel/Buy_Button", 60);
 	}
 

@@ -1,0 +1,59 @@
+using System.Linq;
+using Melvezo;
+using Newtonsoft.Json.Linq;
+using UnityEngine;
+using WaterToss;
+using Xunit;
+
+// Job 15: achievements from the map's first show and from mileage spent in the shop.
+public class JobsAchievementsTests
+{
+	static int[] SavedAchievements() { return ((JArray)JobsPlayer.Saved()["GameInfo"]["Achievements"]["Achievement"]).Select(t => (int)t).ToArray(); }
+
+	[Fact]
+	public void Job15_TriggersGrantRewardsShownThroughIdleMessagesAndSaved()
+	{
+		JobsPlayer.Boot();
+		var info = Model.GameInfo;
+		var data = Model.GameData;
+		var first = data.AchievementTypes[GameData.AchievementType.Default].Single();
+		var spent = data.AchievementTypes[GameData.AchievementType.MileageUsed].Single();
+		var magnet = data.Items[spent.Item];
+
+		// The map's first show grants the default achievement silently: its costume and items, saved, no popup.
+		Engine.Frames(120);
+		Assert.True(info.Achievements.ContainsKey(first.Id));
+		Assert.Equal(GameInfo.CostumeInfo.CostumeState.Acquired, info.Costumes[first.Costume].State);
+		Assert.Equal(first.ItemNum, info.GetItemCount(data.Items[first.Item]));
+		Assert.Contains(first.Id, SavedAchievements());
+		Assert.False(UIELayerManager.GetVisible("Popup"));
+		Assert.True(GameSystem.FindModule<IdleMessageController>().Active);
+
+		// Spending mileage in the shop reaches MileageUsed: its items are granted at once...
+		int held = info.GetItemCount(magnet);
+		JobsPlayer.Click("Map_Panel/Shop_Button", 60);
+		var cell = JobsPlayer.Find("ShopUI_Panel/Mileage_Grid").transform.Cast<Transform>()
+			.First(t => t.GetComponent<UIShopListCustomCell>().ItemInfo.Purchase == "mileage" && t.GetComponent<UIShopListCustomCell>().ItemInfo.Price >= int.Parse(spent.Params[0]));
+		var bought = cell.GetComponent<UIShopListCustomCell>().ItemInfo;
+		JobsShopTests.Buy("Mileage_Grid/" + cell.name);
+		Assert.True(info.Achievements.ContainsKey(spent.Id));
+		int bundle = bought.Type == magnet.ServerName ? bought.BundleCount : 0;
+		Assert.Equal(held + bundle + spent.ItemNum, info.GetItemCount(magnet));
+		JobsShopTests.Popup();
+
+		// ...and its reward popup waits in the idle queue until the shop is closed and the map is idle.
+		Assert.False(JobsPlayer.Find("UIRoot/Popup_Panel/GetPopup_Window").activeInHierarchy);
+		JobsPlayer.Click("ShopUI_Panel/Exit_Button", 120);
+		Assert.True(JobsPlayer.Find("UIRoot/Popup_Panel/GetPopup_Window").activeInHierarchy);
+		Assert.Equal(magnet.Name, JobsPlayer.Text("UIRoot/Popup_Panel/GetPopup_Window/Get_Item_Title_Korean_Label"));
+		Assert.Equal(magnet.SpriteName, JobsPlayer.Find("UIRoot/Popup_Panel/GetPopup_Window/Get_Item_Sprite").GetComponent<UISprite>().spriteName);
+		JobsPlayer.Click("UIRoot/Popup_Panel/GetPopup_Window/Get_Ok_Button", 60);
+		Assert.False(UIELayerManager.GetVisible("Popup"));
+
+		Engine.Frames(120);
+		Assert.Contains(spent.Id, SavedAchievements());
+		var items = (JArray)JobsPlayer.Saved()["GameInfo"]["Items"]["Item"];
+		Assert.Equal(info.GetItemCount(magnet), (int)items.First(i => (int)i["Id"] == magnet.Id)["Count"]);
+		Assert.Empty(JobsPlayer.Problems);
+	}
+}
