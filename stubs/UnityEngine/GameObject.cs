@@ -93,6 +93,8 @@ namespace UnityEngine
 			if (c.GetType().Assembly == typeof(GameObject).Assembly) return;
 			foreach (var f in SerializedFields.Of(c.GetType()))
 			{
+				// An unset serialized array is empty, as Unity's serializer leaves it.
+				if (f.FieldType.IsArray && f.GetValue(c) == null) { f.SetValue(c, Array.CreateInstance(f.FieldType.GetElementType(), 0)); continue; }
 				if (f.FieldType != typeof(GameObject) && !Concrete(f.FieldType) || f.GetValue(c) as Object) continue;
 				var child = tr.Find(f.Name).gameObject;
 				f.SetValue(c, f.FieldType == typeof(GameObject) ? child : (object)child.GetComponent(f.FieldType));
