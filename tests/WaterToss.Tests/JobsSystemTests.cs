@@ -249,4 +249,39 @@ public class JobsSystemTests
 		Assert.Equal(new[] { "faded out", "faded in" }, answers.Log);
 		Assert.False(fade.activeSelf);
 	}
+
+	[Fact]
+	public void Job22_BgmFollowsTheModeAndTheSetting()
+	{
+		Boot();
+		Assert.Equal("BGM_Map+ BGM_Title-", Playing());
+		// The BGM checkbox in Settings mutes the music groups, not the effects.
+		Click("Map_Panel/Setting_Button");
+		Engine.Frames(60);
+		Click("SettingUI_Panel/BGM_Checkbox");
+		Assert.Equal("BGM_Map+m BGM_Title-m", Playing());
+		Assert.False(DarkTonic.MasterAudio.MasterAudio.GrabGroup("ButtonPressed").isMuted);
+		Click("SettingUI_Panel/BGM_Checkbox");
+		Click("SettingUI_Panel/Exit_Button");
+		Engine.Frames(60);
+		Assert.Equal("BGM_Map+ BGM_Title-", Playing());
+
+		// Stage: the map track fades out (2 s) and the region's track follows; pause holds it; the time warning
+		// takes over; time over stops the music.
+		StartStage(1, false);
+		Engine.Frames(180);
+		Assert.Equal("BGM_Map- BGM_Stage_01+ BGM_Title-", Playing());
+		Click("UI_Panel/Pause_Button");
+		Engine.Frames(90);
+		Assert.Equal("BGM_Map- BGM_Stage_01+p BGM_Title-", Playing());
+		Click("UI_Panel/Continue_Button");
+		Engine.Frames(90);
+		Assert.Equal("BGM_Map- BGM_Stage_01+ BGM_Title-", Playing());
+		Model.StageInfo.TimeLeft = 11f;
+		Engine.Frames(300);
+		Assert.Equal("BGM_Map- BGM_Stage_01- BGM_TimeWarning+ BGM_Title-", Playing());
+		Model.StageInfo.TimeLeft = 0.5f;
+		Engine.Frames(300);
+		Assert.Equal("BGM_Map- BGM_Stage_01- BGM_TimeWarning- BGM_Title-", Playing());
+	}
 }
