@@ -210,7 +210,8 @@ public class GameStartUIController : Module
 	{
 		if(msg.Active)
 		{
-			ChangeState(Loading.DLC);
+			// The first run asks for the language before loading.
+			ChangeState(WaterToss.Model.Localization.IsLanguageSelected ? Loading.DLC : Loading.LanguageSelection);
 		}
 		else
 		{

@@ -25,6 +25,9 @@ public class LanguageController : Melvezo.Module
         LocaleConfig.Language = request.Language;
         WaterToss.Model.Localization.IsLanguageSelected = true;
         Melvezo.GameSystem.Dispatch(new StorageController.RequestLanguageSave(), null);
+        // Texts in the new language now, as after the first choice (progress saved before the reload).
+        Melvezo.GameSystem.Dispatch(new StorageController.RequestSave() { Immediate = true }, null);
+        WaterToss.Model.Load();
         SystemMessageController.ShowMessage(WaterToss.Model.Localization.Format(2236557046u, new object[0]));
     }
 }

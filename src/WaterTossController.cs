@@ -835,6 +835,8 @@ public class WaterTossController : Module
 
 	private void CreateItems()
 	{
+		// Model.Loaded comes again when a language choice reloads the model.
+		this.items.Clear();
 		this.items.Add(GameItemType.Magnet, new GameItem_Magnet());
 		this.items.Add(GameItemType.Vortex, new GameItem_Vortex());
 		this.items.Add(GameItemType.TimeBonus, new GameItem_TimeBonus());

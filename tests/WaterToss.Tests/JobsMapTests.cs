@@ -19,7 +19,7 @@ public class JobsMapTests
 	}
 
 	// The player's start (a new process: a fresh model): first scene, entry object, frames (title, sign-in, intro, map).
-	internal static void Boot()
+	internal static void Boot(string language = "EN")
 	{
 		Engine.Reset();
 		Model.GameData = new GameData();
@@ -33,7 +33,16 @@ public class JobsMapTests
 		Model.Localization = new Localization();
 		Engine.StartScene("Main");
 		InitialExecution.Run(new WaterTossBootstrap());
+		ChooseLanguage(language);
 		Engine.Frames(300);
+	}
+
+	// Job 2: the first run (no language saved) asks for the language before loading; the player taps one.
+	internal static void ChooseLanguage(string language)
+	{
+		Engine.Frame();
+		if (!Model.Localization.IsLanguageSelected)
+			Click("GameStartUI_Panel/LanguageSelection/LanguageButtons/Button_" + language);
 	}
 
 	// As the player resolves a PATH: the first name anywhere (active first), then each name as the nearest descendant.
@@ -66,6 +75,53 @@ public class JobsMapTests
 		UICamera.Click(go);
 		Engine.Frame();
 		return go;
+	}
+
+	static void SetText(string folder, string language, string key, string text)
+	{
+		var path = Path.Combine(folder, "Localization_" + language + ".json");
+		var json = Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(path));
+		json["Localization"].First(row => (string)row["Key"] == key)[language] = text;
+		File.WriteAllText(path, json.ToString());
+	}
+
+	[Fact]
+	public void Job2_LanguageChosenAtFirstRunAndChangedInSettings()
+	{
+		FreshData();
+		// Resources whose JA and TH texts differ (the shipped tables hold one text for every language).
+		var original = Engine.ResourcesPath;
+		var resources = Path.Combine(DataHome, "Resources");
+		foreach (var file in Directory.GetFiles(original, "*", SearchOption.AllDirectories))
+		{
+			var target = Path.Combine(resources, Path.GetRelativePath(original, file));
+			Directory.CreateDirectory(Path.GetDirectoryName(target));
+			File.Copy(file, target);
+		}
+		SetText(resources, "JA", "BF277C08", "(c) JA");
+		SetText(resources, "TH", "854F26F6", "TH: changed");
+		Engine.ResourcesPath = resources;
+		try
+		{
+			Boot("JA");
+			Assert.Equal(LocaleConfig.LanguageType.JA, LocaleConfig.Language);
+			Assert.Contains("\"Language\":\"JA\"", File.ReadAllText(Path.Combine(DataHome, "WaterToss", "WaterTossLanguageStorage.json")));
+			Assert.Equal("(c) JA", Model.Localization.Format(3207035912u));
+
+			Click("UIRoot/Map_Panel/Setting_Button");
+			Engine.Frames(60);
+			Click("UIRoot/Toggle3_Localization/LanguageButtons/Button_TH");
+			Engine.Frames(60);
+			Click("UIRoot/Popup_Panel/Popup_Window/Yes_Button");
+			Engine.Frames(60);
+			Assert.Equal(LocaleConfig.LanguageType.TH, LocaleConfig.Language);
+			Assert.Contains("\"Language\":\"TH\"", File.ReadAllText(Path.Combine(DataHome, "WaterToss", "WaterTossLanguageStorage.json")));
+			Assert.Equal("TH: changed", Find("SystemMessage_Panel/Message_Label").GetComponent<UILabel>().text);
+		}
+		finally
+		{
+			Engine.ResourcesPath = original;
+		}
 	}
 
 	[Fact]

@@ -30,6 +30,7 @@ static class JobsPlayer
 		Problems.Clear();
 		Engine.StartScene("Main");
 		InitialExecution.Run(new WaterTossBootstrap());
+		JobsMapTests.ChooseLanguage("EN");
 		for (int i = 0; i < 1200 && GameSystem.FindModule<ModeController>()?.CurrentState != ModeController.State.Map; i++)
 			Engine.Frame();
 		Assert.Equal(ModeController.State.Map, GameSystem.FindModule<ModeController>().CurrentState);

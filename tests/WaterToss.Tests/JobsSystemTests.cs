@@ -27,6 +27,7 @@ public class JobsSystemTests
 		Engine.Reset();
 		Engine.StartScene("Main");
 		InitialExecution.Run(new WaterTossBootstrap());
+		JobsMapTests.ChooseLanguage("EN");
 		Engine.Frames(600);
 	}
 

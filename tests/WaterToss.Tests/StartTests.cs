@@ -29,6 +29,11 @@ public class StartTests
 		Application.logMessageReceived += Collect;
 		Engine.StartScene("Main");
 		InitialExecution.Run(new WaterTossBootstrap());
+		// The first run asks for the language (job 2).
+		Engine.Frame();
+		var english = GameObject.Find("GameStartUI_Panel/LanguageSelection/LanguageButtons/Button_EN");
+		english.GetComponent<UIAssistant>();
+		UICamera.Click(english);
 	}
 
 	void Collect(string condition, string stackTrace, LogType type)
