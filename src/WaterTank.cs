@@ -190,7 +190,7 @@ public class WaterTank
 	{
 		if (root == null)
 			return;
-		foreach (WaterToken token in root.GetComponentsInChildren<WaterToken>())
+		foreach (WaterToken token in InStage<WaterToken>(root))
 		{
 			if (token.Goal)
 			{
@@ -209,14 +209,14 @@ public class WaterTank
 				wallTokens.Add(token);
 			if (token.Area)
 			{
-				foreach (WaterTokenArea area in token.GetComponentsInChildren<WaterTokenArea>())
+				foreach (WaterTokenArea area in InStage<WaterTokenArea>(token.transform))
 				{
 					if (area.transform.parent == token.transform)
 						areas.Add(area);
 				}
 			}
 		}
-		foreach (Collider collider in root.GetComponentsInChildren<Collider>())
+		foreach (Collider collider in InStage<Collider>(root))
 		{
 			if (collider.isTrigger)
 				continue;
@@ -224,6 +224,20 @@ public class WaterTank
 			if (owner != null && owner.IsDynamicObject)
 				continue;
 			boundaryColliders.Add(collider);
+		}
+	}
+
+	// The stage is set up while its root may still be hidden (the toy parts show with the game UI): what counts is
+	// what is active below the root.
+	private static IEnumerable<T> InStage<T>(Transform root) where T : Component
+	{
+		foreach (T c in root.GetComponentsInChildren<T>(true))
+		{
+			Transform t = c.transform;
+			while (t != root && t.gameObject.activeSelf)
+				t = t.parent;
+			if (t == root && root.gameObject.activeSelf)
+				yield return c;
 		}
 	}
 
@@ -241,7 +255,7 @@ public class WaterTank
 		if (body == null)
 			return null;
 		var colliders = new List<Collider>();
-		foreach (Collider collider in token.GetComponentsInChildren<Collider>())
+		foreach (Collider collider in InStage<Collider>(token.transform))
 		{
 			if (!collider.isTrigger && FindToken(collider) == token)
 				colliders.Add(collider);
