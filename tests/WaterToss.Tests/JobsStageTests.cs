@@ -13,6 +13,7 @@ public class JobsStageTests
 		public readonly List<string> Log = new List<string>();
 		[Handler] void On(WaterTossController.StageStarted m) { Log.Add("started"); }
 		[Handler] void On(WaterTossController.StageFinished m) { Log.Add(m.Clear ? "clear" : "fail"); }
+		[Handler] void On(WaterTossController.StageCleanUp m) { Log.Add("cleanup"); }
 	}
 
 	static Catcher Boot(params int[] stagesWithRingInGoal)
@@ -66,5 +67,36 @@ public class JobsStageTests
 		JobsMapTests.Click("UIRoot/StageFailed_Panel/GoToMap_Button");
 		Engine.Frames(240);
 		Assert.Equal(ModeController.State.Map, GameSystem.FindModule<ModeController>().CurrentState);
+	}
+
+	[Fact]
+	public void Job10_ClearShowsResultsAndNextFliesToTheNextStage()
+	{
+		var catcher = Boot(1);
+		int hearts = Model.GameInfo.HeartCount;
+		Play(1);
+		Engine.Frames(600);
+		Assert.Equal(new[] { "started", "clear" }, catcher.Log.GetRange(0, 2));
+		// Once the gold left after the clear is gone (at most 30 s), the results: stars, the record, the first-clear heart back.
+		for (int i = 0; i < 2400 && !UIELayerManager.GetVisible("StageClearUI"); i++)
+			Engine.Frame();
+		Assert.True(UIELayerManager.GetVisible("StageClearUI"));
+		var record = Model.GameInfo.ClearRecords[1];
+		Assert.InRange(record.Star, 1, 3);
+		Assert.Equal(hearts, Model.GameInfo.HeartCount);
+		Assert.Equal(2, Model.GameInfo.NextStage);
+		Engine.Frames(300);
+		JobsMapTests.Click("UIRoot/StageClear_Panel/NextStage_Button");
+		Engine.Frames(120);
+		Assert.Equal(ModeController.State.Map, GameSystem.FindModule<ModeController>().CurrentState);
+		// The airplane flies to stage 2; after the reward popups (tapped away) its select dialog opens.
+		for (int i = 0; i < 20 && !UIELayerManager.GetVisible("SelectStageUI"); i++)
+		{
+			Engine.Frames(60);
+			if (UIELayerManager.GetVisible("Popup"))
+				JobsMapTests.Click(JobsMapTests.Find("UIRoot/Popup_Panel/GetPopup_Window").activeInHierarchy ? "UIRoot/Popup_Panel/GetPopup_Window/Get_Ok_Button" : "UIRoot/Popup_Panel/Popup_Window/Ok_Button");
+		}
+		Assert.True(UIELayerManager.GetVisible("SelectStageUI"));
+		Assert.Equal(2, GameSystem.FindModule<MapController>().MyAirplane.CurrentStage.StageNumber);
 	}
 }
