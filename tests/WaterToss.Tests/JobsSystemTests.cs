@@ -1,0 +1,287 @@
+using System;
+using System.IO;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using Melvezo;
+using UnityEngine;
+using WaterToss;
+using Xunit;
+
+// Jobs 18-24 from the program's start (Engine.StartScene + InitialExecution, as the player does).
+public class JobsSystemTests
+{
+	static readonly string DataHome = Path.Combine(Path.GetTempPath(), "JobsSystemTests");
+
+	static void Boot(bool fresh = true)
+	{
+		Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataHome);
+		if (fresh && Directory.Exists(DataHome))
+			Directory.Delete(DataHome, true);
+		// A process start: the Model's tables and progress are fresh (other tests and a restart here share the statics).
+		Model.GameData = new GameData();
+		Model.GameInfo = new GameInfo();
+		Engine.Reset();
+		Engine.StartScene("Main");
+		InitialExecution.Run(new WaterTossBootstrap());
+		Engine.Frames(600);
+	}
+
+	static GameObject Find(string path)
+	{
+		var names = path.Split('/');
+		var all = UnityEngine.Object.FindObjectsOfType<Transform>();
+		var t = all.FirstOrDefault(x => x.name == names[0] && x.gameObject.activeInHierarchy) ?? all.FirstOrDefault(x => x.name == names[0]);
+		for (int i = 1; t != null && i < names.Length; i++)
+		{
+			var level = t.Cast<Transform>().ToList();
+			t = null;
+			while (t == null && level.Count > 0)
+			{
+				t = level.FirstOrDefault(x => x.name == names[i]);
+				level = level.SelectMany(x => x.Cast<Transform>()).ToList();
+			}
+		}
+		return t != null ? t.gameObject : GameObject.Find(path);
+	}
+
+	static GameObject Click(string path)
+	{
+		var go = Find(path);
+		if (go.IsPlaceholder && !go.GetComponents<Component>().Any(c => c is UIAssistant))
+			go.AddComponent<UIAssistant>();
+		UICamera.Press(go, true);
+		UICamera.Press(go, false);
+		UICamera.Click(go);
+		Engine.Frame();
+		return go;
+	}
+
+	// A stage built in code (tank's helper) under the booted scene's 3DRoot/StageRoot, started as the select dialog does.
+	static void StartStage(int number, bool ringInGoal)
+	{
+		// Scene data too: the renderer's debug overlays are off unless config FluidMesh builds them.
+		if (!GameSystem.Config.GetBool("FluidMesh"))
+			foreach (var mesh in new[] { "FluidMesh", "FluidRippleMesh", "FluidVelocityMesh", "FluidBoundaryMesh", "FluidBackgroundMesh", "ObjectVelocityMesh" })
+				Find("3DRoot/" + mesh).SetActive(false);
+		WaterTankStageTests.stageRoot = Find("3DRoot/StageRoot").transform;
+		WaterTankStageTests.BuildStage(number, ringInGoal);
+		GameSystem.Dispatch(new SelectStageUIController.StartStage { Stage = number, AutoUseItems = new List<GameItemType>() });
+		Engine.Frame();
+	}
+
+	// A loopback stand-in for the CDN: serves the DLC lists and files (GET, and HEAD for the up-to-date check).
+	sealed class LoopbackCdn : IDisposable
+	{
+		readonly HttpListener listener = new HttpListener();
+		readonly Dictionary<string, byte[]> files = new Dictionary<string, byte[]>();
+		public readonly List<string> Served = new List<string>();
+		public readonly string BasePath;
+
+		public LoopbackCdn(params string[] pathAndContent)
+		{
+			for (int i = 0; i < pathAndContent.Length; i += 2)
+				files["/" + pathAndContent[i]] = Encoding.UTF8.GetBytes(pathAndContent[i + 1]);
+			var probe = new TcpListener(IPAddress.Loopback, 0);
+			probe.Start();
+			int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+			probe.Stop();
+			BasePath = "http://127.0.0.1:" + port;
+			listener.Prefixes.Add(BasePath + "/");
+			listener.Start();
+			new Thread(Serve) { IsBackground = true }.Start();
+		}
+
+		void Serve()
+		{
+			while (listener.IsListening)
+			{
+				HttpListenerContext context;
+				try { context = listener.GetContext(); }
+				catch (Exception) { return; }
+				byte[] data;
+				var path = context.Request.Url.AbsolutePath;
+				lock (Served)
+					Served.Add(context.Request.HttpMethod + " " + path);
+				var response = context.Response;
+				if (files.TryGetValue(path, out data))
+				{
+					response.Headers.Add("Last-Modified", DateTime.UtcNow.AddHours(-1).ToString("R"));
+					response.ContentLength64 = data.Length;
+					if (context.Request.HttpMethod == "GET")
+						response.OutputStream.Write(data, 0, data.Length);
+				}
+				else
+					response.StatusCode = 404;
+				response.Close();
+			}
+		}
+
+		public void Dispose() { listener.Close(); }
+	}
+
+	[Fact]
+	public void Job21_DLCDownloadsListAndFiles_BackgroundFollowsTheStage()
+	{
+		Boot();
+		using (var cdn = new LoopbackCdn(
+			"DLC/Background/List.txt", "Background001.png\nBackground003.png\n", "DLC/Background/Background001.png", "png1", "DLC/Background/Background003.png", "png3",
+			"DLC/Tutorial/List.txt", "Tutorial_Image_01.png\n", "DLC/Tutorial/Tutorial_Image_01.png", "tut1",
+			"DLC/Costume/List.txt", "Costume04.png\n", "DLC/Costume/Costume04.png", "cos4"))
+		{
+			// Point the module at the loopback server; the packs the start made (with the CDN base, not downloaded) are dropped.
+			var dlc = GameSystem.FindModule<Melvezo.Legacy.DLCModule>();
+			dlc.WebBasePath = cdn.BasePath;
+			dlc.DLCs.Clear();
+			var loading = GameSystem.FindModule<LoadingController>();
+			loading.LoadDLC();
+			for (int i = 0; i < 600 && !(loading.DLCLoaded && loading.DLC_Costume.Loaded); i++)
+				Engine.Frame();
+			Assert.True(loading.DLC_Background.Loaded && loading.DLC_Tutorial.Loaded && loading.DLC_Costume.Loaded);
+			Assert.Equal(new[] { "GET /DLC/Background/List.txt", "GET /DLC/Background/Background001.png", "GET /DLC/Background/Background003.png",
+				"GET /DLC/Tutorial/List.txt", "GET /DLC/Tutorial/Tutorial_Image_01.png", "GET /DLC/Costume/List.txt", "GET /DLC/Costume/Costume04.png" }, cdn.Served);
+		}
+		var local = Path.Combine(DataHome, "WaterToss", "DLC");
+		Assert.Equal("png3", File.ReadAllText(Path.Combine(local, "Background", "Background003.png")));
+		Assert.Equal("cos4", File.ReadAllText(Path.Combine(local, "Costume", "Costume04.png")));
+
+		// On the next start the downloaded list replaces the built-in one (1, 6): stage 4 takes Background003.
+		Boot(false);
+		StartStage(4, false);
+		var background = Find("3DRoot/BackgroundPlane").GetComponent<MeshRenderer>().material;
+		Assert.Equal("Background003", background.GetTexture("_MainTex").name);
+		Assert.Equal("GlassScratch", Find("Machine/WaterSurface").GetComponent<MeshRenderer>().material.GetTexture("_ScratchTex").name);
+	}
+
+	static string Playing()
+	{
+		return string.Join(" ", UnityEngine.Object.FindObjectsOfType<DarkTonic.MasterAudio.MasterAudioGroup>().Where(g => g.name.StartsWith("BGM"))
+			.OrderBy(g => g.name).Select(g => g.name + (g.Variation.IsPlaying ? "+" : "-") + (g.isMuted ? "m" : "") + (g.isPaused ? "p" : "")));
+	}
+
+	static void Key(KeyCode key)
+	{
+		Engine.SetKey(key, true);
+		Engine.Frame();
+		Engine.SetKey(key, false);
+		Engine.Frame();
+	}
+
+	class Answers
+	{
+		public List<string> Log = new List<string>();
+		[Handler("UI_Panel/AskRestartPopup")] void On(PopupController.OpenedPopupMessage m) { Log.Add("restart opened"); }
+		[Handler("UI_Panel/AskRestartPopup")] void On(PopupController.ClosingPopupMessage m) { Log.Add("restart closing " + m.Yes); }
+		[Handler("UI_Panel/AskRestartPopup")] void On(PopupController.ClosedPopupMessage m) { Log.Add("restart closed " + m.Yes); }
+		[Handler] void OnAny(PopupController.ClosedPopupMessage m) { if (m.RequestedMessage is PopupController.NotLoggedIn) Log.Add("alert closed"); }
+		[Handler] void On(TransitionController.FadeOutDone m) { Log.Add("faded out"); }
+		[Handler] void On(TransitionController.FadeInDone m) { Log.Add("faded in"); }
+	}
+
+	static void FramesUntil(Func<bool> done, int max = 600)
+	{
+		for (int i = 0; i < max && !done(); i++)
+			Engine.Frame();
+	}
+
+	[Fact]
+	public void Job19_PopupsMessagesAndFadesOpenAnswerAndCloseInOrder()
+	{
+		Boot();
+		StartStage(1, false);
+		var answers = new Answers();
+		GameSystem.RegisterObject(answers);
+		var popup = GameSystem.FindModule<PopupController>();
+		var alertLabel = Find("UIRoot/Popup_Panel/Popup_Window/Description_Label").GetComponent<UILabel>();
+
+		// A yes/no popup from the stage's restart button; an alert asked meanwhile waits its turn.
+		Click("UI_Panel/Restart_Button");
+		GameSystem.Dispatch(new PopupController.NotLoggedIn());
+		Engine.Frames(60);
+		Assert.True(UIELayerManager.GetVisible("Popup"));
+		Assert.Equal(Model.Localization.Format(3579065798u), alertLabel.text);
+		Click("Popup_Panel/No_Button");
+		Engine.Frames(2);
+		Assert.Equal(new[] { "restart opened", "restart closing False" }, answers.Log);
+		Engine.Frames(30);
+		Assert.Equal(Model.Localization.Format(3250219575u), alertLabel.text);
+		Click("Popup_Panel/Ok_Button");
+		Engine.Frames(30);
+		Assert.False(popup.IsPopupOpen());
+		Assert.False(UIELayerManager.GetVisible("Popup"));
+		Assert.Equal(new[] { "restart opened", "restart closing False", "restart closed False", "alert closed" }, answers.Log);
+
+		// System messages: one after another, each dismissed by a tap on the box.
+		var marker = Find("SystemMessage_Panel/Message_Marker");
+		var label = Find("SystemMessage_Panel/Message_Label").GetComponent<UILabel>();
+		SystemMessageController.ShowMessage("first");
+		SystemMessageController.ShowMessage("second");
+		// Scene data: the box's UIAssistant names its event "Message_Marker/Background_Input" (the handler's filter).
+		Find("SystemMessage_Panel/Message_Marker/Background_Input").AddComponent<UIAssistant>().EventName = "Message_Marker/Background_Input";
+		Assert.True(marker.activeSelf);
+		Assert.Equal("first", label.text);
+		var stopwatch = System.Diagnostics.Stopwatch.StartNew();
+		FramesUntil(() => stopwatch.ElapsedMilliseconds > 500, 100000);
+		Engine.Frames(40);
+		Click("SystemMessage_Panel/Message_Marker/Background_Input");
+		stopwatch.Restart();
+		FramesUntil(() => label.text == "second" || stopwatch.ElapsedMilliseconds > 2000, 100000);
+		Assert.Equal("second", label.text);
+		stopwatch.Restart();
+		FramesUntil(() => stopwatch.ElapsedMilliseconds > 500, 100000);
+		Engine.Frames(40);
+		Click("SystemMessage_Panel/Message_Marker/Background_Input");
+		stopwatch.Restart();
+		FramesUntil(() => !marker.activeSelf || stopwatch.ElapsedMilliseconds > 2000, 100000);
+		Assert.False(marker.activeSelf);
+
+		// A fade: dark at half the time, clear again at the end.
+		answers.Log.Clear();
+		var fade = Find("Transition_Panel/Fade_Sprite");
+		GameSystem.Dispatch(new TransitionController.FadeInOutCall { Time = 1.2f });
+		Assert.True(fade.activeSelf);
+		Engine.Frames(40);
+		Assert.Equal(new[] { "faded out" }, answers.Log);
+		Engine.Frames(40);
+		Assert.Equal(new[] { "faded out", "faded in" }, answers.Log);
+		Assert.False(fade.activeSelf);
+	}
+
+	[Fact]
+	public void Job22_BgmFollowsTheModeAndTheSetting()
+	{
+		Boot();
+		Assert.Equal("BGM_Map+ BGM_Title-", Playing());
+		// The BGM checkbox in Settings mutes the music groups, not the effects.
+		Click("Map_Panel/Setting_Button");
+		Engine.Frames(60);
+		Click("SettingUI_Panel/BGM_Checkbox");
+		Assert.Equal("BGM_Map+m BGM_Title-m", Playing());
+		Assert.False(DarkTonic.MasterAudio.MasterAudio.GrabGroup("ButtonPressed").isMuted);
+		Click("SettingUI_Panel/BGM_Checkbox");
+		Click("SettingUI_Panel/Exit_Button");
+		Engine.Frames(60);
+		Assert.Equal("BGM_Map+ BGM_Title-", Playing());
+
+		// Stage: the map track fades out (2 s) and the region's track follows; pause holds it; the time warning
+		// takes over; time over stops the music.
+		StartStage(1, false);
+		Engine.Frames(180);
+		Assert.Equal("BGM_Map- BGM_Stage_01+ BGM_Title-", Playing());
+		Click("UI_Panel/Pause_Button");
+		Engine.Frames(90);
+		Assert.Equal("BGM_Map- BGM_Stage_01+p BGM_Title-", Playing());
+		Click("UI_Panel/Continue_Button");
+		Engine.Frames(90);
+		Assert.Equal("BGM_Map- BGM_Stage_01+ BGM_Title-", Playing());
+		Model.StageInfo.TimeLeft = 11f;
+		Engine.Frames(300);
+		Assert.Equal("BGM_Map- BGM_Stage_01- BGM_TimeWarning+ BGM_Title-", Playing());
+		Model.StageInfo.TimeLeft = 0.5f;
+		Engine.Frames(300);
+		Assert.Equal("BGM_Map- BGM_Stage_01- BGM_TimeWarning- BGM_Title-", Playing());
+	}
+}
