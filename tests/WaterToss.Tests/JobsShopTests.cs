@@ -56,6 +56,8 @@ public class JobsShopTests
 		// Mileage: the price is taken, the bundle added, the balance label follows.
 		var magnet = Item("Mileage_Grid", 1);
 		Assert.Equal("mileage", magnet.Purchase);
+		Assert.Equal(magnet.LocaleName + " x" + magnet.BundleCount, JobsPlayer.Text("ShopUI_Panel/Mileage_Grid/0001/NameLabel"));
+		Assert.Equal(string.Format("{0:n0}", magnet.Price), JobsPlayer.Text("ShopUI_Panel/Mileage_Grid/0001/PurchaseLabel"));
 		var magnetItem = Model.GameData.Items[Model.GameData.ItemServerNameToId(magnet.Type)];
 		int held = info.GetItemCount(magnetItem);
 		var recorded = info.Achievements.Keys.ToList();
