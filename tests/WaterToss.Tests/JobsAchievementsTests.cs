@@ -1,11 +1,12 @@
 using System.Linq;
+using System.Reflection;
 using Melvezo;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 using WaterToss;
 using Xunit;
 
-// Job 15: achievements from the map's first show and from mileage spent in the shop.
+// Job 15: achievements from the map's first show, from mileage spent in the shop and from souvenirs collected.
 public class JobsAchievementsTests
 {
 	static int[] SavedAchievements() { return ((JArray)JobsPlayer.Saved()["GameInfo"]["Achievements"]["Achievement"]).Select(t => (int)t).ToArray(); }
@@ -50,10 +51,34 @@ public class JobsAchievementsTests
 		JobsPlayer.Click("UIRoot/Popup_Panel/GetPopup_Window/Get_Ok_Button", 60);
 		Assert.False(UIELayerManager.GetVisible("Popup"));
 
+		// Collecting souvenirs in a stage (as WaterTank does on collecting) reaches CollectionType (and completes a set):
+		// mileage; every souvenir and reward gets a reward popup on the map, one after the other, a completed set a notice.
+		var collected = data.AchievementTypes[GameData.AchievementType.CollectionType].Single();
+		int souvenirs = int.Parse(collected.Params[0]);
+		int before = info.Mileage;
+		var recorded = info.Achievements.Keys.ToList();
+		var achieve = typeof(WaterTank).GetMethod("AchieveCollection", BindingFlags.NonPublic | BindingFlags.Static);
+		foreach (var id in data.Collections.Keys.Take(souvenirs))
+			achieve.Invoke(null, new object[] { id });
+		var granted = info.Achievements.Keys.Except(recorded).ToList();
+		Assert.Contains(collected.Id, granted);
+		var rewards = granted.Where(data.Achievements.ContainsKey).Select(id => data.Achievements[id]).ToList();
+		Assert.Equal(before + rewards.Sum(a => a.Mileage), info.Mileage);
+		int shown = 0, notices = 0;
+		for (Engine.Frames(60); UIELayerManager.GetVisible("Popup"); Engine.Frames(60))
+		{
+			bool reward = JobsPlayer.Find("UIRoot/Popup_Panel/GetPopup_Window").activeInHierarchy;
+			if (reward) shown++; else notices++;
+			JobsPlayer.Click(reward ? "UIRoot/Popup_Panel/GetPopup_Window/Get_Ok_Button" : "UIRoot/Popup_Panel/Modal_Window/Ok_Button", 60);
+		}
+		Assert.Equal(souvenirs + rewards.Count(a => a.Mileage != 0), shown);
+		Assert.Equal(granted.Count - rewards.Count, notices);
+
 		Engine.Frames(120);
+		Assert.Contains(collected.Id, SavedAchievements());
 		Assert.Contains(spent.Id, SavedAchievements());
 		var items = (JArray)JobsPlayer.Saved()["GameInfo"]["Items"]["Item"];
 		Assert.Equal(info.GetItemCount(magnet), (int)items.First(i => (int)i["Id"] == magnet.Id)["Count"]);
-		Assert.Empty(JobsPlayer.Problems);
+		Assert.Equal("", JobsPlayer.Unexpected);
 	}
 }

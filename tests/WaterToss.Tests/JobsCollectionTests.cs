@@ -71,10 +71,7 @@ public class JobsCollectionTests
 		Assert.False(UIELayerManager.GetVisible("CollectionUI"));
 		JobsPlayer.Click("Map_Panel/SaveStorage_Button", 120);
 		Assert.Equal(id, (int)JobsPlayer.Saved()["SettingInfo"]["SelectedCostumeId"]);
-		// The detail view asks Localization for dotted string keys (CollectionInfoUIController.cs:301,334,417,421,444-448,507),
-		// which Format(string) refuses (8-hex keys only): logged, the labels left empty.
-		var problems = JobsPlayer.Problems.Where(p => !p.Contains("Localization.Format(): invalid key str: ui.main.collection.")).ToList();
-		Assert.True(problems.Count == 0, string.Join("\n", problems));
+		Assert.Equal("", JobsPlayer.Unexpected);
 	}
 
 	static string PathOf(Transform t) { return t.parent == null ? t.name : PathOf(t.parent) + "/" + t.name; }

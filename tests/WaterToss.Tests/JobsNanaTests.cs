@@ -98,6 +98,6 @@ public class JobsNanaTests
 		Engine.Frames(10);
 		Assert.Equal(Model.GameData.Nanas[city.CostumeId].ResourceName, Costume());
 		Assert.True(Plays("MajorCityStart"));
-		Assert.True(JobsPlayer.Problems.Count == 0, string.Join("\n", JobsPlayer.Problems));
+		Assert.Equal("", JobsPlayer.Unexpected);
 	}
 }

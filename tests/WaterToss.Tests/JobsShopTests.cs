@@ -112,6 +112,6 @@ public class JobsShopTests
 		Assert.Equal(Model.Localization.Format(1163528349u, gems.LocaleName), Popup());
 
 		Assert.Equal(5, (int)JobsPlayer.Saved()["GameInfo"]["Gem"]);
-		Assert.Empty(JobsPlayer.Problems);
+		Assert.Equal("", JobsPlayer.Unexpected);
 	}
 }
