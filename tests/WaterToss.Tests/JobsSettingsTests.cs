@@ -19,7 +19,9 @@ static class JobsPlayer
 
 	internal static void Boot()
 	{
-		dataHome = Path.Combine(Path.GetTempPath(), "WaterTossJobsB-" + Guid.NewGuid().ToString("N"));
+		dataHome = Path.Combine(Path.GetTempPath(), "WaterTossJobsB");
+		if (Directory.Exists(dataHome))
+			Directory.Delete(dataHome, true);
 		Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
 		// Model's holders are created once per process; a test starts as a new process would.
 		foreach (var f in typeof(Model).GetFields().Where(f => f.IsStatic && !f.IsLiteral))
