@@ -99,4 +99,65 @@ public class JobsStageTests
 		Assert.True(UIELayerManager.GetVisible("SelectStageUI"));
 		Assert.Equal(2, GameSystem.FindModule<MapController>().MyAirplane.CurrentStage.StageNumber);
 	}
+
+	static bool Active(string path) { return JobsMapTests.Find(path).activeInHierarchy; }
+
+	static void Key(KeyCode key)
+	{
+		Engine.SetKey(key, true);
+		Engine.Frame();
+		Engine.SetKey(key, false);
+		Engine.Frames(60);
+	}
+
+	static void Press(string path)
+	{
+		var go = JobsMapTests.Find(path);
+		if (go.GetComponents<UIAssistant>().Length == 0)
+			go.AddComponent<UIAssistant>();
+		UICamera.Press(go, true);
+		UICamera.Press(go, false);
+		Engine.Frame();
+	}
+
+	[Fact]
+	public void Job8_9_PauseHoldsTheClock_AnItemWithNoneLeftOffersToBuy_TheMagnetClears()
+	{
+		var catcher = Boot();
+		var data = Model.GameData;
+		Model.GameInfo.UnlockItem(data.Item_Magnet);
+		Model.GameInfo.UnlockItem(data.Item_Vortex);
+		Model.GameInfo.Debug_AddItemCount(data.Item_Magnet, 2 - Model.GameInfo.GetItemCount(data.Item_Magnet));
+		Model.GameInfo.Debug_AddItemCount(data.Item_Vortex, -Model.GameInfo.GetItemCount(data.Item_Vortex));
+		Play(1);
+
+		// Pause (button or Escape) holds the countdown; Continue (or Escape) resumes it.
+		JobsMapTests.Click("UIRoot/UI_Panel/Pause_Button");
+		Engine.Frames(60);
+		Assert.True(Active("UIRoot/UI_Panel/PauseWindow"));
+		float timeLeft = Model.StageInfo.TimeLeft;
+		Engine.Frames(60);
+		Assert.Equal(timeLeft, Model.StageInfo.TimeLeft);
+		JobsMapTests.Click("UIRoot/UI_Panel/PauseWindow/Continue_Button");
+		Engine.Frames(60);
+		Assert.False(Active("UIRoot/UI_Panel/PauseWindow"));
+		Assert.True(Model.StageInfo.TimeLeft < timeLeft);
+		Key(KeyCode.Escape);
+		Assert.True(Active("UIRoot/UI_Panel/PauseWindow"));
+		Key(KeyCode.Escape);
+		Assert.False(Active("UIRoot/UI_Panel/PauseWindow"));
+
+		// No vortex left: its button opens the purchase window.
+		Press("UIRoot/UI_Panel/Item_Vortex_Button");
+		Engine.Frames(90);
+		Assert.True(UIELayerManager.GetVisible("PurchaseItemUI"));
+		JobsMapTests.Click("UIRoot/PurchaseItemUI_Panel/Exit_Button");
+		Engine.Frames(60);
+
+		// The magnet pulls the ring onto the pole: the stage clears, one magnet spent and saved.
+		Press("UIRoot/UI_Panel/Item_Magnet_Button");
+		Engine.Frames((int)(GameItem_Magnet.MagnetDuration * 60) + 60);
+		Assert.Equal(new[] { "started", "clear" }, catcher.Log.GetRange(0, 2));
+		Assert.Equal(1, Model.GameInfo.GetItemCount(data.Item_Magnet));
+	}
 }
