@@ -190,7 +190,7 @@ public class WaterTank
 	{
 		if (root == null)
 			return;
-		foreach (WaterToken token in root.GetComponentsInChildren<WaterToken>())
+		foreach (WaterToken token in InStage<WaterToken>(root))
 		{
 			if (token.Goal)
 			{
@@ -209,14 +209,14 @@ public class WaterTank
 				wallTokens.Add(token);
 			if (token.Area)
 			{
-				foreach (WaterTokenArea area in token.GetComponentsInChildren<WaterTokenArea>())
+				foreach (WaterTokenArea area in InStage<WaterTokenArea>(token.transform))
 				{
 					if (area.transform.parent == token.transform)
 						areas.Add(area);
 				}
 			}
 		}
-		foreach (Collider collider in root.GetComponentsInChildren<Collider>())
+		foreach (Collider collider in InStage<Collider>(root))
 		{
 			if (collider.isTrigger)
 				continue;
@@ -225,6 +225,21 @@ public class WaterTank
 				continue;
 			boundaryColliders.Add(collider);
 		}
+	}
+
+	// The controller sets a stage up before the game layer shows the stage root, so what counts is being active within the stage.
+	private static List<T> InStage<T>(Transform root) where T : Component
+	{
+		var found = new List<T>();
+		foreach (T component in root.GetComponentsInChildren<T>(true))
+		{
+			Transform t = component.transform;
+			while (t != root && t.gameObject.activeSelf)
+				t = t.parent;
+			if (t == root && root.gameObject.activeSelf)
+				found.Add(component);
+		}
+		return found;
 	}
 
 	private static WaterToken FindToken(Collider collider)
@@ -241,7 +256,7 @@ public class WaterTank
 		if (body == null)
 			return null;
 		var colliders = new List<Collider>();
-		foreach (Collider collider in token.GetComponentsInChildren<Collider>())
+		foreach (Collider collider in InStage<Collider>(token.transform))
 		{
 			if (!collider.isTrigger && FindToken(collider) == token)
 				colliders.Add(collider);

@@ -71,6 +71,7 @@ public class JobsSystemTests
 		WaterTankStageTests.BuildStage(number, ringInGoal);
 		GameSystem.Dispatch(new SelectStageUIController.StartStage { Stage = number, AutoUseItems = new List<GameItemType>() });
 		Engine.Frame();
+		Assert.Single(Model.WaterTank.MovingTokens);
 	}
 
 	// A loopback stand-in for the CDN: serves the DLC lists and files (GET, and HEAD for the up-to-date check).
@@ -283,5 +284,104 @@ public class JobsSystemTests
 		Model.StageInfo.TimeLeft = 0.5f;
 		Engine.Frames(300);
 		Assert.Equal("BGM_Map- BGM_Stage_01- BGM_TimeWarning- BGM_Title-", Playing());
+	}
+
+	// The README's way to the debug menu: PersonalDevConfig.json with DebugMenu (and FluidMesh for the renderer's views);
+	// BuildHost names the personal dev module. A copy of Resources keeps the shipped one as it is.
+	static string DevResources()
+	{
+		var shipped = Path.Combine(AppContext.BaseDirectory, "Resources");
+		var copy = Path.Combine(Path.GetTempPath(), "JobsSystemTests_Resources");
+		if (Directory.Exists(copy))
+			Directory.Delete(copy, true);
+		foreach (var file in Directory.GetFiles(shipped, "*", SearchOption.AllDirectories))
+		{
+			var target = Path.Combine(copy, Path.GetRelativePath(shipped, file));
+			Directory.CreateDirectory(Path.GetDirectoryName(target));
+			File.Copy(file, target);
+		}
+		File.WriteAllText(Path.Combine(copy, "PersonalDevConfig.json"), "{\"Entries\":[{\"Key\":\"DebugMenu\",\"Value\":\"true\"},"
+			+ "{\"Key\":\"FluidMesh\",\"Value\":\"true\"},{\"Key\":\"BuildHost\",\"Value\":\"selviren\"}]}");
+		return copy;
+	}
+
+	[Fact]
+	public void Job23_DebugMenuButtonsKeysAndThePersonalDevModule()
+	{
+		var log = new StringWriter();
+		var stderr = Console.Error;
+		Engine.ResourcesPath = DevResources();
+		try
+		{
+			Console.SetError(log);
+			Boot();
+			Assert.NotNull(GameSystem.FindModule<SelvirenDevModule>());
+			Key(KeyCode.F12);
+			Assert.Contains("SelvirenDevModule.Command02()", log.ToString());
+
+			var info = Model.GameInfo;
+			var data = Model.GameData;
+			StartStage(1, false);
+			Assert.True(Find("UI_Panel/MainMenu_Button").activeSelf);
+			Click("UI_Panel/MainMenu_Button");
+			Assert.True(UIELayerManager.GetVisible("MainMenu"));
+			int gold = info.Gold, mileage = info.Mileage, hearts = info.HeartCount, magnets = info.GetItemCount(data.Item_Magnet);
+			foreach (var b in new[] { "B02", "B04", "B07", "B08" })
+				Click("MainMenu_Panel/" + b + "_Button");
+			Assert.Equal(new[] { gold + 1000, mileage + 10000, hearts + 5, magnets + 5 }, new[] { info.Gold, info.Mileage, info.HeartCount, info.GetItemCount(data.Item_Magnet) });
+			Click("MainMenu_Panel/B06_Button");
+			Assert.InRange(Model.StageInfo.TimeLeft, 4.9f, 5f);
+			Click("MainMenu_Panel/B91_Button");
+			Assert.InRange(Model.StageInfo.TimeLeft, 9999f, 10000f);
+			var velocity = Find("3DRoot/FluidVelocityMesh");
+			bool shown = velocity.activeSelf;
+			Click("MainMenu_Panel/B09_Button");
+			Assert.NotEqual(shown, velocity.activeSelf);
+
+			// The drag slider sets the water objects' drag.
+			var slider = Find("MainMenu_Panel/Drag_Slider");
+			slider.AddComponent<UIAssistant>();
+			slider.GetComponent<UISlider>().value = 1f;
+			Assert.Equal(FluidOption.Object_Drag.MaxValue, Model.WaterTank.MovingTokens[0].Body.drag);
+
+			// F11 is the pump.
+			var abovePump = new Vector3(5f, -12.5f, 0f);
+			Engine.SetKey(KeyCode.F11, true);
+			Engine.Frames(30);
+			Assert.True(Model.PumpButton.Pushed);
+			Engine.SetKey(KeyCode.F11, false);
+			Engine.Frames(2);
+			Assert.False(Model.PumpButton.Pushed);
+			Assert.True(Model.WaterTank.GetFluidForce(abovePump).magnitude > 0.1f);
+
+			// B05 clears the stage at once and closes the menu; B35 skips stages, B36 clears them all.
+			bool cleared = false;
+			Action<WaterTossController.StageFinished> finished = m => cleared = m.Clear;
+			GameSystem.Dispatcher.RegisterHandler(finished, null);
+			Click("MainMenu_Panel/B05_Button");
+			Assert.True(cleared);
+			Assert.False(UIELayerManager.GetVisible("MainMenu"));
+			Engine.Frames(60);
+			Find("UIRoot/MainMenu_Panel/Number_PopupList").GetComponent<UIPopupList>().value = "3";
+			int next = info.NextStage;
+			Click("MainMenu_Panel/B35_Button");
+			Assert.Equal(Math.Min(next + 3, info.MaxStageNumber), info.NextStage);
+			Click("MainMenu_Panel/B36_Button");
+			Assert.Equal(info.MaxStageNumber, info.NextStage);
+
+			// FPS label and the log view (its object is scene data: given here).
+			Assert.Matches(@"^\d+\.\d\n\d+x\d+$", Find("DebugUI_Panel/FPS_Label").GetComponent<UILabel>().text);
+			var view = new GameObject("LogView");
+			var list = view.AddComponent<UITextList>();
+			list.textLabel = view.AddComponent<UILabel>();
+			view.AddComponent<NGUILogView>();
+			Debug.Log("seen in the log view");
+			Assert.Contains("seen in the log view", list.textLabel.text);
+		}
+		finally
+		{
+			Console.SetError(stderr);
+			Engine.ResourcesPath = Path.Combine(AppContext.BaseDirectory, "Resources");
+		}
 	}
 }
