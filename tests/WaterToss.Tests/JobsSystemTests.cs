@@ -384,4 +384,54 @@ public class JobsSystemTests
 			Engine.ResourcesPath = Path.Combine(AppContext.BaseDirectory, "Resources");
 		}
 	}
+
+	[Fact]
+	public void Job24_RendererSetsTheWaterLevelAndBuildsItsDebugMeshesFromTheFluid()
+	{
+		Engine.ResourcesPath = DevResources();
+		try
+		{
+			Boot();
+			StartStage(1, false);
+			var water = Find("3DRoot/WaterSurface").GetComponent<MeshRenderer>().material;
+			Assert.Equal(Model.GameData.FindCity(1).WaterLevel, UCHook.WaterLevel);
+			Assert.Equal(UCHook.WaterLevel, water.GetFloat("_WaterLevel"));
+
+			// Tilt reaches the shader constants.
+			Engine.SetAcceleration(new Vector3(0.6f, -0.8f, 0f));
+			Engine.Frames(30);
+			Vector4 gravity = water.GetVector("_GyroGravity");
+			Assert.True(gravity.x > 0.3f, "gyro gravity " + gravity);
+
+			// The density/velocity mesh covers the fluid grid and takes its colours from the water the pump moves.
+			var fluid = Model.WaterTank.Fluid;
+			var density = Find("3DRoot/FluidMesh").GetComponent<MeshFilter>().mesh;
+			Assert.Equal(fluid.Width * fluid.Height, density.vertexCount);
+			Assert.All(density.colors32, c => Assert.Equal(128, c.g));
+			Model.PumpButton.Push();
+			Engine.Frames(30);
+			Model.PumpButton.Release();
+			Assert.Contains(density.colors32, c => c.g != 128);
+
+			// F1-F6 toggle the views; F6 builds the boundary mesh from the fluid's walls when shown.
+			var views = new[] { "FluidMesh", "FluidVelocityMesh", "FluidBackgroundMesh", "FluidRippleMesh", "ObjectVelocityMesh", "FluidBoundaryMesh" };
+			for (int f = 0; f < 6; f++)
+			{
+				var view = Find("3DRoot/" + views[f]);
+				bool shown = view.activeSelf;
+				Key(KeyCode.F1 + f);
+				Assert.NotEqual(shown, view.activeSelf);
+			}
+			var boundaryView = Find("3DRoot/FluidBoundaryMesh");
+			if (!boundaryView.activeSelf)
+				Key(KeyCode.F6);
+			var boundary = boundaryView.GetComponent<MeshFilter>().mesh;
+			Assert.Equal(4 * fluid.Width * fluid.Height, boundary.vertexCount);
+			Assert.Contains(boundary.colors32, c => c.r == 255);
+		}
+		finally
+		{
+			Engine.ResourcesPath = Path.Combine(AppContext.BaseDirectory, "Resources");
+		}
+	}
 }
