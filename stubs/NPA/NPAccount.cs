@@ -133,7 +133,8 @@ namespace NPA
 
 		// No plate (customer-service page) or banner is shown on this machine.
 		public void ShowPlate(int platform, NPCSInfo csInfo) { }
-		public void ShowBanner(string groupCode, INPBannerListener listener) { }
+		public readonly List<string> ShownBanners = new List<string>();
+		public void ShowBanner(string groupCode, INPBannerListener listener) { ShownBanners.Add(groupCode); }
 
 		public void pushInit(INPRecvNotificationListener listener, string senderId) { }
 		public void dispatchLocalPush(NPNotificationData data)

@@ -434,4 +434,35 @@ public class JobsSystemTests
 			Engine.ResourcesPath = Path.Combine(AppContext.BaseDirectory, "Resources");
 		}
 	}
+
+	[Fact]
+	public void Job20_HeartPushScheduledAchievementsUnlockedBannerShownThroughTheNPAStandIn()
+	{
+		var npa = NPA.NPAccount.Instance;
+		npa.ShownBanners.Clear();
+		npa.LocalPushes.Clear();
+		npa.UnlockedAchievements.Clear();
+		Boot();
+		Assert.Equal(new[] { "1" }, npa.ShownBanners);
+
+		// Below five hearts the "hearts full" push is set for 15 minutes a missing heart after the last charge.
+		var info = Model.GameInfo;
+		info.HeartCount = 3;
+		var push = Assert.Single(npa.LocalPushes);
+		var eta = info.LastHeartChargedTime.ToLocalTime().AddMinutes(30);
+		Assert.Equal(new[] { 0, eta.Hour, eta.Minute, eta.Second }, new[] { push.notificationID, push.time.hour, push.time.minute, push.time.second });
+		Assert.Equal(Model.Localization.Format(1218023067), push.message);
+		Model.OptionInfo.PushMessageHeart = false;
+		Assert.Empty(npa.LocalPushes);
+		Model.OptionInfo.PushMessageHeart = true;
+		Assert.Single(npa.LocalPushes);
+		info.HeartCount = 5;
+		Assert.Empty(npa.LocalPushes);
+
+		// A stage finish checks the platform achievements: 100000 mileage earned in all unlocks one.
+		info.Mileage += 100000;
+		StartStage(1, true);
+		Engine.Frames(240);
+		Assert.Equal(new[] { "ACHIEVEMENT_ID_MILEAGE_100000" }, npa.UnlockedAchievements);
+	}
 }
