@@ -465,4 +465,53 @@ public class JobsSystemTests
 		Engine.Frames(240);
 		Assert.Equal(new[] { "ACHIEVEMENT_ID_MILEAGE_100000" }, npa.UnlockedAchievements);
 	}
+
+	static GameObject[] Guides()
+	{
+		return Find("UIRoot/TutorialUI_Panel/TutorialPoints").transform.Cast<Transform>().Select(t => t.gameObject).ToArray();
+	}
+
+	static GameObject Balloon(uint text)
+	{
+		return Guides().Single(g => g.transform.Find("Text") != null && g.transform.Find("Text").GetComponent<UILabel>().text == Model.Localization.Format(text));
+	}
+
+	[Fact]
+	public void Job18_TutorialGuidesShowOnTheStagesTheTableMarks()
+	{
+		Boot();
+		// Stage 1: the table's focus point, the pump guide (gone at the first push), trap and tilt guides waiting.
+		StartStage(1, false);
+		Assert.Equal(-10f, Guides().Single(g => g.name.StartsWith("TutorialPoint")).transform.localPosition.x);
+		var pump = Balloon(3423741609u);
+		var trap = Balloon(774454768u);
+		var tilt = Balloon(233192756u);
+		Assert.Equal(new[] { true, false, false }, new[] { pump.activeSelf, trap.activeSelf, tilt.activeSelf });
+		Model.PumpButton.Push();
+		Engine.Frame();
+		Model.PumpButton.Release();
+		Assert.False(pump.activeSelf);
+
+		// A ring entering the tilt area (its trigger is scene data: given here, and the stand-in's physics has no
+		// triggers, so the contact is delivered as Unity would) shows the tilt guide and its picture.
+		var area = Find("3DRoot/Area/TiltGuide");
+		Assert.True(area.activeInHierarchy);
+		area.AddComponent<TriggerListener>();
+		var ring = Model.WaterTank.MovingTokens[0].Token.GetComponent<Collider>();
+		area.SendMessage("OnTriggerEnter", ring);
+		Assert.True(tilt.activeSelf);
+		Assert.True(Find("UIRoot/TutorialUI_Panel/Guide_Texture").activeSelf);
+
+		// Stage 2: the tip marker with the table's text; stage 4: the gold guide after the clear.
+		StartStage(2, false);
+		Assert.True(Find("UIRoot/TutorialUI_Panel/Tutorial2_Marker").activeSelf);
+		Assert.Equal(Model.StageInfo.Tutorial2Desc, Find("UIRoot/TutorialUI_Panel/Tutorial2_Marker/Desc_Label").GetComponent<UILabel>().text);
+		Assert.False(string.IsNullOrEmpty(Model.StageInfo.Tutorial2Desc));
+		StartStage(4, true);
+		var gold = Balloon(235826123u);
+		Assert.False(gold.activeSelf);
+		Engine.Frames(240);
+		Assert.True(gold.activeSelf);
+		Assert.True(Find("UIRoot/TutorialUI_Panel/Tutorial_PumpHole").activeSelf);
+	}
 }
