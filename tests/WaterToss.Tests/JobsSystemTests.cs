@@ -344,6 +344,11 @@ public class JobsSystemTests
 			slider.GetComponent<UISlider>().value = 1f;
 			Assert.Equal(FluidOption.Object_Drag.MaxValue, Model.WaterTank.MovingTokens[0].Body.drag);
 
+			// B37 takes the stage's tutorial guides away.
+			Assert.Contains(Guides(), g => g.activeSelf);
+			Click("MainMenu_Panel/B37_Button");
+			Assert.DoesNotContain(Guides(), g => g.activeSelf);
+
 			// F11 is the pump.
 			var abovePump = new Vector3(5f, -12.5f, 0f);
 			Engine.SetKey(KeyCode.F11, true);
