@@ -14,7 +14,8 @@ using Xunit;
 // Jobs 18-24 from the program's start (Engine.StartScene + InitialExecution, as the player does).
 public class JobsSystemTests
 {
-	static readonly string DataHome = Path.Combine(Path.GetTempPath(), "JobsSystemTests");
+	// Per process: other checkouts run these tests at the same time.
+	static readonly string DataHome = Path.Combine(Path.GetTempPath(), "JobsSystemTests-" + Environment.ProcessId);
 
 	static void Boot(bool fresh = true)
 	{
@@ -182,9 +183,11 @@ public class JobsSystemTests
 		[Handler] void On(TransitionController.FadeInDone m) { Log.Add("faded in"); }
 	}
 
-	static void FramesUntil(Func<bool> done, int max = 600)
+	// Frames for a while of real time (the message box slides in real time), or until done.
+	static void RealTime(int milliseconds, Func<bool> done = null)
 	{
-		for (int i = 0; i < max && !done(); i++)
+		var watch = System.Diagnostics.Stopwatch.StartNew();
+		while (watch.ElapsedMilliseconds < milliseconds && (done == null || !done()))
 			Engine.Frame();
 	}
 
@@ -224,19 +227,15 @@ public class JobsSystemTests
 		Find("SystemMessage_Panel/Message_Marker/Background_Input").AddComponent<UIAssistant>().EventName = "Message_Marker/Background_Input";
 		Assert.True(marker.activeSelf);
 		Assert.Equal("first", label.text);
-		var stopwatch = System.Diagnostics.Stopwatch.StartNew();
-		FramesUntil(() => stopwatch.ElapsedMilliseconds > 500, 100000);
+		RealTime(500);
 		Engine.Frames(40);
 		Click("SystemMessage_Panel/Message_Marker/Background_Input");
-		stopwatch.Restart();
-		FramesUntil(() => label.text == "second" || stopwatch.ElapsedMilliseconds > 2000, 100000);
+		RealTime(2000, () => label.text == "second");
 		Assert.Equal("second", label.text);
-		stopwatch.Restart();
-		FramesUntil(() => stopwatch.ElapsedMilliseconds > 500, 100000);
+		RealTime(500);
 		Engine.Frames(40);
 		Click("SystemMessage_Panel/Message_Marker/Background_Input");
-		stopwatch.Restart();
-		FramesUntil(() => !marker.activeSelf || stopwatch.ElapsedMilliseconds > 2000, 100000);
+		RealTime(2000, () => !marker.activeSelf);
 		Assert.False(marker.activeSelf);
 
 		// A fade: dark at half the time, clear again at the end.
@@ -291,7 +290,7 @@ public class JobsSystemTests
 	static string DevResources()
 	{
 		var shipped = Path.Combine(AppContext.BaseDirectory, "Resources");
-		var copy = Path.Combine(Path.GetTempPath(), "JobsSystemTests_Resources");
+		var copy = DataHome + "-Resources";
 		if (Directory.Exists(copy))
 			Directory.Delete(copy, true);
 		foreach (var file in Directory.GetFiles(shipped, "*", SearchOption.AllDirectories))
