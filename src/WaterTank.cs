@@ -227,19 +227,18 @@ public class WaterTank
 		}
 	}
 
-	// The controller sets a stage up before the game layer shows the stage root, so what counts is being active within the stage.
-	private static List<T> InStage<T>(Transform root) where T : Component
+	// The stage is set up while its root may still be hidden (the toy parts show with the game UI): what counts is
+	// what is active below the root.
+	private static IEnumerable<T> InStage<T>(Transform root) where T : Component
 	{
-		var found = new List<T>();
-		foreach (T component in root.GetComponentsInChildren<T>(true))
+		foreach (T c in root.GetComponentsInChildren<T>(true))
 		{
-			Transform t = component.transform;
+			Transform t = c.transform;
 			while (t != root && t.gameObject.activeSelf)
 				t = t.parent;
 			if (t == root && root.gameObject.activeSelf)
-				found.Add(component);
+				yield return c;
 		}
-		return found;
 	}
 
 	private static WaterToken FindToken(Collider collider)
