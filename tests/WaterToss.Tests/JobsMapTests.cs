@@ -9,7 +9,7 @@ using Xunit;
 // Jobs 2-6 from the program's start, as the player drives it (typed commands → UICamera).
 public class JobsMapTests
 {
-	internal static readonly string DataHome = Path.Combine(Path.GetTempPath(), "JobsMapTests");
+	internal static readonly string DataHome = Path.Combine(Path.GetTempPath(), "JobsMapTests-" + Environment.ProcessId);
 
 	internal static void FreshData()
 	{

@@ -19,7 +19,7 @@ static class JobsPlayer
 
 	internal static void Boot()
 	{
-		dataHome = Path.Combine(Path.GetTempPath(), "WaterTossJobsB");
+		dataHome = Path.Combine(Path.GetTempPath(), "WaterTossJobsB-" + Environment.ProcessId);
 		if (Directory.Exists(dataHome))
 			Directory.Delete(dataHome, true);
 		Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);

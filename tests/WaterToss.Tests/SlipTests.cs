@@ -28,7 +28,7 @@ public class SlipTests
 	// The game tables, loaded once as Model.Load loads them; saves go to a temp folder.
 	static void Tables()
 	{
-		Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Path.GetTempPath(), "SlipTests"));
+		Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Path.GetTempPath(), "SlipTests-" + Environment.ProcessId));
 		if (!Model.GameData.Items.ContainsKey(101))
 		{
 			Model.Localization.Initialize();
@@ -360,6 +360,7 @@ public class SlipTests
 		GameSystem.RegisterModule(new ModeController(), ModulePriority.Default);
 		GameSystem.RegisterModule(new TutorialUIController(), ModulePriority.Default);
 		Screen.SetResolution(1080, 1920, true);
+		Model.StageInfo = new StageInfo();	// no focus point left by an earlier test: the tap guide is the only point
 		Model.StageInfo.Number = GameData.TAP_GUIDE_STAGE;
 		GameSystem.Dispatch(new StageInfo.Setted());
 		var guide = GameObject.Find("UIRoot/TutorialUI_Panel/Center_Anchor/TutorialPoints").transform.GetChild(0).gameObject;

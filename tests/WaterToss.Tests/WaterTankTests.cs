@@ -98,7 +98,7 @@ public class WaterTankStageTests
 
 	static void Setup()
 	{
-		Environment.SetEnvironmentVariable("XDG_DATA_HOME", System.IO.Path.Combine(System.IO.Path.GetTempPath(), "WaterTankTests"));
+		Environment.SetEnvironmentVariable("XDG_DATA_HOME", System.IO.Path.Combine(System.IO.Path.GetTempPath(), "WaterTankTests-" + System.Environment.ProcessId));
 		Engine.Reset();
 		Engine.StartScene("Main");
 		Engine.Frame();
