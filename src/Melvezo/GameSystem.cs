@@ -111,6 +111,7 @@ namespace Melvezo
             }
             Injector.InjectSceneObjects(module);
             Dispatcher.RegisterMethods(module);
+            CommandManager.Register(module);
 
             module.OnRegistered();
         }
@@ -151,11 +152,13 @@ namespace Melvezo
             Injector.InjectModules(obj);
             Injector.InjectSceneObjects(obj);
             Dispatcher.RegisterMethods(obj);
+            CommandManager.Register(obj);
         }
 
         public static void UnregisterObject(object obj)
         {
             Dispatcher.UnregisterMethods(obj);
+            CommandManager.Unregister(obj);
         }
 
         public static bool Dispatch(MessageBase msg, object filter = null)

@@ -39,7 +39,7 @@ public class ConfigTests
         }
     }
 
-    class BindTarget
+    class BindTarget : Module
     {
         public int Keys, Clicks;
 
@@ -58,7 +58,7 @@ public class ConfigTests
         Engine.Reset();
         GameSystem.Initialize();
         var target = new BindTarget();
-        GameSystem.CommandManager.Register(target);
+        GameSystem.RegisterModule(target, ModulePriority.Default);
         var commands = GameSystem.CommandManager;
 
         Action pressAndClick = () =>
