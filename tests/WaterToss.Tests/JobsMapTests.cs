@@ -22,15 +22,8 @@ public class JobsMapTests
 	internal static void Boot(string language = "EN")
 	{
 		Engine.Reset();
-		Model.GameData = new GameData();
-		Model.UserInfo = new UserInfo();
-		Model.GameInfo = new GameInfo();
-		Model.StageInfo = new StageInfo();
-		Model.OptionInfo = new OptionInfo();
-		Model.ShopInfo = new ShopInfo();
-		Model.Storage = new Storage();
-		Model.LanguageStorage = new LanguageStorage();
-		Model.Localization = new Localization();
+		foreach (var f in typeof(Model).GetFields().Where(f => f.IsStatic && !f.IsLiteral))
+			f.SetValue(null, Activator.CreateInstance(f.FieldType));
 		Engine.StartScene("Main");
 		InitialExecution.Run(new WaterTossBootstrap());
 		ChooseLanguage(language);

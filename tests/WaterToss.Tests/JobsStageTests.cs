@@ -45,7 +45,7 @@ public class JobsStageTests
 	static WaterTank Tank { get { return Model.WaterTank; } }
 
 	[Fact]
-	public void Job7_11_PlayPumpTimeOverFailRetryAndBackToMap()
+	public void Job7_9_11_PlayPumpTimeOverFailRetryWithMoreTimeAndBackToMap()
 	{
 		var catcher = Boot();
 		Play(1);
@@ -64,7 +64,26 @@ public class JobsStageTests
 		Engine.Frames(120);
 		Assert.Equal(new[] { "started", "fail" }, catcher.Log);
 		Assert.True(UIELayerManager.GetVisible("StageFailedUI"));
-		JobsMapTests.Click("UIRoot/StageFailed_Panel/GoToMap_Button");
+		Engine.Frames(60);
+		JobsMapTests.Click("UIRoot/StageFailed_Panel/Fold_Button");
+		Engine.Frames(60);
+		JobsMapTests.Click("UIRoot/StageFailed_Panel/Unfold_Button");
+		Engine.Frames(60);
+
+		// Retry: the select dialog again, and the stage restarts with 3 s more.
+		float limit = Model.StageInfo.TimeLimit;
+		JobsMapTests.Click("UIRoot/StageFailed_Panel/Retry_Button");
+		Engine.Frames(120);
+		Assert.True(UIELayerManager.GetVisible("SelectStageUI"));
+		JobsMapTests.Click("UIRoot/SelectStageUI_Panel/Start_Button");
+		Engine.Frames(120);
+		Assert.Equal(new[] { "started", "fail", "started" }, catcher.Log);
+		Assert.Equal(limit + 3f + BuffEffectBuffer.Instance.StageRetryTimeBonus, Model.StageInfo.TimeLimit);
+
+		// The pause window's BackToMap returns to the map.
+		JobsMapTests.Click("UIRoot/UI_Panel/Pause_Button");
+		Engine.Frames(60);
+		JobsMapTests.Click("UIRoot/UI_Panel/PauseWindow/BackToMap_Button");
 		Engine.Frames(240);
 		Assert.Equal(ModeController.State.Map, GameSystem.FindModule<ModeController>().CurrentState);
 	}
