@@ -14,7 +14,8 @@ using Xunit;
 // Jobs 18-24 from the program's start (Engine.StartScene + InitialExecution, as the player does).
 public class JobsSystemTests
 {
-	static readonly string DataHome = Path.Combine(Path.GetTempPath(), "JobsSystemTests");
+	// Per process: other checkouts run these tests at the same time.
+	static readonly string DataHome = Path.Combine(Path.GetTempPath(), "JobsSystemTests-" + Environment.ProcessId);
 
 	static void Boot(bool fresh = true)
 	{
@@ -72,6 +73,7 @@ public class JobsSystemTests
 		WaterTankStageTests.BuildStage(number, ringInGoal);
 		GameSystem.Dispatch(new SelectStageUIController.StartStage { Stage = number, AutoUseItems = new List<GameItemType>() });
 		Engine.Frame();
+		Assert.Single(Model.WaterTank.MovingTokens);
 	}
 
 	// A loopback stand-in for the CDN: serves the DLC lists and files (GET, and HEAD for the up-to-date check).
@@ -182,9 +184,11 @@ public class JobsSystemTests
 		[Handler] void On(TransitionController.FadeInDone m) { Log.Add("faded in"); }
 	}
 
-	static void FramesUntil(Func<bool> done, int max = 600)
+	// Frames for a while of real time (the message box slides in real time), or until done.
+	static void RealTime(int milliseconds, Func<bool> done = null)
 	{
-		for (int i = 0; i < max && !done(); i++)
+		var watch = System.Diagnostics.Stopwatch.StartNew();
+		while (watch.ElapsedMilliseconds < milliseconds && (done == null || !done()))
 			Engine.Frame();
 	}
 
@@ -224,19 +228,15 @@ public class JobsSystemTests
 		Find("SystemMessage_Panel/Message_Marker/Background_Input").AddComponent<UIAssistant>().EventName = "Message_Marker/Background_Input";
 		Assert.True(marker.activeSelf);
 		Assert.Equal("first", label.text);
-		var stopwatch = System.Diagnostics.Stopwatch.StartNew();
-		FramesUntil(() => stopwatch.ElapsedMilliseconds > 500, 100000);
+		RealTime(500);
 		Engine.Frames(40);
 		Click("SystemMessage_Panel/Message_Marker/Background_Input");
-		stopwatch.Restart();
-		FramesUntil(() => label.text == "second" || stopwatch.ElapsedMilliseconds > 2000, 100000);
+		RealTime(2000, () => label.text == "second");
 		Assert.Equal("second", label.text);
-		stopwatch.Restart();
-		FramesUntil(() => stopwatch.ElapsedMilliseconds > 500, 100000);
+		RealTime(500);
 		Engine.Frames(40);
 		Click("SystemMessage_Panel/Message_Marker/Background_Input");
-		stopwatch.Restart();
-		FramesUntil(() => !marker.activeSelf || stopwatch.ElapsedMilliseconds > 2000, 100000);
+		RealTime(2000, () => !marker.activeSelf);
 		Assert.False(marker.activeSelf);
 
 		// A fade: dark at half the time, clear again at the end.
@@ -284,5 +284,239 @@ public class JobsSystemTests
 		Model.StageInfo.TimeLeft = 0.5f;
 		Engine.Frames(300);
 		Assert.Equal("BGM_Map- BGM_Stage_01- BGM_TimeWarning- BGM_Title-", Playing());
+	}
+
+	// The README's way to the debug menu: PersonalDevConfig.json with DebugMenu (and FluidMesh for the renderer's views);
+	// BuildHost names the personal dev module. A copy of Resources keeps the shipped one as it is.
+	static string DevResources()
+	{
+		var shipped = Path.Combine(AppContext.BaseDirectory, "Resources");
+		var copy = DataHome + "-Resources";
+		if (Directory.Exists(copy))
+			Directory.Delete(copy, true);
+		foreach (var file in Directory.GetFiles(shipped, "*", SearchOption.AllDirectories))
+		{
+			var target = Path.Combine(copy, Path.GetRelativePath(shipped, file));
+			Directory.CreateDirectory(Path.GetDirectoryName(target));
+			File.Copy(file, target);
+		}
+		File.WriteAllText(Path.Combine(copy, "PersonalDevConfig.json"), "{\"Entries\":[{\"Key\":\"DebugMenu\",\"Value\":\"true\"},"
+			+ "{\"Key\":\"FluidMesh\",\"Value\":\"true\"},{\"Key\":\"BuildHost\",\"Value\":\"selviren\"}]}");
+		return copy;
+	}
+
+	[Fact]
+	public void Job23_DebugMenuButtonsKeysAndThePersonalDevModule()
+	{
+		var log = new StringWriter();
+		var stderr = Console.Error;
+		Engine.ResourcesPath = DevResources();
+		try
+		{
+			Console.SetError(log);
+			Boot();
+			Assert.NotNull(GameSystem.FindModule<SelvirenDevModule>());
+			Key(KeyCode.F12);
+			Assert.Contains("SelvirenDevModule.Command02()", log.ToString());
+
+			var info = Model.GameInfo;
+			var data = Model.GameData;
+			StartStage(1, false);
+			Assert.True(Find("UI_Panel/MainMenu_Button").activeSelf);
+			Click("UI_Panel/MainMenu_Button");
+			Assert.True(UIELayerManager.GetVisible("MainMenu"));
+			int gold = info.Gold, mileage = info.Mileage, hearts = info.HeartCount, magnets = info.GetItemCount(data.Item_Magnet);
+			foreach (var b in new[] { "B02", "B04", "B07", "B08" })
+				Click("MainMenu_Panel/" + b + "_Button");
+			Assert.Equal(new[] { gold + 1000, mileage + 10000, hearts + 5, magnets + 5 }, new[] { info.Gold, info.Mileage, info.HeartCount, info.GetItemCount(data.Item_Magnet) });
+			Click("MainMenu_Panel/B06_Button");
+			Assert.InRange(Model.StageInfo.TimeLeft, 4.9f, 5f);
+			Click("MainMenu_Panel/B91_Button");
+			Assert.InRange(Model.StageInfo.TimeLeft, 9999f, 10000f);
+			var velocity = Find("3DRoot/FluidVelocityMesh");
+			bool shown = velocity.activeSelf;
+			Click("MainMenu_Panel/B09_Button");
+			Assert.NotEqual(shown, velocity.activeSelf);
+
+			// The drag slider sets the water objects' drag.
+			var slider = Find("MainMenu_Panel/Drag_Slider");
+			slider.AddComponent<UIAssistant>();
+			slider.GetComponent<UISlider>().value = 1f;
+			Assert.Equal(FluidOption.Object_Drag.MaxValue, Model.WaterTank.MovingTokens[0].Body.drag);
+
+			// B37 takes the stage's tutorial guides away.
+			Assert.Contains(Guides(), g => g.activeSelf);
+			Click("MainMenu_Panel/B37_Button");
+			Assert.DoesNotContain(Guides(), g => g.activeSelf);
+
+			// F11 is the pump.
+			var abovePump = new Vector3(5f, -12.5f, 0f);
+			Engine.SetKey(KeyCode.F11, true);
+			Engine.Frames(30);
+			Assert.True(Model.PumpButton.Pushed);
+			Engine.SetKey(KeyCode.F11, false);
+			Engine.Frames(2);
+			Assert.False(Model.PumpButton.Pushed);
+			Assert.True(Model.WaterTank.GetFluidForce(abovePump).magnitude > 0.1f);
+
+			// B05 clears the stage at once and closes the menu; B35 skips stages, B36 clears them all.
+			bool cleared = false;
+			Action<WaterTossController.StageFinished> finished = m => cleared = m.Clear;
+			GameSystem.Dispatcher.RegisterHandler(finished, null);
+			Click("MainMenu_Panel/B05_Button");
+			Assert.True(cleared);
+			Assert.False(UIELayerManager.GetVisible("MainMenu"));
+			Engine.Frames(60);
+			Find("UIRoot/MainMenu_Panel/Number_PopupList").GetComponent<UIPopupList>().value = "3";
+			int next = info.NextStage;
+			Click("MainMenu_Panel/B35_Button");
+			Assert.Equal(Math.Min(next + 3, info.MaxStageNumber), info.NextStage);
+			Click("MainMenu_Panel/B36_Button");
+			Assert.Equal(info.MaxStageNumber, info.NextStage);
+
+			// FPS label and the log view (its object is scene data: given here).
+			Assert.Matches(@"^\d+\.\d\n\d+x\d+$", Find("DebugUI_Panel/FPS_Label").GetComponent<UILabel>().text);
+			var view = new GameObject("LogView");
+			var list = view.AddComponent<UITextList>();
+			list.textLabel = view.AddComponent<UILabel>();
+			view.AddComponent<NGUILogView>();
+			Debug.Log("seen in the log view");
+			Assert.Contains("seen in the log view", list.textLabel.text);
+		}
+		finally
+		{
+			Console.SetError(stderr);
+			Engine.ResourcesPath = Path.Combine(AppContext.BaseDirectory, "Resources");
+		}
+	}
+
+	[Fact]
+	public void Job24_RendererSetsTheWaterLevelAndBuildsItsDebugMeshesFromTheFluid()
+	{
+		Engine.ResourcesPath = DevResources();
+		try
+		{
+			Boot();
+			StartStage(1, false);
+			var water = Find("3DRoot/WaterSurface").GetComponent<MeshRenderer>().material;
+			Assert.Equal(Model.GameData.FindCity(1).WaterLevel, UCHook.WaterLevel);
+			Assert.Equal(UCHook.WaterLevel, water.GetFloat("_WaterLevel"));
+
+			// Tilt reaches the shader constants.
+			Engine.SetAcceleration(new Vector3(0.6f, -0.8f, 0f));
+			Engine.Frames(30);
+			Vector4 gravity = water.GetVector("_GyroGravity");
+			Assert.True(gravity.x > 0.3f, "gyro gravity " + gravity);
+
+			// The density/velocity mesh covers the fluid grid and takes its colours from the water the pump moves.
+			var fluid = Model.WaterTank.Fluid;
+			var density = Find("3DRoot/FluidMesh").GetComponent<MeshFilter>().mesh;
+			Assert.Equal(fluid.Width * fluid.Height, density.vertexCount);
+			Assert.All(density.colors32, c => Assert.Equal(128, c.g));
+			Model.PumpButton.Push();
+			Engine.Frames(30);
+			Model.PumpButton.Release();
+			Assert.Contains(density.colors32, c => c.g != 128);
+
+			// F1-F6 toggle the views; F6 builds the boundary mesh from the fluid's walls when shown.
+			var views = new[] { "FluidMesh", "FluidVelocityMesh", "FluidBackgroundMesh", "FluidRippleMesh", "ObjectVelocityMesh", "FluidBoundaryMesh" };
+			for (int f = 0; f < 6; f++)
+			{
+				var view = Find("3DRoot/" + views[f]);
+				bool shown = view.activeSelf;
+				Key(KeyCode.F1 + f);
+				Assert.NotEqual(shown, view.activeSelf);
+			}
+			var boundaryView = Find("3DRoot/FluidBoundaryMesh");
+			if (!boundaryView.activeSelf)
+				Key(KeyCode.F6);
+			var boundary = boundaryView.GetComponent<MeshFilter>().mesh;
+			Assert.Equal(4 * fluid.Width * fluid.Height, boundary.vertexCount);
+			Assert.Contains(boundary.colors32, c => c.r == 255);
+		}
+		finally
+		{
+			Engine.ResourcesPath = Path.Combine(AppContext.BaseDirectory, "Resources");
+		}
+	}
+
+	[Fact]
+	public void Job20_HeartPushScheduledAchievementsUnlockedBannerShownThroughTheNPAStandIn()
+	{
+		var npa = NPA.NPAccount.Instance;
+		npa.ShownBanners.Clear();
+		npa.LocalPushes.Clear();
+		npa.UnlockedAchievements.Clear();
+		Boot();
+		Assert.Equal(new[] { "1" }, npa.ShownBanners);
+
+		// Below five hearts the "hearts full" push is set for 15 minutes a missing heart after the last charge.
+		var info = Model.GameInfo;
+		info.HeartCount = 3;
+		var push = Assert.Single(npa.LocalPushes);
+		var eta = info.LastHeartChargedTime.ToLocalTime().AddMinutes(30);
+		Assert.Equal(new[] { 0, eta.Hour, eta.Minute, eta.Second }, new[] { push.notificationID, push.time.hour, push.time.minute, push.time.second });
+		Assert.Equal(Model.Localization.Format(1218023067), push.message);
+		Model.OptionInfo.PushMessageHeart = false;
+		Assert.Empty(npa.LocalPushes);
+		Model.OptionInfo.PushMessageHeart = true;
+		Assert.Single(npa.LocalPushes);
+		info.HeartCount = 5;
+		Assert.Empty(npa.LocalPushes);
+
+		// A stage finish checks the platform achievements: 100000 mileage earned in all unlocks one.
+		info.Mileage += 100000;
+		StartStage(1, true);
+		Engine.Frames(240);
+		Assert.Equal(new[] { "ACHIEVEMENT_ID_MILEAGE_100000" }, npa.UnlockedAchievements);
+	}
+
+	static GameObject[] Guides()
+	{
+		return Find("UIRoot/TutorialUI_Panel/TutorialPoints").transform.Cast<Transform>().Select(t => t.gameObject).ToArray();
+	}
+
+	static GameObject Balloon(uint text)
+	{
+		return Guides().Single(g => g.transform.Find("Text") != null && g.transform.Find("Text").GetComponent<UILabel>().text == Model.Localization.Format(text));
+	}
+
+	[Fact]
+	public void Job18_TutorialGuidesShowOnTheStagesTheTableMarks()
+	{
+		Boot();
+		// Stage 1: the table's focus point, the pump guide (gone at the first push), trap and tilt guides waiting.
+		StartStage(1, false);
+		Assert.Equal(-10f, Guides().Single(g => g.name.StartsWith("TutorialPoint")).transform.localPosition.x);
+		var pump = Balloon(3423741609u);
+		var trap = Balloon(774454768u);
+		var tilt = Balloon(233192756u);
+		Assert.Equal(new[] { true, false, false }, new[] { pump.activeSelf, trap.activeSelf, tilt.activeSelf });
+		Model.PumpButton.Push();
+		Engine.Frame();
+		Model.PumpButton.Release();
+		Assert.False(pump.activeSelf);
+
+		// A ring entering the tilt area (its trigger is scene data: given here, and the stand-in's physics has no
+		// triggers, so the contact is delivered as Unity would) shows the tilt guide and its picture.
+		var area = Find("3DRoot/Area/TiltGuide");
+		Assert.True(area.activeInHierarchy);
+		area.AddComponent<TriggerListener>();
+		var ring = Model.WaterTank.MovingTokens[0].Token.GetComponent<Collider>();
+		area.SendMessage("OnTriggerEnter", ring);
+		Assert.True(tilt.activeSelf);
+		Assert.True(Find("UIRoot/TutorialUI_Panel/Guide_Texture").activeSelf);
+
+		// Stage 2: the tip marker with the table's text; stage 4: the gold guide after the clear.
+		StartStage(2, false);
+		Assert.True(Find("UIRoot/TutorialUI_Panel/Tutorial2_Marker").activeSelf);
+		Assert.Equal(Model.StageInfo.Tutorial2Desc, Find("UIRoot/TutorialUI_Panel/Tutorial2_Marker/Desc_Label").GetComponent<UILabel>().text);
+		Assert.False(string.IsNullOrEmpty(Model.StageInfo.Tutorial2Desc));
+		StartStage(4, true);
+		var gold = Balloon(235826123u);
+		Assert.False(gold.activeSelf);
+		Engine.Frames(240);
+		Assert.True(gold.activeSelf);
+		Assert.True(Find("UIRoot/TutorialUI_Panel/Tutorial_PumpHole").activeSelf);
 	}
 }
