@@ -401,10 +401,7 @@ public class SlipTests
 		GameSystem.RegisterModule(new MapController(), ModulePriority.Default);
 		GameSystem.RegisterModule(new AchievementController(), ModulePriority.Default);
 		GameSystem.RegisterModule(new WaterTossController(), ModulePriority.Default);
-		var dev = new DevCommandController();
-		GameSystem.RegisterModule(dev, ModulePriority.Default);
-		// Until RegisterModule hands modules to the CommandManager (requested of core); a second Register is ignored.
-		GameSystem.CommandManager.Register(dev);
+		GameSystem.RegisterModule(new DevCommandController(), ModulePriority.Default);
 		Model.GameInfo.MaxStageNumber = 5;
 		Model.GameInfo.SetupStage(5);
 		var counter = new Counter();
