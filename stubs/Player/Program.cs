@@ -49,19 +49,13 @@ public static class Program
 		return 0;
 	}
 
-	static bool Run(string[] w)
+	public static bool Run(params string[] w)
 	{
 		switch (w[0])
 		{
 			case "frames": Engine.Frames(int.Parse(w[1], CultureInfo.InvariantCulture)); break;
 			case "seconds": Engine.Frames((int)Math.Round(float.Parse(w[1], CultureInfo.InvariantCulture) * 60)); break;
-			case "click":
-				var target = Touched(w[1]);
-				UICamera.Press(target, true);
-				UICamera.Press(target, false);
-				UICamera.Click(target);
-				Engine.Frame();
-				break;
+			case "click": Click(w[1]); break;
 			case "press": UICamera.Press(Touched(w[1]), true); Engine.Frame(); break;
 			case "release": UICamera.Press(Touched(w[1]), false); Engine.Frame(); break;
 			case "drag":
@@ -83,9 +77,19 @@ public static class Program
 		return true;
 	}
 
+	public static GameObject Click(string path)
+	{
+		var target = Touched(path);
+		UICamera.Press(target, true);
+		UICamera.Press(target, false);
+		UICamera.Click(target);
+		Engine.Frame();
+		return target;
+	}
+
 	static float Number(string s) { return float.Parse(s, CultureInfo.InvariantCulture); }
 
-	static GameObject Find(string path)
+	public static GameObject Find(string path)
 	{
 		var names = path.Split('/');
 		var current = Object.FindObjectsOfType<Transform>().FirstOrDefault(t => t.name == names[0] && t.gameObject.activeInHierarchy)

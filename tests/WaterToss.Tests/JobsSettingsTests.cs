@@ -52,35 +52,13 @@ static class JobsPlayer
 			Problems.Add(type + ": " + condition + "\n" + stackTrace);
 	}
 
-	// As the player resolves a PATH: the first name anywhere (active first), then each name as the nearest descendant.
-	internal static GameObject Find(string path)
-	{
-		var names = path.Split('/');
-		var all = UnityEngine.Object.FindObjectsOfType<Transform>();
-		var t = all.FirstOrDefault(x => x.name == names[0] && x.gameObject.activeInHierarchy) ?? all.FirstOrDefault(x => x.name == names[0]);
-		for (int i = 1; t != null && i < names.Length; i++)
-		{
-			var level = t.Cast<Transform>().ToList();
-			t = null;
-			while (t == null && level.Count > 0)
-			{
-				t = level.FirstOrDefault(x => x.name == names[i]);
-				level = level.SelectMany(x => x.Cast<Transform>()).ToList();
-			}
-		}
-		return t != null ? t.gameObject : GameObject.Find(path);
-	}
+	internal static GameObject Find(string path) { return Program.Find(path); }
 
-	// The player's "click PATH": a placeholder gets the UIAssistant that the scene would carry on it.
+	// The player's "click PATH", then more frames.
 	internal static GameObject Click(string path, int frames = 1)
 	{
-		var go = Find(path);
-		if (go.IsPlaceholder && !go.GetComponents<Component>().Any(c => c is UIAssistant))
-			go.AddComponent<UIAssistant>();
-		UICamera.Press(go, true);
-		UICamera.Press(go, false);
-		UICamera.Click(go);
-		Engine.Frames(frames);
+		var go = Program.Click(path);
+		Engine.Frames(frames - 1);
 		return go;
 	}
 

@@ -32,35 +32,9 @@ public class JobsSystemTests
 		Engine.Frames(600);
 	}
 
-	static GameObject Find(string path)
-	{
-		var names = path.Split('/');
-		var all = UnityEngine.Object.FindObjectsOfType<Transform>();
-		var t = all.FirstOrDefault(x => x.name == names[0] && x.gameObject.activeInHierarchy) ?? all.FirstOrDefault(x => x.name == names[0]);
-		for (int i = 1; t != null && i < names.Length; i++)
-		{
-			var level = t.Cast<Transform>().ToList();
-			t = null;
-			while (t == null && level.Count > 0)
-			{
-				t = level.FirstOrDefault(x => x.name == names[i]);
-				level = level.SelectMany(x => x.Cast<Transform>()).ToList();
-			}
-		}
-		return t != null ? t.gameObject : GameObject.Find(path);
-	}
+	static GameObject Find(string path) { return Program.Find(path); }
 
-	static GameObject Click(string path)
-	{
-		var go = Find(path);
-		if (go.IsPlaceholder && !go.GetComponents<Component>().Any(c => c is UIAssistant))
-			go.AddComponent<UIAssistant>();
-		UICamera.Press(go, true);
-		UICamera.Press(go, false);
-		UICamera.Click(go);
-		Engine.Frame();
-		return go;
-	}
+	static GameObject Click(string path) { return Program.Click(path); }
 
 	// A stage built in code (tank's helper) under the booted scene's 3DRoot/StageRoot, started as the select dialog does.
 	static void StartStage(int number, bool ringInGoal)
