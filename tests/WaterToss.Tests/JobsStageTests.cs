@@ -19,6 +19,11 @@ public class JobsStageTests
 	static Catcher Boot(params int[] stagesWithRingInGoal)
 	{
 		JobsMapTests.FreshData();
+		return Restart(stagesWithRingInGoal);
+	}
+
+	static Catcher Restart(params int[] stagesWithRingInGoal)
+	{
 		JobsMapTests.Boot();
 		foreach (var mesh in new[] { "FluidMesh", "FluidRippleMesh", "FluidVelocityMesh", "FluidBoundaryMesh", "FluidBackgroundMesh", "ObjectVelocityMesh" })
 			JobsMapTests.Find("3DRoot/" + mesh).SetActive(false);
@@ -40,6 +45,17 @@ public class JobsStageTests
 		Assert.True(UIELayerManager.GetVisible("SelectStageUI"));
 		JobsMapTests.Click("UIRoot/SelectStageUI_Panel/Start_Button");
 		Engine.Frames(240);
+	}
+
+	// Runs a few seconds at a time, tapping away reward popups, until the layer shows (null: until none is left).
+	static void TapAwayPopupsUntil(string layer)
+	{
+		for (int i = 0; i < 20 && (layer == null ? i < 3 || UIELayerManager.GetVisible("Popup") : !UIELayerManager.GetVisible(layer)); i++)
+		{
+			Engine.Frames(60);
+			if (UIELayerManager.GetVisible("Popup"))
+				JobsMapTests.Click(JobsMapTests.Find("UIRoot/Popup_Panel/GetPopup_Window").activeInHierarchy ? "UIRoot/Popup_Panel/GetPopup_Window/Get_Ok_Button" : "UIRoot/Popup_Panel/Popup_Window/Ok_Button");
+		}
 	}
 
 	static WaterTank Tank { get { return Model.WaterTank; } }
@@ -109,12 +125,7 @@ public class JobsStageTests
 		Engine.Frames(120);
 		Assert.Equal(ModeController.State.Map, GameSystem.FindModule<ModeController>().CurrentState);
 		// The airplane flies to stage 2; after the reward popups (tapped away) its select dialog opens.
-		for (int i = 0; i < 20 && !UIELayerManager.GetVisible("SelectStageUI"); i++)
-		{
-			Engine.Frames(60);
-			if (UIELayerManager.GetVisible("Popup"))
-				JobsMapTests.Click(JobsMapTests.Find("UIRoot/Popup_Panel/GetPopup_Window").activeInHierarchy ? "UIRoot/Popup_Panel/GetPopup_Window/Get_Ok_Button" : "UIRoot/Popup_Panel/Popup_Window/Ok_Button");
-		}
+		TapAwayPopupsUntil("SelectStageUI");
 		Assert.True(UIELayerManager.GetVisible("SelectStageUI"));
 		Assert.Equal(2, GameSystem.FindModule<MapController>().MyAirplane.CurrentStage.StageNumber);
 	}
@@ -178,5 +189,63 @@ public class JobsStageTests
 		Engine.Frames((int)(GameItem_Magnet.MagnetDuration * 60) + 60);
 		Assert.Equal(new[] { "started", "clear" }, catcher.Log.GetRange(0, 2));
 		Assert.Equal(1, Model.GameInfo.GetItemCount(data.Item_Magnet));
+	}
+
+	[Fact]
+	public void Job12_PinballSelectScreenAndClearConvertsPointsToMileage()
+	{
+		JobsMapTests.FreshData();
+		JobsMapTests.Boot();
+		bool first, better;
+		for (int n = 1; n <= 5; n++)
+		{
+			Model.GameInfo.SetupStage(n);
+			Model.GameInfo.SetStageClear(n, 20f, 3, out first, out better);
+		}
+		GameSystem.Dispatch(new StorageController.RequestSave { Immediate = true });
+		var catcher = Restart();
+		Assert.Equal(6, Model.GameInfo.NextStage);
+		// Stage 6 is a pinball stage: a ball worth 10 points and the hole that eats it.
+		var stage = new GameObject("Stage006");
+		stage.transform.parent = WaterTankStageTests.stageRoot;
+		stage.SetActive(false);
+		var hole = new GameObject("Hole");
+		hole.transform.parent = stage.transform;
+		hole.transform.position = new Vector3(8f, -14f, 0f);
+		var holeToken = hole.AddComponent<WaterToken>();
+		holeToken.Pump = true;
+		holeToken.Pump_Absorb = true;
+		var ball = new GameObject("Ball");
+		ball.transform.parent = stage.transform;
+		ball.transform.position = new Vector3(5f, -2f, 0f);
+		ball.AddComponent<Rigidbody>().useGravity = false;
+		ball.AddComponent<SphereCollider>().radius = 0.2f;
+		var ballToken = ball.AddComponent<WaterToken>();
+		ballToken.FluidAffectedType = WaterToken.FluidAffected.Ball;
+		ballToken.Effect = WaterToken.EffectType.Point;
+		ballToken.Mileage = 10;
+
+		TapAwayPopupsUntil(null);
+		var mapStage = JobsMapTests.Find("MapRoot/Stages/Stage006").transform;
+		GameSystem.Dispatch(new MapUIController.PressedMapObject { Tr = mapStage, IsPressed = true });
+		GameSystem.Dispatch(new MapUIController.PressedMapObject { Tr = mapStage, IsPressed = false });
+		Engine.Frames(120);
+		Assert.True(UIELayerManager.GetVisible("SelectPinballUI"));
+		int mileage = Model.GameInfo.Mileage;
+		JobsMapTests.Click("UIRoot/SelectPinballUI_Panel/Start_Button");
+		Engine.Frames(240);
+		Assert.Equal(new[] { "started" }, catcher.Log);
+		Assert.Equal(WaterTank.SimulationType.Pinball, Tank.Simulation);
+		Tank.MovingTokens[0].Body.position = new Vector3(8f, -14f, 0f);
+		for (int i = 0; i < 2400 && !UIELayerManager.GetVisible("PinballClearUI"); i++)
+			Engine.Frame();
+		// The finish message of a pinball stage comes 5 s after the clear.
+		Engine.Frames(360);
+		Assert.Contains("clear", catcher.Log);
+		Assert.True(UIELayerManager.GetVisible("PinballClearUI"));
+		int gained = Model.StageInfo.ConvertPointToMileage(Model.StageInfo.LastHarvestedPointForUI);
+		Assert.True(gained > 0);
+		Assert.Equal(mileage + gained, Model.GameInfo.Mileage);
+		Assert.Equal("+" + gained, JobsMapTests.Find("UIRoot/PinballClearUI_Panel/GainedMileage_Label").GetComponent<UILabel>().text);
 	}
 }
