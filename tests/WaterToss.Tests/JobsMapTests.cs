@@ -38,37 +38,10 @@ public class JobsMapTests
 			Click("GameStartUI_Panel/LanguageSelection/LanguageButtons/Button_" + language);
 	}
 
-	// As the player resolves a PATH: the first name anywhere (active first), then each name as the nearest descendant.
-	internal static GameObject Find(string path)
-	{
-		var names = path.Split('/');
-		var all = UnityEngine.Object.FindObjectsOfType<Transform>();
-		var t = all.FirstOrDefault(x => x.name == names[0] && x.gameObject.activeInHierarchy) ?? all.FirstOrDefault(x => x.name == names[0]);
-		for (int i = 1; t != null && i < names.Length; i++)
-		{
-			var level = t.Cast<Transform>().ToList();
-			t = null;
-			while (t == null && level.Count > 0)
-			{
-				t = level.FirstOrDefault(x => x.name == names[i]);
-				level = level.SelectMany(x => x.Cast<Transform>()).ToList();
-			}
-		}
-		return t != null ? t.gameObject : GameObject.Find(path);
-	}
+	// As the player resolves a PATH and taps it ("click PATH").
+	internal static GameObject Find(string path) { return Program.Find(path); }
 
-	// The player's "click PATH": a placeholder gets the UIAssistant that the scene would carry on it.
-	internal static GameObject Click(string path)
-	{
-		var go = Find(path);
-		if (go.IsPlaceholder && !go.GetComponents<Component>().Any(c => c is UIAssistant))
-			go.AddComponent<UIAssistant>();
-		UICamera.Press(go, true);
-		UICamera.Press(go, false);
-		UICamera.Click(go);
-		Engine.Frame();
-		return go;
-	}
+	internal static GameObject Click(string path) { return Program.Click(path); }
 
 	static void SetText(string folder, string language, string key, string text)
 	{
