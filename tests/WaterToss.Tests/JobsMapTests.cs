@@ -213,6 +213,9 @@ public class JobsMapTests
 		GameSystem.Dispatch(new MapUIController.PressedMapObject { Tr = stage1, IsPressed = false });
 		Engine.Frames(120);
 		Assert.True(UIELayerManager.GetVisible("SelectStageUI"));
+		var title = Find("UIRoot/SelectStageUI_Panel/StageTitle_Label").GetComponent<UILabel>().text;
+		Assert.Equal(MapController.GetStageName(1), title);
+		Assert.False(string.IsNullOrEmpty(title));
 		Engine.Frames(60);
 		Click("UIRoot/SelectStageUI_Panel/Start_Button");
 		Engine.Frames(240);
