@@ -14,6 +14,7 @@ public class JobsStageTests
 		[Handler] void On(WaterTossController.StageStarted m) { Log.Add("started"); }
 		[Handler] void On(WaterTossController.StageFinished m) { Log.Add(m.Clear ? "clear" : "fail"); }
 		[Handler] void On(WaterTossController.StageCleanUp m) { Log.Add("cleanup"); }
+		[Handler] void On(StageInfo.TimeWarning m) { Log.Add("warning"); }
 	}
 
 	static Catcher Boot(params int[] stagesWithRingInGoal)
@@ -76,9 +77,12 @@ public class JobsStageTests
 		Model.PumpButton.Release();
 		Assert.True(Model.StageInfo.TimeLeft < timeLeft);
 
+		// 30 s left: the time warning; then time over: the stage fails.
+		Model.StageInfo.TimeLeft = 30.5f;
+		Engine.Frames(60);
 		Model.StageInfo.TimeLeft = 0.5f;
 		Engine.Frames(120);
-		Assert.Equal(new[] { "started", "fail" }, catcher.Log);
+		Assert.Equal(new[] { "started", "warning", "fail" }, catcher.Log);
 		Assert.True(UIELayerManager.GetVisible("StageFailedUI"));
 		Engine.Frames(60);
 		JobsMapTests.Click("UIRoot/StageFailed_Panel/Fold_Button");
@@ -93,7 +97,7 @@ public class JobsStageTests
 		Assert.True(UIELayerManager.GetVisible("SelectStageUI"));
 		JobsMapTests.Click("UIRoot/SelectStageUI_Panel/Start_Button");
 		Engine.Frames(120);
-		Assert.Equal(new[] { "started", "fail", "started" }, catcher.Log);
+		Assert.Equal(new[] { "started", "warning", "fail", "started" }, catcher.Log);
 		Assert.Equal(limit + 3f + BuffEffectBuffer.Instance.StageRetryTimeBonus, Model.StageInfo.TimeLimit);
 
 		// The pause window's BackToMap returns to the map.
