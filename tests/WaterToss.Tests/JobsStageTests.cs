@@ -193,6 +193,10 @@ public class JobsStageTests
 		Engine.Frames((int)(GameItem_Magnet.MagnetDuration * 60) + 60);
 		Assert.Equal(new[] { "started", "clear" }, catcher.Log.GetRange(0, 2));
 		Assert.Equal(1, Model.GameInfo.GetItemCount(data.Item_Magnet));
+		for (int i = 0; i < 2400 && !UIELayerManager.GetVisible("StageClearUI"); i++)
+			Engine.Frame();
+		var saved = System.IO.File.ReadAllText(System.IO.Path.Combine(JobsMapTests.DataHome, "WaterToss", "WaterTossStorage.json"));
+		Assert.Matches("\"Id\": " + data.Item_Magnet.Id + ",\\s*\"Count\": 1\\b", saved);
 	}
 
 	[Fact]
