@@ -81,7 +81,7 @@ namespace Melvezo
         }
     }
 
-    internal static class Injector
+    public static class Injector
     {
         struct FieldSet
         {

@@ -91,25 +91,7 @@ public static class Program
 
 	public static GameObject Find(string path)
 	{
-		var names = path.Split('/');
-		var current = Object.FindObjectsOfType<Transform>().FirstOrDefault(t => t.name == names[0] && t.gameObject.activeInHierarchy)
-			?? Object.FindObjectsOfType<Transform>().FirstOrDefault(t => t.name == names[0]);
-		for (int i = 1; current != null && i < names.Length; i++)
-			current = Descendant(current, names[i]);
-		return current != null ? current.gameObject : GameObject.Find(path);
-	}
-
-	static Transform Descendant(Transform parent, string name)
-	{
-		var level = parent.Cast<Transform>().ToList();
-		while (level.Count > 0)
-		{
-			var found = level.FirstOrDefault(t => t.name == name);
-			if (found != null)
-				return found;
-			level = level.SelectMany(t => t.Cast<Transform>()).ToList();
-		}
-		return null;
+		return (GameObject)Injector.FindSceneObject(path, typeof(GameObject));
 	}
 
 	// The object the finger lands on; a placeholder gets the UIAssistant that the scene would carry on it.
