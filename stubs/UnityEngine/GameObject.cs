@@ -87,7 +87,7 @@ namespace UnityEngine
 			return c;
 		}
 		// Placeholder rule: a project component that a blank object is given refers, by its unset serialized fields, to
-		// blank objects (a blank child named after the field, with the field's component), as a scene's would to its own.
+		// blank objects (a blank child named after the field, with the field's component; a blank asset for a GameObject field).
 		void FillBlankReferences(Component c)
 		{
 			if (c.GetType().Assembly == typeof(GameObject).Assembly) return;
@@ -96,8 +96,9 @@ namespace UnityEngine
 				// An unset serialized array is empty, as Unity's serializer leaves it.
 				if (f.FieldType.IsArray && f.GetValue(c) == null) { f.SetValue(c, Array.CreateInstance(f.FieldType.GetElementType(), 0)); continue; }
 				if (f.FieldType != typeof(GameObject) && !Concrete(f.FieldType) || f.GetValue(c) as Object) continue;
-				var child = tr.Find(f.Name).gameObject;
-				f.SetValue(c, f.FieldType == typeof(GameObject) ? child : (object)child.GetComponent(f.FieldType));
+				// A GameObject field may name an asset (a prefab to instantiate): it gets a blank asset, not a child.
+				if (f.FieldType == typeof(GameObject)) { f.SetValue(c, new GameObject(f.Name, false) { IsPlaceholder = true }); continue; }
+				f.SetValue(c, tr.Find(f.Name).gameObject.GetComponent(f.FieldType));
 			}
 		}
 		public Component GetComponent(string type)

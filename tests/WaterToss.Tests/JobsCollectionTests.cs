@@ -31,7 +31,6 @@ public class JobsCollectionTests
 		var data = Model.GameData;
 		Repository.Find<GameObject>("NanaSet_Cell").GetComponent<UINanaSetCell>().CellArray = Cells<UINanaCell>("NanaSet_Cell", "Nana", 3);
 		Repository.Find<GameObject>("CollectionSet_Cell").GetComponent<UICollectionSetCell>().CellArray = Cells<UICollectionCell>("CollectionSet_Cell", "Collection", 5);
-		JobsPlayer.GiveCostumeModels();
 		bool first, better;
 		Model.GameInfo.SetupStage(5);
 		Model.GameInfo.SetStageClear(5, 20f, 3, out first, out better);

@@ -53,7 +53,6 @@ public class JobsNanaTests
 	public void Job16_CostumeFollowsCityOrSelectionAndNanaReactsToSelectStartClearFail()
 	{
 		JobsPlayer.Boot();
-		JobsPlayer.GiveCostumeModels();
 		GameSystem.Dispatch(new LoadedEntity.Loaded { GameObject = AnimationScene() }, "NanaAnimationScene");
 		Assert.Equal(NanaController.DEFAULT_COSTUME_NAME, Costume());
 

@@ -62,17 +62,6 @@ static class JobsPlayer
 		return go;
 	}
 
-	// Nana's costume prefabs carry a NanaModel whose Model is the costume's model asset (asset content a blank prefab lacks).
-	internal static void GiveCostumeModels()
-	{
-		foreach (var name in Resources.Load<StringList>("NanaCostumeList").Strings)
-		{
-			var prefab = Resources.Load<GameObject>(name);
-			if (prefab.GetComponents<NanaModel>().Length == 0)
-				prefab.AddComponent<NanaModel>().Model = new GameObject(name + "_Model") { IsPlaceholder = true };
-		}
-	}
-
 	internal static string Text(string path) { return Find(path).GetComponent<UILabel>().text; }
 
 	internal static JObject Saved() { return JObject.Parse(File.ReadAllText(SavedFile))["Storage"] as JObject; }
