@@ -325,6 +325,23 @@ public class WaterTankStageTests
 		Engine.Frames((int)(GameItem_Magnet.MagnetDuration * 60));
 		Assert.True(Assert.Single(catcher.Finished));
 
+		// Vortex: a finger held on the tank's touch box pulls the rings toward it; one is spent. The stand-in's raycast
+		// finds nothing, so the touch enters as the hit WaterTossController.ProcessTouch hands the item.
+		Give(data.Item_Vortex);
+		Start(1);
+		Engine.SetMouse(Vector3.zero, true);
+		Engine.Frame();
+		var vortex = new GameItem_Vortex();
+		var ring = Tank.MovingTokens[0].Body;
+		float before = ring.velocity.x;
+		vortex.Begin(Tank);
+		var hit = new RaycastHit { collider = new GameObject("FrameBoxInput").AddComponent<BoxCollider>(), point = ring.position + Vector3.left * 3f };
+		Assert.True(vortex.ProcessInput(Tank, new UIAssistant.Pressed { IsPressed = true }, hit));
+		vortex.Update(Tank, new GameObject("Camera").AddComponent<Camera>(), 1f / 60f);
+		Assert.True(ring.velocity.x < before - 0.1f);
+		Assert.Equal(0, info.GetItemCount(data.Item_Vortex));
+		Engine.SetMouse(Vector3.zero, false);
+
 		// PointBonus (auto-used at start): gold brought to the pump hole after the clear scores double;
 		// stage 7's first drop (a level-0 collection) rides on it and is collected with it.
 		catcher.Finished.Clear();
