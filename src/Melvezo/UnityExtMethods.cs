@@ -97,20 +97,7 @@ namespace Melvezo
 		/// active or not; else Transform.Find, which grows the child below a blank placeholder.</summary>
 		public static Transform FindChildByName(this Transform tr, string name)
 		{
-			var queue = new Queue<Transform>();
-			queue.Enqueue(tr);
-			while (queue.Count > 0)
-			{
-				var t = queue.Dequeue();
-				for (int i = 0; i < t.childCount; i++)
-				{
-					var child = t.GetChild(i);
-					if (child.name == name)
-						return child;
-					queue.Enqueue(child);
-				}
-			}
-			return tr.Find(name);
+			return Injector.FindDescendant(tr, name) ?? tr.Find(name);
 		}
 
 		/// <summary>The first descendant, depth first, whose name starts with prefix; inactive ones
