@@ -198,7 +198,7 @@ namespace Melvezo
         }
 
         // Breadth first, so a direct child wins over a deeper namesake.
-        internal static Transform FindDescendant(Transform parent, string name)
+        public static Transform FindDescendant(Transform parent, string name)
         {
             var queue = new Queue<Transform>();
             queue.Enqueue(parent);

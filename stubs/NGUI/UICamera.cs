@@ -1,5 +1,5 @@
 // Stand-in for NGUI: UICamera, the event camera. No ray is cast: the player names the touched object and
-// Press/Click/Drag deliver OnPress(bool), OnClick and OnDrag(Vector2) to it by SendMessage, keeping currentTouch
+// Press/Click/Drag/Scroll deliver OnPress(bool), OnClick, OnDrag(Vector2) and OnScroll(float) to it by SendMessage, keeping currentTouch
 // (position from the mouse position at that moment) as NGUI does. An inactive object or one whose collider or
 // UIButton is disabled is not reached, as a ray would not hit it.
 using System.Collections.Generic;
@@ -112,5 +112,12 @@ public class UICamera : MonoBehaviour
 		currentTouch.totalDelta += delta;
 		currentTouch.dragStarted = true;
 		go.SendMessage("OnDrag", delta, SendMessageOptions.DontRequireReceiver);
+	}
+
+	public static void Scroll(GameObject go, float delta)
+	{
+		if (!Reachable(go)) return;
+		Begin(go);
+		go.SendMessage("OnScroll", delta, SendMessageOptions.DontRequireReceiver);
 	}
 }

@@ -112,7 +112,7 @@ public abstract class UITweener : MonoBehaviour
 
 	protected abstract void OnUpdate(float factor, bool isFinished);
 
-	// Adds (or reuses) the tween on go and starts it from the beginning, forward, with the given duration.
+	// Adds (or reuses) the tween on go and starts it from the beginning, forward, with the given duration and no finish callbacks.
 	public static T Begin<T>(GameObject go, float duration) where T : UITweener
 	{
 		T comp = go.GetComponent<T>();
@@ -121,6 +121,7 @@ public abstract class UITweener : MonoBehaviour
 		comp.duration = duration;
 		comp.mFactor = 0f;
 		comp.mDirection = 1f;
+		comp.onFinished.Clear();
 		comp.enabled = true;
 		return comp;
 	}

@@ -1,6 +1,7 @@
 // Stand-in for the NPA account SDK (sign-in, push, platform achievements, banner): every request answers its listener
 // with success on a later frame (from a hidden frame hook, as the SDK answers asynchronously); the user is a local user
-// made on this machine; push notifications and achievements are only recorded; nothing leaves the machine.
+// made on this machine; push notifications and achievements are only recorded; nothing leaves the machine. Each
+// request is logged as it comes ("NPA: ...").
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -101,10 +102,10 @@ namespace NPA
 
 		void Login(NPLoginType type, NPRequestTypeTag tag, INPListener listener)
 		{
-			Answer(listener, tag, null, () => loginType = type);
+			Answer(listener, tag, apply: () => loginType = type);
 		}
 
-		public void Logout(INPListener listener) { Answer(listener, NPRequestTypeTag.NPRequestTypeLogout, null, () => loginType = NPLoginType.NPLoginTypeNotLogined); }
+		public void Logout(INPListener listener) { Answer(listener, NPRequestTypeTag.NPRequestTypeLogout, apply: () => loginType = NPLoginType.NPLoginTypeNotLogined); }
 		public void ShowAccountMenu(INPListener listener) { Answer(listener, NPRequestTypeTag.NPRequestTypeShowAccountMenu); }
 		public void showAchievement(INPListener listener) { Answer(listener, NPRequestTypeTag.NPRequestTypeGameServiceScreen); }
 		public void showAllLeaderBoard(INPListener listener) { Answer(listener, NPRequestTypeTag.NPRequestTypeGameServiceScreen); }
@@ -112,13 +113,13 @@ namespace NPA
 		public void unlockAchievementImmediate(string achievementId, INPListener listener)
 		{
 			if (!UnlockedAchievements.Contains(achievementId)) UnlockedAchievements.Add(achievementId);
-			Answer(listener, NPRequestTypeTag.NPRequestTypeUnlockAchievement);
+			Answer(listener, NPRequestTypeTag.NPRequestTypeUnlockAchievement, achievementId);
 		}
 
 		public void submitScoreImmediate(string leaderBoardId, long score, INPListener listener)
 		{
 			Scores[leaderBoardId] = score;
-			Answer(listener, NPRequestTypeTag.NPRequestTypeSubmitScore);
+			Answer(listener, NPRequestTypeTag.NPRequestTypeSubmitScore, leaderBoardId + " " + score);
 		}
 
 		// The local user: a fixed number from this machine and account name, the account name, a token per call.
@@ -128,25 +129,29 @@ namespace NPA
 			uint hash = 2166136261;
 			foreach (char c in Environment.MachineName + "/" + user) hash = (hash ^ c) * 16777619;
 			var json = Newtonsoft.Json.JsonConvert.SerializeObject(new { result = new { npsn = hash.ToString(), npToken = Guid.NewGuid().ToString("N"), npsnUserInfo = new { name = user } } });
-			Answer(listener, NPRequestTypeTag.NPRequestTypeGetUserInfo, SimpleJSON.JSONNode.Parse(json));
+			Answer(listener, NPRequestTypeTag.NPRequestTypeGetUserInfo, json: SimpleJSON.JSONNode.Parse(json));
 		}
 
 		// No plate (customer-service page) or banner is shown on this machine.
-		public void ShowPlate(int platform, NPCSInfo csInfo) { }
+		public void ShowPlate(int platform, NPCSInfo csInfo) { Debug.Log("NPA: plate " + platform); }
 		public readonly List<string> ShownBanners = new List<string>();
-		public void ShowBanner(string groupCode, INPBannerListener listener) { ShownBanners.Add(groupCode); }
+		public void ShowBanner(string groupCode, INPBannerListener listener) { Debug.Log("NPA: banner group " + groupCode); ShownBanners.Add(groupCode); }
 
 		public void pushInit(INPRecvNotificationListener listener, string senderId) { }
 		public void dispatchLocalPush(NPNotificationData data)
 		{
+			var t = data.time;
+			string when = data.type == LOCAL_PUSH_TYPE_NOW ? "now" : string.Format(data.type == LOCAL_PUSH_TYPE_AFTER ? "after {2}d {3:00}:{4:00}:{5:00}" : "on {0:0000}-{1:00}-{2:00} {3:00}:{4:00}:{5:00}", t.year, t.month, t.day, t.hour, t.minute, t.second);
+			Debug.Log("NPA: local push " + data.notificationID + " reserved " + when + ": " + data.message);
 			LocalPushes.RemoveAll(p => p.notificationID == data.notificationID);
 			LocalPushes.Add(data);
 		}
-		public void cancelLocalPush(int notificationID) { LocalPushes.RemoveAll(p => p.notificationID == notificationID); }
-		public void cancelAllLocalPush() { LocalPushes.Clear(); }
+		public void cancelLocalPush(int notificationID) { Debug.Log("NPA: local push " + notificationID + " cancelled"); LocalPushes.RemoveAll(p => p.notificationID == notificationID); }
+		public void cancelAllLocalPush() { Debug.Log("NPA: all local pushes cancelled"); LocalPushes.Clear(); }
 
-		void Answer(INPListener listener, NPRequestTypeTag tag, SimpleJSON.JSONNode json = null, Action apply = null)
+		void Answer(INPListener listener, NPRequestTypeTag tag, string detail = null, SimpleJSON.JSONNode json = null, Action apply = null)
 		{
+			Debug.Log("NPA: " + tag + (detail != null ? " " + detail : ""));
 			var result = new NPResult { errorCode = (int)NPErrorCode.Success, requestTag = tag, resultJson = json ?? SimpleJSON.JSONNode.Parse("{}") };
 			NPFrameHook.Later(() =>
 			{

@@ -2,19 +2,21 @@
 // creates the framework's entry object (InitialExecution with WaterTossBootstrap), then runs frames and reads typed
 // commands from standard input, the stand-in for the touch screen, keys, tilt and display:
 //   frames N | seconds S            run frames (60 a second of game time)
-//   click PATH | press PATH | release PATH | drag PATH DX DY
+//   click PATH | press PATH | release PATH | drag PATH DX DY | scroll PATH DELTA
 //   key NAME                        KeyCode name: down this frame, up the next
 //   tilt X Y Z                      accelerometer
 //   show [PATH]                     the active objects under PATH (all roots without), with each label's text (if any),
-//                                   sprite name and toggle/slider/progress value
+//                                   sprite name and toggle/slider/progress value, a sound group's muted and playing state
 //   quit                            (end of input quits too)
-// A PATH is resolved like a [SceneObject] path: the first name anywhere, then each name as the nearest descendant;
-// where nothing is found the placeholder rule of the blank scene applies (GameObject.Find).
+// A PATH is resolved like a [SceneObject] path: the first name anywhere, then each name as the nearest descendant. The
+// object that exists, shown or hidden, comes before any blank one; blank objects (the placeholder rule of the blank scene)
+// are made only below a shown object. Typed input to an object that is not shown is refused: a user can't touch it.
 using System;
 using System.Globalization;
 using System.Linq;
 using System.Text;
 using UnityEngine;
+using DarkTonic.MasterAudio;
 using Melvezo;
 using Object = UnityEngine.Object;
 
@@ -62,6 +64,7 @@ public static class Program
 				UICamera.Drag(Touched(w[1]), new Vector2(Number(w[2]), Number(w[3])));
 				Engine.Frame();
 				break;
+			case "scroll": UICamera.Scroll(Touched(w[1]), Number(w[2])); Engine.Frame(); break;
 			case "key":
 				var key = (KeyCode)Enum.Parse(typeof(KeyCode), w[1], true);
 				Engine.SetKey(key, true);
@@ -89,9 +92,31 @@ public static class Program
 
 	static float Number(string s) { return float.Parse(s, CultureInfo.InvariantCulture); }
 
-	public static GameObject Find(string path)
+	public static GameObject Find(string path) { return Find(path, true); }
+
+	// The object at path; without it, with make, the rest of the path made blank below the deepest object found on it
+	// where that is shown, else that hidden object. A path whose first name is nowhere is nothing on the screen.
+	static GameObject Find(string path, bool make)
 	{
-		return (GameObject)Injector.FindSceneObject(path, typeof(GameObject));
+		var names = path.Split('/');
+		Transform found = null;
+		int depth = 0;
+		foreach (var first in Object.FindObjectsOfType<Transform>(true).Where(t => t.name == names[0]).OrderBy(t => !t.gameObject.activeInHierarchy))
+		{
+			var tr = first;
+			int i = 1;
+			for (Transform next; i < names.Length && (next = Injector.FindDescendant(tr, names[i])) != null; i++)
+				tr = next;
+			if (i > depth) { found = tr; depth = i; }
+		}
+		if (depth == names.Length)
+			return found.gameObject;
+		if (!make || found == null)
+			return null;
+		if (!found.gameObject.activeInHierarchy)
+			return found.gameObject;
+		var made = found.Find(string.Join("/", names.Skip(depth)));
+		return made != null ? made.gameObject : null;
 	}
 
 	// The object the finger lands on; a placeholder gets the UIAssistant that the scene would carry on it.
@@ -100,6 +125,8 @@ public static class Program
 		var go = Find(path);
 		if (go == null)
 			throw new ArgumentException("no object at " + path);
+		if (!go.activeInHierarchy)
+			throw new InvalidOperationException("not shown: " + path);
 		if (go.IsPlaceholder && !go.GetComponents<Component>().Any(c => c is UIAssistant))
 			go.AddComponent<UIAssistant>();
 		return go;
@@ -115,7 +142,7 @@ public static class Program
 		}
 		else
 		{
-			var go = Find(path);
+			var go = Find(path, false);
 			if (go != null && go.activeInHierarchy)
 				Show(go.transform, 0, sb);
 		}
@@ -131,6 +158,7 @@ public static class Program
 			if (c is UILabel label && !string.IsNullOrEmpty(label.text)) sb.Append("  text=\"").Append(label.text).Append('"');
 			else if (c is UISprite sprite && !string.IsNullOrEmpty(sprite.spriteName)) sb.Append("  sprite=").Append(sprite.spriteName);
 			else if (c is UIToggle toggle) sb.Append("  toggle=").Append(toggle.value);
+			else if (c is MasterAudioGroup group) sb.Append("  muted=").Append(group.isMuted).Append("  playing=").Append(group.Variation.IsPlaying);
 			else if (c is UIProgressBar progress) sb.Append("  value=").Append(progress.value.ToString("0.###", CultureInfo.InvariantCulture));
 		}
 		sb.AppendLine();

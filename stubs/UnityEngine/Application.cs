@@ -105,6 +105,7 @@ namespace UnityEngine
 		public static string deviceModel { get { return Environment.MachineName; } }
 		public static string operatingSystem { get { return RuntimeInformation.OSDescription; } }
 		public static int processorCount { get { return Environment.ProcessorCount; } }
-		public static bool supportsVibration { get { return false; } }
+		// The stand-in device is a phone.
+		public static bool supportsVibration { get { return true; } }
 	}
 }

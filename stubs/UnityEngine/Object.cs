@@ -62,12 +62,14 @@ namespace UnityEngine
 		public static T FindObjectOfType<T>() where T : Object { return (T)FindObjectOfType(typeof(T)); }
 		public static Object FindObjectOfType(Type type) { return FindObjectsOfType(type).FirstOrDefault(); }
 		public static T[] FindObjectsOfType<T>() where T : Object { return FindObjectsOfType(typeof(T)).Cast<T>().ToArray(); }
-		public static Object[] FindObjectsOfType(Type type)
+		public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object { return FindObjectsOfType(typeof(T), includeInactive).Cast<T>().ToArray(); }
+		public static Object[] FindObjectsOfType(Type type) { return FindObjectsOfType(type, false); }
+		public static Object[] FindObjectsOfType(Type type, bool includeInactive)
 		{
 			var list = new List<Object>();
 			foreach (var go in Engine.WorldObjects())
 			{
-				if (!go.activeInHierarchy) continue;
+				if (!includeInactive && !go.activeInHierarchy) continue;
 				if (type.IsInstanceOfType(go)) list.Add(go);
 				foreach (var c in go.components)
 					if (!c.destroyed && type.IsInstanceOfType(c)) list.Add(c);

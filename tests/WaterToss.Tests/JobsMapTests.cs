@@ -134,7 +134,10 @@ public class JobsMapTests
 		Assert.False(Active("UIRoot/Map_Panel/Heart4_Enable"));
 		Assert.Matches("^1[45]:[0-5][0-9]$", Find("UIRoot/Map_Panel/RemainTime_Label").GetComponent<UILabel>().text);
 
-		// Drag on the screen collider moves the camera against the finger; WhereAmI brings it back.
+		// Drag on the screen collider moves the camera against the finger and shows the area info for its time; WhereAmI
+		// brings it back.
+		Engine.Frames(240);
+		Assert.False(Active("UIRoot/Map_Panel/AreaInfo"));
 		var home = camera.localPosition;
 		var collider = Find("Map_Panel/Screen_Collider");
 		collider.AddComponent<UIAssistant>();
@@ -147,6 +150,7 @@ public class JobsMapTests
 		UICamera.Press(collider, false);
 		Engine.Frames(60);
 		Assert.True(camera.localPosition.y > home.y + 0.5f, "dragged " + home + " -> " + camera.localPosition);
+		Assert.True(Active("UIRoot/Map_Panel/AreaInfo"));
 		Click("UIRoot/Map_Panel/WhereAmI_Button");
 		Engine.Frames(120);
 		Assert.True((camera.localPosition - home).magnitude < 0.05f, "re-centred " + home + " -> " + camera.localPosition);
@@ -159,6 +163,10 @@ public class JobsMapTests
 		Engine.Frame();
 		Engine.SetTouches();
 		Assert.NotEqual(zoom, map.ZoomFactor);
+		// A scroll zooms by its delta.
+		zoom = map.ZoomFactor;
+		Program.Run("scroll", "Map_Panel/Screen_Collider", "0.2");
+		Assert.Equal(zoom * 1.2f, map.ZoomFactor, 3);
 	}
 
 	static string SavePath { get { return Path.Combine(DataHome, "WaterToss", "WaterTossStorage.json"); } }

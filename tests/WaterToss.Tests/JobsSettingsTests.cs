@@ -83,7 +83,8 @@ public class JobsSettingsTests
 		var bgm = JobsPlayer.Find("SettingUI_Panel/BGM_Checkbox").GetComponent<UIToggle>();
 		var effect = JobsPlayer.Find("SettingUI_Panel/Effect_Checkbox").GetComponent<UIToggle>();
 		var push = JobsPlayer.Find("SettingUI_Panel/PushMessage_Heart_Checkbox").GetComponent<UIToggle>();
-		Assert.True(bgm.value && effect.value && push.value);
+		var vibrate = JobsPlayer.Find("SettingUI_Panel/Vibrate_Checkbox").GetComponent<UIToggle>();
+		Assert.True(bgm.value && effect.value && push.value && vibrate.value);
 
 		JobsPlayer.Click("SettingUI_Panel/BGM_Checkbox");
 		Assert.NotEmpty(Groups(true));
@@ -91,6 +92,7 @@ public class JobsSettingsTests
 		Assert.All(Groups(false), g => Assert.False(g.isMuted, g.name));
 		JobsPlayer.Click("SettingUI_Panel/Effect_Checkbox");
 		JobsPlayer.Click("SettingUI_Panel/PushMessage_Heart_Checkbox");
+		JobsPlayer.Click("SettingUI_Panel/Vibrate_Checkbox");
 		Assert.NotEmpty(Groups(false));
 		Assert.All(Groups(false), g => Assert.True(g.isMuted, g.name));
 
@@ -110,11 +112,11 @@ public class JobsSettingsTests
 		JobsPlayer.Click("SettingUI_Panel/Exit_Button", 180);
 		Assert.False(JobsPlayer.Find("UIRoot/SettingUI_Panel").activeInHierarchy);
 		var saved = JobsPlayer.Saved()["SettingInfo"];
-		Assert.Equal(new[] { false, false, false }, new[] { (bool)saved["BGM"], (bool)saved["Effect"], (bool)saved["PushMessageHeart"] });
+		Assert.Equal(new[] { false, false, false, false }, new[] { (bool)saved["BGM"], (bool)saved["Effect"], (bool)saved["PushMessageHeart"], (bool)saved["Vibrate"] });
 
 		// Reopened, the boxes show what was saved.
 		JobsPlayer.Click("Map_Panel/Setting_Button", 60);
-		Assert.False(bgm.value || effect.value || push.value);
+		Assert.False(bgm.value || effect.value || push.value || vibrate.value);
 		Assert.Equal("", JobsPlayer.Unexpected);
 	}
 }

@@ -341,6 +341,7 @@ public class JobsSystemTests
 			Assert.True(cleared);
 			Assert.False(UIELayerManager.GetVisible("MainMenu"));
 			Engine.Frames(60);
+			Click("UI_Panel/MainMenu_Button");
 			Find("UIRoot/MainMenu_Panel/Number_PopupList").GetComponent<UIPopupList>().value = "3";
 			int next = info.NextStage;
 			Click("MainMenu_Panel/B35_Button");
