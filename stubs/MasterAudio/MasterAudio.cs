@@ -9,8 +9,6 @@ namespace DarkTonic.MasterAudio
 {
 	public class PlaySoundResult
 	{
-		public bool SoundPlayed;
-		public bool SoundScheduled;
 		public SoundGroupVariation ActingVariation;
 	}
 
@@ -74,25 +72,9 @@ namespace DarkTonic.MasterAudio
 	public class PlaylistController : MonoBehaviour
 	{
 		public bool isShuffle;
-		public float PlaylistVolume = 1f;
 		public string PlaylistName;
 		public int ClipIndex;
 		public bool IsPlaying;
-		float fadeFrom, fadeTo, fadeTime, fadeLeft;
-
-		public void FadeToVolume(float targetVolume, float fadeTime)
-		{
-			if (fadeTime <= 0f) { PlaylistVolume = targetVolume; fadeLeft = 0f; return; }
-			fadeFrom = PlaylistVolume; fadeTo = targetVolume;
-			this.fadeTime = fadeLeft = fadeTime;
-		}
-
-		void Update()
-		{
-			if (fadeLeft <= 0f) return;
-			fadeLeft -= Time.deltaTime;
-			PlaylistVolume = Mathf.Lerp(fadeTo, fadeFrom, Mathf.Clamp01(fadeLeft / fadeTime));
-		}
 	}
 
 	public class MasterAudio : MonoBehaviour
@@ -155,7 +137,7 @@ namespace DarkTonic.MasterAudio
 			if (string.IsNullOrEmpty(sType)) return null;
 			var group = GrabGroup(sType);
 			group.Variation.Play(volumePercentage * group.groupMasterVolume * (group.isMuted ? 0f : 1f));
-			return new PlaySoundResult { SoundPlayed = delaySoundTime <= 0f, SoundScheduled = delaySoundTime > 0f, ActingVariation = group.Variation };
+			return new PlaySoundResult { ActingVariation = group.Variation };
 		}
 
 		public static PlaySoundResult PlaySound3DAtVector3(string sType, Vector3 sourcePosition, float volumePercentage = 1f, float? pitch = null, float delaySoundTime = 0f, string variationName = null)
@@ -181,6 +163,6 @@ namespace DarkTonic.MasterAudio
 
 		public static void StopPlaylist() { OnlyPlaylistController.IsPlaying = false; }
 		public static void TriggerNextPlaylistClip() { var p = OnlyPlaylistController; if (p.IsPlaying) p.ClipIndex++; }
-		public static void FadePlaylistToVolume(float targetVolume, float fadeTime) { OnlyPlaylistController.FadeToVolume(targetVolume, fadeTime); }
+		public static void FadePlaylistToVolume(float targetVolume, float fadeTime) { }
 	}
 }

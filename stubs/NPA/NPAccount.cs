@@ -83,7 +83,6 @@ namespace NPA
 		// What the SDK was asked to keep on this machine: reserved local pushes and unlocked achievements.
 		public readonly List<NPNotificationData> LocalPushes = new List<NPNotificationData>();
 		public readonly List<string> UnlockedAchievements = new List<string>();
-		public readonly Dictionary<string, long> Scores = new Dictionary<string, long>();
 
 		public NPLoginType GetLoginType() { return loginType; }
 		public bool IsEnableGamePlatform() { return false; }
@@ -117,7 +116,6 @@ namespace NPA
 
 		public void submitScoreImmediate(string leaderBoardId, long score, INPListener listener)
 		{
-			Scores[leaderBoardId] = score;
 			Answer(listener, NPRequestTypeTag.NPRequestTypeSubmitScore);
 		}
 

@@ -18,7 +18,6 @@ namespace UnityEngine
 	{
 		static readonly List<Rigidbody> all = new List<Rigidbody>();
 		Vector3 force, torque;
-		Vector3? movePosition;
 		Quaternion? moveRotation;
 
 		public Rigidbody() { all.Add(this); }
@@ -62,12 +61,6 @@ namespace UnityEngine
 				default: angularVelocity += t; break;
 			}
 		}
-		public void AddForceAtPosition(Vector3 f, Vector3 position, ForceMode mode = ForceMode.Force)
-		{
-			AddForce(f, mode);
-			AddTorque(Vector3.Cross(position - transform.TransformPoint(centerOfMass), f), mode);
-		}
-		public void MovePosition(Vector3 position) { movePosition = position; }
 		public void MoveRotation(Quaternion rot) { moveRotation = rot; }
 
 		internal static void Reset() { all.Clear(); }
@@ -81,7 +74,6 @@ namespace UnityEngine
 		void Step(float dt)
 		{
 			var tr = transform;
-			if (movePosition != null) { tr.position = movePosition.Value; movePosition = null; }
 			if (moveRotation != null) { tr.rotation = moveRotation.Value; moveRotation = null; }
 			if (isKinematic) { force = torque = Vector3.zero; return; }
 			var v = velocity + (force + (useGravity ? Physics.gravity : Vector3.zero)) * dt;
@@ -143,7 +135,6 @@ namespace UnityEngine
 	public class MeshCollider : Collider
 	{
 		public Mesh sharedMesh { get; set; }
-		public bool convex { get; set; }
 		public override Bounds bounds { get { return sharedMesh == null ? base.bounds : WorldBounds(sharedMesh.bounds.center, sharedMesh.bounds.size); } }
 	}
 
@@ -186,15 +177,7 @@ namespace UnityEngine
 			for (i = 8; i < 32; i++) if (names[i] == null) { names[i] = layerName; return i; }
 			return -1;
 		}
-		public static int GetMask(params string[] layerNames)
-		{
-			int m = 0;
-			foreach (var n in layerNames) { int l = NameToLayer(n); if (l >= 0) m |= 1 << l; }
-			return m;
-		}
 	}
-
-	public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1, Collide = 2 }
 
 	// No collision world: queries find nothing.
 	public static class Physics

@@ -57,9 +57,6 @@ namespace UnityEngine
 			float h = HalfHeightAt(position.z);
 			return FromView(new Vector3((position.x - 0.5f) * 2f * h * aspect, (position.y - 0.5f) * 2f * h, position.z));
 		}
-		public Vector3 WorldToScreenPoint(Vector3 position) { return ViewportToScreenPoint(WorldToViewportPoint(position)); }
-		public Vector3 ScreenToWorldPoint(Vector3 position) { return ViewportToWorldPoint(ScreenToViewportPoint(position)); }
-		public Vector3 ViewportToScreenPoint(Vector3 position) { var r = pixelRect; return new Vector3(r.x + position.x * r.width, r.y + position.y * r.height, position.z); }
 		public Vector3 ScreenToViewportPoint(Vector3 position)
 		{
 			var r = pixelRect;
@@ -76,18 +73,11 @@ namespace UnityEngine
 	public class Shader : Object
 	{
 		static readonly Dictionary<string, Shader> shaders = new Dictionary<string, Shader>();
-		static readonly Dictionary<string, int> ids = new Dictionary<string, int>();
 		public static Shader Find(string name)
 		{
 			if (!shaders.TryGetValue(name, out var s)) shaders[name] = s = new Shader { name = name };
 			return s;
 		}
-		public static int PropertyToID(string name)
-		{
-			if (!ids.TryGetValue(name, out var id)) ids[name] = id = ids.Count + 1;
-			return id;
-		}
-		internal static string NameOf(int id) { return ids.FirstOrDefault(p => p.Value == id).Key ?? "#" + id; }
 	}
 
 	// Keeps the properties set on it.
@@ -111,23 +101,14 @@ namespace UnityEngine
 
 		T Get<T>(string key, T def) { return props.TryGetValue(key, out var v) && v is T t ? t : def; }
 		public bool HasProperty(string name) { return props.ContainsKey(name); }
-		public bool HasProperty(int id) { return HasProperty(Shader.NameOf(id)); }
 		public void SetFloat(string name, float value) { props[name] = value; }
-		public void SetFloat(int id, float value) { SetFloat(Shader.NameOf(id), value); }
 		public float GetFloat(string name) { return Get(name, 0f); }
-		public float GetFloat(int id) { return GetFloat(Shader.NameOf(id)); }
 		public void SetColor(string name, Color value) { props[name] = value; }
-		public void SetColor(int id, Color value) { SetColor(Shader.NameOf(id), value); }
 		public Color GetColor(string name) { return Get(name, Color.white); }
-		public Color GetColor(int id) { return GetColor(Shader.NameOf(id)); }
 		public void SetVector(string name, Vector4 value) { props[name] = value; }
-		public void SetVector(int id, Vector4 value) { SetVector(Shader.NameOf(id), value); }
 		public Vector4 GetVector(string name) { return Get(name, Vector4.zero); }
-		public Vector4 GetVector(int id) { return GetVector(Shader.NameOf(id)); }
 		public void SetTexture(string name, Texture value) { props[name] = value; }
-		public void SetTexture(int id, Texture value) { SetTexture(Shader.NameOf(id), value); }
 		public Texture GetTexture(string name) { return Get<Texture>(name, null); }
-		public Texture GetTexture(int id) { return GetTexture(Shader.NameOf(id)); }
 	}
 
 	public class Texture : Object

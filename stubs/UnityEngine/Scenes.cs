@@ -41,7 +41,6 @@ namespace UnityEngine.SceneManagement
 		{
 			public string name;
 			public LoadSceneMode mode;
-			public bool unload;
 			public AsyncOperation op;
 		}
 
@@ -49,8 +48,6 @@ namespace UnityEngine.SceneManagement
 		static readonly List<Data> scenes = new List<Data>();
 		static readonly List<Pending> pending = new List<Pending>();
 		static int nextHandle, activeHandle;
-
-		public static event Action<Scene, LoadSceneMode> sceneLoaded;
 
 		static SceneManager() { Reset(); }
 
@@ -95,41 +92,29 @@ namespace UnityEngine.SceneManagement
 		}
 
 		public static int sceneCount { get { return scenes.Count; } }
-		public static Scene GetActiveScene() { return new Scene(activeHandle); }
-		public static bool SetActiveScene(Scene scene)
-		{
-			if (!scene.isLoaded) return false;
-			activeHandle = scene.handle;
-			return true;
-		}
 		public static Scene GetSceneAt(int index) { return new Scene(scenes[index].handle); }
 		public static Scene GetSceneByName(string name) { var d = scenes.FirstOrDefault(s => s.name == name); return new Scene(d?.handle ?? 0); }
 
 		public static void LoadScene(string sceneName) { LoadScene(sceneName, LoadSceneMode.Single); }
-		public static void LoadScene(string sceneName, LoadSceneMode mode) { Queue(sceneName, mode, false); }
+		public static void LoadScene(string sceneName, LoadSceneMode mode) { Queue(sceneName, mode); }
 		public static AsyncOperation LoadSceneAsync(string sceneName) { return LoadSceneAsync(sceneName, LoadSceneMode.Single); }
-		public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode) { return Queue(sceneName, mode, false); }
-		public static AsyncOperation UnloadSceneAsync(string sceneName) { return Queue(sceneName, LoadSceneMode.Additive, true); }
-		public static AsyncOperation UnloadSceneAsync(Scene scene) { return Queue(scene.name, LoadSceneMode.Additive, true); }
-		[Obsolete] public static bool UnloadScene(string sceneName) { return Unload(scenes.FirstOrDefault(s => s.name == sceneName)); }
-		[Obsolete] public static bool UnloadScene(Scene scene) { return Unload(scene.data); }
+		public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode) { return Queue(sceneName, mode); }
 
-		static AsyncOperation Queue(string name, LoadSceneMode mode, bool unload)
+		static AsyncOperation Queue(string name, LoadSceneMode mode)
 		{
-			var p = new Pending { name = name, mode = mode, unload = unload, op = new AsyncOperation() };
+			var p = new Pending { name = name, mode = mode, op = new AsyncOperation() };
 			pending.Add(p);
 			return p.op;
 		}
 
-		// At the start of a frame: the loads and unloads asked for before it.
+		// At the start of a frame: the loads asked for before it.
 		internal static void ProcessPending()
 		{
 			foreach (var p in pending.ToList())
 			{
 				if (!p.op.allowSceneActivation) { p.op.progressValue = 0.9f; continue; }
 				pending.Remove(p);
-				if (p.unload) Unload(scenes.FirstOrDefault(s => s.name == p.name));
-				else Load(p.name, p.mode);
+				Load(p.name, p.mode);
 				p.op.Complete();
 			}
 		}
@@ -148,7 +133,6 @@ namespace UnityEngine.SceneManagement
 				Time.LevelLoaded();
 			}
 			Describe(name);
-			sceneLoaded?.Invoke(new Scene(d.handle), mode);
 		}
 
 		// A blank scene may name in Resources/Scenes/NAME.json the blank objects it holds where the code relies on more than
@@ -159,15 +143,6 @@ namespace UnityEngine.SceneManagement
 			if (!File.Exists(file)) return;
 			foreach (var path in JObject.Parse(File.ReadAllText(file))["Objects"] ?? new JArray())
 				GameObject.Find((string)path);
-		}
-
-		static bool Unload(Data d)
-		{
-			if (d == null || scenes.Count <= 1) return false;
-			foreach (var go in Engine.Roots.ToArray()) if (go.sceneHandle == d.handle) Engine.DestroyNow(go);
-			scenes.Remove(d);
-			if (activeHandle == d.handle) activeHandle = scenes[0].handle;
-			return true;
 		}
 
 		public static void MergeScenes(Scene sourceScene, Scene destinationScene)

@@ -67,13 +67,6 @@ namespace UnityEngine
 		public static Vector3 Cross(Vector3 lhs, Vector3 rhs) =>
 			new Vector3(lhs.y * rhs.z - lhs.z * rhs.y, lhs.z * rhs.x - lhs.x * rhs.z, lhs.x * rhs.y - lhs.y * rhs.x);
 		public static float Dot(Vector3 lhs, Vector3 rhs) => lhs.x * rhs.x + lhs.y * rhs.y + lhs.z * rhs.z;
-		public static Vector3 Reflect(Vector3 inDirection, Vector3 inNormal) => inDirection - 2f * Dot(inNormal, inDirection) * inNormal;
-		public static Vector3 Project(Vector3 vector, Vector3 onNormal)
-		{
-			float sqr = Dot(onNormal, onNormal);
-			return sqr < Mathf.Epsilon ? zero : onNormal * (Dot(vector, onNormal) / sqr);
-		}
-		public static Vector3 ProjectOnPlane(Vector3 vector, Vector3 planeNormal) => vector - Project(vector, planeNormal);
 		public static float Angle(Vector3 from, Vector3 to)
 		{
 			float denom = MathF.Sqrt(from.sqrMagnitude * to.sqrMagnitude);
@@ -87,8 +80,6 @@ namespace UnityEngine
 			if (sqr > maxLength * maxLength) return vector * (maxLength / MathF.Sqrt(sqr));
 			return vector;
 		}
-		public static float Magnitude(Vector3 vector) => vector.magnitude;
-		public static float SqrMagnitude(Vector3 vector) => vector.sqrMagnitude;
 		public static Vector3 Min(Vector3 a, Vector3 b) => new Vector3(Math.Min(a.x, b.x), Math.Min(a.y, b.y), Math.Min(a.z, b.z));
 		public static Vector3 Max(Vector3 a, Vector3 b) => new Vector3(Math.Max(a.x, b.x), Math.Max(a.y, b.y), Math.Max(a.z, b.z));
 
