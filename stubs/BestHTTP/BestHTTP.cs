@@ -1,7 +1,6 @@
 // Stand-in for Best HTTP (BestHTTP, BestHTTP.Forms): requests sent for real through System.Net.Http on a worker; the
 // callback runs on the main thread, from the Update of a hidden frame-hook object.
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
@@ -33,7 +32,6 @@ namespace BestHTTP
 
 	public class HTTPRequest
 	{
-		internal HTTPResponse response;
 		static readonly HttpClient client = new HttpClient();
 
 		public Uri Uri;
@@ -51,11 +49,11 @@ namespace BestHTTP
 
 		public HTTPRequest Send()
 		{
-			response = null;
 			Exception = null;
-			var hook = HTTPUpdateDelegator.Hook();
+			var hook = FrameHook.Current;
 			System.Threading.Tasks.Task.Run(async () =>
 			{
+				HTTPResponse response = null;
 				try
 				{
 					var msg = new HttpRequestMessage(new HttpMethod(MethodType.ToString().ToUpperInvariant()), Uri);
@@ -73,34 +71,9 @@ namespace BestHTTP
 				{
 					Exception = e;
 				}
-				hook.Finished.Enqueue(this);
+				hook.Later(() => Callback?.Invoke(this, response));
 			});
 			return this;
-		}
-	}
-
-	// The hidden frame hook: delivers finished requests' callbacks on the main thread.
-	public class HTTPUpdateDelegator : MonoBehaviour
-	{
-		static HTTPUpdateDelegator instance;
-		internal readonly ConcurrentQueue<HTTPRequest> Finished = new ConcurrentQueue<HTTPRequest>();
-
-		internal static HTTPUpdateDelegator Hook()
-		{
-			if (instance == null)
-			{
-				var go = new GameObject("HTTP Update Delegator");
-				DontDestroyOnLoad(go);
-				instance = go.AddComponent<HTTPUpdateDelegator>();
-			}
-			return instance;
-		}
-
-		void Update()
-		{
-			HTTPRequest request;
-			while (Finished.TryDequeue(out request))
-				request.Callback?.Invoke(request, request.response);
 		}
 	}
 }

@@ -146,36 +146,11 @@ namespace NPA
 		void Answer(INPListener listener, NPRequestTypeTag tag, SimpleJSON.JSONNode json = null, Action apply = null)
 		{
 			var result = new NPResult { errorCode = (int)NPErrorCode.Success, requestTag = tag, resultJson = json ?? SimpleJSON.JSONNode.Parse("{}") };
-			NPFrameHook.Later(() =>
+			FrameHook.Current.Later(() =>
 			{
 				apply?.Invoke();
 				listener?.OnResult(result);
 			});
-		}
-	}
-
-	// The hidden frame hook that delivers answers on the frame after the request.
-	public class NPFrameHook : MonoBehaviour
-	{
-		static NPFrameHook instance;
-		readonly List<Action> pending = new List<Action>();
-
-		internal static void Later(Action answer)
-		{
-			if (instance == null)
-			{
-				var go = new GameObject("NPA Frame Hook");
-				DontDestroyOnLoad(go);
-				instance = go.AddComponent<NPFrameHook>();
-			}
-			instance.pending.Add(answer);
-		}
-
-		void Update()
-		{
-			var due = pending.ToArray();
-			pending.Clear();
-			foreach (var answer in due) answer();
 		}
 	}
 }

@@ -12,6 +12,7 @@
 //   Engine.SetMouse(Vector3 position, bool button0), Engine.SetTouches(params Touch[]), Engine.SetAcceleration(Vector3)
 using System;
 using System.Collections;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -250,6 +251,36 @@ namespace UnityEngine
 				behaviours.Remove(mb);
 				Coroutines.Stop(mb, x => true);
 			}
+		}
+	}
+
+	// The hidden frame hook of the plug-in stand-ins (NPA, Store, BestHTTP): runs, on the main thread in its Update, the answers
+	// handed to it (from any thread), as those SDKs answer on a later frame. One a world: Engine.Reset drops it with what it holds.
+	internal class FrameHook : MonoBehaviour
+	{
+		static FrameHook instance;
+		readonly ConcurrentQueue<Action> pending = new ConcurrentQueue<Action>();
+
+		// This world's hook, made at the first call (on the main thread).
+		internal static FrameHook Current
+		{
+			get
+			{
+				if (instance == null)
+				{
+					var go = new GameObject("Frame Hook");
+					DontDestroyOnLoad(go);
+					instance = go.AddComponent<FrameHook>();
+				}
+				return instance;
+			}
+		}
+
+		internal void Later(Action answer) { pending.Enqueue(answer); }
+
+		void Update()
+		{
+			for (int n = pending.Count; n > 0 && pending.TryDequeue(out var answer); n--) answer();
 		}
 	}
 
