@@ -11,7 +11,7 @@ using UnityEngine;
 using WaterToss;
 using Xunit;
 
-// The slips of GAPS.md section F, one test per rule they touch.
+// Slips of src/ that gave a wrong result, mended in place: one test per rule they touch.
 public class SlipTests
 {
 	static readonly List<string> log = new List<string>();
