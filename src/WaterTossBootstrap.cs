@@ -3,8 +3,8 @@ using System.Diagnostics;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using UnityEngine;
-using WELVIVIK;
 using Melvezo;
+using NPA;
 
 public class WaterTossBootstrap : Bootstrap {
     public override void BeginHook() {
@@ -109,21 +109,21 @@ public class WaterTossBootstrap : Bootstrap {
     private void RegisterToyModule() {
         var toy = new ToyModule();
         toy.SenderId = "YOUR_PUSH_SENDER_ID";
-        toy.LoginType = NPA.NPLoginType.NPLOginTypeGameCenter;
+        toy.LoginType = NPLoginType.NPLOginTypeGameCenter;
         // Guest login is allowed only on iPhone players.
         toy.AllowGuest = Application.platform == RuntimePlatform.IPhonePlayer;
         toy.AllowPushService = true;
         GameSystem.RegisterModule(toy, ModulePriority.Default);
 
         // Any language not listed here falls back to KO_KR.
-        var locale = LocaleConfig.Language == LocaleConfig.LanguageType.KR ? NPA.NPLocale.KO_KR :
-                     LocaleConfig.Language == LocaleConfig.LanguageType.EN ? NPA.NPLocale.EN_US :
-                     LocaleConfig.Language == LocaleConfig.LanguageType.TW ? NPA.NPLocale.ZH_TW :
-                     LocaleConfig.Language == LocaleConfig.LanguageType.TH ? NPA.NPLocale.TH_TH :
-                     LocaleConfig.Language == LocaleConfig.LanguageType.VN ? NPA.NPLocale.VI_VN :
-                     LocaleConfig.Language == LocaleConfig.LanguageType.MY ? NPA.NPLocale.MS_MY :
-                     LocaleConfig.Language == LocaleConfig.LanguageType.JA ? NPA.NPLocale.JA_JP :
-                     NPA.NPLocale.KO_KR;
+        var locale = LocaleConfig.Language == LocaleConfig.LanguageType.KR ? NPLocale.KO_KR :
+                     LocaleConfig.Language == LocaleConfig.LanguageType.EN ? NPLocale.EN_US :
+                     LocaleConfig.Language == LocaleConfig.LanguageType.TW ? NPLocale.ZH_TW :
+                     LocaleConfig.Language == LocaleConfig.LanguageType.TH ? NPLocale.TH_TH :
+                     LocaleConfig.Language == LocaleConfig.LanguageType.VN ? NPLocale.VI_VN :
+                     LocaleConfig.Language == LocaleConfig.LanguageType.MY ? NPLocale.MS_MY :
+                     LocaleConfig.Language == LocaleConfig.LanguageType.JA ? NPLocale.JA_JP :
+                     NPLocale.KO_KR;
         toy.SetLocale(locale);
     }
 

@@ -15,8 +15,3 @@ namespace Melvezo
         }
     }
 }
-
-// WaterTossBootstrap.cs imports this namespace; Bootstrap and Platform live in Melvezo.
-namespace WELVIVIK
-{
-}
