@@ -84,7 +84,6 @@ namespace NPA
 		// What the SDK was asked to keep on this machine: reserved local pushes and unlocked achievements.
 		public readonly List<NPNotificationData> LocalPushes = new List<NPNotificationData>();
 		public readonly List<string> UnlockedAchievements = new List<string>();
-		public readonly Dictionary<string, long> Scores = new Dictionary<string, long>();
 
 		public NPLoginType GetLoginType() { return loginType; }
 		public bool IsEnableGamePlatform() { return false; }
@@ -118,7 +117,6 @@ namespace NPA
 
 		public void submitScoreImmediate(string leaderBoardId, long score, INPListener listener)
 		{
-			Scores[leaderBoardId] = score;
 			Answer(listener, NPRequestTypeTag.NPRequestTypeSubmitScore, leaderBoardId + " " + score);
 		}
 
@@ -153,36 +151,11 @@ namespace NPA
 		{
 			Debug.Log("NPA: " + tag + (detail != null ? " " + detail : ""));
 			var result = new NPResult { errorCode = (int)NPErrorCode.Success, requestTag = tag, resultJson = json ?? SimpleJSON.JSONNode.Parse("{}") };
-			NPFrameHook.Later(() =>
+			FrameHook.Current.Later(() =>
 			{
 				apply?.Invoke();
 				listener?.OnResult(result);
 			});
-		}
-	}
-
-	// The hidden frame hook that delivers answers on the frame after the request.
-	public class NPFrameHook : MonoBehaviour
-	{
-		static NPFrameHook instance;
-		readonly List<Action> pending = new List<Action>();
-
-		internal static void Later(Action answer)
-		{
-			if (instance == null)
-			{
-				var go = new GameObject("NPA Frame Hook");
-				DontDestroyOnLoad(go);
-				instance = go.AddComponent<NPFrameHook>();
-			}
-			instance.pending.Add(answer);
-		}
-
-		void Update()
-		{
-			var due = pending.ToArray();
-			pending.Clear();
-			foreach (var answer in due) answer();
 		}
 	}
 }
