@@ -1013,6 +1013,7 @@ public class AchievementController : Module
         if (achievement.Mileage != 0)
         {
             Model.GameInfo.Mileage += achievement.Mileage;
+            Melvezo.GameSystem.Dispatch(new MapHudController.UpdateMoneyState(), null);
             if (!silent)
             {
                 var unlockedMsg = new AchievementUnlocked()

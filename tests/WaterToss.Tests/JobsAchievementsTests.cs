@@ -52,7 +52,8 @@ public class JobsAchievementsTests
 		Assert.False(UIELayerManager.GetVisible("Popup"));
 
 		// Collecting souvenirs in a stage (as WaterTank does on collecting) reaches CollectionType (and completes a set):
-		// mileage; every souvenir and reward gets a reward popup on the map, one after the other, a completed set a notice.
+		// mileage, shown on the map's HUD at once; every souvenir and reward gets a reward popup on the map, one after the
+		// other, a completed set a notice.
 		var collected = data.AchievementTypes[GameData.AchievementType.CollectionType].Single();
 		int souvenirs = int.Parse(collected.Params[0]);
 		int before = info.Mileage;
@@ -64,6 +65,7 @@ public class JobsAchievementsTests
 		Assert.Contains(collected.Id, granted);
 		var rewards = granted.Where(data.Achievements.ContainsKey).Select(id => data.Achievements[id]).ToList();
 		Assert.Equal(before + rewards.Sum(a => a.Mileage), info.Mileage);
+		Assert.Equal(Helper.CommaString(info.Mileage), JobsPlayer.Text("UIRoot/Map_Panel/Mileage_Label"));
 		int shown = 0, notices = 0;
 		for (Engine.Frames(60); UIELayerManager.GetVisible("Popup"); Engine.Frames(60))
 		{
