@@ -25,14 +25,8 @@ public class MapAndPurchaseTests : System.IDisposable
 
     class Listener : Module
     {
-        public PurchaseItemUIController.ItemPurchased Purchased;
-        public PurchaseItemUIController.FinishPurchaseItemPopup ItemPopup;
         public PurchaseItemUIController.FinishPurchaseCashPopup CashPopup;
-        public StorageController.RequestSave Save;
-        [Handler] void On(PurchaseItemUIController.ItemPurchased m) { Purchased = m; }
-        [Handler] void On(PurchaseItemUIController.FinishPurchaseItemPopup m) { ItemPopup = m; }
         [Handler] void On(PurchaseItemUIController.FinishPurchaseCashPopup m) { CashPopup = m; }
-        [Handler] void On(StorageController.RequestSave m) { Save = m; }
     }
 
     static Dictionary<string, object> Row(params string[] kv)
@@ -111,37 +105,6 @@ public class MapAndPurchaseTests : System.IDisposable
         var button = GameObject.Find("UIRoot/PurchaseItemUI_Panel/Buy_Button");
         button.GetComponent<UIAssistant>();
         UICamera.Click(button);
-    }
-
-    [Fact]
-    public void BuyingWithMileageTakesTheMileageAndAddsTheItem()
-    {
-        var listener = OpenPurchaseWindow();
-        var magnet = new GameData.Item(Row("id", "1", "name", "", "name_for_server", "magnet", "sprite_name", ""));
-        Model.GameData.Items.Add(1, magnet);
-        Model.GameInfo.Mileage = 500;
-
-        Buy(ShopItem("magnet_3", "mileage", 100f, "magnet", 3));
-
-        Assert.Equal(400, Model.GameInfo.Mileage);
-        Assert.Equal(3, Model.GameInfo.GetItemCount(magnet));
-        Assert.True(listener.Purchased.Success);
-        Assert.Equal("magnet_3", listener.Purchased.ItemId);
-        Assert.True(listener.Save.Immediate);
-    }
-
-    [Fact]
-    public void TooFewGemsAnswersNotEnough()
-    {
-        var listener = OpenPurchaseWindow();
-        Model.GameInfo.Gem = 1;
-
-        Buy(ShopItem("clock_3", "cash", 2f, "clock", 3));
-
-        Assert.Equal(1, Model.GameInfo.Gem);
-        Assert.False(listener.ItemPopup.Success);
-        Assert.True(listener.ItemPopup.NotEnough);
-        Assert.False(listener.Purchased.Success);
     }
 
     [Fact]

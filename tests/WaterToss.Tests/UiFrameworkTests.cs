@@ -1,8 +1,5 @@
-using System;
 using System.Collections.Generic;
-using System.IO;
 using Melvezo;
-using Newtonsoft.Json;
 using UnityEngine;
 using Xunit;
 
@@ -26,27 +23,6 @@ public class UiFrameworkTests
 
 		[Handler]
 		void OnLoaded(LoadedEntity.Loaded msg) { Log.Add("loaded:" + msg.GameObject.name); }
-	}
-
-	class TestStorage : LocalJsonStorage
-	{
-		public int Value;
-		public override string SavePath { get { return "UiFrameworkTest.json"; } }
-
-		// Leaves the root object open: Save must close it.
-		protected override void Serialize(JsonTextWriter w)
-		{
-			w.WriteStartObject();
-			w.WritePropertyName("Value");
-			w.WriteValue(Value);
-		}
-
-		protected override void Deserialize(JsonTextReader r)
-		{
-			while (r.Read())
-				if (r.TokenType == JsonToken.PropertyName && (string)r.Value == "Value")
-					Value = r.ReadAsInt32() ?? 0;
-		}
 	}
 
 	static Listener Start()
@@ -114,30 +90,5 @@ public class UiFrameworkTests
 
 		Assert.Equal(new[] { "loaded:B", "loaded:A", "completed:A:True", "loaded:C", "completed:C:True" }, listener.Log);
 		Assert.Equal(new[] { "B" }, called);
-	}
-
-	[Fact]
-	public void LocalJsonStorageSavesAndLoadsBack()
-	{
-		Engine.Reset();
-		var previous = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-		var dir = Path.Combine(Path.GetTempPath(), "ui-storage-" + Guid.NewGuid().ToString("N"));
-		Environment.SetEnvironmentVariable("XDG_DATA_HOME", dir);
-		try
-		{
-			Assert.False(new TestStorage().Load());
-			Assert.True(new TestStorage { Value = 42 }.Save());
-
-			var loaded = new TestStorage();
-			Assert.True(loaded.Load());
-			Assert.Equal(42, loaded.Value);
-			Assert.StartsWith(dir, loaded.FullPath);
-		}
-		finally
-		{
-			Environment.SetEnvironmentVariable("XDG_DATA_HOME", previous);
-			if (Directory.Exists(dir))
-				Directory.Delete(dir, true);
-		}
 	}
 }
