@@ -5,44 +5,11 @@ using Melvezo;
 using UnityEngine;
 using WaterToss;
 using Xunit;
+using static JobsPlayer;
 
 // Jobs 2-6 from the program's start, as the player drives it (typed commands → UICamera).
 public class JobsMapTests
 {
-	internal static readonly string DataHome = Path.Combine(Path.GetTempPath(), "JobsMapTests-" + Environment.ProcessId);
-
-	internal static void FreshData()
-	{
-		Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataHome);
-		if (Directory.Exists(DataHome))
-			Directory.Delete(DataHome, true);
-	}
-
-	// The player's start (a new process: a fresh model): first scene, entry object, frames (title, sign-in, intro, map).
-	internal static void Boot(string language = "EN")
-	{
-		Engine.Reset();
-		foreach (var f in typeof(Model).GetFields().Where(f => f.IsStatic && !f.IsLiteral))
-			f.SetValue(null, Activator.CreateInstance(f.FieldType));
-		Engine.StartScene("Main");
-		InitialExecution.Run(new WaterTossBootstrap());
-		ChooseLanguage(language);
-		Engine.Frames(300);
-	}
-
-	// Job 2: the first run (no language saved) asks for the language before loading; the player taps one.
-	internal static void ChooseLanguage(string language)
-	{
-		Engine.Frame();
-		if (!Model.Localization.IsLanguageSelected)
-			Click("GameStartUI_Panel/LanguageSelection/LanguageButtons/Button_" + language);
-	}
-
-	// As the player resolves a PATH and taps it ("click PATH").
-	internal static GameObject Find(string path) { return Program.Find(path); }
-
-	internal static GameObject Click(string path) { return Program.Click(path); }
-
 	static void SetText(string folder, string language, string key, string text)
 	{
 		var path = Path.Combine(folder, "Localization_" + language + ".json");
@@ -54,22 +21,15 @@ public class JobsMapTests
 	[Fact]
 	public void Job2_LanguageChosenAtFirstRunAndChangedInSettings()
 	{
-		FreshData();
 		// Resources whose JA and TH texts differ (the shipped tables hold one text for every language).
 		var original = Engine.ResourcesPath;
-		var resources = Path.Combine(DataHome, "Resources");
-		foreach (var file in Directory.GetFiles(original, "*", SearchOption.AllDirectories))
-		{
-			var target = Path.Combine(resources, Path.GetRelativePath(original, file));
-			Directory.CreateDirectory(Path.GetDirectoryName(target));
-			File.Copy(file, target);
-		}
+		var resources = CopyResources();
 		SetText(resources, "JA", "BF277C08", "(c) JA");
 		SetText(resources, "TH", "854F26F6", "TH: changed");
 		Engine.ResourcesPath = resources;
 		try
 		{
-			Boot("JA");
+			Boot(language: "JA");
 			Assert.Equal(LocaleConfig.LanguageType.JA, LocaleConfig.Language);
 			Assert.Contains("\"Language\":\"JA\"", File.ReadAllText(Path.Combine(DataHome, "WaterToss", "WaterTossLanguageStorage.json")));
 			Assert.Equal("(c) JA", Model.Localization.Format(3207035912u));
@@ -93,7 +53,6 @@ public class JobsMapTests
 	[Fact]
 	public void Job3_SaveAndRestartRestoresProgress()
 	{
-		FreshData();
 		Boot();
 		var info = Model.GameInfo;
 		bool first, better;
@@ -104,9 +63,9 @@ public class JobsMapTests
 		info.Debug_AddItemCount(Model.GameData.Item_Clock, 4);
 		GameSystem.Dispatch(new StorageController.RequestSave());
 		Engine.Frames(120);
-		Assert.True(File.Exists(Path.Combine(DataHome, "WaterToss", "WaterTossStorage.json")));
+		Assert.True(File.Exists(SavedFile));
 
-		Boot();
+		Boot(false);
 		info = Model.GameInfo;
 		Assert.Equal(2, info.HeartCount);
 		Assert.Equal(1234, info.Mileage);
@@ -121,7 +80,6 @@ public class JobsMapTests
 	[Fact]
 	public void Job4_MapDragZoomWhereAmIAndHeartTimer()
 	{
-		FreshData();
 		Boot();
 		var camera = Find("MapRoot/tk2dCamera").transform;
 		var map = GameSystem.FindModule<MapController>();
@@ -161,21 +119,18 @@ public class JobsMapTests
 		Assert.NotEqual(zoom, map.ZoomFactor);
 	}
 
-	static string SavePath { get { return Path.Combine(DataHome, "WaterToss", "WaterTossStorage.json"); } }
-
 	[Fact]
 	public void Job5_HeartsRefillEveryQuarterHourAndAreBoughtWithGems()
 	{
-		FreshData();
 		Boot();
 		Model.GameInfo.HeartCount = 0;
 		Model.GameInfo.Gem = 2;
 		GameSystem.Dispatch(new StorageController.RequestSave { Immediate = true });
 		// 16 minutes pass while the game is closed: a heart is refilled at the next start.
-		var text = File.ReadAllText(SavePath);
+		var text = File.ReadAllText(SavedFile);
 		var last = System.Text.RegularExpressions.Regex.Match(text, "\"LastPlayTime\": \"(-?[0-9]+)\"").Groups[1].Value;
-		File.WriteAllText(SavePath, text.Replace(last, DateTime.UtcNow.AddMinutes(-16).ToBinary().ToString()));
-		Boot();
+		File.WriteAllText(SavedFile, text.Replace(last, DateTime.UtcNow.AddMinutes(-16).ToBinary().ToString()));
+		Boot(false);
 		Assert.Equal(1, Model.GameInfo.HeartCount);
 		Engine.Frames(60);
 		Assert.Equal(1, Model.GameInfo.HeartCount);
@@ -192,7 +147,6 @@ public class JobsMapTests
 	[Fact]
 	public void Job6_SelectAStageThenStartSpendsAHeart_ALockedStageAlerts()
 	{
-		FreshData();
 		Boot();
 		var stage3 = Find("MapRoot/Stages/Stage003").transform;
 		var stage1 = Find("MapRoot/Stages/Stage001").transform;

@@ -3,69 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using DarkTonic.MasterAudio;
-using Melvezo;
-using Newtonsoft.Json.Linq;
-using UnityEngine;
 using WaterToss;
 using Xunit;
-
-// The player's start for jobs 13-17: a fresh process's model, first scene, entry object, frames to the map; clicks as the player's "click PATH".
-static class JobsPlayer
-{
-	internal static readonly List<string> Problems = new List<string>();
-	static string dataHome;
-
-	internal static string SavedFile { get { return Path.Combine(dataHome, "WaterToss", "WaterTossStorage.json"); } }
-
-	internal static void Boot()
-	{
-		dataHome = Path.Combine(Path.GetTempPath(), "WaterTossJobsB-" + Environment.ProcessId);
-		if (Directory.Exists(dataHome))
-			Directory.Delete(dataHome, true);
-		Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
-		// Model's holders are created once per process; a test starts as a new process would.
-		foreach (var f in typeof(Model).GetFields().Where(f => f.IsStatic && !f.IsLiteral))
-			f.SetValue(null, Activator.CreateInstance(f.FieldType));
-		Engine.Reset();
-		Application.logMessageReceived -= Collect;
-		Application.logMessageReceived += Collect;
-		Problems.Clear();
-		Engine.StartScene("Main");
-		InitialExecution.Run(new WaterTossBootstrap());
-		JobsMapTests.ChooseLanguage("EN");
-		for (int i = 0; i < 1200 && GameSystem.FindModule<ModeController>()?.CurrentState != ModeController.State.Map; i++)
-			Engine.Frame();
-		Assert.Equal(ModeController.State.Map, GameSystem.FindModule<ModeController>().CurrentState);
-		Engine.Frames(60);
-	}
-
-	// What was logged as error, less the collection texts: CollectionInfoUIController.cs:301,334,417,421,444-448,507 ask
-	// Localization for dotted string keys, which Format(string) refuses (8-hex keys only), leaving those labels empty.
-	internal static string Unexpected
-	{
-		get { return string.Join("\n", Problems.Where(p => !p.Contains("Localization.Format(): invalid key str: ui.main.collection."))); }
-	}
-
-	static void Collect(string condition, string stackTrace, LogType type)
-	{
-		if (type == LogType.Exception || type == LogType.Error || type == LogType.Assert)
-			Problems.Add(type + ": " + condition + "\n" + stackTrace);
-	}
-
-	internal static GameObject Find(string path) { return Program.Find(path); }
-
-	// The player's "click PATH", then more frames.
-	internal static GameObject Click(string path, int frames = 1)
-	{
-		var go = Program.Click(path);
-		Engine.Frames(frames - 1);
-		return go;
-	}
-
-	internal static string Text(string path) { return Find(path).GetComponent<UILabel>().text; }
-
-	internal static JObject Saved() { return JObject.Parse(File.ReadAllText(SavedFile))["Storage"] as JObject; }
-}
 
 // Job 17: Settings from the map HUD.
 public class JobsSettingsTests

@@ -3,6 +3,7 @@ using Melvezo;
 using UnityEngine;
 using WaterToss;
 using Xunit;
+using static JobsPlayer;
 
 // Jobs 7-12 from the program's start: a stage (scene content) is built in code (tank's helper) under the booted
 // 3DRoot/StageRoot and selected from the map as the player does.
@@ -17,20 +18,14 @@ public class JobsStageTests
 		[Handler] void On(StageInfo.TimeWarning m) { Log.Add("warning"); }
 	}
 
-	static Catcher Boot(params int[] stagesWithRingInGoal)
+	static Catcher Boot(bool fresh = true, int stageWithRingInGoal = 0)
 	{
-		JobsMapTests.FreshData();
-		return Restart(stagesWithRingInGoal);
-	}
-
-	static Catcher Restart(params int[] stagesWithRingInGoal)
-	{
-		JobsMapTests.Boot();
+		JobsPlayer.Boot(fresh);
 		foreach (var mesh in new[] { "FluidMesh", "FluidRippleMesh", "FluidVelocityMesh", "FluidBoundaryMesh", "FluidBackgroundMesh", "ObjectVelocityMesh" })
-			JobsMapTests.Find("3DRoot/" + mesh).SetActive(false);
-		WaterTankStageTests.stageRoot = JobsMapTests.Find("3DRoot/StageRoot").transform;
+			Find("3DRoot/" + mesh).SetActive(false);
+		WaterTankStageTests.stageRoot = Find("3DRoot/StageRoot").transform;
 		for (int n = 1; n <= 3; n++)
-			WaterTankStageTests.BuildStage(n, System.Array.IndexOf(stagesWithRingInGoal, n) >= 0);
+			WaterTankStageTests.BuildStage(n, n == stageWithRingInGoal);
 		var catcher = new Catcher();
 		GameSystem.RegisterObject(catcher);
 		return catcher;
@@ -39,12 +34,12 @@ public class JobsStageTests
 	// The map tap (what Map_Panel/Screen_Collider's raycast yields), then the select dialog's Start.
 	static void Play(int number)
 	{
-		var stage = JobsMapTests.Find(string.Format("MapRoot/Stages/Stage{0:D03}", number)).transform;
+		var stage = Find(string.Format("MapRoot/Stages/Stage{0:D03}", number)).transform;
 		GameSystem.Dispatch(new MapUIController.PressedMapObject { Tr = stage, IsPressed = true });
 		GameSystem.Dispatch(new MapUIController.PressedMapObject { Tr = stage, IsPressed = false });
 		Engine.Frames(120);
 		Assert.True(UIELayerManager.GetVisible("SelectStageUI"));
-		JobsMapTests.Click("UIRoot/SelectStageUI_Panel/Start_Button");
+		Click("UIRoot/SelectStageUI_Panel/Start_Button");
 		Engine.Frames(240);
 	}
 
@@ -55,7 +50,7 @@ public class JobsStageTests
 		{
 			Engine.Frames(60);
 			if (UIELayerManager.GetVisible("Popup"))
-				JobsMapTests.Click(JobsMapTests.Find("UIRoot/Popup_Panel/GetPopup_Window").activeInHierarchy ? "UIRoot/Popup_Panel/GetPopup_Window/Get_Ok_Button" : "UIRoot/Popup_Panel/Popup_Window/Ok_Button");
+				Click(Find("UIRoot/Popup_Panel/GetPopup_Window").activeInHierarchy ? "UIRoot/Popup_Panel/GetPopup_Window/Get_Ok_Button" : "UIRoot/Popup_Panel/Popup_Window/Ok_Button");
 		}
 	}
 
@@ -85,25 +80,25 @@ public class JobsStageTests
 		Assert.Equal(new[] { "started", "warning", "fail" }, catcher.Log);
 		Assert.True(UIELayerManager.GetVisible("StageFailedUI"));
 		Engine.Frames(60);
-		JobsMapTests.Click("UIRoot/StageFailed_Panel/Fold_Button");
+		Click("UIRoot/StageFailed_Panel/Fold_Button");
 		Engine.Frames(60);
-		JobsMapTests.Click("UIRoot/StageFailed_Panel/Unfold_Button");
+		Click("UIRoot/StageFailed_Panel/Unfold_Button");
 		Engine.Frames(60);
 
 		// Retry: the select dialog again, and the stage restarts with 3 s more.
 		float limit = Model.StageInfo.TimeLimit;
-		JobsMapTests.Click("UIRoot/StageFailed_Panel/Retry_Button");
+		Click("UIRoot/StageFailed_Panel/Retry_Button");
 		Engine.Frames(120);
 		Assert.True(UIELayerManager.GetVisible("SelectStageUI"));
-		JobsMapTests.Click("UIRoot/SelectStageUI_Panel/Start_Button");
+		Click("UIRoot/SelectStageUI_Panel/Start_Button");
 		Engine.Frames(120);
 		Assert.Equal(new[] { "started", "warning", "fail", "started" }, catcher.Log);
 		Assert.Equal(limit + 3f + BuffEffectBuffer.Instance.StageRetryTimeBonus, Model.StageInfo.TimeLimit);
 
 		// The pause window's BackToMap returns to the map.
-		JobsMapTests.Click("UIRoot/UI_Panel/Pause_Button");
+		Click("UIRoot/UI_Panel/Pause_Button");
 		Engine.Frames(60);
-		JobsMapTests.Click("UIRoot/UI_Panel/PauseWindow/BackToMap_Button");
+		Click("UIRoot/UI_Panel/PauseWindow/BackToMap_Button");
 		Engine.Frames(240);
 		Assert.Equal(ModeController.State.Map, GameSystem.FindModule<ModeController>().CurrentState);
 	}
@@ -111,7 +106,7 @@ public class JobsStageTests
 	[Fact]
 	public void Job10_ClearShowsResultsAndNextFliesToTheNextStage()
 	{
-		var catcher = Boot(1);
+		var catcher = Boot(stageWithRingInGoal: 1);
 		int hearts = Model.GameInfo.HeartCount;
 		Play(1);
 		Engine.Frames(600);
@@ -125,7 +120,7 @@ public class JobsStageTests
 		Assert.Equal(hearts, Model.GameInfo.HeartCount);
 		Assert.Equal(2, Model.GameInfo.NextStage);
 		Engine.Frames(300);
-		JobsMapTests.Click("UIRoot/StageClear_Panel/NextStage_Button");
+		Click("UIRoot/StageClear_Panel/NextStage_Button");
 		Engine.Frames(120);
 		Assert.Equal(ModeController.State.Map, GameSystem.FindModule<ModeController>().CurrentState);
 		// The airplane flies to stage 2; after the reward popups (tapped away) its select dialog opens.
@@ -134,7 +129,7 @@ public class JobsStageTests
 		Assert.Equal(2, GameSystem.FindModule<MapController>().MyAirplane.CurrentStage.StageNumber);
 	}
 
-	static bool Active(string path) { return JobsMapTests.Find(path).activeInHierarchy; }
+	static bool Active(string path) { return Find(path).activeInHierarchy; }
 
 	static void Key(KeyCode key)
 	{
@@ -146,7 +141,7 @@ public class JobsStageTests
 
 	static void Press(string path)
 	{
-		var go = JobsMapTests.Find(path);
+		var go = Find(path);
 		if (go.GetComponents<UIAssistant>().Length == 0)
 			go.AddComponent<UIAssistant>();
 		UICamera.Press(go, true);
@@ -166,13 +161,13 @@ public class JobsStageTests
 		Play(1);
 
 		// Pause (button or Escape) holds the countdown; Continue (or Escape) resumes it.
-		JobsMapTests.Click("UIRoot/UI_Panel/Pause_Button");
+		Click("UIRoot/UI_Panel/Pause_Button");
 		Engine.Frames(60);
 		Assert.True(Active("UIRoot/UI_Panel/PauseWindow"));
 		float timeLeft = Model.StageInfo.TimeLeft;
 		Engine.Frames(60);
 		Assert.Equal(timeLeft, Model.StageInfo.TimeLeft);
-		JobsMapTests.Click("UIRoot/UI_Panel/PauseWindow/Continue_Button");
+		Click("UIRoot/UI_Panel/PauseWindow/Continue_Button");
 		Engine.Frames(60);
 		Assert.False(Active("UIRoot/UI_Panel/PauseWindow"));
 		Assert.True(Model.StageInfo.TimeLeft < timeLeft);
@@ -185,7 +180,7 @@ public class JobsStageTests
 		Press("UIRoot/UI_Panel/Item_Vortex_Button");
 		Engine.Frames(90);
 		Assert.True(UIELayerManager.GetVisible("PurchaseItemUI"));
-		JobsMapTests.Click("UIRoot/PurchaseItemUI_Panel/Exit_Button");
+		Click("UIRoot/PurchaseItemUI_Panel/Exit_Button");
 		Engine.Frames(60);
 
 		// The magnet pulls the ring onto the pole: the stage clears, one magnet spent and saved.
@@ -195,15 +190,14 @@ public class JobsStageTests
 		Assert.Equal(1, Model.GameInfo.GetItemCount(data.Item_Magnet));
 		for (int i = 0; i < 2400 && !UIELayerManager.GetVisible("StageClearUI"); i++)
 			Engine.Frame();
-		var saved = System.IO.File.ReadAllText(System.IO.Path.Combine(JobsMapTests.DataHome, "WaterToss", "WaterTossStorage.json"));
+		var saved = System.IO.File.ReadAllText(SavedFile);
 		Assert.Matches("\"Id\": " + data.Item_Magnet.Id + ",\\s*\"Count\": 1\\b", saved);
 	}
 
 	[Fact]
 	public void Job12_PinballSelectScreenAndClearConvertsPointsToMileage()
 	{
-		JobsMapTests.FreshData();
-		JobsMapTests.Boot();
+		JobsPlayer.Boot();
 		bool first, better;
 		for (int n = 1; n <= 5; n++)
 		{
@@ -211,7 +205,7 @@ public class JobsStageTests
 			Model.GameInfo.SetStageClear(n, 20f, 3, out first, out better);
 		}
 		GameSystem.Dispatch(new StorageController.RequestSave { Immediate = true });
-		var catcher = Restart();
+		var catcher = Boot(false);
 		Assert.Equal(6, Model.GameInfo.NextStage);
 		// Stage 6 is a pinball stage: a ball worth 10 points and the hole that eats it.
 		var stage = new GameObject("Stage006");
@@ -234,13 +228,13 @@ public class JobsStageTests
 		ballToken.Mileage = 10;
 
 		TapAwayPopupsUntil(null);
-		var mapStage = JobsMapTests.Find("MapRoot/Stages/Stage006").transform;
+		var mapStage = Find("MapRoot/Stages/Stage006").transform;
 		GameSystem.Dispatch(new MapUIController.PressedMapObject { Tr = mapStage, IsPressed = true });
 		GameSystem.Dispatch(new MapUIController.PressedMapObject { Tr = mapStage, IsPressed = false });
 		Engine.Frames(120);
 		Assert.True(UIELayerManager.GetVisible("SelectPinballUI"));
 		int mileage = Model.GameInfo.Mileage;
-		JobsMapTests.Click("UIRoot/SelectPinballUI_Panel/Start_Button");
+		Click("UIRoot/SelectPinballUI_Panel/Start_Button");
 		Engine.Frames(240);
 		Assert.Equal(new[] { "started" }, catcher.Log);
 		Assert.Equal(WaterTank.SimulationType.Pinball, Tank.Simulation);
@@ -254,6 +248,6 @@ public class JobsStageTests
 		int gained = Model.StageInfo.ConvertPointToMileage(Model.StageInfo.LastHarvestedPointForUI);
 		Assert.True(gained > 0);
 		Assert.Equal(mileage + gained, Model.GameInfo.Mileage);
-		Assert.Equal("+" + gained, JobsMapTests.Find("UIRoot/PinballClearUI_Panel/GainedMileage_Label").GetComponent<UILabel>().text);
+		Assert.Equal("+" + gained, Find("UIRoot/PinballClearUI_Panel/GainedMileage_Label").GetComponent<UILabel>().text);
 	}
 }

@@ -10,32 +10,11 @@ using Melvezo;
 using UnityEngine;
 using WaterToss;
 using Xunit;
+using static JobsPlayer;
 
 // Jobs 18-24 from the program's start (Engine.StartScene + InitialExecution, as the player does).
 public class JobsSystemTests
 {
-	// Per process: other checkouts run these tests at the same time.
-	static readonly string DataHome = Path.Combine(Path.GetTempPath(), "JobsSystemTests-" + Environment.ProcessId);
-
-	static void Boot(bool fresh = true)
-	{
-		Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataHome);
-		if (fresh && Directory.Exists(DataHome))
-			Directory.Delete(DataHome, true);
-		// A process start: the Model's tables and progress are fresh (other tests and a restart here share the statics).
-		Model.GameData = new GameData();
-		Model.GameInfo = new GameInfo();
-		Engine.Reset();
-		Engine.StartScene("Main");
-		InitialExecution.Run(new WaterTossBootstrap());
-		JobsMapTests.ChooseLanguage("EN");
-		Engine.Frames(600);
-	}
-
-	static GameObject Find(string path) { return Program.Find(path); }
-
-	static GameObject Click(string path) { return Program.Click(path); }
-
 	// A stage built in code (tank's helper) under the booted scene's 3DRoot/StageRoot, started as the select dialog does.
 	static void StartStage(int number, bool ringInGoal)
 	{
@@ -261,19 +240,10 @@ public class JobsSystemTests
 	}
 
 	// The README's way to the debug menu: PersonalDevConfig.json with DebugMenu (and FluidMesh for the renderer's views);
-	// BuildHost names the personal dev module. A copy of Resources keeps the shipped one as it is.
+	// BuildHost names the personal dev module.
 	static string DevResources()
 	{
-		var shipped = Path.Combine(AppContext.BaseDirectory, "Resources");
-		var copy = DataHome + "-Resources";
-		if (Directory.Exists(copy))
-			Directory.Delete(copy, true);
-		foreach (var file in Directory.GetFiles(shipped, "*", SearchOption.AllDirectories))
-		{
-			var target = Path.Combine(copy, Path.GetRelativePath(shipped, file));
-			Directory.CreateDirectory(Path.GetDirectoryName(target));
-			File.Copy(file, target);
-		}
+		var copy = CopyResources();
 		File.WriteAllText(Path.Combine(copy, "PersonalDevConfig.json"), "{\"Entries\":[{\"Key\":\"DebugMenu\",\"Value\":\"true\"},"
 			+ "{\"Key\":\"FluidMesh\",\"Value\":\"true\"},{\"Key\":\"BuildHost\",\"Value\":\"selviren\"}]}");
 		return copy;
