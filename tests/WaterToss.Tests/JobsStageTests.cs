@@ -57,13 +57,19 @@ public class JobsStageTests
 	static WaterTank Tank { get { return Model.WaterTank; } }
 
 	[Fact]
-	public void Job7_9_11_PlayPumpTimeOverFailRetryWithMoreTimeAndBackToMap()
+	public void Job7_9_11_PlayPumpTiltTimeOverFailFoldRetryWithMoreTimeAndBackToMap()
 	{
 		var catcher = Boot();
 		Play(1);
 		Assert.Equal(new[] { "started" }, catcher.Log);
 		Assert.Equal(ModeController.State.Game, GameSystem.FindModule<ModeController>().CurrentState);
 		float timeLeft = Model.StageInfo.TimeLeft;
+		// Tilted to the right (the player's "tilt X Y Z"), the sinking ring drifts right.
+		var ring = Tank.MovingTokens[0].Body;
+		Assert.Equal(0f, ring.velocity.x, 3);
+		Engine.SetAcceleration(new Vector3(0.6f, -0.8f, 0f));
+		Engine.Frames(60);
+		Assert.True(ring.velocity.x > 0.1f, "tilted right: " + ring.velocity);
 		var abovePump = new Vector3(5f, -12.5f, 0f);
 		// The pump button (what UI_Panel/ScreenInput's raycast onto WaterRingTossButton does).
 		Model.PumpButton.Push();
@@ -79,11 +85,15 @@ public class JobsStageTests
 		Engine.Frames(120);
 		Assert.Equal(new[] { "started", "warning", "fail" }, catcher.Log);
 		Assert.True(UIELayerManager.GetVisible("StageFailedUI"));
+		// Fold slides the fail window down and shows the unfold button; unfold brings it back.
+		var window = Find("UIRoot/StageFailed_Panel/Window").transform;
 		Engine.Frames(60);
-		Click("UIRoot/StageFailed_Panel/Fold_Button");
-		Engine.Frames(60);
-		Click("UIRoot/StageFailed_Panel/Unfold_Button");
-		Engine.Frames(60);
+		Click("UIRoot/StageFailed_Panel/Fold_Button", 60);
+		Assert.Equal(-850f, window.localPosition.y);
+		Assert.Equal(new[] { false, true }, new[] { Active("UIRoot/StageFailed_Panel/Fold_Button"), Active("UIRoot/StageFailed_Panel/Unfold_Button") });
+		Click("UIRoot/StageFailed_Panel/Unfold_Button", 60);
+		Assert.Equal(0f, window.localPosition.y);
+		Assert.Equal(new[] { true, false }, new[] { Active("UIRoot/StageFailed_Panel/Fold_Button"), Active("UIRoot/StageFailed_Panel/Unfold_Button") });
 
 		// Retry: the select dialog again, and the stage restarts with 3 s more.
 		float limit = Model.StageInfo.TimeLimit;
@@ -95,11 +105,17 @@ public class JobsStageTests
 		Assert.Equal(new[] { "started", "warning", "fail", "started" }, catcher.Log);
 		Assert.Equal(limit + 3f + BuffEffectBuffer.Instance.StageRetryTimeBonus, Model.StageInfo.TimeLimit);
 
-		// The pause window's BackToMap returns to the map.
+		// The pause window's BackToMap returns to the map; so does the fail panel's GoToMap.
 		Click("UIRoot/UI_Panel/Pause_Button");
 		Engine.Frames(60);
 		Click("UIRoot/UI_Panel/PauseWindow/BackToMap_Button");
 		Engine.Frames(240);
+		Assert.Equal(ModeController.State.Map, GameSystem.FindModule<ModeController>().CurrentState);
+		Play(1);
+		Model.StageInfo.TimeLeft = 0.5f;
+		Engine.Frames(180);
+		Assert.True(UIELayerManager.GetVisible("StageFailedUI"));
+		Click("UIRoot/StageFailed_Panel/GoToMap_Button", 240);
 		Assert.Equal(ModeController.State.Map, GameSystem.FindModule<ModeController>().CurrentState);
 	}
 

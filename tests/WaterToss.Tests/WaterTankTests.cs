@@ -238,33 +238,6 @@ public class WaterTankStageTests
 		Assert.True(Assert.Single(catcher.Finished));
 	}
 
-	[Fact]
-	public void Stage_PumpMovesWater_TimeOverFails_GoalClears()
-	{
-		Setup();
-		BuildStage(1, false);
-		BuildStage(2, true);
-		Start(1);
-		Assert.Single(Tank.GoalTokens);
-		Assert.Single(Tank.MovingTokens);
-		Vector3 abovePump = new Vector3(5f, -12.5f, 0f);
-		Engine.Frames(30);
-		Assert.True(Tank.GetFluidForce(abovePump).magnitude < 0.01f);
-		WaterToss.Model.PumpButton.Push();
-		Engine.Frames(30);
-		Assert.True(Tank.GetFluidForce(abovePump).y > 0.5f, "the jet pushes the water up: " + Tank.GetFluidForce(abovePump));
-		WaterToss.Model.PumpButton.Release();
-
-		WaterToss.Model.StageInfo.TimeLeft = 0.5f;
-		Engine.Frames(60);
-		Assert.False(Assert.Single(catcher.Finished));
-
-		catcher.Finished.Clear();
-		Start(2);
-		Engine.Frames(240);
-		Assert.True(Assert.Single(catcher.Finished));
-	}
-
 	static void Press(string item)
 	{
 		GameSystem.Dispatch(new UIAssistant.Pressed { IsPressed = true }, "UI_Panel/Item_" + item + "_Button");
