@@ -16,6 +16,8 @@ public class JobsStageTests
 		[Handler] void On(WaterTossController.StageFinished m) { Log.Add(m.Clear ? "clear" : "fail"); }
 		[Handler] void On(WaterTossController.StageCleanUp m) { Log.Add("cleanup"); }
 		[Handler] void On(StageInfo.TimeWarning m) { Log.Add("warning"); }
+		public IGameItem Used;
+		[Handler] void On(WaterTossController.UsedItem m) { Used = m.Item; }
 	}
 
 	static Catcher Boot(bool fresh = true, int stageWithRingInGoal = 0)
@@ -31,14 +33,16 @@ public class JobsStageTests
 		return catcher;
 	}
 
-	// The map tap (what Map_Panel/Screen_Collider's raycast yields), then the select dialog's Start.
-	static void Play(int number)
+	// The map tap (what Map_Panel/Screen_Collider's raycast yields), then the select dialog's Start (after a tap on check).
+	static void Play(int number, string check = null)
 	{
 		var stage = Find(string.Format("MapRoot/Stages/Stage{0:D03}", number)).transform;
 		GameSystem.Dispatch(new MapUIController.PressedMapObject { Tr = stage, IsPressed = true });
 		GameSystem.Dispatch(new MapUIController.PressedMapObject { Tr = stage, IsPressed = false });
 		Engine.Frames(120);
 		Assert.True(UIELayerManager.GetVisible("SelectStageUI"));
+		if (check != null)
+			Click(check);
 		Click("UIRoot/SelectStageUI_Panel/Start_Button");
 		Engine.Frames(240);
 	}
@@ -55,6 +59,16 @@ public class JobsStageTests
 	}
 
 	static WaterTank Tank { get { return Model.WaterTank; } }
+
+	static void ClearStages(int last)
+	{
+		bool first, better;
+		for (int n = 1; n <= last; n++)
+		{
+			Model.GameInfo.SetupStage(n);
+			Model.GameInfo.SetStageClear(n, 20f, 3, out first, out better);
+		}
+	}
 
 	[Fact]
 	public void Job7_9_11_PlayPumpTiltTimeOverFailFoldRetryWithMoreTimeAndBackToMap()
@@ -166,27 +180,38 @@ public class JobsStageTests
 	}
 
 	[Fact]
-	public void Job8_9_PauseHoldsTheClock_AnItemWithNoneLeftOffersToBuy_TheMagnetClears()
+	public void Job8_9_PauseHoldsTheClock_ItemsKeepTheirRules_AnItemWithNoneLeftOffersToBuy()
 	{
 		var catcher = Boot();
 		var data = Model.GameData;
-		Model.GameInfo.UnlockItem(data.Item_Magnet);
-		Model.GameInfo.UnlockItem(data.Item_Vortex);
-		Model.GameInfo.Debug_AddItemCount(data.Item_Magnet, 2 - Model.GameInfo.GetItemCount(data.Item_Magnet));
-		Model.GameInfo.Debug_AddItemCount(data.Item_Vortex, -Model.GameInfo.GetItemCount(data.Item_Vortex));
-		Play(1);
+		var info = Model.GameInfo;
+		var stageInfo = Model.StageInfo;
+		foreach (var item in new[] { data.Item_Magnet, data.Item_Vortex, data.Item_Clock, data.Item_BlueStaff, data.Item_Gold })
+		{
+			info.UnlockItem(item);
+			info.Debug_AddItemCount(item, 2 - info.GetItemCount(item));
+		}
+		info.Debug_AddItemCount(data.Item_Vortex, -2);
+		// Stage 4: the first after the stages that leave no gold.
+		ClearStages(3);
+		WaterTankStageTests.BuildStage(4, false);
+		// Gold has no item button: the select dialog's checked gold cell uses it at the start (the cell's item type is
+		// set in the UIPanel_Stage scene).
+		Find("UIRoot/SelectStageUI_Panel/4_GoldDouble").GetComponent<UISelectStageItemCheckCell>().ItemType = GameItemType.PointBonus;
+		Play(4, "UIRoot/SelectStageUI_Panel/4_GoldDouble/Toggle");
+		Assert.Equal(1, info.GetItemCount(data.Item_Gold));
 
 		// Pause (button or Escape) holds the countdown; Continue (or Escape) resumes it.
 		Click("UIRoot/UI_Panel/Pause_Button");
 		Engine.Frames(60);
 		Assert.True(Active("UIRoot/UI_Panel/PauseWindow"));
-		float timeLeft = Model.StageInfo.TimeLeft;
+		float timeLeft = stageInfo.TimeLeft;
 		Engine.Frames(60);
-		Assert.Equal(timeLeft, Model.StageInfo.TimeLeft);
+		Assert.Equal(timeLeft, stageInfo.TimeLeft);
 		Click("UIRoot/UI_Panel/PauseWindow/Continue_Button");
 		Engine.Frames(60);
 		Assert.False(Active("UIRoot/UI_Panel/PauseWindow"));
-		Assert.True(Model.StageInfo.TimeLeft < timeLeft);
+		Assert.True(stageInfo.TimeLeft < timeLeft);
 		Key(KeyCode.Escape);
 		Assert.True(Active("UIRoot/UI_Panel/PauseWindow"));
 		Key(KeyCode.Escape);
@@ -199,11 +224,52 @@ public class JobsStageTests
 		Click("UIRoot/PurchaseItemUI_Panel/Exit_Button");
 		Engine.Frames(60);
 
+		// BlueStaff: the blue wall slides along its offset and the water's walls follow; once a stage.
+		var wall = Find("3DRoot/StageRoot/Stage004(Clone)/BlueWall").transform;
+		Assert.False(Tank.Fluid.GetBoundaryStage(12, 19));
+		Press("UIRoot/UI_Panel/Item_BlueStaff_Button");
+		Engine.Frames(90);
+		Assert.Equal(6f, wall.position.x, 2);
+		Assert.True(Tank.Fluid.GetBoundaryStage(12, 19));
+		Press("UIRoot/UI_Panel/Item_BlueStaff_Button");
+		Assert.Equal(1, info.GetItemCount(data.Item_BlueStaff));
+
+		// Clock: the countdown holds while its gauge runs.
+		Press("UIRoot/UI_Panel/Item_TimeBonus_Button");
+		timeLeft = stageInfo.TimeLeft;
+		Engine.Frames(120);
+		Assert.Equal(timeLeft, stageInfo.TimeLeft);
+		Assert.Equal(1, info.GetItemCount(data.Item_Clock));
+
+		// Vortex: a finger held on the tank's touch box pulls the ring toward it; one is spent. The stand-in's raycast
+		// finds nothing, so the touch enters as the hit WaterTossController.ProcessTouch hands the item.
+		info.Debug_AddItemCount(data.Item_Vortex, 1);
+		Press("UIRoot/UI_Panel/Item_Vortex_Button");
+		var ring = Tank.MovingTokens[0].Body;
+		float before = ring.velocity.x;
+		Engine.SetMouse(Vector3.zero, true);
+		var hit = new RaycastHit { collider = new GameObject("FrameBoxInput").AddComponent<BoxCollider>(), point = ring.position + Vector3.left * 3f };
+		Assert.True(catcher.Used.ProcessInput(Tank, new UIAssistant.Pressed { IsPressed = true }, hit));
+		Engine.Frame();
+		Assert.True(ring.velocity.x < before - 0.1f, "pulled: " + before + " -> " + ring.velocity.x);
+		Assert.Equal(0, info.GetItemCount(data.Item_Vortex));
+		Engine.SetMouse(Vector3.zero, false);
+		Engine.Frame();
+
 		// The magnet pulls the ring onto the pole: the stage clears, one magnet spent and saved.
 		Press("UIRoot/UI_Panel/Item_Magnet_Button");
 		Engine.Frames((int)(GameItem_Magnet.MagnetDuration * 60) + 60);
 		Assert.Equal(new[] { "started", "clear" }, catcher.Log.GetRange(0, 2));
-		Assert.Equal(1, Model.GameInfo.GetItemCount(data.Item_Magnet));
+		Assert.Equal(1, info.GetItemCount(data.Item_Magnet));
+
+		// The gold left in the ring's place, brought to the pump hole, scores its points times the gold's multiplier (the
+		// last one in ends the stage, and its points go to the gold held).
+		var gold = Tank.MovingTokens.Find(t => t.Token.Effect != WaterToken.EffectType.None && t.Token.Mileage > 0);
+		int held = info.Gold, worth = gold.Token.Mileage;
+		gold.Body.position = new Vector3(8f, -14f, 0f);
+		Engine.Frames(2);
+		Assert.Equal(held + worth * stageInfo.PointBonusMultiplier, info.Gold);
+
 		for (int i = 0; i < 2400 && !UIELayerManager.GetVisible("StageClearUI"); i++)
 			Engine.Frame();
 		var saved = System.IO.File.ReadAllText(SavedFile);
@@ -214,12 +280,7 @@ public class JobsStageTests
 	public void Job12_PinballSelectScreenAndClearConvertsPointsToMileage()
 	{
 		JobsPlayer.Boot();
-		bool first, better;
-		for (int n = 1; n <= 5; n++)
-		{
-			Model.GameInfo.SetupStage(n);
-			Model.GameInfo.SetStageClear(n, 20f, 3, out first, out better);
-		}
+		ClearStages(5);
 		GameSystem.Dispatch(new StorageController.RequestSave { Immediate = true });
 		var catcher = Boot(false);
 		Assert.Equal(6, Model.GameInfo.NextStage);

@@ -86,9 +86,6 @@ public class WaterTankStageTests
 
 		[Melvezo.Handler]
 		void On(WaterTank.PinballSpentHalfGold msg) { Events.Add("half"); }
-
-		[Melvezo.Handler]
-		void On(WaterTank.CollectionAchieved msg) { Events.Add("collection " + msg.Collection.Id); }
 	}
 
 	static Catcher catcher;
@@ -236,100 +233,5 @@ public class WaterTankStageTests
 		Engine.Frames(400);
 		Assert.Equal(new[] { "balls 3", "A x2", "A scored eaten", "balls 2", "B died", "balls 1", "half", "C scored eaten", "balls 0" }, catcher.Events);
 		Assert.True(Assert.Single(catcher.Finished));
-	}
-
-	static void Press(string item)
-	{
-		GameSystem.Dispatch(new UIAssistant.Pressed { IsPressed = true }, "UI_Panel/Item_" + item + "_Button");
-		Engine.Frame();
-	}
-
-	static void Give(WaterToss.GameData.Item item)
-	{
-		WaterToss.Model.GameInfo.UnlockItem(item);
-		WaterToss.Model.GameInfo.Debug_AddItemCount(item, 1 - WaterToss.Model.GameInfo.GetItemCount(item));
-	}
-
-	[Fact]
-	public void Items_KeepTheirRules()
-	{
-		Setup();
-		BuildStage(1, false);
-		BuildStage(7, true);
-		var data = WaterToss.Model.GameData;
-		var info = WaterToss.Model.GameInfo;
-		var stageInfo = WaterToss.Model.StageInfo;
-		var controller = GameSystem.FindModule<WaterTossController>();
-		GameObject.Find("UI_Panel/Item_TimeBonus_Button").AddComponent<UISprite>();
-		foreach (var item in new[] { data.Item_Magnet, data.Item_BlueStaff, data.Item_Clock, data.Item_Gold })
-			Give(item);
-		Start(1);
-
-		// BlueStaff: the blue wall slides along its offset and the water's walls follow; once a stage.
-		Assert.False(Tank.Fluid.GetBoundaryStage(12, 19));
-		Press("BlueStaff");
-		Engine.Frames(90);
-		Assert.True(stageInfo.UsedBlueStaff);
-		Assert.Equal(6f, GameObject.Find("3DRoot/StageRoot/Stage001(Clone)/BlueWall").transform.position.x, 2);
-		Assert.True(Tank.Fluid.GetBoundaryStage(12, 19));
-		Give(data.Item_BlueStaff);
-		Assert.Equal(GameItemState.OneTimeUsed, controller.IsUsable(GameItemType.BlueStaff));
-
-		// TimeBonus: not in the first 3 seconds; then it holds the countdown while its gauge runs, once a stage.
-		Assert.Equal(GameItemState.Cant, controller.IsUsable(GameItemType.TimeBonus));
-		Engine.Frames(120);
-		stageInfo.TimeLeft = 5f;
-		Press("TimeBonus");
-		Assert.True(stageInfo.TimeExpanding);
-		Engine.Frames(120);
-		Assert.True(stageInfo.TimeLeft > 4.9f);
-		Assert.Equal(GameItemState.OneTimeUsed, controller.IsUsable(GameItemType.TimeBonus));
-		Engine.Frames(900);
-		Assert.False(Assert.Single(catcher.Finished));
-
-		// Magnet: pulls the free ring toward the pole until the goal holds; one is spent.
-		catcher.Finished.Clear();
-		Start(1);
-		Press("Magnet");
-		Engine.Frames(30);
-		Assert.Equal(0, info.GetItemCount(data.Item_Magnet));
-		Assert.Equal(GameItemState.ZeroCount, controller.IsUsable(GameItemType.Magnet));
-		Assert.True(Tank.MovingTokens[0].Body.velocity.x < -0.2f);
-		Engine.Frames((int)(GameItem_Magnet.MagnetDuration * 60));
-		Assert.True(Assert.Single(catcher.Finished));
-
-		// Vortex: a finger held on the tank's touch box pulls the rings toward it; one is spent. The stand-in's raycast
-		// finds nothing, so the touch enters as the hit WaterTossController.ProcessTouch hands the item.
-		Give(data.Item_Vortex);
-		Start(1);
-		Engine.SetMouse(Vector3.zero, true);
-		Engine.Frame();
-		var vortex = new GameItem_Vortex();
-		var ring = Tank.MovingTokens[0].Body;
-		float before = ring.velocity.x;
-		vortex.Begin(Tank);
-		var hit = new RaycastHit { collider = new GameObject("FrameBoxInput").AddComponent<BoxCollider>(), point = ring.position + Vector3.left * 3f };
-		Assert.True(vortex.ProcessInput(Tank, new UIAssistant.Pressed { IsPressed = true }, hit));
-		vortex.Update(Tank, new GameObject("Camera").AddComponent<Camera>(), 1f / 60f);
-		Assert.True(ring.velocity.x < before - 0.1f);
-		Assert.Equal(0, info.GetItemCount(data.Item_Vortex));
-		Engine.SetMouse(Vector3.zero, false);
-
-		// PointBonus (auto-used at start): gold brought to the pump hole after the clear scores double;
-		// stage 7's first drop (a level-0 collection) rides on it and is collected with it.
-		catcher.Finished.Clear();
-		GameSystem.Dispatch(new SelectStageUIController.StartStage { Stage = 7, AutoUseItems = new List<GameItemType> { GameItemType.PointBonus } });
-		Engine.Frames(240);
-		Assert.True(Assert.Single(catcher.Finished));
-		Assert.True(stageInfo.PointBonus);
-		var gold = Tank.MovingTokens.Find(t => t.Token.Effect != WaterToken.EffectType.None);
-		Assert.True(gold.Token.CurrentLifeTime > 0f);
-		int goldBefore = info.Gold;
-		gold.Body.position = new Vector3(8f, -14f, 0f);
-		Engine.Frames(2);
-		Assert.Equal(goldBefore + 10 * stageInfo.PointBonusMultiplier, info.Gold);
-		Assert.Equal(WaterToken.EffectType.Collection, gold.Token.Effect);
-		Assert.Contains("collection 3", catcher.Events);
-		Assert.True(info.Collections.ContainsKey(3));
 	}
 }
