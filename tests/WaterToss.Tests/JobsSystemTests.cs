@@ -450,6 +450,16 @@ public class JobsSystemTests
 		area.SendMessage("OnTriggerEnter", ring);
 		Assert.True(tilt.activeSelf);
 		Assert.True(Find("UIRoot/TutorialUI_Panel/Guide_Texture").activeSelf);
+		// A ring staying in the trap area shows the trap guide (Unity sends the stay after each physics step; sent before a
+		// frame here, it is seen by the first frame that runs no physics step of its own).
+		var trapArea = Find("3DRoot/Area/TrapGuide");
+		trapArea.AddComponent<TriggerListener>();
+		for (int i = 0; i < 6 && !trap.activeSelf; i++)
+		{
+			trapArea.SendMessage("OnTriggerStay", ring);
+			Engine.Frame();
+		}
+		Assert.True(trap.activeSelf);
 
 		// Stage 2: the tip marker with the table's text; stage 4: the gold guide after the clear.
 		StartStage(2, false);
