@@ -3,6 +3,7 @@ using Melvezo;
 using UnityEngine;
 using WaterToss;
 using Xunit;
+using static JobsPlayer;
 
 // Jobs 7-12 from the program's start: a stage (scene content) is built in code (tank's helper) under the booted
 // 3DRoot/StageRoot and selected from the map as the player does.
@@ -15,36 +16,34 @@ public class JobsStageTests
 		[Handler] void On(WaterTossController.StageFinished m) { Log.Add(m.Clear ? "clear" : "fail"); }
 		[Handler] void On(WaterTossController.StageCleanUp m) { Log.Add("cleanup"); }
 		[Handler] void On(StageInfo.TimeWarning m) { Log.Add("warning"); }
+		public IGameItem Used;
+		[Handler] void On(WaterTossController.UsedItem m) { Used = m.Item; }
 	}
 
-	static Catcher Boot(params int[] stagesWithRingInGoal)
+	static Catcher Boot(bool fresh = true, int stageWithRingInGoal = 0)
 	{
-		JobsMapTests.FreshData();
-		return Restart(stagesWithRingInGoal);
-	}
-
-	static Catcher Restart(params int[] stagesWithRingInGoal)
-	{
-		JobsMapTests.Boot();
+		JobsPlayer.Boot(fresh);
 		foreach (var mesh in new[] { "FluidMesh", "FluidRippleMesh", "FluidVelocityMesh", "FluidBoundaryMesh", "FluidBackgroundMesh", "ObjectVelocityMesh" })
-			JobsMapTests.Find("3DRoot/" + mesh).SetActive(false);
-		WaterTankStageTests.stageRoot = JobsMapTests.Find("3DRoot/StageRoot").transform;
+			Find("3DRoot/" + mesh).SetActive(false);
+		WaterTankStageTests.stageRoot = Find("3DRoot/StageRoot").transform;
 		for (int n = 1; n <= 3; n++)
-			WaterTankStageTests.BuildStage(n, System.Array.IndexOf(stagesWithRingInGoal, n) >= 0);
+			WaterTankStageTests.BuildStage(n, n == stageWithRingInGoal);
 		var catcher = new Catcher();
 		GameSystem.RegisterObject(catcher);
 		return catcher;
 	}
 
-	// The map tap (what Map_Panel/Screen_Collider's raycast yields), then the select dialog's Start.
-	static void Play(int number)
+	// The map tap (what Map_Panel/Screen_Collider's raycast yields), then the select dialog's Start (after a tap on check).
+	static void Play(int number, string check = null)
 	{
-		var stage = JobsMapTests.Find(string.Format("MapRoot/Stages/Stage{0:D03}", number)).transform;
+		var stage = Find(string.Format("MapRoot/Stages/Stage{0:D03}", number)).transform;
 		GameSystem.Dispatch(new MapUIController.PressedMapObject { Tr = stage, IsPressed = true });
 		GameSystem.Dispatch(new MapUIController.PressedMapObject { Tr = stage, IsPressed = false });
 		Engine.Frames(120);
 		Assert.True(UIELayerManager.GetVisible("SelectStageUI"));
-		JobsMapTests.Click("UIRoot/SelectStageUI_Panel/Start_Button");
+		if (check != null)
+			Click(check);
+		Click("UIRoot/SelectStageUI_Panel/Start_Button");
 		Engine.Frames(240);
 	}
 
@@ -55,20 +54,36 @@ public class JobsStageTests
 		{
 			Engine.Frames(60);
 			if (UIELayerManager.GetVisible("Popup"))
-				JobsMapTests.Click(JobsMapTests.Find("UIRoot/Popup_Panel/GetPopup_Window").activeInHierarchy ? "UIRoot/Popup_Panel/GetPopup_Window/Get_Ok_Button" : "UIRoot/Popup_Panel/Popup_Window/Ok_Button");
+				Click(Find("UIRoot/Popup_Panel/GetPopup_Window").activeInHierarchy ? "UIRoot/Popup_Panel/GetPopup_Window/Get_Ok_Button" : "UIRoot/Popup_Panel/Popup_Window/Ok_Button");
 		}
 	}
 
 	static WaterTank Tank { get { return Model.WaterTank; } }
 
+	static void ClearStages(int last)
+	{
+		bool first, better;
+		for (int n = 1; n <= last; n++)
+		{
+			Model.GameInfo.SetupStage(n);
+			Model.GameInfo.SetStageClear(n, 20f, 3, out first, out better);
+		}
+	}
+
 	[Fact]
-	public void Job7_9_11_PlayPumpTimeOverFailRetryWithMoreTimeAndBackToMap()
+	public void Job7_9_11_PlayPumpTiltTimeOverFailFoldRetryWithMoreTimeAndBackToMap()
 	{
 		var catcher = Boot();
 		Play(1);
 		Assert.Equal(new[] { "started" }, catcher.Log);
 		Assert.Equal(ModeController.State.Game, GameSystem.FindModule<ModeController>().CurrentState);
 		float timeLeft = Model.StageInfo.TimeLeft;
+		// Tilted to the right (the player's "tilt X Y Z"), the sinking ring drifts right.
+		var ring = Tank.MovingTokens[0].Body;
+		Assert.Equal(0f, ring.velocity.x, 3);
+		Engine.SetAcceleration(new Vector3(0.6f, -0.8f, 0f));
+		Engine.Frames(60);
+		Assert.True(ring.velocity.x > 0.1f, "tilted right: " + ring.velocity);
 		var abovePump = new Vector3(5f, -12.5f, 0f);
 		// The pump button (what UI_Panel/ScreenInput's raycast onto WaterRingTossButton does).
 		Model.PumpButton.Push();
@@ -84,34 +99,44 @@ public class JobsStageTests
 		Engine.Frames(120);
 		Assert.Equal(new[] { "started", "warning", "fail" }, catcher.Log);
 		Assert.True(UIELayerManager.GetVisible("StageFailedUI"));
+		// Fold slides the fail window down and shows the unfold button; unfold brings it back.
+		var window = Find("UIRoot/StageFailed_Panel/Window").transform;
 		Engine.Frames(60);
-		JobsMapTests.Click("UIRoot/StageFailed_Panel/Fold_Button");
-		Engine.Frames(60);
-		JobsMapTests.Click("UIRoot/StageFailed_Panel/Unfold_Button");
-		Engine.Frames(60);
+		Click("UIRoot/StageFailed_Panel/Fold_Button", 60);
+		Assert.Equal(-850f, window.localPosition.y);
+		Assert.Equal(new[] { false, true }, new[] { Active("UIRoot/StageFailed_Panel/Fold_Button"), Active("UIRoot/StageFailed_Panel/Unfold_Button") });
+		Click("UIRoot/StageFailed_Panel/Unfold_Button", 60);
+		Assert.Equal(0f, window.localPosition.y);
+		Assert.Equal(new[] { true, false }, new[] { Active("UIRoot/StageFailed_Panel/Fold_Button"), Active("UIRoot/StageFailed_Panel/Unfold_Button") });
 
 		// Retry: the select dialog again, and the stage restarts with 3 s more.
 		float limit = Model.StageInfo.TimeLimit;
-		JobsMapTests.Click("UIRoot/StageFailed_Panel/Retry_Button");
+		Click("UIRoot/StageFailed_Panel/Retry_Button");
 		Engine.Frames(120);
 		Assert.True(UIELayerManager.GetVisible("SelectStageUI"));
-		JobsMapTests.Click("UIRoot/SelectStageUI_Panel/Start_Button");
+		Click("UIRoot/SelectStageUI_Panel/Start_Button");
 		Engine.Frames(120);
 		Assert.Equal(new[] { "started", "warning", "fail", "started" }, catcher.Log);
 		Assert.Equal(limit + 3f + BuffEffectBuffer.Instance.StageRetryTimeBonus, Model.StageInfo.TimeLimit);
 
-		// The pause window's BackToMap returns to the map.
-		JobsMapTests.Click("UIRoot/UI_Panel/Pause_Button");
+		// The pause window's BackToMap returns to the map; so does the fail panel's GoToMap.
+		Click("UIRoot/UI_Panel/Pause_Button");
 		Engine.Frames(60);
-		JobsMapTests.Click("UIRoot/UI_Panel/PauseWindow/BackToMap_Button");
+		Click("UIRoot/UI_Panel/PauseWindow/BackToMap_Button");
 		Engine.Frames(240);
+		Assert.Equal(ModeController.State.Map, GameSystem.FindModule<ModeController>().CurrentState);
+		Play(1);
+		Model.StageInfo.TimeLeft = 0.5f;
+		Engine.Frames(180);
+		Assert.True(UIELayerManager.GetVisible("StageFailedUI"));
+		Click("UIRoot/StageFailed_Panel/GoToMap_Button", 240);
 		Assert.Equal(ModeController.State.Map, GameSystem.FindModule<ModeController>().CurrentState);
 	}
 
 	[Fact]
 	public void Job10_ClearShowsResultsAndNextFliesToTheNextStage()
 	{
-		var catcher = Boot(1);
+		var catcher = Boot(stageWithRingInGoal: 1);
 		int hearts = Model.GameInfo.HeartCount;
 		Play(1);
 		Engine.Frames(600);
@@ -125,7 +150,7 @@ public class JobsStageTests
 		Assert.Equal(hearts, Model.GameInfo.HeartCount);
 		Assert.Equal(2, Model.GameInfo.NextStage);
 		Engine.Frames(300);
-		JobsMapTests.Click("UIRoot/StageClear_Panel/NextStage_Button");
+		Click("UIRoot/StageClear_Panel/NextStage_Button");
 		Engine.Frames(120);
 		Assert.Equal(ModeController.State.Map, GameSystem.FindModule<ModeController>().CurrentState);
 		// The airplane flies to stage 2; after the reward popups (tapped away) its select dialog opens.
@@ -134,7 +159,7 @@ public class JobsStageTests
 		Assert.Equal(2, GameSystem.FindModule<MapController>().MyAirplane.CurrentStage.StageNumber);
 	}
 
-	static bool Active(string path) { return JobsMapTests.Find(path).activeInHierarchy; }
+	static bool Active(string path) { return Find(path).activeInHierarchy; }
 
 	static void Key(KeyCode key)
 	{
@@ -146,7 +171,7 @@ public class JobsStageTests
 
 	static void Press(string path)
 	{
-		var go = JobsMapTests.Find(path);
+		var go = Find(path);
 		if (go.GetComponents<UIAssistant>().Length == 0)
 			go.AddComponent<UIAssistant>();
 		UICamera.Press(go, true);
@@ -155,27 +180,38 @@ public class JobsStageTests
 	}
 
 	[Fact]
-	public void Job8_9_PauseHoldsTheClock_AnItemWithNoneLeftOffersToBuy_TheMagnetClears()
+	public void Job8_9_PauseHoldsTheClock_ItemsKeepTheirRules_AnItemWithNoneLeftOffersToBuy()
 	{
 		var catcher = Boot();
 		var data = Model.GameData;
-		Model.GameInfo.UnlockItem(data.Item_Magnet);
-		Model.GameInfo.UnlockItem(data.Item_Vortex);
-		Model.GameInfo.Debug_AddItemCount(data.Item_Magnet, 2 - Model.GameInfo.GetItemCount(data.Item_Magnet));
-		Model.GameInfo.Debug_AddItemCount(data.Item_Vortex, -Model.GameInfo.GetItemCount(data.Item_Vortex));
-		Play(1);
+		var info = Model.GameInfo;
+		var stageInfo = Model.StageInfo;
+		foreach (var item in new[] { data.Item_Magnet, data.Item_Vortex, data.Item_Clock, data.Item_BlueStaff, data.Item_Gold })
+		{
+			info.UnlockItem(item);
+			info.Debug_AddItemCount(item, 2 - info.GetItemCount(item));
+		}
+		info.Debug_AddItemCount(data.Item_Vortex, -2);
+		// Stage 4: the first after the stages that leave no gold.
+		ClearStages(3);
+		WaterTankStageTests.BuildStage(4, false);
+		// Gold has no item button: the select dialog's checked gold cell uses it at the start (the cell's item type is
+		// set in the UIPanel_Stage scene).
+		Find("UIRoot/SelectStageUI_Panel/4_GoldDouble").GetComponent<UISelectStageItemCheckCell>().ItemType = GameItemType.PointBonus;
+		Play(4, "UIRoot/SelectStageUI_Panel/4_GoldDouble/Toggle");
+		Assert.Equal(1, info.GetItemCount(data.Item_Gold));
 
 		// Pause (button or Escape) holds the countdown; Continue (or Escape) resumes it.
-		JobsMapTests.Click("UIRoot/UI_Panel/Pause_Button");
+		Click("UIRoot/UI_Panel/Pause_Button");
 		Engine.Frames(60);
 		Assert.True(Active("UIRoot/UI_Panel/PauseWindow"));
-		float timeLeft = Model.StageInfo.TimeLeft;
+		float timeLeft = stageInfo.TimeLeft;
 		Engine.Frames(60);
-		Assert.Equal(timeLeft, Model.StageInfo.TimeLeft);
-		JobsMapTests.Click("UIRoot/UI_Panel/PauseWindow/Continue_Button");
+		Assert.Equal(timeLeft, stageInfo.TimeLeft);
+		Click("UIRoot/UI_Panel/PauseWindow/Continue_Button");
 		Engine.Frames(60);
 		Assert.False(Active("UIRoot/UI_Panel/PauseWindow"));
-		Assert.True(Model.StageInfo.TimeLeft < timeLeft);
+		Assert.True(stageInfo.TimeLeft < timeLeft);
 		Key(KeyCode.Escape);
 		Assert.True(Active("UIRoot/UI_Panel/PauseWindow"));
 		Key(KeyCode.Escape);
@@ -185,33 +221,68 @@ public class JobsStageTests
 		Press("UIRoot/UI_Panel/Item_Vortex_Button");
 		Engine.Frames(90);
 		Assert.True(UIELayerManager.GetVisible("PurchaseItemUI"));
-		JobsMapTests.Click("UIRoot/PurchaseItemUI_Panel/Exit_Button");
+		Click("UIRoot/PurchaseItemUI_Panel/Exit_Button");
 		Engine.Frames(60);
+
+		// BlueStaff: the blue wall slides along its offset and the water's walls follow; once a stage.
+		var wall = Find("3DRoot/StageRoot/Stage004(Clone)/BlueWall").transform;
+		Assert.False(Tank.Fluid.GetBoundaryStage(12, 19));
+		Press("UIRoot/UI_Panel/Item_BlueStaff_Button");
+		Engine.Frames(90);
+		Assert.Equal(6f, wall.position.x, 2);
+		Assert.True(Tank.Fluid.GetBoundaryStage(12, 19));
+		Press("UIRoot/UI_Panel/Item_BlueStaff_Button");
+		Assert.Equal(1, info.GetItemCount(data.Item_BlueStaff));
+
+		// Clock: the countdown holds while its gauge runs.
+		Press("UIRoot/UI_Panel/Item_TimeBonus_Button");
+		timeLeft = stageInfo.TimeLeft;
+		Engine.Frames(120);
+		Assert.Equal(timeLeft, stageInfo.TimeLeft);
+		Assert.Equal(1, info.GetItemCount(data.Item_Clock));
+
+		// Vortex: a finger held on the tank's touch box pulls the ring toward it; one is spent. The stand-in's raycast
+		// finds nothing, so the touch enters as the hit WaterTossController.ProcessTouch hands the item.
+		info.Debug_AddItemCount(data.Item_Vortex, 1);
+		Press("UIRoot/UI_Panel/Item_Vortex_Button");
+		var ring = Tank.MovingTokens[0].Body;
+		float before = ring.velocity.x;
+		Engine.SetMouse(Vector3.zero, true);
+		var hit = new RaycastHit { collider = new GameObject("FrameBoxInput").AddComponent<BoxCollider>(), point = ring.position + Vector3.left * 3f };
+		Assert.True(catcher.Used.ProcessInput(Tank, new UIAssistant.Pressed { IsPressed = true }, hit));
+		Engine.Frame();
+		Assert.True(ring.velocity.x < before - 0.1f, "pulled: " + before + " -> " + ring.velocity.x);
+		Assert.Equal(0, info.GetItemCount(data.Item_Vortex));
+		Engine.SetMouse(Vector3.zero, false);
+		Engine.Frame();
 
 		// The magnet pulls the ring onto the pole: the stage clears, one magnet spent and saved.
 		Press("UIRoot/UI_Panel/Item_Magnet_Button");
 		Engine.Frames((int)(GameItem_Magnet.MagnetDuration * 60) + 60);
 		Assert.Equal(new[] { "started", "clear" }, catcher.Log.GetRange(0, 2));
-		Assert.Equal(1, Model.GameInfo.GetItemCount(data.Item_Magnet));
+		Assert.Equal(1, info.GetItemCount(data.Item_Magnet));
+
+		// The gold left in the ring's place, brought to the pump hole, scores its points times the gold's multiplier (the
+		// last one in ends the stage, and its points go to the gold held).
+		var gold = Tank.MovingTokens.Find(t => t.Token.Effect != WaterToken.EffectType.None && t.Token.Mileage > 0);
+		int held = info.Gold, worth = gold.Token.Mileage;
+		gold.Body.position = new Vector3(8f, -14f, 0f);
+		Engine.Frames(2);
+		Assert.Equal(held + worth * stageInfo.PointBonusMultiplier, info.Gold);
+
 		for (int i = 0; i < 2400 && !UIELayerManager.GetVisible("StageClearUI"); i++)
 			Engine.Frame();
-		var saved = System.IO.File.ReadAllText(System.IO.Path.Combine(JobsMapTests.DataHome, "WaterToss", "WaterTossStorage.json"));
+		var saved = System.IO.File.ReadAllText(SavedFile);
 		Assert.Matches("\"Id\": " + data.Item_Magnet.Id + ",\\s*\"Count\": 1\\b", saved);
 	}
 
 	[Fact]
 	public void Job12_PinballSelectScreenAndClearConvertsPointsToMileage()
 	{
-		JobsMapTests.FreshData();
-		JobsMapTests.Boot();
-		bool first, better;
-		for (int n = 1; n <= 5; n++)
-		{
-			Model.GameInfo.SetupStage(n);
-			Model.GameInfo.SetStageClear(n, 20f, 3, out first, out better);
-		}
+		JobsPlayer.Boot();
+		ClearStages(5);
 		GameSystem.Dispatch(new StorageController.RequestSave { Immediate = true });
-		var catcher = Restart();
+		var catcher = Boot(false);
 		Assert.Equal(6, Model.GameInfo.NextStage);
 		// Stage 6 is a pinball stage: a ball worth 10 points and the hole that eats it.
 		var stage = new GameObject("Stage006");
@@ -234,13 +305,13 @@ public class JobsStageTests
 		ballToken.Mileage = 10;
 
 		TapAwayPopupsUntil(null);
-		var mapStage = JobsMapTests.Find("MapRoot/Stages/Stage006").transform;
+		var mapStage = Find("MapRoot/Stages/Stage006").transform;
 		GameSystem.Dispatch(new MapUIController.PressedMapObject { Tr = mapStage, IsPressed = true });
 		GameSystem.Dispatch(new MapUIController.PressedMapObject { Tr = mapStage, IsPressed = false });
 		Engine.Frames(120);
 		Assert.True(UIELayerManager.GetVisible("SelectPinballUI"));
 		int mileage = Model.GameInfo.Mileage;
-		JobsMapTests.Click("UIRoot/SelectPinballUI_Panel/Start_Button");
+		Click("UIRoot/SelectPinballUI_Panel/Start_Button");
 		Engine.Frames(240);
 		Assert.Equal(new[] { "started" }, catcher.Log);
 		Assert.Equal(WaterTank.SimulationType.Pinball, Tank.Simulation);
@@ -254,6 +325,6 @@ public class JobsStageTests
 		int gained = Model.StageInfo.ConvertPointToMileage(Model.StageInfo.LastHarvestedPointForUI);
 		Assert.True(gained > 0);
 		Assert.Equal(mileage + gained, Model.GameInfo.Mileage);
-		Assert.Equal("+" + gained, JobsMapTests.Find("UIRoot/PinballClearUI_Panel/GainedMileage_Label").GetComponent<UILabel>().text);
+		Assert.Equal("+" + gained, Find("UIRoot/PinballClearUI_Panel/GainedMileage_Label").GetComponent<UILabel>().text);
 	}
 }
