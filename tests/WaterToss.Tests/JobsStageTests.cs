@@ -308,7 +308,8 @@ public class JobsStageTests
 		var mapStage = Find("MapRoot/Stages/Stage006").transform;
 		GameSystem.Dispatch(new MapUIController.PressedMapObject { Tr = mapStage, IsPressed = true });
 		GameSystem.Dispatch(new MapUIController.PressedMapObject { Tr = mapStage, IsPressed = false });
-		Engine.Frames(120);
+		// Stage 6 first brings the Blue Staff it unlocks.
+		TapAwayPopupsUntil("SelectPinballUI");
 		Assert.True(UIELayerManager.GetVisible("SelectPinballUI"));
 		int mileage = Model.GameInfo.Mileage;
 		Click("UIRoot/SelectPinballUI_Panel/Start_Button");

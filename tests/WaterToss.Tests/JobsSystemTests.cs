@@ -94,8 +94,7 @@ public class JobsSystemTests
 			dlc.DLCs.Clear();
 			var loading = GameSystem.FindModule<LoadingController>();
 			loading.LoadDLC();
-			for (int i = 0; i < 600 && !(loading.DLCLoaded && loading.DLC_Costume.Loaded); i++)
-				Engine.Frame();
+			RealTime(20000, () => loading.DLCLoaded && loading.DLC_Costume.Loaded);
 			Assert.True(loading.DLC_Background.Loaded && loading.DLC_Tutorial.Loaded && loading.DLC_Costume.Loaded);
 			Assert.Equal(new[] { "GET /DLC/Background/List.txt", "GET /DLC/Background/Background001.png", "GET /DLC/Background/Background003.png",
 				"GET /DLC/Tutorial/List.txt", "GET /DLC/Tutorial/Tutorial_Image_01.png", "GET /DLC/Costume/List.txt", "GET /DLC/Costume/Costume04.png" }, cdn.Served);
@@ -137,7 +136,7 @@ public class JobsSystemTests
 		[Handler] void On(TransitionController.FadeInDone m) { Log.Add("faded in"); }
 	}
 
-	// Frames for a while of real time (the message box slides in real time), or until done.
+	// Frames for a while of real time (the message box slides in real time, downloads take it), or until done.
 	static void RealTime(int milliseconds, Func<bool> done = null)
 	{
 		var watch = System.Diagnostics.Stopwatch.StartNew();

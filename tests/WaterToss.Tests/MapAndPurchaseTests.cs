@@ -39,6 +39,7 @@ public class MapAndPurchaseTests : System.IDisposable
 
     static void Fresh()
     {
+        NewProcess.ForgetStatics();
         Engine.Reset();
         GameSystem.Initialize();
     }

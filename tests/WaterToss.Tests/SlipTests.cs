@@ -18,6 +18,7 @@ public class SlipTests
 
 	static void Fresh()
 	{
+		NewProcess.ForgetStatics();
 		Engine.Reset();
 		GameSystem.Initialize();
 		log.Clear();

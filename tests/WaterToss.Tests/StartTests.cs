@@ -28,6 +28,7 @@ static class JobsPlayer
 			Directory.Delete(DataHome, true);
 		foreach (var f in typeof(Model).GetFields().Where(f => f.IsStatic && !f.IsLiteral))
 			f.SetValue(null, Activator.CreateInstance(f.FieldType));
+		NewProcess.ForgetStatics();
 		Engine.Reset();
 		Application.logMessageReceived -= Collect;
 		Application.logMessageReceived += Collect;

@@ -96,6 +96,7 @@ public class WaterTankStageTests
 	static void Setup()
 	{
 		Environment.SetEnvironmentVariable("XDG_DATA_HOME", System.IO.Path.Combine(System.IO.Path.GetTempPath(), "WaterTankTests-" + System.Environment.ProcessId));
+		NewProcess.ForgetStatics();
 		Engine.Reset();
 		Engine.StartScene("Main");
 		Engine.Frame();
