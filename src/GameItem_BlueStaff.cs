@@ -48,19 +48,9 @@ public class GameItem_BlueStaff : GameItemBase, IGameItem
 		FadeOutButton();
 	}
 
-	public override void End(WaterTank tank, bool cancel)
-	{
-		base.End(tank, cancel);
-	}
-
 	public bool ProcessInput(WaterTank tank, Pressed msg, RaycastHit raycastResult)
 	{
 		return false;
-	}
-
-	public override void Update(WaterTank tank, Camera camera, float deltaTime)
-	{
-		base.Update(tank, camera, deltaTime);
 	}
 
 	/// <summary>Active blue walls that can slide.</summary>
