@@ -161,14 +161,6 @@ public class JobsStageTests
 
 	static bool Active(string path) { return Find(path).activeInHierarchy; }
 
-	static void Key(KeyCode key)
-	{
-		Engine.SetKey(key, true);
-		Engine.Frame();
-		Engine.SetKey(key, false);
-		Engine.Frames(60);
-	}
-
 	static void Press(string path)
 	{
 		var go = Find(path);
@@ -212,9 +204,9 @@ public class JobsStageTests
 		Engine.Frames(60);
 		Assert.False(Active("UIRoot/UI_Panel/PauseWindow"));
 		Assert.True(stageInfo.TimeLeft < timeLeft);
-		Key(KeyCode.Escape);
+		Key(KeyCode.Escape, 60);
 		Assert.True(Active("UIRoot/UI_Panel/PauseWindow"));
-		Key(KeyCode.Escape);
+		Key(KeyCode.Escape, 60);
 		Assert.False(Active("UIRoot/UI_Panel/PauseWindow"));
 
 		// No vortex left: its button opens the purchase window.

@@ -117,14 +117,6 @@ public class JobsSystemTests
 			.OrderBy(g => g.name).Select(g => g.name + (g.Variation.IsPlaying ? "+" : "-") + (g.isMuted ? "m" : "") + (g.isPaused ? "p" : "")));
 	}
 
-	static void Key(KeyCode key)
-	{
-		Engine.SetKey(key, true);
-		Engine.Frame();
-		Engine.SetKey(key, false);
-		Engine.Frame();
-	}
-
 	class Answers
 	{
 		public List<string> Log = new List<string>();

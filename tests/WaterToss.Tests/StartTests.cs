@@ -85,6 +85,13 @@ static class JobsPlayer
 		return go;
 	}
 
+	// The player's "key NAME", then more frames.
+	internal static void Key(KeyCode key, int frames = 1)
+	{
+		Program.Run("key", key.ToString());
+		Engine.Frames(frames - 1);
+	}
+
 	internal static string Text(string path) { return Find(path).GetComponent<UILabel>().text; }
 
 	internal static JObject Saved() { return JObject.Parse(File.ReadAllText(SavedFile))["Storage"] as JObject; }
