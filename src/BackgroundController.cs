@@ -219,7 +219,7 @@ public class BackgroundController : Module
         {
             // The previous tutorial texture is unloaded before being replaced, so any caller still
             // holding it loses its image.
-            if (lastTutorialTex != null)
+            if (lastTutorialTex != null && lastTutorialTex != tex)
             {
                 Resources.UnloadAsset(lastTutorialTex);
             }
@@ -455,7 +455,7 @@ public class BackgroundController : Module
         var tex = Resources.Load<Texture2D>(path);
         if (tex != null)
         {
-            if (lastScratchTex != null)
+            if (lastScratchTex != null && lastScratchTex != tex)
             {
                 Resources.UnloadAsset(lastScratchTex);
             }
