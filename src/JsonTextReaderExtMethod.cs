@@ -130,6 +130,10 @@ public static class JsonTextReaderExtMethod
                 if (source.TokenType == JsonToken.PropertyName)
                 {
                     source.Read();
+                    if (source.TokenType == JsonToken.StartArray)
+                    {
+                        source.Skip();
+                    }
                     continue;
                 }
                 break;
