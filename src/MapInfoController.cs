@@ -154,8 +154,8 @@ public class MapInfoController:  Module {
                 var stage = mapController.GetStage( item.Key );
 
                 // The object is spawned before the stage lookup, so it has to go back to the pool
-                // when the stage is missing.
-                if ( stage == null) {
+                // when the stage is missing or is a pinball stage.
+                if ( stage == null || stage.Setup.StageType == MapStageSetup.StageKind.Pinball ) {
                     Helper.DespawnPooledPrefabObject("UI", starObj);
                     continue;
                 }
