@@ -184,11 +184,14 @@ public class MapStageSetup : MonoBehaviour
 			var ticketPointData = mapData.TicketPointData;
 			GameObject ticketPointGo = AddChildObject("TicketPoint_Prefab", "TicketPoint");
 			// AddChildObject returns null in edit mode, so this block only works while playing.
-			MapTicketPointSetup stpSetup = ticketPointGo.GetComponent<MapTicketPointSetup>();
-			ticketPointGo.transform.localPosition = ticketPointData.Position;
-			stpSetup.OutTangent = ticketPointData.OutTangent;
-			stpSetup.InTangent = ticketPointData.InTangent;
-			stpSetup.UpdateSprite(false);
+			if (ticketPointGo != null)
+			{
+				MapTicketPointSetup stpSetup = ticketPointGo.GetComponent<MapTicketPointSetup>();
+				ticketPointGo.transform.localPosition = ticketPointData.Position;
+				stpSetup.OutTangent = ticketPointData.OutTangent;
+				stpSetup.InTangent = ticketPointData.InTangent;
+				stpSetup.UpdateSprite(false);
+			}
 		}
 
 		UpdateStageSprite(false);
@@ -551,7 +554,7 @@ public class MapStageSetup : MonoBehaviour
 		if (col.size != spriteMapper.GetComponent<Renderer>().bounds.size)
 		{
 			col.size = spriteMapper.GetComponent<Renderer>().bounds.size;
-			col.center = this.gameObject.transform.position - spriteMapper.GetComponent<Renderer>().bounds.center;
+			col.center = spriteMapper.GetComponent<Renderer>().bounds.center - this.gameObject.transform.position;
 		}
 	}
 
