@@ -1026,7 +1026,7 @@ public class MapUIController : Module
 
     Vector2 GetViewportMyStage()
     {
-        var myStageTr = map.GetStageTransform(GameInfo.NextStage);
+        var myStageTr = map.GetStageTransform(Math.Min(GameInfo.NextStage, GameInfo.MaxStageNumber));
         var vp= mapCamera.GetComponent<Camera>().WorldToViewportPoint(myStageTr.position);
         return vp;
     }
