@@ -125,7 +125,11 @@ public class MapVehicle : MonoBehaviour
 			return;
 		}
 		else if (fromPos == null || duration < 0.01f || from.IsSame(new StageLocate(stageToNum, isTicketPoint))) {
-				InvokeArrivalEvent();
+				GameSystem.Dispatch(new Arrived() {
+					StageFrom = from.StageNumber,
+					StageTo = to.StageNumber,
+					IsToTicketPoint = to.IsTicketPoint
+				});
 				Locate(stageToNum, isTicketPoint);
 				return;
 		}
