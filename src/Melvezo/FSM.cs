@@ -38,12 +38,13 @@ namespace Melvezo
         private Dictionary<int, List<DispatcherHandler>> stateIntToHandlers = new Dictionary<int, List<DispatcherHandler>>();               //-- 어떤 State에서 호출될 Dispatcher Handler들.
         /// <summary>
         /// These tables are static, so one copy is shared by every FSM with the same TState;
-        /// contextInfo is replaced each time a machine of this TState parses a context.
+        /// contextInfo is held per machine and set when it parses its context.
         /// </summary>
-        private static FSM.ClassInfo contextInfo;
+        private FSM.ClassInfo contextInfo;
         private static Dictionary<string, TState> stringToState;
         private static Dictionary<int, string> stateIntToString;
         private bool routing;
+        private bool pendingRecurrentable;
         private bool isSwitching;
         private Chore updatingChore;
 
@@ -150,7 +151,10 @@ namespace Melvezo
             // Inside a handler only the target is stored; Input or Update runs the switch once the
             // handler returns.
             if (routing)                                    //-- Event Dispatch 중에 일어나면 상태 전이 실행하지 않습니다.
+            {
+                pendingRecurrentable = recurrentable;
                 return false;
+            }
             
             return CheckNextState(recurrentable);
         }
@@ -248,7 +252,10 @@ namespace Melvezo
 
         bool CheckNextState(bool recurrentable = false)
         {
-            // Nothing is pending unless a non-recurrentable SwitchTo changed nextStateInt.
+            // Nothing is pending unless SwitchTo changed nextStateInt or stored a recurrentable
+            // request.
+            recurrentable = recurrentable || pendingRecurrentable;
+            pendingRecurrentable = false;
             if (nextStateInt == currentStateInt && !recurrentable)
                 return false;
 
