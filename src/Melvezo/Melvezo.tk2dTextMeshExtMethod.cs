@@ -26,8 +26,10 @@ namespace Melvezo
                     width = 0f;       
                 }
                 else {
-                    tk2dFontChar chr = textMesh.font.chars[text[i]];
-                    width += chr.advance * textMesh.scale.x;
+                    if (text[i] < textMesh.font.chars.Length) {
+                        tk2dFontChar chr = textMesh.font.chars[text[i]];
+                        width += chr.advance * textMesh.scale.x;
+                    }
                 }
             }
 
