@@ -253,6 +253,12 @@ namespace Melvezo.Sample
         }
 
         [FSM]
+        private void Stop(RunCommand e)
+        {
+            this.fsm.SwitchTo(State.Run);
+        }
+
+        [FSM]
         private void Run(InputModule.KeyDowned msg)
         {
             // recurrentable restarts Run even when the machine is already in Run, which resets
@@ -297,8 +303,7 @@ namespace Melvezo.Sample
 
         public void InitializeWithPart()
         {
-            // The part must be set up before fsm.Setup; this OnSetup returns false, so the part is
-            // never marked initialized.
+            // The part must be set up before fsm.Setup.
             this.runState.Setup(30);      //-- frameCount
             this.fsm.Setup(this, State.Stop);
         }
@@ -319,8 +324,7 @@ namespace Melvezo.Sample
         protected override bool OnSetup(int value)
         {
             limit = value;
-            // Returns false, so Setup undoes the injection although limit has already been stored.
-            return false;
+            return true;
         }
 
         protected override void OnCleanup()
