@@ -226,7 +226,7 @@ namespace Melvezo
       var eventName = e.Data.Name;
 
       // expected slot.attach event name: SoundName.Filter1.Filter2. ... Filter16
-      if (eventName.StartsWith(EVENT_SOUND))
+      if (eventName.StartsWith(EVENT_SOUND) && eventName != EVENT_SOUNDSTOP)
       {
         DispatchSoundEvent(state, trackIndex, e);
         return;
