@@ -330,7 +330,7 @@ namespace Melvezo
 
         public void Add(ListItemData itemData)
         {
-            if (listData != null)
+            if (listData != null && itemData != null)
             {
                 listData.Add(itemData);
             }
@@ -382,16 +382,16 @@ namespace Melvezo
 
             listData.Insert(index, itemData);
 
-            // An insert past the tail shifts no shown views.
-            if (index > tailIndex)
-            {
-                return;
-            }
-
             // The selection follows its entry to the new index.
             if (index <= Selected)
             {
                 SetSelect(Selected + 1);
+            }
+
+            // An insert past the tail shifts no shown views.
+            if (index > tailIndex)
+            {
+                return;
             }
 
             // Shown views before the insert point keep their indices, and Update rebuilds the rest
@@ -451,6 +451,11 @@ namespace Melvezo
             }
 
             Update();
+
+            if (index < Selected)
+            {
+                Selected--;
+            }
 
             if (index > tailIndex)
             {
