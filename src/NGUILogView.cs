@@ -7,6 +7,7 @@ public class NGUILogView : MonoBehaviour
 {
 	private UITextList textList;
 	private UILabel textLabel;
+	private OutputListener listener;
 
 	private class OutputListener : Melvezo.Logger.IOutput
 	{
@@ -19,12 +20,18 @@ public class NGUILogView : MonoBehaviour
 
 		public void Log(LogSource source, LogLevel level, DateTime ts, object channel, string message, string stacktrace)
 		{
-			view.textList.Add(message);
+			if (view != null)
+			{
+				view.textList.Add(message);
+			}
 		}
 
 		public void LogException(LogSource source, DateTime ts, object channel, Exception e)
 		{
-			view.textList.Add(e.ToString());
+			if (view != null)
+			{
+				view.textList.Add(e.ToString());
+			}
 		}
 
 		public void Cleanup()
@@ -56,6 +63,16 @@ public class NGUILogView : MonoBehaviour
 			}
 		}
 
-		GameSystem.Logger.AddOutput(new OutputListener(this));
+		listener = new OutputListener(this);
+		GameSystem.Logger.AddOutput(listener);
+	}
+
+	void OnDestroy()
+	{
+		if (listener != null)
+		{
+			listener.Cleanup();
+			listener = null;
+		}
 	}
 }
