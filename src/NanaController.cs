@@ -40,6 +40,7 @@ public class NanaController : MonoBehaviour
 	private Dictionary<AnimationType, int> clipCounts = new Dictionary<AnimationType, int>();
 	private Dictionary<string, AnimationSequence> allClips = new Dictionary<string, AnimationSequence>();
 	private string nanaPrefabName = string.Empty;
+	private bool walkInOffsetApplied = false;
 
 	void Awake()
 	{
@@ -316,6 +317,12 @@ public class NanaController : MonoBehaviour
 	{
 		StopAllCoroutines();
 
+		if (walkInOffsetApplied && nanaAnimation != null)
+		{
+			nanaAnimation.transform.localPosition -= new Vector3(2.0f, 0.0f, 0.0f);
+		}
+		walkInOffsetApplied = false;
+
 		if (nanaModel != null)
 		{
 			nanaModel.SetFace(NanaModel.FaceType.Default);
@@ -412,6 +419,7 @@ public class NanaController : MonoBehaviour
         // The start clips carry root movement, so the offset puts the walk start off to the side;
         // it is removed after playing resumes.
         animTr.localPosition += new Vector3(2.0f, 0.0f, 0.0f);
+        walkInOffsetApplied = true;
         yield return new WaitForEndOfFrame();
 
 		// Holds still while the voice runs, starting 0.3 s before it ends.
@@ -421,6 +429,7 @@ public class NanaController : MonoBehaviour
 		nanaAnimation.Play(animName);
 
 		animTr.localPosition -= new Vector3(2.0f, 0.0f, 0.0f);
+		walkInOffsetApplied = false;
 
 		// 웃기
 		float smileTime = 0.0f;
