@@ -255,6 +255,11 @@ public class PopupController : Module
 	/// </summary>
 	private bool isTweening;
 
+	/// <summary>
+	/// True from the start of the closing animation until the popup has fully closed.
+	/// </summary>
+	private bool isClosing;
+
 	private const string STAMP_NAME_FORMAT = "Stamp_Immigration{0}";
 
 	private const int STAMP_RANDOM_COUNT = 4;
@@ -468,6 +473,7 @@ public class PopupController : Module
 	private void BeginPanelOuterTween()
 	{
 		UIELayerManager.SetVisible("InputBlock", true);
+		isClosing = true;
 		TweenScale tweenScale = TweenMaker.PopOuter(activePopupWindow, PANEL_OUTER_INTERACT_TIME);
 		EventDelegate.Add(tweenScale.onFinished, OnFinishPanelOuterTween, true);
 		// Closing is sent as the animation starts, and Closed is sent only after it ends.
@@ -502,6 +508,7 @@ public class PopupController : Module
 		requestedPopupMessage = null;
 		isPopupOpen = false;
 		isTweening = false;
+		isClosing = false;
 	}
 
 	private void SetPopupType(PopupType popupType)
@@ -686,11 +693,9 @@ public class PopupController : Module
 	[Handler]
 	private void Handler_ClosePopupFromOutside(ClosePopupFromOutside message)
 	{
-		if (isPopupOpen)
+		if (isPopupOpen && !isClosing)
 		{
-			// The flag is cleared before closing, so a second outside close during the animation
-			// is ignored.
-			isPopupOpen = false;
+			// A second outside close during the closing animation is ignored.
 			ClosePopup(message.Yes);
 			if (message.IsAll)
 			{
