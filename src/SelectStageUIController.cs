@@ -675,7 +675,7 @@ public class SelectStageUIController : SlidingPanelUIController
 
 			this.Dispatch(call);
 		}
-		this.Dispatch(new PrepareStartStage());
+		this.Dispatch(new PrepareStartStage() { Stage = CurrentSelectStage });
 		
 	}
 
