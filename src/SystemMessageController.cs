@@ -116,6 +116,7 @@ public class SystemMessageController : Module
         Vector3 from = new Vector3(0.0f, 300.0f, 0.0f);
         Vector3 to = new Vector3(0.0f, -100.0f, 0.0f);
         
+    ShowNext:
         messageMarker.SetActive(true);
         messageBox.localPosition = from;
 
@@ -168,6 +169,10 @@ public class SystemMessageController : Module
         {
             backgroundSprite.alpha = Easing.CubicIn(fadeTracker.InverseIntervalRate01);
             yield return WaitFor.Update();
+        }
+        if (messageQueue.Count > 0)
+        {
+            goto ShowNext;
         }
         backgroundSprite.alpha = 0.0f;
         messageMarker.SetActive(false);
