@@ -102,7 +102,7 @@ public class UICollectionSetPage : UIBasePage
 
             // Strict comparison: a set that exactly fills the remaining height goes to the next
             // page.
-            if (remainHeight > cellHeight)
+            if (remainHeight > cellHeight + (remainHeight != panelHeight ? PADDING_HEIGHT : 0))
             {
                 // Padding is charged only between sets, not before the first set on a page.
                 if (remainHeight != panelHeight)
