@@ -77,8 +77,7 @@ public class UINanaSetCell : MonoBehaviour
             return;
         }
 
-        // A missing texture hides the image, but nothing here re-shows it when a later call finds
-        // one.
+        // A missing texture hides the image; a later call that finds one shows it again.
         var texture = controller.GetCostumeTexture(spriteName, "CollectionUI");
         if (texture == false)
         {
@@ -86,6 +85,7 @@ public class UINanaSetCell : MonoBehaviour
         }
         else
         {
+            cell.NanaTexture.cachedGameObject.SetActive(true);
             cell.NanaTexture.mainTexture = texture;
         }
     }
