@@ -96,8 +96,8 @@ public class WaterTossRenderer : Melvezo.Module
         // Cached once; a later resolution or orientation change is not picked up.
         screenRatio = (float)Screen.width / Screen.height;
 
-        // Debug meshes are built only in the editor or when config enables FluidMesh; the F1 to F5
-        // toggles and Render methods assume these arrays exist.
+        // Debug meshes are built only in the editor or when config enables FluidMesh; without them
+        // the F1, F2, F3 and F5 toggles do nothing.
         if (Application.isEditor || GameSystem.Config.Contain("FluidMesh") && GameSystem.Config.GetBool("FluidMesh"))
         {
             CreateDensityMesh();
@@ -123,7 +123,7 @@ public class WaterTossRenderer : Melvezo.Module
     [Handler(KeyCode.F1)]
     void Handler_F1(InputModule.KeyDowned msg)
     {
-        if (!GameSystem.Config.GetBool("DebugMenu"))
+        if (!GameSystem.Config.GetBool("DebugMenu") || densityColors == null)
             return;
 
         var target = fluidMesh.gameObject;
@@ -133,7 +133,7 @@ public class WaterTossRenderer : Melvezo.Module
     [Handler(KeyCode.F2)]
     void Handler_F2(InputModule.KeyDowned msg)
     {
-        if (!GameSystem.Config.GetBool("DebugMenu"))
+        if (!GameSystem.Config.GetBool("DebugMenu") || fluidVelocityVertices == null)
             return;
 
         var target = fluidVelocityMesh.gameObject;
@@ -143,7 +143,7 @@ public class WaterTossRenderer : Melvezo.Module
     [Handler(KeyCode.F3)]
     void Handler_F3(InputModule.KeyDowned msg)
     {
-        if (!GameSystem.Config.GetBool("DebugMenu"))
+        if (!GameSystem.Config.GetBool("DebugMenu") || backgroundUvs == null)
             return;
 
         var target = fluidBackgroundMesh.gameObject;
@@ -163,7 +163,7 @@ public class WaterTossRenderer : Melvezo.Module
     [Handler(KeyCode.F5)]
     void Handler_F5(InputModule.KeyDowned msg)
     {
-        if (!GameSystem.Config.GetBool("DebugMenu"))
+        if (!GameSystem.Config.GetBool("DebugMenu") || objectVelocityVertices == null)
             return;
 
         var target = objectVelocityMesh.gameObject;
