@@ -232,11 +232,11 @@ public class JobsSystemTests
 
 	// The README's way to the debug menu: PersonalDevConfig.json with DebugMenu (and FluidMesh for the renderer's views);
 	// BuildHost names the personal dev module.
-	static string DevResources()
+	static string DevResources(bool fluidMesh = true)
 	{
 		var copy = CopyResources();
 		File.WriteAllText(Path.Combine(copy, "PersonalDevConfig.json"), "{\"Entries\":[{\"Key\":\"DebugMenu\",\"Value\":\"true\"},"
-			+ "{\"Key\":\"FluidMesh\",\"Value\":\"true\"},{\"Key\":\"BuildHost\",\"Value\":\"selviren\"}]}");
+			+ "{\"Key\":\"FluidMesh\",\"Value\":\"" + (fluidMesh ? "true" : "false") + "\"},{\"Key\":\"BuildHost\",\"Value\":\"selviren\"}]}");
 		return copy;
 	}
 
@@ -369,6 +369,16 @@ public class JobsSystemTests
 			var boundary = boundaryView.GetComponent<MeshFilter>().mesh;
 			Assert.Equal(4 * fluid.Width * fluid.Height, boundary.vertexCount);
 			Assert.Contains(boundary.colors32, c => c.r == 255);
+
+			// Without FluidMesh the views have no meshes: F1-F5 leave them hidden and the frames draw on.
+			Engine.ResourcesPath = DevResources(false);
+			Boot();
+			StartStage(1, false);
+			for (int f = 0; f < 5; f++)
+				Key(KeyCode.F1 + f);
+			Engine.Frames(2);
+			Assert.False(Find("3DRoot/FluidMesh").activeSelf);
+			Assert.Equal("", Unexpected);
 		}
 		finally
 		{
