@@ -125,6 +125,20 @@ public class JobsMapTests
 		zoom = map.ZoomFactor;
 		Program.Run("scroll", "Map_Panel/Screen_Collider", "0.2");
 		Assert.Equal(zoom * 1.2f, map.ZoomFactor, 3);
+
+		// Past the last stage's clear, a drag still moves the map.
+		var info = Model.GameInfo;
+		bool first, better;
+		info.SetupStage(info.MaxStageNumber);
+		info.SetStageClear(info.MaxStageNumber, 20f, 3, out first, out better);
+		Assert.True(info.NextStage > info.MaxStageNumber);
+		var before = camera.localPosition;
+		Program.Run("press", "Map_Panel/Screen_Collider");
+		Program.Run("drag", "Map_Panel/Screen_Collider", "0", "-200");
+		Program.Run("release", "Map_Panel/Screen_Collider");
+		Engine.Frames(60);
+		Assert.NotEqual(before, camera.localPosition);
+		Assert.Equal("", Unexpected);
 	}
 
 	[Fact]

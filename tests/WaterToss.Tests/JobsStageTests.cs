@@ -319,5 +319,11 @@ public class JobsStageTests
 		Assert.True(gained > 0);
 		Assert.Equal(mileage + gained, Model.GameInfo.Mileage);
 		Assert.Equal("+" + gained, Find("UIRoot/PinballClearUI_Panel/GainedMileage_Label").GetComponent<UILabel>().text);
+
+		// After a restart the map still shows stars on the five cleared stages and none on the pinball stage.
+		Assert.True(Model.GameInfo.ClearRecords.ContainsKey(6));
+		GameSystem.Dispatch(new StorageController.RequestSave { Immediate = true });
+		Boot(false);
+		Assert.Equal(5, Find("MapRoot/Stars").GetComponentsInChildren<UIMapStarInfoObject>(true).Length);
 	}
 }

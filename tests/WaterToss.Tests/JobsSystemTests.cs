@@ -180,6 +180,15 @@ public class JobsSystemTests
 		RealTime(500);
 		Engine.Frames(40);
 		Click("SystemMessage_Panel/Message_Marker/Background_Input");
+		// One posted while the backdrop fades out comes in after it.
+		var background = Find("SystemMessage_Panel/Message_Marker/Background_Sprite").GetComponent<UISprite>();
+		RealTime(2000, () => background.alpha < 1f);
+		SystemMessageController.ShowMessage("third");
+		RealTime(2000, () => label.text == "third");
+		Assert.Equal("third", label.text);
+		RealTime(500);
+		Engine.Frames(40);
+		Click("SystemMessage_Panel/Message_Marker/Background_Input");
 		RealTime(2000, () => !marker.activeSelf);
 		Assert.False(marker.activeSelf);
 
