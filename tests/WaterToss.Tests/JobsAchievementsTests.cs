@@ -6,13 +6,13 @@ using UnityEngine;
 using WaterToss;
 using Xunit;
 
-// Job 15: achievements from the map's first show, from mileage spent in the shop and from souvenirs collected.
+// Achievements from the map's first show, from mileage spent in the shop and from souvenirs collected.
 public class JobsAchievementsTests
 {
 	static int[] SavedAchievements() { return ((JArray)JobsPlayer.Saved()["GameInfo"]["Achievements"]["Achievement"]).Select(t => (int)t).ToArray(); }
 
 	[Fact]
-	public void Job15_TriggersGrantRewardsShownThroughIdleMessagesAndSaved()
+	public void TriggersGrantRewardsShownThroughIdleMessagesAndSaved()
 	{
 		JobsPlayer.Boot();
 		var info = Model.GameInfo;

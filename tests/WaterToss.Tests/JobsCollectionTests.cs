@@ -4,7 +4,7 @@ using UnityEngine;
 using WaterToss;
 using Xunit;
 
-// Job 14: the collection from the map HUD. Its row prefabs hold their cells in inspector arrays (prefab content a blank
+// The collection from the map HUD. Its row prefabs hold their cells in inspector arrays (prefab content a blank
 // prefab lacks): the test gives the blank rows their cells, named as the handlers that take their clicks expect.
 public class JobsCollectionTests
 {
@@ -25,7 +25,7 @@ public class JobsCollectionTests
 	}
 
 	[Fact]
-	public void Job14_TabsShowTheirCellsACellOpensItsDetailAndTheChosenCostumeIsSaved()
+	public void TabsShowTheirCellsACellOpensItsDetailAndTheChosenCostumeIsSaved()
 	{
 		JobsPlayer.Boot();
 		var data = Model.GameData;

@@ -7,7 +7,7 @@ using WaterToss;
 using Xunit;
 using static JobsPlayer;
 
-// Jobs 2-6 from the program's start, as the player drives it (typed commands → UICamera).
+// Language, save, map, hearts and stage selection from the program's start, as the player drives it (typed commands → UICamera).
 public class JobsMapTests
 {
 	static void SetText(string folder, string language, string key, string text)
@@ -19,7 +19,7 @@ public class JobsMapTests
 	}
 
 	[Fact]
-	public void Job2_LanguageChosenAtFirstRunAndChangedInSettings()
+	public void LanguageChosenAtFirstRunAndChangedInSettings()
 	{
 		// Resources whose JA and TH texts differ (the shipped tables hold one text for every language).
 		var original = Engine.ResourcesPath;
@@ -51,7 +51,7 @@ public class JobsMapTests
 	}
 
 	[Fact]
-	public void Job3_SaveAndRestartRestoresProgress()
+	public void SaveAndRestartRestoresProgress()
 	{
 		Boot();
 		var info = Model.GameInfo;
@@ -78,7 +78,7 @@ public class JobsMapTests
 	static bool Active(string path) { return Find(path).activeInHierarchy; }
 
 	[Fact]
-	public void Job4_MapDragZoomWhereAmIAndHeartTimer()
+	public void MapDragZoomWhereAmIAndHeartTimer()
 	{
 		Boot();
 		var camera = Find("MapRoot/tk2dCamera").transform;
@@ -142,7 +142,7 @@ public class JobsMapTests
 	}
 
 	[Fact]
-	public void Job5_HeartsRefillEveryQuarterHourAndAreBoughtWithGems()
+	public void HeartsRefillEveryQuarterHourAndAreBoughtWithGems()
 	{
 		Boot();
 		Model.GameInfo.HeartCount = 0;
@@ -167,7 +167,7 @@ public class JobsMapTests
 	}
 
 	[Fact]
-	public void Job6_SelectAStageThenStartSpendsAHeart_ALockedStageAlerts()
+	public void SelectAStageThenStartSpendsAHeart_ALockedStageAlerts()
 	{
 		Boot();
 		var stage3 = Find("MapRoot/Stages/Stage003").transform;

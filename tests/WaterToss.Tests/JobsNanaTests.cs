@@ -6,9 +6,9 @@ using UnityEngine;
 using WaterToss;
 using Xunit;
 
-// Job 16: Nana's costume and reactions. Her clips come from the NanaAnimations scene (scene content: a blank scene has
+// Nana's costume and reactions. Her clips come from the NanaAnimations scene (scene content: a blank scene has
 // none) and her costumes are model prefabs (asset content): the test gives both, then drives the map's and the stage's
-// messages (a stage is scene content, JOBS 7).
+// messages (a stage is scene content).
 public class JobsNanaTests
 {
 	// The NanaAnimations scene's root: one child per animation type, each with three animated children of one clip each
@@ -50,7 +50,7 @@ public class JobsNanaTests
 	}
 
 	[Fact]
-	public void Job16_CostumeFollowsCityOrSelectionAndNanaReactsToSelectStartClearFail()
+	public void CostumeFollowsCityOrSelectionAndNanaReactsToSelectStartClearFail()
 	{
 		JobsPlayer.Boot();
 		GameSystem.Dispatch(new LoadedEntity.Loaded { GameObject = AnimationScene() }, "NanaAnimationScene");

@@ -6,7 +6,7 @@ using DarkTonic.MasterAudio;
 using WaterToss;
 using Xunit;
 
-// Job 17: Settings from the map HUD.
+// Settings from the map HUD.
 public class JobsSettingsTests
 {
 	static IEnumerable<MasterAudioGroup> Groups(bool bgm)
@@ -15,7 +15,7 @@ public class JobsSettingsTests
 	}
 
 	[Fact]
-	public void Job17_TogglesAreAppliedAndSavedOnCloseAndLinksOpenTheirUrls()
+	public void TogglesAreAppliedAndSavedOnCloseAndLinksOpenTheirUrls()
 	{
 		JobsPlayer.Boot();
 		JobsPlayer.Click("Map_Panel/Setting_Button", 60);

@@ -4,7 +4,7 @@ using UnityEngine;
 using WaterToss;
 using Xunit;
 
-// Job 13: the shop from the map HUD.
+// The shop from the map HUD.
 public class JobsShopTests
 {
 	static string[] Names(string grid)
@@ -41,7 +41,7 @@ public class JobsShopTests
 	static ShopItemInfo Item(string grid, int n) { return JobsPlayer.Find("ShopUI_Panel/" + grid + "/" + n.ToString("0000")).GetComponent<UIShopListCustomCell>().ItemInfo; }
 
 	[Fact]
-	public void Job13_TabsListTheirCellsBuyingChangesBalancesAndCellStates()
+	public void TabsListTheirCellsBuyingChangesBalancesAndCellStates()
 	{
 		JobsPlayer.Boot();
 		var info = Model.GameInfo;
@@ -63,7 +63,7 @@ public class JobsShopTests
 		var recorded = info.Achievements.Keys.ToList();
 		Buy("Mileage_Grid/0001");
 		Assert.Equal(3000 - (int)magnet.Price, info.Mileage);
-		// Spending mileage may also grant achievements (job 15) whose rewards are magnets.
+		// Spending mileage may also grant achievements whose rewards are magnets.
 		int rewards = info.Achievements.Keys.Except(recorded).Where(Model.GameData.Achievements.ContainsKey).Select(id => Model.GameData.Achievements[id]).Where(a => a.Item == magnetItem.Id).Sum(a => a.ItemNum);
 		Assert.Equal(held + magnet.BundleCount + rewards, info.GetItemCount(magnetItem));
 		Assert.Equal(Helper.CommaString(info.Mileage), JobsPlayer.Text("ShopUI_Panel/MyMileageCount_Label"));

@@ -5,7 +5,7 @@ using WaterToss;
 using Xunit;
 using static JobsPlayer;
 
-// Jobs 7-12 from the program's start: a stage (scene content) is built in code (tank's helper) under the booted
+// Stages from the program's start: a stage (scene content) is built in code (tank's helper) under the booted
 // 3DRoot/StageRoot and selected from the map as the player does.
 public class JobsStageTests
 {
@@ -71,7 +71,7 @@ public class JobsStageTests
 	}
 
 	[Fact]
-	public void Job7_9_11_PlayPumpTiltTimeOverFailFoldRetryWithMoreTimeAndBackToMap()
+	public void PlayPumpTiltTimeOverFailFoldRetryWithMoreTimeAndBackToMap()
 	{
 		var catcher = Boot();
 		Play(1);
@@ -134,7 +134,7 @@ public class JobsStageTests
 	}
 
 	[Fact]
-	public void Job10_ClearShowsResultsAndNextFliesToTheNextStage()
+	public void ClearShowsResultsAndNextFliesToTheNextStage()
 	{
 		var catcher = Boot(stageWithRingInGoal: 1);
 		int hearts = Model.GameInfo.HeartCount;
@@ -172,7 +172,7 @@ public class JobsStageTests
 	}
 
 	[Fact]
-	public void Job8_9_PauseHoldsTheClock_ItemsKeepTheirRules_AnItemWithNoneLeftOffersToBuy()
+	public void PauseHoldsTheClock_ItemsKeepTheirRules_AnItemWithNoneLeftOffersToBuy()
 	{
 		var catcher = Boot();
 		var data = Model.GameData;
@@ -269,7 +269,7 @@ public class JobsStageTests
 	}
 
 	[Fact]
-	public void Job12_PinballSelectScreenAndClearConvertsPointsToMileage()
+	public void PinballSelectScreenAndClearConvertsPointsToMileage()
 	{
 		JobsPlayer.Boot();
 		ClearStages(5);

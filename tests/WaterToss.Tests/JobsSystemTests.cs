@@ -12,7 +12,7 @@ using WaterToss;
 using Xunit;
 using static JobsPlayer;
 
-// Jobs 18-24 from the program's start (Engine.StartScene + InitialExecution, as the player does).
+// Guides, popups, push and banners, downloads, music, the debug menu and the renderer from the program's start (Engine.StartScene + InitialExecution, as the player does).
 public class JobsSystemTests
 {
 	// A stage built in code (tank's helper) under the booted scene's 3DRoot/StageRoot, started as the select dialog does.
@@ -80,7 +80,7 @@ public class JobsSystemTests
 	}
 
 	[Fact]
-	public void Job21_DLCDownloadsListAndFiles_BackgroundFollowsTheStage()
+	public void DLCDownloadsListAndFiles_BackgroundFollowsTheStage()
 	{
 		Boot();
 		using (var cdn = new LoopbackCdn(
@@ -137,7 +137,7 @@ public class JobsSystemTests
 	}
 
 	[Fact]
-	public void Job19_PopupsMessagesAndFadesOpenAnswerAndCloseInOrder()
+	public void PopupsMessagesAndFadesOpenAnswerAndCloseInOrder()
 	{
 		Boot();
 		StartStage(1, false);
@@ -205,7 +205,7 @@ public class JobsSystemTests
 	}
 
 	[Fact]
-	public void Job22_BgmFollowsTheModeAndTheSetting()
+	public void BgmFollowsTheModeAndTheSetting()
 	{
 		Boot();
 		Assert.Equal("BGM_Map+ BGM_Title-", Playing());
@@ -250,7 +250,7 @@ public class JobsSystemTests
 	}
 
 	[Fact]
-	public void Job23_DebugMenuButtonsKeysAndThePersonalDevModule()
+	public void DebugMenuButtonsKeysAndThePersonalDevModule()
 	{
 		var log = new StringWriter();
 		var stderr = Console.Error;
@@ -336,7 +336,7 @@ public class JobsSystemTests
 	}
 
 	[Fact]
-	public void Job24_RendererSetsTheWaterLevelAndBuildsItsDebugMeshesFromTheFluid()
+	public void RendererSetsTheWaterLevelAndBuildsItsDebugMeshesFromTheFluid()
 	{
 		Engine.ResourcesPath = DevResources();
 		try
@@ -396,7 +396,7 @@ public class JobsSystemTests
 	}
 
 	[Fact]
-	public void Job20_HeartPushScheduledAchievementsUnlockedBannerShownThroughTheNPAStandIn()
+	public void HeartPushScheduledAchievementsUnlockedBannerShownThroughTheNPAStandIn()
 	{
 		var npa = NPA.NPAccount.Instance;
 		npa.ShownBanners.Clear();
@@ -437,7 +437,7 @@ public class JobsSystemTests
 	}
 
 	[Fact]
-	public void Job18_TutorialGuidesShowOnTheStagesTheTableMarks()
+	public void TutorialGuidesShowOnTheStagesTheTableMarks()
 	{
 		Boot();
 		// Stage 1: the table's focus point, the pump guide (gone at the first push), trap and tilt guides waiting.

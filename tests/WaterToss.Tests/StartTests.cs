@@ -9,7 +9,7 @@ using WaterToss;
 using Xunit;
 
 // The player's start, as stubs/Player does it, for every job's test: a fresh process's model, the first scene, the
-// entry object, the first run's language choice (job 2), frames up to the map; clicks as the player's "click PATH".
+// entry object, the first run's language choice, frames up to the map; clicks as the player's "click PATH".
 static class JobsPlayer
 {
 	// Per process: other checkouts run these tests at the same time.
@@ -97,7 +97,7 @@ static class JobsPlayer
 	internal static JObject Saved() { return JObject.Parse(File.ReadAllText(SavedFile))["Storage"] as JObject; }
 }
 
-// Job 1: the program's start as the player does it (first scene, InitialExecution with WaterTossBootstrap, frames).
+// The program's start as the player does it (first scene, InitialExecution with WaterTossBootstrap, frames).
 public class StartTests
 {
 	static GameObject Panel(string name) { return GameObject.Find("GameStartUI_Panel/" + name); }
