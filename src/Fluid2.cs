@@ -252,7 +252,7 @@ public class Fluid2
                     IList<int> bound = new List<int>();
                     bound.Add(x);
                     bound.Add(y);
-                    bound.Add((int)0);
+                    bound.Add(0);
                     if (obstacle_down() <= 0) bound.Add(2);
                     if (obstacle_left() <= 0) bound.Add(0);
                     if (obstacle_right() <= 0) bound.Add(1);
@@ -265,7 +265,7 @@ public class Fluid2
                     IList<int> bound = new List<int>();
                     bound.Add(x);
                     bound.Add(y);
-                    bound.Add((int)0);
+                    bound.Add(0);
                     if (obstacle_down() < 4) bound.Add(2);
                     if (obstacle_left() < 4) bound.Add(0);
                     if (obstacle_right() < 4) bound.Add(1);

@@ -527,10 +527,10 @@ public class WaterTossRenderer : Melvezo.Module
                 if (fluid.GetBoundaryStage(j, i)) colR = 255;
                 if (fluid.GetBoundaryAir(j, i)) colB = 255;
                 // Alpha 128 keeps the overlay half transparent over the fluid.
-                colors[idx] = Color32Ex.FromInt((int)colR, (int)colG, (int)colB, 128);
-                colors[idx + 1] = Color32Ex.FromInt((int)colR, (int)colG, (int)colB, 128);
-                colors[idx + 2] = Color32Ex.FromInt((int)colR, (int)colG, (int)colB, 128);
-                colors[idx + 3] = Color32Ex.FromInt((int)colR, (int)colG, (int)colB, 128);
+                colors[idx] = Color32Ex.FromInt(colR, colG, colB, 128);
+                colors[idx + 1] = Color32Ex.FromInt(colR, colG, colB, 128);
+                colors[idx + 2] = Color32Ex.FromInt(colR, colG, colB, 128);
+                colors[idx + 3] = Color32Ex.FromInt(colR, colG, colB, 128);
             }
         }
 

@@ -12,7 +12,7 @@ public class UITk2DSprite : UIWidget
 {
 	public override Material material
 	{
-		get {	return ((tk2dSprite) tk2dSprite != null && tk2dSprite.CurrentSprite != null) ? tk2dSprite.CurrentSprite.material : null; }
+		get {	return (tk2dSprite != null && tk2dSprite.CurrentSprite != null) ? tk2dSprite.CurrentSprite.material : null; }
 	}
 
 	private Tk2DSpriteForExt tk2dSprite;

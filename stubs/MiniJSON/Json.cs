@@ -35,7 +35,7 @@ namespace MiniJSON
 			{
 				case JTokenType.Object: return ((JObject)token).Properties().ToDictionary(p => p.Name, p => ToPlain(p.Value));
 				case JTokenType.Array: return token.Select(ToPlain).ToList();
-				case JTokenType.Integer: var v = ((JValue)token).Value; return v is long ? v : (object)(double)token;
+				case JTokenType.Integer: var v = ((JValue)token).Value; return v is long ? v : (double)token;
 				case JTokenType.Float: return (double)token;
 				case JTokenType.String: return (string)token;
 				case JTokenType.Boolean: return (bool)token;
