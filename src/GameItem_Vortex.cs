@@ -80,7 +80,7 @@ public class GameItem_Vortex : GameItemBase, IGameItem
 			if (Gauge != null)
 			{
 				Gauge.gameObject.SetActive(true);
-				Gauge.Start(6f + BuffEffectBuffer.Instance.VortexDuration);
+				Gauge.Start(DURATION_TIME + BuffEffectBuffer.Instance.VortexDuration);
 			}
 			DecreaseItemCount();
 			return true;

@@ -135,9 +135,9 @@ public class MapHudController : Melvezo.Module
             UpdateHeartsStatus(currentTryCount);
             // Five is the full heart count: above it the label shows the surplus, e.g. 7 hearts
             // gives "+2", and the refill timer shows only below it.
-            heartOverLabel.cachedGameObject.SetActive(currentTryCount > 5);
-            heartOverLabel.text = string.Format("+{0}", currentTryCount - 5); // 초과 하트 개수
-            heartTimeObject.SetActive(currentTryCount < 5);
+            heartOverLabel.cachedGameObject.SetActive(currentTryCount > WaterToss.GameInfo.HEART_CHARGE_COUNT_MAX);
+            heartOverLabel.text = string.Format("+{0}", currentTryCount - WaterToss.GameInfo.HEART_CHARGE_COUNT_MAX); // 초과 하트 개수
+            heartTimeObject.SetActive(currentTryCount < WaterToss.GameInfo.HEART_CHARGE_COUNT_MAX);
             printedTryCount = currentTryCount;
             needUpdate = true;
         }

@@ -234,7 +234,7 @@ public static class MapPath
 		else
 		{
 			float min = PATH_ALPHA_MIN;
-			float max = PATH_ALPHA_MAX - 0.3f;
+			float max = PATH_ALPHA_MAX - PATH_ALPHA_MIN;
 
 			// Paths past the reached stage fade by 0.1 per stage, with the subtracted amount
 			// clamped to 0.3..0.7; e.g. 2 stages ahead gives 1 - 0.3 = 0.7, 10 ahead gives 0.3.

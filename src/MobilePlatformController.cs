@@ -32,13 +32,13 @@ public class MobilePlatformController: Module {
     private void UpdateHeartFullChargePush() {
         // Five hearts is full. A reminder is only scheduled when the option is on and the count is
         // below that; otherwise the pending one is cancelled.
-        if ( WaterToss.Model.OptionInfo.PushMessageHeart && WaterToss.Model.GameInfo.HeartCount < 5) {
+        if ( WaterToss.Model.OptionInfo.PushMessageHeart && WaterToss.Model.GameInfo.HeartCount < WaterToss.GameInfo.HEART_CHARGE_COUNT_MAX) {
             //start timer
             var fullChargedTime = WaterToss.Model.GameInfo.LastHeartChargedTime.ToLocalTime();
-            var heartToCharge = 5 - WaterToss.Model.GameInfo.HeartCount;
+            var heartToCharge = WaterToss.GameInfo.HEART_CHARGE_COUNT_MAX - WaterToss.Model.GameInfo.HeartCount;
             // Each heart takes 15 minutes, counted from the last charge time. Example: 2 hearts
             // means 3 missing, so the reminder fires 45 minutes after the last charge.
-            var minToCharge = heartToCharge * 15;
+            var minToCharge = heartToCharge * WaterToss.GameInfo.HEART_CHARGE_MINUTE;
             var eta = fullChargedTime.AddMinutes( minToCharge );
             // Push id 0 is also the one cancelled, so scheduling again replaces the earlier
             // reminder instead of adding another.

@@ -561,7 +561,7 @@ public class PopupController : Module
 	private void SetRandomStamp()
 	{
 		// Random.Range with int bounds excludes the upper bound, so the suffix is 1 to 4.
-		getStampSprite.spriteName = string.Format("Stamp_Immigration{0}", Random.Range(0, 4) + 1);
+		getStampSprite.spriteName = string.Format("Stamp_Immigration{0}", Random.Range(0, STAMP_RANDOM_COUNT) + 1);
 		RandomStampMaker.Instance.ApplyRandomStamp(getStampSprite);
 		getStampSprite.MakePixelPerfect();
 	}
@@ -899,7 +899,7 @@ public class PopupController : Module
 				titleName = GameData.Item_Magnet.Name;
 				description = Localization.Format(tag, 1684978514u);
 				// At STAGENUM_NEWYORK the magnet uses a different local name.
-				if (GameInfo.NextStage == 166)
+				if (GameInfo.NextStage == STAGENUM_NEWYORK)
 				{
 					koreanName = Localization.Format(3206481284u);
 				}

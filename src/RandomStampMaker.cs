@@ -75,7 +75,7 @@ public class RandomStampMaker
 
 	public float GetRandomZRotate()
 	{
-		float num = UnityEngine.Random.Range(5f, 20f);
+		float num = UnityEngine.Random.Range(MIN_Z_ROTATE, MAX_Z_ROTATE);
 		// Picks the sign with a coin flip, so the tilt lies in -20..-5 or 5..20 degrees and is
 		// never close to level.
 		if (UnityEngine.Random.Range(0, 2) == 0)
@@ -87,12 +87,12 @@ public class RandomStampMaker
 
 	public string GetRandomStampName()
 	{
-		int num = UnityEngine.Random.Range(0, 4);
+		int num = UnityEngine.Random.Range(0, STAMP_RANDOM_COUNT);
 		// Moves one step forward on a repeat so the same name never comes up twice in a row; 3
 		// wraps round to 0.
 		if (currentRandom == num)
 		{
-			num = (num + 1) % 4;
+			num = (num + 1) % STAMP_RANDOM_COUNT;
 		}
 		// Names are numbered from 1, so the index range 0..3 becomes names 1..4.
 		string result = string.Format("Stamp_Immigration{0}", num + 1);

@@ -36,13 +36,13 @@ public class TimeGauge : MonoBehaviour
 		isStarted = true;
 		isWarned = false;
 		elapsedTime = 0f;
-		gauge = 0.001f;
+		gauge = StartGauge;
 		this.duration = duration;
-		warningTime = ((!warning) ? 0f : 5f);
+		warningTime = ((!warning) ? 0f : WarningTime);
 		// A near-zero duration finishes at once, avoiding the divide by zero in Advance.
 		if (duration < 0.001f)
 		{
-			gauge = 0.999f;
+			gauge = EndGauge;
 			isStarted = false;
 		}
 		SetGauge(gauge);
@@ -59,9 +59,9 @@ public class TimeGauge : MonoBehaviour
 			elapsedTime += deltaTime;
 			// With a 10 second duration, 4 seconds elapsed gives 0.4.
 			gauge = elapsedTime / duration;
-			if (0.999f < gauge)
+			if (EndGauge < gauge)
 			{
-				gauge = 0.999f;
+				gauge = EndGauge;
 				// IsStarted going false is how items detect expiry.
 				isStarted = false;
 			}
@@ -127,5 +127,5 @@ public class TimeGauge : MonoBehaviour
 
 	private float warningTime;
 
-	private float gauge = 0.001f;
+	private float gauge = StartGauge;
 }

@@ -84,12 +84,12 @@ public class TweenMaker
 		curve.MoveKey(curve.length - 1, createKeyframe(1f, 1f, 0.07f, 0.07f, 0));
 	}
 
-	public static TweenPosition PanelInner(GameObject targetObject, Vector3 startPosition, float moveYPos = -1500f)
+	public static TweenPosition PanelInner(GameObject targetObject, Vector3 startPosition, float moveYPos = PANEL_INTERACT_INNER_MOVE_Y)
 	{
 		// Begin reuses or adds the TweenPosition and resets it, so from and to are overwritten
 		// below. Snapping the transform first keeps the panel from showing one frame at its old
 		// position.
-		TweenPosition tweenPosition = TweenPosition.Begin(targetObject, 0.6f, startPosition);
+		TweenPosition tweenPosition = TweenPosition.Begin(targetObject, PANEL_INTERACT_TIME, startPosition);
 		targetObject.transform.localPosition = startPosition;
 		Vector3 vector = new Vector3(startPosition.x, startPosition.y + moveYPos, startPosition.z);
 		tweenPosition.from = startPosition;
@@ -104,9 +104,9 @@ public class TweenMaker
 		return tweenPosition;
 	}
 
-	public static TweenPosition PanelOuter(GameObject targetObject, Vector3 startPosition, float moveYPos = 1500f)
+	public static TweenPosition PanelOuter(GameObject targetObject, Vector3 startPosition, float moveYPos = PANEL_INTERACT_OUTER_MOVE_Y)
 	{
-		TweenPosition tweenPosition = TweenPosition.Begin(targetObject, 0.6f, startPosition);
+		TweenPosition tweenPosition = TweenPosition.Begin(targetObject, PANEL_INTERACT_TIME, startPosition);
 		Vector3 vector = new Vector3(startPosition.x, startPosition.y + moveYPos, startPosition.z);
 		tweenPosition.from = startPosition;
 		tweenPosition.to = vector;
@@ -143,7 +143,7 @@ public class TweenMaker
 	{
 		// The last argument is a delay of 0. Alpha is forced to startAlpha before the first tween
 		// update so the background does not flash at its previous opacity.
-		TweenAlpha tweenAlpha = TweenAlpha.Begin(targetObject.cachedGameObject, 0.3f, endAlpha, 0f);
+		TweenAlpha tweenAlpha = TweenAlpha.Begin(targetObject.cachedGameObject, BACKGROUND_ALPHA_INTERACT_TIME, endAlpha, 0f);
 		Color color = targetObject.color;
 		color.a = startAlpha;
 		targetObject.color = color;
@@ -158,7 +158,7 @@ public class TweenMaker
 	{
 		// The widget's current alpha is left untouched, so any value left over until the first
 		// update may show for a moment.
-		TweenAlpha tweenAlpha = TweenAlpha.Begin(targetObject.cachedGameObject, 0.3f, endAlpha, 0f);
+		TweenAlpha tweenAlpha = TweenAlpha.Begin(targetObject.cachedGameObject, BACKGROUND_ALPHA_INTERACT_TIME, endAlpha, 0f);
 		tweenAlpha.from = startAlpha;
 		tweenAlpha.delay = 0f;
 		tweenAlpha.method = UITweener.Method.Linear;

@@ -249,8 +249,8 @@ public class WaterTossRenderer : Melvezo.Module
             {
                 // Grid spans 10 units wide and 15 units down with vertices on the cell corners;
                 // width or height of 1 divides by zero here.
-                float x = j * 10f / (width - 1);
-                float y = -i * 15f / (height - 1);
+                float x = j * WaterTank.TANK_WIDTH / (width - 1);
+                float y = -i * WaterTank.TANK_HEIGHT / (height - 1);
                 positions[i * width + j] = new Vector3(x, y, 0);
                 // V is flipped so row 0, drawn at the top (y = 0), samples the top of the texture.
                 uvs[i * width + j] = new Vector2((float)j / (width - 1), 1f - ((float)i / (height - 1)));
@@ -336,8 +336,8 @@ public class WaterTossRenderer : Melvezo.Module
         {
             for (int j = 0; j < width; ++j)
             {
-                float x = j * 10f / (width - 1);
-                float y = -i * 15f / (height - 1);
+                float x = j * WaterTank.TANK_WIDTH / (width - 1);
+                float y = -i * WaterTank.TANK_HEIGHT / (height - 1);
                 positions[i * width + j] = new Vector3(x, y, 0);
             }
         }
@@ -393,8 +393,8 @@ public class WaterTossRenderer : Melvezo.Module
             {
                 // Arrow bases sit at cell centres, unlike the corner-aligned density grid. With
                 // width 20, column 0 is at x = 0.25.
-                float x = (j + 0.5f) * 10f / width;
-                float y = (-i - 0.5f) * 15f / height;
+                float x = (j + 0.5f) * WaterTank.TANK_WIDTH / width;
+                float y = (-i - 0.5f) * WaterTank.TANK_HEIGHT / height;
                 var idx = 3 * (i * width + j);
                 fluidVelocityVertices[idx] = new Vector3(x, y, 0);
                 fluidVelocityVertices[idx + 1] = new Vector3(x, y, 0);
@@ -446,15 +446,15 @@ public class WaterTossRenderer : Melvezo.Module
         {
             for (int j = 0; j < width; ++j)
             {
-                float x = (j + 0.5f) * 10f / width;
-                float y = (-i - 0.5f) * 15f / height;
+                float x = (j + 0.5f) * WaterTank.TANK_WIDTH / width;
+                float y = (-i - 0.5f) * WaterTank.TANK_HEIGHT / height;
 
                 // Sampled with normalized coordinates here, while RenderDensity and
                 // RenderBackground pass integer cell indices.
                 var velo = fluid.GetVelocity(1f * j / width, 1f * i / height) * 1f;
-                velo.x = velo.x * (10f / width * velScale);
+                velo.x = velo.x * (WaterTank.TANK_WIDTH / width * velScale);
                 // The Y scale is negative because grid rows grow downward in world space.
-                velo.y = velo.y * (-15f / height * velScale);
+                velo.y = velo.y * (-WaterTank.TANK_HEIGHT / height * velScale);
                 // Arrow length is clamped to 5 units per axis so one fast cell cannot cover the
                 // whole 10 by 15 overlay.
                 velo.x = Mathf.Clamp(velo.x, -5f, 5f);
@@ -463,7 +463,7 @@ public class WaterTossRenderer : Melvezo.Module
                 // The base of each arrow is widened along the perpendicular by 0.3 of a cell
                 // width, giving a thin triangle that points along the flow.
                 var np = velo.Perpendicular();
-                var bias = 10f / width * 0.3f;
+                var bias = WaterTank.TANK_WIDTH / width * 0.3f;
 
                 var source = new Vector2(x, y);
                 var srcBias = source - np * bias;
@@ -496,8 +496,8 @@ public class WaterTossRenderer : Melvezo.Module
         int[] triangles = new int[6 * vertexCount];
         Color32[] colors = new Color32[4 * vertexCount];
 
-        var xx = 10f / width;
-        var yy = 15f / height;
+        var xx = WaterTank.TANK_WIDTH / width;
+        var yy = WaterTank.TANK_HEIGHT / height;
         for (int i = 0; i < height; ++i)
         {
             for (int j = 0; j < width; ++j)
@@ -641,7 +641,7 @@ public class WaterTossRenderer : Melvezo.Module
                 var texU = 1f * j / (width - 1);
                 var texV = 1f * i / (height - 1);
                 backgroundUvs[i * width + j] = new Vector2(texU, 1f - texV);
-                vertices[i * width + j] = new Vector3(texU * 10f, -texV * 15f, 0);
+                vertices[i * width + j] = new Vector3(texU * WaterTank.TANK_WIDTH, -texV * WaterTank.TANK_HEIGHT, 0);
             }
         }
 
