@@ -166,11 +166,11 @@ public abstract class GameItemBase
 		{
 			CountLabel.text = GetItemCountText(itemCount);
 		}
-		bool flag = Model.GameInfo.IsItemUnlocked(ItemData);
+		bool isUnlocked = Model.GameInfo.IsItemUnlocked(ItemData);
 		if (ShopSprite != null)
 		{
 			// The shop hint appears only when the item is unlocked and has just run out.
-			ShopSprite.cachedGameObject.SetActive(flag && itemCount == 0);
+			ShopSprite.cachedGameObject.SetActive(isUnlocked && itemCount == 0);
 		}
 	}
 
@@ -217,10 +217,10 @@ public abstract class GameItemBase
 				// Without a sprite the count label is not looked up and stays null.
 				return;
 			}
-			Transform transform = Button.transform.Find("Count_Label");
-			if (transform != null)
+			Transform countLabelTr = Button.transform.Find("Count_Label");
+			if (countLabelTr != null)
 			{
-				CountLabel = transform.GetComponent<UILabel>();
+				CountLabel = countLabelTr.GetComponent<UILabel>();
 			}
 		}
 		if (Button == null)
@@ -229,17 +229,17 @@ public abstract class GameItemBase
 		}
 		ResetButtonFading();
 		int itemCount = GetItemCount();
-		bool flag = Model.GameInfo.IsItemUnlocked(ItemData);
-		bool flag2 = IsUnlimitedStageItem();
+		bool isUnlocked = Model.GameInfo.IsItemUnlocked(ItemData);
+		bool isStageUnlimited = IsUnlimitedStageItem();
 		// Locked items with no stock are hidden entirely; unlocked but empty or locked with stock
 		// show greyed.
-		if (!flag2 && !flag && itemCount == 0)
+		if (!isStageUnlimited && !isUnlocked && itemCount == 0)
 		{
 			Button.SetActive(false);
 			return;
 		}
 		Button.SetActive(true);
-		if (!flag2 && (!flag || itemCount == 0))
+		if (!isStageUnlimited && (!isUnlocked || itemCount == 0))
 		{
 			FadeOutButton();
 		}
@@ -247,33 +247,33 @@ public abstract class GameItemBase
 		{
 			CountLabel.text = GetItemCountText(itemCount);
 		}
-		Transform transform2 = Button.transform.Find("Locked_Sprite");
-		if (transform2 != null)
+		Transform lockedSpriteTr = Button.transform.Find("Locked_Sprite");
+		if (lockedSpriteTr != null)
 		{
-			UISprite component = transform2.GetComponent<UISprite>();
+			UISprite component = lockedSpriteTr.GetComponent<UISprite>();
 			if (component != null)
 			{
-				component.gameObject.SetActive(!flag2 && !flag);
+				component.gameObject.SetActive(!isStageUnlimited && !isUnlocked);
 			}
 		}
-		Transform transform3 = Button.transform.Find("TimeGauge");
-		if (transform3 != null)
+		Transform gaugeTr = Button.transform.Find("TimeGauge");
+		if (gaugeTr != null)
 		{
 			// Gauge is reassigned and hidden on every Reset, stopping any countdown display left
 			// from the last stage.
-			Gauge = transform3.GetComponent<TimeGauge>();
+			Gauge = gaugeTr.GetComponent<TimeGauge>();
 			if (Gauge != null)
 			{
 				Gauge.gameObject.SetActive(false);
 			}
 		}
-		Transform transform4 = Button.transform.Find("Shop_Sprite");
-		if (transform4 != null)
+		Transform shopSpriteTr = Button.transform.Find("Shop_Sprite");
+		if (shopSpriteTr != null)
 		{
-			ShopSprite = transform4.GetComponent<UISprite>();
+			ShopSprite = shopSpriteTr.GetComponent<UISprite>();
 			if (ShopSprite != null)
 			{
-				ShopSprite.cachedGameObject.SetActive(!flag2 && flag && itemCount == 0);
+				ShopSprite.cachedGameObject.SetActive(!isStageUnlimited && isUnlocked && itemCount == 0);
 			}
 		}
 	}

@@ -119,30 +119,30 @@ public class GameItem_Vortex : GameItemBase, IGameItem
 		{
 			lastMagnetPos = hitResult.point;
 		}
-		Vector3 vector = lastMagnetPos;
-		vector.y += TempVariable.S3.Item_DragOffset;
+		Vector3 target = lastMagnetPos;
+		target.y += TempVariable.S3.Item_DragOffset;
 		for (int i = 0; i < tank.MovingTokens.Count; i++)
 		{
 			WaterTank.TokenInfo tokenInfo = tank.MovingTokens[i];
 			Rigidbody body = tokenInfo.Body;
-			Vector3 vector2 = vector - body.position;
-			float magnitude = vector2.magnitude;
-			float num = 0f;
+			Vector3 toTarget = target - body.position;
+			float magnitude = toTarget.magnitude;
+			float damping = 0f;
 			// Within 1.5 units velocity is damped in proportion to closeness: at 0.75 units half
 			// the speed is removed, at the centre all of it.
 			if (magnitude < 1.5f)
 			{
-				num = 1f - magnitude / 1.5f;
-				body.AddForce(body.velocity * (0f - num), ForceMode.VelocityChange);
+				damping = 1f - magnitude / 1.5f;
+				body.AddForce(body.velocity * (0f - damping), ForceMode.VelocityChange);
 			}
 			// The pull is capped at Vortex_MaxForce and scaled by frame time, so it stays the same
 			// per second at any frame rate.
-			Vector3 vector3 = Vector3.ClampMagnitude(vector2, TempVariable.S3.Vortex_MaxForce) * deltaTime * 40f;
-			body.AddForce(vector3, ForceMode.VelocityChange);
+			Vector3 pull = Vector3.ClampMagnitude(toTarget, TempVariable.S3.Vortex_MaxForce) * deltaTime * 40f;
+			body.AddForce(pull, ForceMode.VelocityChange);
 		}
 		if (particleTr != null)
 		{
-			particleTr.position = Vector3.Lerp(particleTr.position, vector, 0.8f);
+			particleTr.position = Vector3.Lerp(particleTr.position, target, 0.8f);
 		}
 	}
 

@@ -612,18 +612,18 @@ public class PopupController : Module
 		{
 			return;
 		}
-		string text2 = text.Replace(" ", string.Empty);
-		if (text2.Length == 0)
+		string withoutSpaces = text.Replace(" ", string.Empty);
+		if (withoutSpaces.Length == 0)
 		{
 			textInput.value = string.Empty;
 			return;
 		}
-		InputPopupMessage message2 = new InputPopupMessage
+		InputPopupMessage input = new InputPopupMessage
 		{
 			InputString = text
 		};
 		MasterAudio.PlaySound("ButtonPressed");
-		GameSystem.EnqueueDispatch(message2, requestedPopupMessage.Filter);
+		GameSystem.EnqueueDispatch(input, requestedPopupMessage.Filter);
 	}
 
 	[Handler("Popup_Panel/Yes_Button")]
@@ -888,13 +888,13 @@ public class PopupController : Module
 		switch (message.Type)
 		{
 		case RewardType.Item:
-			// If the item is not found, value is null, every comparison below fails, and only the
+			// If the item is not found, item is null, every comparison below fails, and only the
 			// name fields stay empty.
-			if (GameData.Items.TryGetValue(message.Achievement.Item, out Item value))
+			if (GameData.Items.TryGetValue(message.Achievement.Item, out Item item))
 			{
-				spriteName = value.SpriteName;
+				spriteName = item.SpriteName;
 			}
-			if (value == GameData.Item_Magnet)
+			if (item == GameData.Item_Magnet)
 			{
 				titleName = GameData.Item_Magnet.Name;
 				description = Localization.Format(tag, 1684978514u);
@@ -908,25 +908,25 @@ public class PopupController : Module
 					koreanName = Localization.Format(2651668680u);
 				}
 			}
-			else if (value == GameData.Item_Vortex)
+			else if (item == GameData.Item_Vortex)
 			{
 				titleName = GameData.Item_Vortex.Name;
 				description = Localization.Format(tag, 483542251u);
 				koreanName = Localization.Format(2281625573u);
 			}
-			else if (value == GameData.Item_Clock)
+			else if (item == GameData.Item_Clock)
 			{
 				titleName = GameData.Item_Clock.Name;
 				description = Localization.Format(tag, 891498137u);
 				koreanName = Localization.Format(1738734615u);
 			}
-			else if (value == GameData.Item_Gold)
+			else if (item == GameData.Item_Gold)
 			{
 				titleName = GameData.Item_Gold.Name;
 				description = Localization.Format(tag, 1234281443u);
 				koreanName = Localization.Format(1674681929u);
 			}
-			else if (value == GameData.Item_BlueStaff)
+			else if (item == GameData.Item_BlueStaff)
 			{
 				titleName = GameData.Item_BlueStaff.Name;
 				description = Localization.Format(tag, 2155808379u);
@@ -936,14 +936,14 @@ public class PopupController : Module
 		case RewardType.Collection:
 			titleName = Localization.Format(2221691978u);
 			description = Localization.Format(tag, 31294603u);
-			if (GameData.Collections.TryGetValue(message.RewardId, out Collection value2))
+			if (GameData.Collections.TryGetValue(message.RewardId, out Collection collection))
 			{
-				spriteName = value2.SpriteName;
-				koreanName = Localization.Format(3722713247u, value2.Id, value2.Name);
-				GameInfo.Collections.TryGetValue(message.RewardId, out CollectionInfo value3);
+				spriteName = collection.SpriteName;
+				koreanName = Localization.Format(3722713247u, collection.Id, collection.Name);
+				GameInfo.Collections.TryGetValue(message.RewardId, out CollectionInfo collectionInfo);
 				// The extra suffix is added when there is no record of this collection or its
 				// count is below 2.
-				if (value3 == null || value3.Count < 2)
+				if (collectionInfo == null || collectionInfo.Count < 2)
 				{
 					koreanName += Localization.Format(1010131111u);
 				}
@@ -952,19 +952,19 @@ public class PopupController : Module
 		case RewardType.Nana:
 			titleName = Localization.Format(2176730376u);
 			description = Localization.Format(tag, 1878049902u);
-			if (GameData.Nanas.TryGetValue(message.Achievement.Costume, out Nana value4))
+			if (GameData.Nanas.TryGetValue(message.Achievement.Costume, out Nana nana))
 			{
-				spriteName = value4.ResourceName;
-				koreanName = Localization.Format(664399647u, value4.Name);
+				spriteName = nana.ResourceName;
+				koreanName = Localization.Format(664399647u, nana.Name);
 			}
 			break;
 		case RewardType.NanaUnlock:
 			titleName = Localization.Format(471481229u);
 			description = Localization.Format(tag, 1878049902u);
-			if (GameData.Nanas.TryGetValue(message.Achievement.CostumeUnlock, out Nana value5))
+			if (GameData.Nanas.TryGetValue(message.Achievement.CostumeUnlock, out Nana unlockedNana))
 			{
-				spriteName = value5.ResourceName;
-				koreanName = Localization.Format(1373649722u, value5.Name);
+				spriteName = unlockedNana.ResourceName;
+				koreanName = Localization.Format(1373649722u, unlockedNana.Name);
 			}
 			break;
 		case RewardType.Stamp:

@@ -53,10 +53,10 @@ public class RandomStampMaker
 	{
 		// Saves the global Unity random state so a fixed seed gives the same stamp every time
 		// without changing later random draws elsewhere.
-		int seed2 = UnityEngine.Random.seed;
+		int savedSeed = UnityEngine.Random.seed;
 		UnityEngine.Random.seed = seed;
 		ApplyRandomStamp(stampWidget);
-		UnityEngine.Random.seed = seed2;
+		UnityEngine.Random.seed = savedSeed;
 	}
 
 	public void ApplyRandomStamp(UIWidget stampWidget)

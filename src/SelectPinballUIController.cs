@@ -143,12 +143,12 @@ public class SelectPinballUIController : SlidingPanelUIController
 	[Handler("SelectPinballUI_Panel/BuyHeart_Button")]
 	private void Handler_SelectStageUI_Panel_BuyHeartButton(UIAssistant.Clicked message)
 	{
-		PurchaseItemUIController.RequestOpen message2 = new PurchaseItemUIController.RequestOpen
+		PurchaseItemUIController.RequestOpen request = new PurchaseItemUIController.RequestOpen
 		{
 			ItemInfo = ShopInfo.ChargeHeartItemInfo
 		};
 		MasterAudio.PlaySound("ButtonPressed");
-		GameSystem.Dispatch(message2);
+		GameSystem.Dispatch(request);
 	}
 
 	[Handler]

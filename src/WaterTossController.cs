@@ -626,10 +626,10 @@ public class WaterTossController : Module
 		Model.StageInfo.Setup(stageNumber, city, bRetry, bLastFailed);
 		if (city.SimulationType == WaterTank.SimulationType.Pinball)
 		{
-			int num;
-			int num2;
+			int totalStars;
+			int currentStars;
 			float mileageBonusMultiplier;
-			WaterTossController.MapController.GetPinballBonusMultiplier(stageNumber, out num, out num2, out mileageBonusMultiplier);
+			WaterTossController.MapController.GetPinballBonusMultiplier(stageNumber, out totalStars, out currentStars, out mileageBonusMultiplier);
 			Model.StageInfo.MileageBonusMultiplier = mileageBonusMultiplier;
 		}
 		Model.GameInfo.SetupStage(stageNumber);
@@ -675,8 +675,8 @@ public class WaterTossController : Module
 		}
 		for (int j = 0; j < this.stageBaseRoot.childCount; j++)
 		{
-			Transform child2 = this.stageBaseRoot.GetChild(j);
-			child2.gameObject.SetActive(false);
+			Transform baseChild = this.stageBaseRoot.GetChild(j);
+			baseChild.gameObject.SetActive(false);
 		}
 	}
 
@@ -760,18 +760,18 @@ public class WaterTossController : Module
 		Model.StageInfo.Cleared = true;
 		bool firstClear = false;
 		bool betterScore = false;
-		float num = 0f;
+		float clearTime = 0f;
 		if (Model.StageInfo.Type == WaterTank.SimulationType.Pinball)
 		{
 			// Pinball stages record a fixed time of 999 instead of the elapsed time;
 			// UpdatePointStats uses the same value for ElapsedTime.
-			num = 999f;
+			clearTime = 999f;
 		}
 		else
 		{
-			num = Model.StageInfo.TimeElapsed;
+			clearTime = Model.StageInfo.TimeElapsed;
 		}
-		Model.GameInfo.SetStageClear(Model.StageInfo.Number, num, Model.StageInfo.Star, out firstClear, out betterScore);
+		Model.GameInfo.SetStageClear(Model.StageInfo.Number, clearTime, Model.StageInfo.Star, out firstClear, out betterScore);
 		Model.StageInfo.FirstCleared = firstClear;
 		WaterTossController.StageFinished message = new WaterTossController.StageFinished
 		{
@@ -802,11 +802,11 @@ public class WaterTossController : Module
 		for (int i = 0; i < transform.childCount; i++)
 		{
 			Transform child = transform.GetChild(i);
-			Transform transform2 = this.stageRoot.FindChildByName(child.name);
+			Transform existing = this.stageRoot.FindChildByName(child.name);
 			// Re-parenting moves the child out of the loaded scene root, so the next child takes
 			// index i. The i-- keeps the loop from skipping it. Children whose name already exists
 			// under stageRoot stay where they are, and only the first copy of a name is kept.
-			if (!(transform2 != null))
+			if (!(existing != null))
 			{
 				child.parent = this.stageRoot;
 				child.gameObject.SetActive(false);
@@ -821,10 +821,10 @@ public class WaterTossController : Module
 		for (int i = 0; i < transform.childCount; i++)
 		{
 			Transform child = transform.GetChild(i);
-			Transform transform2 = this.stageBaseRoot.FindChildByName(child.name);
+			Transform existing = this.stageBaseRoot.FindChildByName(child.name);
 			// Same re-parenting rule as LoadStages: i-- makes up for the child leaving this root,
 			// and names already under stageBaseRoot are skipped.
-			if (!(transform2 != null))
+			if (!(existing != null))
 			{
 				child.parent = this.stageBaseRoot;
 				child.gameObject.SetActive(false);
