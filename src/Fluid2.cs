@@ -106,8 +106,7 @@ public class Fluid2
         int index =(x+1) + ((y+1) * RowSize);
         // A 3x3 directional kernel over the neighbours. The cell at (x, y) must be inside the grid
         // so that all eight neighbours fall within the padding.
-        float res = 0.0f * dens1[index - 1 - RowSize] + 1.0f * dens1[index - RowSize] + 1.0f * dens1[index + 1 - RowSize] + -1.0f * dens1[index - 1] + 0.0f * dens1[index] + 1.0f * dens1[index + 1] + -1.0f * dens1[index - 1 + RowSize] - 1.0f * dens1[index + RowSize] + 0.0f * dens1[index + 1 + RowSize];
-        return res;
+        return 0.0f * dens1[index - 1 - RowSize] + 1.0f * dens1[index - RowSize] + 1.0f * dens1[index + 1 - RowSize] + -1.0f * dens1[index - 1] + 0.0f * dens1[index] + 1.0f * dens1[index + 1] + -1.0f * dens1[index - 1 + RowSize] - 1.0f * dens1[index + RowSize] + 0.0f * dens1[index + 1 + RowSize];
     }
 
     public void SetVelocity(float x_, float y_, float xv, float yv) {
@@ -655,8 +654,7 @@ public class Fluid2
         float xtop = topleft * (1.0f - x) * (1.0f - y) + topright * (x) * (1.0f - y);
         float xbottom = bottomleft * (1.0f - x) * (y) + bottomright * x * y;
 
-        float res= xtop + xbottom;
-        return res;
+        return xtop + xbottom;
     }
     #endregion
 

@@ -968,8 +968,7 @@ public class MapUIController : Module
         // by deltaTime again. Because InterpolateFunction goes from 0 to 1, the total travel over
         // the window is scrollVel * diffTime. For example, scrollVel (200,0) with a 0.5 s window
         // gives 100 px in total, mostly in the first frames.
-        var ret = (fastBackPos - fastForthPos) / Time.deltaTime;
-        return ret;
+        return (fastBackPos - fastForthPos) / Time.deltaTime;
     }
 
     Vector2 EaseInOutCubic(Vector2 start, Vector2 end, float value)

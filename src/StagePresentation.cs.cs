@@ -311,8 +311,7 @@ public class StagePresentation : Module
 		// Every effect comes from the pool named "All"; the returned instance is a pooled copy,
 		// not the looked-up object.
 		var pool = PathologicalGames.PoolManager.Pools["All"];
-		var obj = pool.Spawn(prefab, pos, Quaternion.identity);
-		return obj;
+		return pool.Spawn(prefab, pos, Quaternion.identity);
 	}
 
 	System.Collections.IEnumerator Chore_StageCleared()

@@ -232,8 +232,7 @@ public class WaterTossBootstrap : Bootstrap {
         }
 
         // The first character is uppercased and the rest lowercased, so "ABC" becomes "Abc".
-        var code = char.ToUpper(str[0]) + str.ToLower().Substring(1);
-        return code;
+        return char.ToUpper(str[0]) + str.ToLower().Substring(1);
     }
 
     private void LoadConfigAsset() {

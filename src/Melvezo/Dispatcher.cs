@@ -75,8 +75,7 @@ namespace Melvezo
             // must be registered under it rather than under the request.
             req.ReplyAs = replyAs;
 
-            bool success = DoDispatch(req, filter, DispatchDirection.Request);
-            return success;
+            return DoDispatch(req, filter, DispatchDirection.Request);
         }
 
         public bool Reply(RequestBase req)
@@ -84,8 +83,7 @@ namespace Melvezo
             // This is the same filter choice the requester used, so the reply reaches only
             // handlers registered for this request or for its ReplyAs target.
             object filter = (req.ReplyAs != null) ? req.ReplyAs : req;
-            bool success = DoDispatch(req, filter, DispatchDirection.Reply);
-            return success;
+            return DoDispatch(req, filter, DispatchDirection.Reply);
         }
 
         public bool CancelReplyHandler<T>(T req, Action<T> replyHandler) where T : RequestBase

@@ -1022,15 +1022,13 @@ namespace WaterToss
 
         public int GetMaxStampCount()
         {
-            var majorCoutries = Model.GameData.Cities.FindAll((f) => { return f.MajorCity; }).Count;
-            return majorCoutries;
+            return Model.GameData.Cities.FindAll((f) => { return f.MajorCity; }).Count;
         }
 
         public int GetCollectionsCount()
         {
             // Only collections with a positive count are counted.
-            var count = Collections.Values.Count((s) => (0 < s.Count));
-            return count;
+            return Collections.Values.Count((s) => (0 < s.Count));
         }
 
         public int GetMaxCollectionCount()
@@ -1060,8 +1058,7 @@ namespace WaterToss
 
         public int GetCostumeCount()
         {
-            var count = Costumes.Values.Count((s) => (CostumeInfo.CostumeState.Acquired == s.State));
-            return count;
+            return Costumes.Values.Count((s) => (CostumeInfo.CostumeState.Acquired == s.State));
         }
 
         /// <summary>
