@@ -405,6 +405,8 @@ public class SlipTests
 		GameSystem.RegisterModule(new DevCommandController(), ModulePriority.Default);
 		Model.GameInfo.MaxStageNumber = 5;
 		Model.GameInfo.SetupStage(5);
+		// No stage played yet, as in a new process (a stage that another test played stays in Model.StageInfo).
+		Model.StageInfo = new StageInfo();
 		var counter = new Counter();
 		GameSystem.RegisterModule(counter, ModulePriority.Default);
 
