@@ -125,11 +125,9 @@ public class MapVehicle : MonoBehaviour
 			return;
 		}
 		else if (fromPos == null || duration < 0.01f || from.IsSame(new StageLocate(stageToNum, isTicketPoint))) {
-				GameSystem.Dispatch(new Arrived() {
-					StageFrom = from.StageNumber,
-					StageTo = to.StageNumber,
-					IsToTicketPoint = to.IsTicketPoint
-				});
+				// The arrival names the requested stage; Locate then makes it the current one.
+				TargetStage = to;
+				InvokeArrivalEvent();
 				Locate(stageToNum, isTicketPoint);
 				return;
 		}
