@@ -179,6 +179,7 @@ public class TutorialUIController : Melvezo.Module {
     private void InitVariables () {
         tiltGuideTriggeredCount = 0;
         tapGuideTouchCount = 0;
+        isShowedTrapGuide = false;
         guideTexture.cachedGameObject.SetActive(false);
     }
     private UnityEngine.GameObject SpawnTutorialFocusPoint (float x, float y, float time) {
@@ -475,14 +476,14 @@ public class TutorialUIController : Melvezo.Module {
         spawnedObject = null;
     }
     /// <summary>
-    /// The transform is cached through ref the first time. A hidden or despawned guide is skipped
-    /// and keeps its last rotation.
+    /// The transform is cached through ref, and cached again when a newly spawned balloon takes the
+    /// guide's place. A hidden or despawned guide is skipped and keeps its last rotation.
     /// </summary>
     private void UpdateGyroGuide (UnityEngine.GameObject guideObject, ref UnityEngine.Transform guideTransform) {
         if (!guideObject || !guideObject.activeSelf) {
             return;
         }
-        if (!guideTransform) {
+        if (!guideTransform || guideTransform.gameObject != guideObject) {
             guideTransform = guideObject.transform;
         }
         UnityEngine.Vector3 gravity = WaterToss.Model.Gyro.Gravity;

@@ -465,18 +465,36 @@ public class JobsSystemTests
 		// frame here, it is seen by the first frame that runs no physics step of its own).
 		var trapArea = Find("3DRoot/Area/TrapGuide");
 		trapArea.AddComponent<TriggerListener>();
-		for (int i = 0; i < 6 && !trap.activeSelf; i++)
+		GameObject ShowTrapGuide()
 		{
-			trapArea.SendMessage("OnTriggerStay", ring);
-			Engine.Frame();
+			var guide = Balloon(774454768u);
+			for (int i = 0; i < 6 && !guide.activeSelf; i++)
+			{
+				trapArea.SendMessage("OnTriggerStay", Model.WaterTank.MovingTokens[0].Token.GetComponent<Collider>());
+				Engine.Frame();
+			}
+			Assert.True(guide.activeSelf);
+			return guide;
 		}
-		Assert.True(trap.activeSelf);
+		Assert.Same(trap, ShowTrapGuide());
 
-		// Stage 2: the tip marker with the table's text; stage 4: the gold guide after the clear.
+		// The stage is left while the guide shows (the pause window's buttons stop the game). On the next trap stages
+		// it shows again, each time on another pooled balloon, and turns with the tilt. Stage 2 has the tip marker with
+		// the table's text; stage 4 the gold guide after the clear.
+		Engine.SetAcceleration(new Vector3(0.6f, -0.8f, 0f));
+		GameSystem.Dispatch(new UIController.GameStopped());
 		StartStage(2, false);
+		ShowTrapGuide();
+		Engine.Frame();
 		Assert.True(Find("UIRoot/TutorialUI_Panel/Tutorial2_Marker").activeSelf);
 		Assert.Equal(Model.StageInfo.Tutorial2Desc, Find("UIRoot/TutorialUI_Panel/Tutorial2_Marker/Desc_Label").GetComponent<UILabel>().text);
 		Assert.False(string.IsNullOrEmpty(Model.StageInfo.Tutorial2Desc));
+		GameSystem.Dispatch(new UIController.GameStopped());
+		StartStage(3, false);
+		trap = ShowTrapGuide();
+		Engine.Frame();
+		Assert.True(trap.transform.localRotation.eulerAngles.z > 1f, "trap guide rotation " + trap.transform.localRotation.eulerAngles);
+		Engine.SetAcceleration(Vector3.zero);
 		StartStage(4, true);
 		var gold = Balloon(235826123u);
 		Assert.False(gold.activeSelf);
