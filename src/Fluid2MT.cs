@@ -477,11 +477,15 @@ public class Fluid2MT
             {
                 lock (results)
                 {
-                    System.Threading.Interlocked.Decrement(ref resultsCount);
+                    // A reset on the worker can empty the queue between the check above and the lock.
+                    if (results.Count > 0)
+                    {
+                        System.Threading.Interlocked.Decrement(ref resultsCount);
 
-                    var popped = results[0];
-                    results.RemoveAt(0);
-                    return popped;
+                        var popped = results[0];
+                        results.RemoveAt(0);
+                        return popped;
+                    }
                 }
             }
 
@@ -677,10 +681,11 @@ public class Fluid2MT
                         step0.ResetToZero();
                         step1.ResetToZero();
 
-                        Interlocked.Exchange(ref resultsCount, 0);
-
                         lock (results)
+                        {
+                            Interlocked.Exchange(ref resultsCount, 0);
                             results.Clear();
+                        }
                     }
                 }
             }

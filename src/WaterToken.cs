@@ -236,6 +236,8 @@ public class WaterToken : MonoBehaviour {
 		CollectionId = 0;
 		OriginalMileage = Mileage;
 		IsPaused = false;
+		// A deactivation stops a running goal action coroutine before it clears this flag.
+		isProcessingGoalAction = false;
 
 		if (Effect != EffectType.None && cachedRigidbody != null) {
 			cachedRigidbody.isKinematic = false;
